@@ -1,12 +1,9 @@
-using HiMech.Ncam;
-using HiMech.Ncam.Model;
 using System;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
 using System.Linq;
 using System.Threading.Tasks;
-using static HiMech.Ncam.Model.ExecutionStatusMessage;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace SyleMex_webservice.Execution

@@ -1,4 +1,5 @@
 using Hi.Common;
+using Hi.MachiningProcs;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -31,7 +32,7 @@ namespace SyleMex_webservice.Execution
 
         protected abstract void Subscribe();
         protected abstract void Unsubscribe();
-        public abstract (List<object> Entries, int LastMessageId) GetRecentMessages(int limit);
+        public abstract (List<object> Messages, int TotalCount) GetRecentMessages(int limit);
 
         protected void NotifyChanged() => _runner.TryRun(ct =>
             _hub.Clients.All.SendAsync("MessagesChanged", ct).GetAwaiter().GetResult());

@@ -74,7 +74,7 @@ public sealed class ShellMessageBroadcastService : SessionSinkBroadcastService<S
     /// Serves the live shell sink, or the remembered one while the project
     /// generation is unchanged; with neither, an empty snapshot.
     /// </remarks>
-    public override (List<object> Messages, int Count) GetRecentMessages(int limit)
+    public override (List<object> Messages, int TotalCount) GetRecentMessages(int limit)
     {
         var sink = ProjectService.ShellProgress;
 

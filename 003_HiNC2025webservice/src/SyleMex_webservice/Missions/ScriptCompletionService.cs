@@ -63,7 +63,7 @@ namespace SyleMex_webservice.Missions {
 
             bool IsStepVariableContext = context==StepVariableContext;
             var policy = _local.ScriptingPolicy;
-            if ( (IsStepVariableContext ? policy.StepFormula : policy.MissionScript)==ScriptAccess.Disabled )
+            if ( (IsStepVariableContext ? policy.StepFormula : policy.MissionScript)==ScriptAccess.Off )
                 return Array.Empty<CompletionItemDto>();
             EnsureInit();
 

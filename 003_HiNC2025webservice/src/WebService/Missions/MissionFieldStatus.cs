@@ -105,7 +105,7 @@ public class ScriptCompileCheckService
         }
 
         var script = MissionScriptCheck.CreateScript(scriptText, _local.ScriptOptions, null, CheckLoader);
-        if (policy.MissionScript == ScriptAccess.On)
+        if (policy.MissionScript == ScriptAccess.Normal)
         {
             var result = MissionScriptCheck.Check(script);
             if (result.CompileErrors.Count > 0)

@@ -38,7 +38,7 @@ public sealed class NcDiagnosticBroadcastService : SessionSinkBroadcastService<N
     NotifyChanged();
   }
 
-  public override (System.Collections.Generic.List<object> Items, int TotalCount) GetRecentMessages(int limit)
+  public override (System.Collections.Generic.List<object> Messages, int TotalCount) GetRecentMessages(int limit)
   {
     var (total, groups) = SessionSinkDtoMapper.GroupConsecutiveTail(ProjectService.NcDiagnosticProgress.Diagnostics, limit, _fold);
     var items = groups.Select(g => (object)SessionSinkDtoMapper.ToNcDto(g)).ToList();
@@ -77,7 +77,7 @@ public sealed class NcManipulationDiagnosticBroadcastService : SessionSinkBroadc
     NotifyChanged();
   }
 
-  public override (System.Collections.Generic.List<object> Items, int TotalCount) GetRecentMessages(int limit)
+  public override (System.Collections.Generic.List<object> Messages, int TotalCount) GetRecentMessages(int limit)
   {
     var (total, groups) = SessionSinkDtoMapper.GroupConsecutiveTail(ProjectService.NcManipulationDiagnosticProgress.Diagnostics, limit, _fold);
     var items = groups.Select(g => (object)SessionSinkDtoMapper.ToNcDto(g)).ToList();

@@ -1,0 +1,2 @@
+// Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
+namespace Hi.HiNcKits;
