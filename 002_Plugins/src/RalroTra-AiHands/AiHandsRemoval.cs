@@ -10,7 +10,7 @@ namespace SyleMex.AiHands;
 /// deleting the container profile itself.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public static class AiHandsRemoval
+public static partial class AiHandsRemoval
 {
     public sealed record Report(
         string Name,

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using SyleMex_webservice.Assistant;
 
 namespace SyleMex_webservice.Ai;
 

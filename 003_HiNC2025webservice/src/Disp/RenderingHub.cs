@@ -131,7 +131,7 @@ public class RenderingHub : Hub
             return;
         }
 
-        engine.FrameReady += session.OnFrameReady;
+        unsafe { engine.FrameReady += session.OnFrameReady; }
 
         if (SketchViewCache.TryGetValue(session.connectionId, out mat4d_t cachedView))
         {

@@ -207,13 +207,13 @@ public sealed class StlPreviewService
         // under a refusal.
         string resolved = null!;
         FileStream fs = null!;
-        if (!PathPolicy.Current.TryResolve(null, absoluteFile, PathAccess.Write, ref resolved, ref refusal))
+        if (!PathPolicy.Current.TryResolve(null, absoluteFile, PathAccess.Write, out resolved, out refusal))
         {
             refusedFile = absoluteFile;
             error = "The path roots do not let the previewed file be written";
             return false;
         }
-        if (!PathPolicy.Current.TryOpenConfirmed(resolved, FileMode.Create, FileAccess.ReadWrite, FileShare.None, ref fs, ref refusal, 4096, FileOptions.None))
+        if (!PathPolicy.Current.TryOpenConfirmed(resolved, FileMode.Create, FileAccess.ReadWrite, FileShare.None, out fs, out refusal, 4096, FileOptions.None))
         {
             refusedFile = absoluteFile;
             error = "The path roots do not let the previewed file be written";

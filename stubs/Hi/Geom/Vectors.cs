@@ -116,6 +116,14 @@ public struct box3d_t
         Max = new vec3d_t(Math.Max(Max.x, p.x), Math.Max(Max.y, p.y), Math.Max(Max.z, p.z));
     }
 
+    /// <summary>A copy of the box grown to hold a point.</summary>
+    public readonly box3d_t Expanded(vec3d_t p)
+    {
+        var box = this;
+        box.Expand(p);
+        return box;
+    }
+
     /// <summary>Grows the box to hold another.</summary>
     public void Expand(box3d_t b)
     {

@@ -38,6 +38,9 @@ public partial class LocalProjectService
     /// <summary>The open project's file path, or null.</summary>
     public string? MachiningProjectPath { get; private set; }
 
+    /// <summary>The open project's folder, or null.</summary>
+    public string? ProjectDirectory => MachiningProject == null || MachiningProjectPath == null ? null : Path.GetDirectoryName(MachiningProjectPath);
+
     /// <summary>Counts project changes: a new, loaded or closed project bumps it.</summary>
     public long ProjectGeneration => Interlocked.Read(ref _projectGeneration);
     private long _projectGeneration;

@@ -1,6 +1,11 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
+using Hi.Coloring;
+
 namespace Hi.Milling;
 
-internal static class ZzMarker
+/// <summary>The milling guide of a project: how its steps are coloured and charted.</summary>
+public class MillingGuide
 {
+    /// <summary>The colour guides of the steps, by key; it exists from construction and is never replaced.</summary>
+    public DictionaryColorGuide DictionaryColorGuide { get; } = new();
 }

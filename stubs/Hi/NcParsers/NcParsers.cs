@@ -35,13 +35,21 @@ public class Sentence
     public IReadOnlyList<IndexedFileLine> IndexedFileLines { get; }
     /// <summary>The first line, or null.</summary>
     public IndexedFileLine? FirstIndexedFileLine => IndexedFileLines.Count > 0 ? IndexedFileLines[0] : null;
+
+    /// <summary>The sentence's text: its lines joined by line breaks.</summary>
+    public string BlockText => string.Join("\n", IndexedFileLines.Select(line => line.Line));
 }
 
-/// <summary>Something that carries an NC sentence and its index.</summary>
-public interface ISentenceCarrier
+/// <summary>Something that knows the index of the NC sentence it belongs to.</summary>
+public interface ISentenceIndexed
 {
     /// <summary>The sentence's index in the run.</summary>
     int SentenceIndex { get; }
+}
+
+/// <summary>Something that carries an NC sentence and its index.</summary>
+public interface ISentenceCarrier : ISentenceIndexed
+{
     /// <summary>The sentence, or null.</summary>
     Sentence? GetSentence();
 }

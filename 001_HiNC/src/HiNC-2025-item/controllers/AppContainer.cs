@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using SyleMex_webservice.Ai;
 
 namespace SyleMex.AiHands;
 

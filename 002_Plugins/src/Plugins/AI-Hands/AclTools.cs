@@ -14,7 +14,7 @@ namespace SyleMex.AiHands;
 ///     tree.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public static class AclTools
+public static partial class AclTools
 {
     private static Encoding? oem;
 
@@ -306,13 +306,13 @@ public static class AclTools
         public bool Failed => ExitCode != 0 || FailedPaths.Count > 0 || FailedCount is > 0;
     }
 
-    public sealed class TreeReport
+    public sealed partial class TreeReport
     {
         private readonly List<string> unreached = [];
         private TimeSpan elapsed;
         private IcaclsResult? top;
         public bool RootMissing { get; set; }
-        public IcaclsResult? Top { set => top = value; }
+        public IcaclsResult? Top { get => top; set => top = value; }
         public int FixedExplicitly { get; set; }
         public int Folders { get; set; }
         public int Files { get; set; }
@@ -323,6 +323,6 @@ public static class AclTools
         /// </summary>
         public List<string> Unreached => unreached;
 
-        public TimeSpan Elapsed { set => elapsed = value; }
+        public TimeSpan Elapsed { get => elapsed; set => elapsed = value; }
     }
 }

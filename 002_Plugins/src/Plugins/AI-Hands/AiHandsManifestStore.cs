@@ -10,7 +10,7 @@ namespace SyleMex.AiHands;
 ///     can't tear it; a read never sees half a write.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class AiHandsManifestStore
+public sealed partial class AiHandsManifestStore
 {
     public AiHandsManifestStore(string folder) => Folder = folder;
 

@@ -11,7 +11,7 @@ using Microsoft.Win32.SafeHandles;
 namespace SyleMex.AiHands
 {
     [SupportedOSPlatform("windows")]
-    internal static class AiHandsNative
+    internal static partial class AiHandsNative
     {
         [DllImport("userenv.dll", CharSet = CharSet.Unicode)]
         internal static extern int DeleteAppContainerProfile(string name);

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using SyleMex_webservice.Assistant;
 using Microsoft.AspNetCore.SignalR;
 
 namespace SyleMex_webservice.Ai;

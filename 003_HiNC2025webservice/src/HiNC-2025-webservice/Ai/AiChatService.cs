@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using SyleMex_webservice.Assistant;
 using SyleMex_webservice.Common;
 using Hi.HiNcKits;
 using Microsoft.AspNetCore.SignalR;

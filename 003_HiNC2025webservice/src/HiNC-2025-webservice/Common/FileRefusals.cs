@@ -77,9 +77,9 @@ public static class FileRefusals
                 return FileReadOnly(roots, ex.Message);
             case LinePatchRefusal.LineNotUtf8 when ex.Line.HasValue:
                 return LineNotUtf8(roots, ex.Line.Value, ex.Message);
-            case LinePatchRefusal.AccessDenied:
+            case LinePatchRefusal.DiskAccessDenied:
                 return AccessDenied(roots, ex.Message);
-            case LinePatchRefusal.FileInUse:
+            case LinePatchRefusal.DiskInUse:
                 return FileInUse(roots, ex.Message);
             default:
                 return Plain(roots, ex.Message);

@@ -474,10 +474,10 @@ namespace SyleMex_webservice.Execution
             var fileLine = src?.GetSentence()?.FirstIndexedFileLine;
             return new SessionCursorDto(
                 SentenceIndex: src?.SentenceIndex ?? -1,
-                NcLine: fileLine?.Line,
-                NcFileName: fileLine?.FilePath,
-                NcLineIndex: fileLine is null ? 0 : fileLine.LineIndex + 1,
-                NcFileIndex: fileLine?.FileIndex ?? -1);
+                Block: fileLine?.Line,
+                FilePath: fileLine?.FilePath,
+                LineNumber: fileLine is null ? 0 : fileLine.LineIndex + 1,
+                FileIndex: fileLine?.FileIndex ?? -1);
         }
         #endregion
 

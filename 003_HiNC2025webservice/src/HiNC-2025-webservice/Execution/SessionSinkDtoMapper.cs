@@ -71,7 +71,7 @@ public static partial class SessionSinkDtoMapper
     }
 
     /// <summary>Shell messages, in production order.</summary>
-    public static List<ShellMessageDto> ToShellDtos(MessageCollector collector)
+    public static List<ShellMessageDto> ToShellDtos(this MessageCollector collector)
         => collector.Messages.Select((m, i) => ToShellDto(i, m)).ToList();
 
     public static NcDiagnosticDto ToNcDto(int index, NcDiagnostic d)

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using SyleMex_webservice.Mcp;
 using Microsoft.Extensions.AI;
 using Microsoft.AspNetCore.SignalR;
 

@@ -5,7 +5,6 @@ using Hi.Geom;
 
 using SyleMex_webservice.Common;
 using SyleMex_webservice.Execution;
-using SyleMex_webservice.Models.FileSystem;
 
 using Microsoft.AspNetCore.Mvc;
 

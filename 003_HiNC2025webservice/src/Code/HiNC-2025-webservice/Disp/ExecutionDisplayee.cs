@@ -93,7 +93,7 @@ public class ExecutionDisplayee : IDisplayee, IExpandToBox3d, IGetAnchor
             if ((machiningTool as MillingTool) is { } millingTool 
                 && EnablePhysics?.Invoke() == false)
             {
-                if (millingTool.Cutter is MillingCutter cutter)
+                if (millingTool.Cutter is Hi.Milling.Cutters.MillingCutter cutter)
                     anchoredDisplayeeList.Add(cutter);
                 if (millingTool.Holder is MillingHolder holder)
                     anchoredDisplayeeList.Add(holder);
@@ -122,7 +122,7 @@ public class ExecutionDisplayee : IDisplayee, IExpandToBox3d, IGetAnchor
             anchoredDisplayeeList.Add(IsoCoordinateEntryDisplayee);
         }
 
-        if (RenderingFlagBitArray[(int)RenderingFlag.HeidenhainCoordinateEntry] && env.CncBrand == CncBrand.Heidenhain)
+        if (RenderingFlagBitArray[(int)RenderingFlag.HeidenhainCoordinateEntry] && env.CncBrand == CncBrand.HEIDENHAIN)
         {
             anchoredDisplayeeList.Add(HeidenhainCoordinateEntryDisplayee);
         }

@@ -1,0 +1,17 @@
+// Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
+using Hi.Disp;
+using Hi.Mech.Topo;
+
+namespace Hi.Machining;
+
+/// <summary>A machining tool: displayable, placed at its anchor, holding its assembly.</summary>
+public interface IMachiningTool : IDisplayee, IGetAnchor, IGetAsmb
+{
+}
+
+/// <summary>A machining chain (the machine tool's kinematics): placed at its root anchor, holding its assembly.</summary>
+public interface IMachiningChain : IGetAnchor, IGetAsmb
+{
+    /// <summary>Where the table mounts its fixture, or null.</summary>
+    IGetAnchor? GetTableMount();
+}

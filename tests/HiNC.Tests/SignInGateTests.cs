@@ -1,0 +1,40 @@
+using System.Net;
+using System.Net.Http.Json;
+using Xunit;
+
+namespace HiNC.Tests;
+
+/// <summary>The web service started as its own process with the sign-in gate on, then stopped with Ctrl+C.</summary>
+public class SignInGateTests
+{
+    [Fact]
+    public async Task GateOn_RefusesUnsignedRequestsLetsASignedInUserThroughAndCtrlCStopsTheService()
+    {
+        var run = Directory.CreateTempSubdirectory("hinc-gate-").FullName;
+        var admin = Directory.CreateDirectory(Path.Combine(run, "admin")).FullName;
+        var work = Directory.CreateDirectory(Path.Combine(run, "work")).FullName;
+        var port = ServiceProcess.FreePort();
+        using var service = ServiceProcess.Start(ServiceProcess.BuiltAssembly("003_HiNC2025webservice", "SyleMex_webservice"), work,
+            "--urls", $"http://127.0.0.1:{port}", "--ProxyConfig:AdminDirectory=" + admin,
+            "--Auth:Enabled=true", "--Auth:Users:0:Username=operator", "--Auth:Users:0:Password=secret", "--Auth:Users:0:Admin=true");
+        Assert.True(await service.WaitForAsync(" is running (", TimeSpan.FromSeconds(60)), service.Output);
+
+        using var client = new HttpClient(new HttpClientHandler { UseCookies = true }) { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/host/notices")).StatusCode);
+        var status = await client.GetFromJsonAsync<System.Text.Json.JsonElement>("/api/auth/status");
+        Assert.True(status.GetProperty("enabled").GetBoolean());
+        Assert.False(status.GetProperty("authenticated").GetBoolean());
+
+        var wrong = await client.PostAsJsonAsync("/api/auth/login", new { username = "operator", password = "guess" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        var login = await client.PostAsJsonAsync("/api/auth/login", new { username = "operator", password = "secret" });
+        Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/host/notices")).StatusCode);
+
+        await client.PostAsync("/api/auth/logout", null);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/host/notices")).StatusCode);
+
+        Assert.True(await service.InterruptAsync(TimeSpan.FromSeconds(30)), service.Output);
+        Assert.Contains("Local app ended.", service.Output);
+    }
+}
