@@ -561,6 +561,7 @@ public class Program
             _.GetService<ILogger<LocalProjectService>>()) { ScriptingPolicy = settedBuildPolicy });
 
         services.AddSingleton(proxyConfig);
+        services.AddSingleton<IProxyConfig>(proxyConfig);
         // Notices held back from the client at startup and named in a request's answer instead.
         var notCompletedNotices = new HostNotices();
         services.AddSingleton(notCompletedNotices);

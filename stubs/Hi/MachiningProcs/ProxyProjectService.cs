@@ -1,5 +1,7 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
-using Microsoft.Extensions.Configuration;
+using Hi.Common.Messages;
+using Hi.Common.PathUtils;
+using Hi.HiNcKits;
 
 namespace Hi.MachiningProcs;
 
@@ -13,30 +15,70 @@ public partial interface IProjectService
     MachiningProject? MachiningProject { get; }
 }
 
-/// <summary>The project service of the web host: it forwards to the one <see cref="LocalProjectService"/>.</summary>
+/// <summary>
+/// The project service of the web host: project files are named relative to the Admin directory, held to the
+/// path policy, and opened in the one <see cref="LocalProjectService"/>.
+/// </summary>
 public partial class ProxyProjectService : IProjectService
 {
     private readonly LocalProjectService _local;
 
-    /// <summary>Wraps the registered local service; the Admin directory is read from <c>ProxyConfig:AdminDirectory</c>.</summary>
-    public ProxyProjectService(LocalProjectService local, IConfiguration configuration)
-        : this(local, configuration["ProxyConfig:AdminDirectory"])
-    {
-    }
-
-    /// <summary>Wraps a local service with an Admin directory (made absolute), or none.</summary>
-    internal ProxyProjectService(LocalProjectService local, string? adminDirectory)
+    /// <summary>Wraps the registered local service with the host's Admin directory and projects home.</summary>
+    public ProxyProjectService(LocalProjectService local, IProxyConfig proxyConfig)
     {
         _local = local;
-        AdminDirectory = string.IsNullOrWhiteSpace(adminDirectory) ? null : Path.GetFullPath(adminDirectory);
+        ProxyConfig = proxyConfig;
     }
 
+    /// <summary>The host's Admin directory and projects home.</summary>
+    public IProxyConfig ProxyConfig { get; }
+
     /// <summary>The Admin directory: the administration folder the projects home and resources stand under; null when none is set.</summary>
-    public string? AdminDirectory { get; }
+    public string? AdminDirectory => ProxyConfig.AdminDirectory;
+
+    /// <summary>The local service.</summary>
+    public LocalProjectService LocalProjectService => _local;
 
     /// <inheritdoc/>
     public LocalProjectService GetLocalProjectService() => _local;
 
     /// <inheritdoc/>
     public MachiningProject? MachiningProject => _local.MachiningProject;
+
+    /// <summary>A project file path relative to the Admin directory, resolved and held for <paramref name="access"/>.</summary>
+    private string HoldProjectFile(string relativePath, PathAccess access)
+        => PathPolicy.Current.Resolve(AdminDirectory, relativePath, access);
+
+    private void NoteRelativePath(string relativePath)
+        => RelativeProjectPath = relativePath.Replace('\\', '/');
+
+    /// <summary>Creates a project at <paramref name="relativePath"/> (a project file under the Admin directory) and writes it.</summary>
+    public void NewProject(string relativePath)
+    {
+        _local.NewProject(HoldProjectFile(relativePath, PathAccess.Create));
+        NoteRelativePath(relativePath);
+    }
+
+    /// <summary>Opens the project file at <paramref name="relativePath"/>; its reading messages go to <paramref name="progress"/>.</summary>
+    public void LoadProject(string relativePath, IProgress<object>? progress = null)
+    {
+        _local.LoadProject(HoldProjectFile(relativePath, PathAccess.Read), progress);
+        NoteRelativePath(relativePath);
+    }
+
+    /// <summary>Writes the open project to its file.</summary>
+    public void SaveProject() => _local.SaveProject();
+
+    /// <summary>Opens the open project's file again.</summary>
+    public void ReloadProject(IProgress<object>? progress = null) => _local.ReloadProject(progress);
+
+    /// <summary>Writes the open project to <paramref name="relativePath"/> and keeps working there.</summary>
+    public void SaveAsProject(string relativePath)
+    {
+        _local.SaveAsProject(HoldProjectFile(relativePath, PathAccess.Write));
+        NoteRelativePath(relativePath);
+    }
+
+    /// <summary>Closes the open project.</summary>
+    public void CloseProject() => _local.CloseProject();
 }

@@ -1,7 +1,7 @@
 namespace SyleMex_webservice.Common;
 
 /// <summary>The <c>ProxyConfig</c> settings section: where this host keeps its Admin directory and projects.</summary>
-public class ProxyConfig
+public class ProxyConfig : Hi.HiNcKits.IProxyConfig
 {
     /// <summary>The Admin directory, made absolute when the settings are bound; null when none is set.</summary>
     public string? AdminDirectory { get; set; }

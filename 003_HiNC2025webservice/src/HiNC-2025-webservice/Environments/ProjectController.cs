@@ -45,8 +45,8 @@ public class ProjectController : ControllerBase
                 op, path, elapsed.ElapsedMilliseconds);
             return;
         }
-        var errors = diagnostics.Messages.Count(m => m.GetSeverity() == Hi.Common.Messages.Severity.E);
-        var warnings = diagnostics.Messages.Count(m => m.GetSeverity() == Hi.Common.Messages.Severity.W);
+        var errors = diagnostics.Messages.Count(m => m.GetSeverity() == Hi.Common.Messages.Severity.ERROR);
+        var warnings = diagnostics.Messages.Count(m => m.GetSeverity() == Hi.Common.Messages.Severity.WARNING);
         _logger.Log(errors > 0 ? LogLevel.Warning : LogLevel.Information,
             "Project {Op}: {Path} in {ElapsedMs} ms, {Errors} load error(s), {Warnings} warning(s)",
             op, path, elapsed.ElapsedMilliseconds, errors, warnings);

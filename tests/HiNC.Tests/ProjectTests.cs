@@ -1,0 +1,56 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Xunit;
+
+namespace HiNC.Tests;
+
+/// <summary>The project lifecycle, as a user drives it through api/Project.</summary>
+[Collection(WebServiceCollection.Name)]
+public class ProjectTests(WebServiceFixture web)
+{
+    private async Task<JsonElement> PostAsync(string route, object? body = null)
+    {
+        var response = await web.Client.PostAsJsonAsync(route, body ?? new { });
+        var json = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(response.IsSuccessStatusCode, $"POST {route}: {(int)response.StatusCode} {json}");
+        return json;
+    }
+
+    [Fact]
+    public async Task Project_IsCreatedSavedClosedLoadedReloadedAndSavedUnderAnotherName()
+    {
+        var created = await PostAsync("/api/Project/new", new { relativePath = "Projects/demo/demo.hincproj" });
+        var file = Path.Combine(web.AdminDirectory, "Projects", "demo", "demo.hincproj");
+        Assert.True(File.Exists(file));
+        Assert.True(File.Exists(Path.Combine(web.AdminDirectory, "Projects", "demo", ".gitignore")));
+        var status = await web.GetJsonAsync("/api/Project/status");
+        Assert.True(status.GetProperty("hasProject").GetBoolean());
+        Assert.Equal(created.GetProperty("projectGeneration").GetInt64(), status.GetProperty("projectGeneration").GetInt64());
+
+        await PostAsync("/api/Project/save");
+        await PostAsync("/api/Project/close");
+        Assert.False((await web.GetJsonAsync("/api/Project/status")).GetProperty("hasProject").GetBoolean());
+
+        var loaded = await PostAsync("/api/Project/load", new { relativePath = "Projects/demo/demo.hincproj" });
+        Assert.True(loaded.GetProperty("projectGeneration").GetInt64() > created.GetProperty("projectGeneration").GetInt64());
+        Assert.NotEmpty(loaded.GetProperty("messages").EnumerateArray());
+        await PostAsync("/api/Project/reload");
+
+        await PostAsync("/api/Project/saveas", new { relativePath = "Projects/copy/copy.hincproj" });
+        Assert.True(File.Exists(Path.Combine(web.AdminDirectory, "Projects", "copy", "copy.hincproj")));
+        Assert.True(File.Exists(Path.Combine(web.AdminDirectory, "Projects", "copy", ".gitignore")));
+        Assert.EndsWith("copy/copy.hincproj", (await web.GetJsonAsync("/api/Project/status")).GetProperty("relativeProjectPath").GetString()!.Replace('\\', '/'));
+    }
+
+    [Fact]
+    public async Task ProjectOutsideTheAdminDirectory_IsRefusedAndAMissingOneIsNotLoaded()
+    {
+        var outside = await web.Client.PostAsJsonAsync("/api/Project/new", new { relativePath = "../escape/escape.hincproj" });
+        Assert.Equal(HttpStatusCode.BadRequest, outside.StatusCode);
+        Assert.Equal("PathOutsideRoots", (await outside.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+
+        var missing = await web.Client.PostAsJsonAsync("/api/Project/load", new { relativePath = "Projects/none/none.hincproj" });
+        Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+    }
+}
