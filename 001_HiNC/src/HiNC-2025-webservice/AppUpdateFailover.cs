@@ -109,7 +109,7 @@ sealed class FolderUpdateSource : IUpdateSource
         inner = new SimpleFileSource(folder);
     }
 
-    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
+    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string? appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
     {
         folder.Refresh();
         if (!folder.Exists)
@@ -156,7 +156,7 @@ public sealed class FailoverUpdateSource : IUpdateSource
 
     public SemanticVersion? VersionCeiling { get; set; }
 
-    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
+    public async Task<VelopackAssetFeed> GetReleaseFeed(IVelopackLogger logger, string? appId, string channel, Guid? stagingId = null, VelopackAsset? latestLocalRelease = null)
     {
         List<(UpdateServer Server, Exception Error)> failures = [];
         foreach (UpdateServer server in servers)

@@ -19,7 +19,7 @@ public static class License
 }
 
 /// <summary>Where the licence comes from.</summary>
-public static class LicenseSourceChoice
+public static partial class LicenseSourceChoice
 {
     /// <summary>Whether a licence source was decided for this process: none is, in the stand-in.</summary>
     public static bool Decided { get; private set; }

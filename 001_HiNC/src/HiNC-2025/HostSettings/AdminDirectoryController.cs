@@ -92,7 +92,7 @@ namespace SyleMex.HostSettings
             AdminDirectoryRefusal? refusal = AdminDirectorySetting.CheckFolder(
                 request?.Directory,
                 PathRootsStartup.ProtectedPlaces(environment.ContentRootPath),
-                AppInstall.Locator?.RootAppDir,
+                AppInstall.InstallRoot,
                 out string wanted);
 
             if (refusal is not null)
