@@ -11,7 +11,7 @@ namespace SyleMex_webservice.Common;
 /// A sparse checkpoint of a line index: line <see cref="Line"/> (0-based, counted from the content start, after any byte-order mark)
 /// begins at byte <see cref="Offset"/>.
 /// </summary>
-internal readonly record struct LineCheckpoint(long Line, long Offset);
+public readonly record struct LineCheckpoint(long Line, long Offset);
 
 /// <summary>
 /// Line index over text files that may be large or still growing, so that any window of lines can be read without reading the file up
@@ -31,7 +31,7 @@ internal readonly record struct LineCheckpoint(long Line, long Offset);
 ///   text it compares, so a line shown in a window can be named as old text in a patch.</item>
 /// </list>
 /// </summary>
-internal sealed class TextLineIndexService
+public sealed class TextLineIndexService
 {
     /// <summary>Lines from one checkpoint to the next.</summary>
     private const int CheckpointEvery = 1024;
@@ -144,7 +144,7 @@ internal sealed class TextLineIndexService
             var indexing = entry.Indexing;
             var current = entry.Snapshot;
             if (indexing.IsCompleted
-                || current is not null && (current.IsBinary || firstLine >= 0 && current.LfCount >= firstLine + count)
+                || current is not null && (current.IsBinary || firstLine >= 0 && current.LfCount >= firstLine + count) && current.ObservedLength == info.Length && current.ObservedWriteUtc == info.LastWriteTimeUtc
                 || current is not null && waited.Elapsed >= WaitBudget)
             {
                 break;
