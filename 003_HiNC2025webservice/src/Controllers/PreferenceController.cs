@@ -324,6 +324,7 @@ namespace SyleMex_webservice.Environments
                     newValue = (long)Math.Floor(AppConfig.GraphicCacheUpperLimitMb);
                 if (newValue != AppConfig.GraphicCacheMb)
                     AppConfig.GraphicCacheMb = newValue;
+                AppService.SaveUserConfig();
                 return Ok(new
                 {
                     success = true,
