@@ -9,7 +9,7 @@ namespace SyleMex_webservice.Ai;
 public sealed record AiError(string Code, string Message, object? Args)
 {
     /// <summary>The error as a response body.</summary>
-    public object ToBody() => new { error = false, message = Message, code = Code, args = Args };
+    public object ToBody() => new { ok = false, message = Message, code = Code, args = Args };
 }
 
 public static class AiErrors
