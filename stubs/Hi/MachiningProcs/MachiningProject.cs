@@ -26,6 +26,8 @@ public partial class MachiningProject : IMakeXmlSource
         var version = (string?)src.Attribute("ApiVersion");
         if (version != null && Version.TryParse(version, out var fileVersion) && ApiVersion != null && fileVersion.Major > ApiVersion.Major)
             progress?.Report(new Message(Severity.WARNING, Category.General, "Project--NewerVersion", "The project file was written by API {0}; this library speaks {1}.", version, ApiVersion));
+        if (src.Element(nameof(PlayerCommand)) is { } player)
+            PlayerCommand = Hi.SessionCommands.SessionCommandXml.Gen<Hi.SessionCommands.ISessionCommand>(player.Elements().FirstOrDefault(), baseDirectory, progress);
     }
 
     /// <summary>Registers the XML generators of the project and what it holds.</summary>
@@ -38,6 +40,7 @@ public partial class MachiningProject : IMakeXmlSource
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
     {
         var xml = new XElement(XName, new XAttribute("ApiVersion", ApiVersion?.ToString(3) ?? ""));
+        xml.Add(new XElement(nameof(PlayerCommand), PlayerCommand?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
         return xml;
     }
 }

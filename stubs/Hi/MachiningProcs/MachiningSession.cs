@@ -90,7 +90,7 @@ public class MachiningActRunner
 /// The shell of the machining session: what a mission script sees as its globals. It reads the steps the
 /// play built and writes to the session's shell messages.
 /// </summary>
-public class SessionShell
+public partial class SessionShell
 {
     private readonly LocalProjectService _service;
 

@@ -141,7 +141,7 @@ public static class StepPresentCatalog
 /// One machining step of a play: a piece of tool motion of an NC line, with where it goes, how fast, and when
 /// it ends. Steps are built by the play in order and never change afterwards, except their optimisation options.
 /// </summary>
-public class MachiningStep
+public partial class MachiningStep
 {
     /// <summary>The step's index on the strip.</summary>
     [Present("Step Index", "Step", IsCategorical = true, DataFormatString = "D")]

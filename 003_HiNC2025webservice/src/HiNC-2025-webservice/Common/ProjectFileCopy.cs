@@ -10,7 +10,7 @@ namespace SyleMex_webservice.Common;
 /// A name that is absolute or still climbs out is refused too: unequal roots would
 /// otherwise copy an un-named file under another project's directory.
 /// </summary>
-public static class ProjectFileCopy
+public static partial class ProjectFileCopy
 {
     private static bool StreamsAreIdentical(FileStream sa, FileStream sb)
     {

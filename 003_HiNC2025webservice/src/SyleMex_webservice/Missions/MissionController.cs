@@ -181,7 +181,7 @@ namespace SyleMex_webservice.Missions
             var target = context with { BaseDirectory = dir! };
             if (resourceOnly)
             {
-                if (!File.Exists(abs))
+                if (!System.IO.File.Exists(abs))
                     return Ok(Refused($"File not found: {rel}"));
                 var under = Path.GetRelativePath(dir!, abs).Replace('\\', '/');
                 var folder = pathField.ResourceFolder!.Trim('/');
@@ -961,8 +961,8 @@ namespace SyleMex_webservice.Missions
                 return null;
             string abs = default!;
             var ok = asNameInProject
-                ? Roots.PathPolicy.TryResolveEntryUnder(project.BaseDirectory, command.RelFile, ref abs!, ref refusal)
-                : Roots.PathPolicy.TryResolve(project.BaseDirectory, command.RelFile, Hi.Common.PathUtils.PathAccess.None, ref abs!, ref refusal);
+                ? Roots.PathPolicy.TryResolveEntryUnder(project.BaseDirectory, command.RelFile, out abs!, out refusal)
+                : Roots.PathPolicy.TryResolve(project.BaseDirectory, command.RelFile, Hi.Common.PathUtils.PathAccess.None, out abs!, out refusal);
             return ok ? abs : null;
         }
 
@@ -1021,7 +1021,7 @@ namespace SyleMex_webservice.Missions
 
                 if (!Roots.TryResolveProjectRelative(request.FilePath, ifProjectDirectory, out var fileName, out var moved, out var refusalBody))
                     return moved is not null ? moved.ToResult() : BadRequest(refusalBody);
-                if (!File.Exists(fileName))
+                if (!System.IO.File.Exists(fileName))
                     return Ok(new { success = false, message = "File not found", fileInfo = new { exists = false, fileSize = 0, lastModified = "", lineCount = 0 } });
 
                 var fileInfo = new FileInfo(fileName);
@@ -1029,7 +1029,7 @@ namespace SyleMex_webservice.Missions
                 var lineCount = 0;
                 try
                 {
-                    lineCount = File.ReadLines(fileName).Count();
+                    lineCount = System.IO.File.ReadLines(fileName).Count();
                 }
                 catch
                 {
@@ -1069,15 +1069,15 @@ namespace SyleMex_webservice.Missions
 
                 if (!Roots.TryResolveProjectRelative(request.FilePath, ifProjectDirectory, out var fileName, out var moved, out var refusalBody))
                     return moved is not null ? moved.ToResult() : BadRequest(refusalBody);
-                if (!File.Exists(fileName))
+                if (!System.IO.File.Exists(fileName))
                     return Ok(new { success = false, message = "File not found" });
 
                 var maxLines = request.MaxLines ?? 100;
-                var displayedLines = File.ReadLines(fileName).Take(maxLines).ToList();
+                var displayedLines = System.IO.File.ReadLines(fileName).Take(maxLines).ToList();
                 var totalLines = 0;
                 try
                 {
-                    totalLines = File.ReadLines(fileName).Count();
+                    totalLines = System.IO.File.ReadLines(fileName).Count();
                 }
                 catch
                 {

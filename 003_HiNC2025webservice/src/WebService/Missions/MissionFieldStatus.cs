@@ -104,7 +104,7 @@ public class ScriptCompileCheckService
             ];
         }
 
-        var script = MissionScriptCheck.CreateScript(scriptText, _local.ScriptOptions, null, CheckLoader);
+        var script = MissionScriptCheck.CreateScript(scriptText, _local.ScriptOptions, typeof(SessionShell), CheckLoader);
         if (policy.MissionScript == ScriptAccess.Normal)
         {
             var result = MissionScriptCheck.Check(script);
