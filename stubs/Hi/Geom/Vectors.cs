@@ -79,7 +79,7 @@ public struct vec3d_t : IEquatable<vec3d_t>
 }
 
 /// <summary>An axis-aligned box.</summary>
-public struct box3d_t
+public partial struct box3d_t
 {
     /// <summary>The low and high corners.</summary>
     public vec3d_t Min, Max;

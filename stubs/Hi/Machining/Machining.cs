@@ -10,7 +10,7 @@ public interface IMachiningTool : IDisplayee, IGetAnchor, IGetAsmb
 }
 
 /// <summary>A machining chain (the machine tool's kinematics): placed at its root anchor, holding its assembly.</summary>
-public interface IMachiningChain : IGetAnchor, IGetAsmb
+public partial interface IMachiningChain : IGetAnchor, IGetAsmb
 {
     /// <summary>Where the table mounts its fixture, or null.</summary>
     IGetAnchor? GetTableMount();

@@ -5,7 +5,7 @@ using Hi.Mech.Topo;
 namespace Hi.MachiningProcs;
 
 /// <summary>The workpiece of the open project as the run sees it: its displayees and the difference overlay.</summary>
-public class WorkpieceService
+public partial class WorkpieceService
 {
     private readonly LocalProjectService _owner;
 

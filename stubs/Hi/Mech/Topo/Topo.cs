@@ -57,7 +57,7 @@ public class AnchoredDisplayee : IAnchoredDisplayee
 }
 
 /// <summary>A node of the assembly graph: a frame. It is drawn as its coordinate axes.</summary>
-public class Anchor : IAnchoredDisplayee
+public partial class Anchor : IAnchoredDisplayee
 {
     private readonly List<Branch> _branches = [];
 
@@ -100,7 +100,7 @@ public class Anchor : IAnchoredDisplayee
 }
 
 /// <summary>An edge of the assembly graph: <see cref="To"/>'s frame placed in <see cref="From"/>'s frame by a transformer.</summary>
-public class Branch
+public partial class Branch
 {
     /// <summary>Links <paramref name="to"/> under <paramref name="from"/>; the branch registers itself on both anchors.</summary>
     public Branch(Anchor from, Anchor to, ITransformer? transformer = null)
@@ -146,7 +146,7 @@ public class Branch
 }
 
 /// <summary>An assembly: a group of anchors and of sub-assemblies. Its anchors are linked by branches.</summary>
-public class Asmb : IGetAsmb
+public partial class Asmb : IGetAsmb
 {
     /// <summary>Creates an assembly.</summary>
     public Asmb() { }
@@ -281,7 +281,7 @@ public class Asmb : IGetAsmb
 }
 
 /// <summary>A fixed translation.</summary>
-public class StaticTranslation : ITransformer
+public partial class StaticTranslation : ITransformer
 {
     /// <summary>No translation.</summary>
     public StaticTranslation() { }
@@ -300,7 +300,7 @@ public class StaticTranslation : ITransformer
 }
 
 /// <summary>A fixed rotation about an axis through a pivot.</summary>
-public class StaticRotation : ITransformer
+public partial class StaticRotation : ITransformer
 {
     /// <summary>No rotation (about Z through the origin).</summary>
     public StaticRotation() : this(new vec3d_t(0, 0, 1), 0) { }
@@ -335,7 +335,7 @@ public class StaticRotation : ITransformer
 }
 
 /// <summary>A scale, then a rotation, then a translation.</summary>
-public class GeneralTransform : ITransformer
+public partial class GeneralTransform : ITransformer
 {
     /// <summary>The identity.</summary>
     public GeneralTransform() : this(1, new StaticRotation(), new StaticTranslation()) { }

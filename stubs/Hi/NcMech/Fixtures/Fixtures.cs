@@ -6,7 +6,7 @@ using Hi.Mech.Topo;
 namespace Hi.NcMech.Fixtures;
 
 /// <summary>A fixture: its assembly and its role anchors.</summary>
-public class Fixture : IDisplayee, IGetAnchor, IGetAsmb
+public partial class Fixture : IDisplayee, IGetAnchor, IGetAsmb
 {
     /// <summary>Creates a fixture whose assembly holds its root anchor.</summary>
     public Fixture()

@@ -6,7 +6,7 @@ using Hi.Geom;
 namespace Hi.NcMech.Solids;
 
 /// <summary>A displayable solid of the machining equipment.</summary>
-public class Solid : IExpandToBox3d
+public partial class Solid : IExpandToBox3d
 {
     /// <summary>How a solid is drawn.</summary>
     public enum RenderingModeEnum

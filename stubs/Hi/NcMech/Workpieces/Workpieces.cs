@@ -4,7 +4,7 @@ using Hi.Mech.Topo;
 namespace Hi.NcMech.Workpieces;
 
 /// <summary>A workpiece: its assembly and its role anchors.</summary>
-public class Workpiece : IGetAnchor, IGetAsmb
+public partial class Workpiece : IGetAnchor, IGetAsmb
 {
     /// <summary>Creates a workpiece whose assembly holds its root anchor.</summary>
     public Workpiece()

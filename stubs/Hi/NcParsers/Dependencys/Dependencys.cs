@@ -5,7 +5,7 @@ using Hi.Numerical;
 namespace Hi.NcParsers.Dependencys;
 
 /// <summary>The hard settings and tables of the machine's NC controller.</summary>
-public class HardNcEnv
+public partial class HardNcEnv
 {
     /// <summary>
     /// Rotary axes take the shortest way to a position; such axes roll over, so their positions read modulo 360°.

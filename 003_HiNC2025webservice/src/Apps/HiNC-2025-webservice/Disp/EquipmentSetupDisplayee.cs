@@ -4,6 +4,7 @@ using System.Linq;
 using Hi.Cbtr;
 using Hi.Common.Messages;
 using Hi.Disp;
+using Flag = Hi.Disp.Flag;
 using Hi.Geom;
 using Hi.Machining;
 using Hi.Machining.MachiningEquipmentUtils;

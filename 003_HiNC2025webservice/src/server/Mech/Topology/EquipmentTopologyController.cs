@@ -282,7 +282,7 @@ public class EquipmentTopologyController : ControllerBase
                 ?? throw TopologyEditRefusal.NotFound($"The {owner} has no role '{role}'.",
                     ApiError.RoleNotFound(owner, role));
             if (EquipmentRoles.RemoveErrorTermProblem(mechanism, spec,
-                out var errorTerm, out var prefix) is { } problem) throw problem;
+                out var prefix, out var errorTerm) is { } problem) throw problem;
             var removed = service.RemoveUpstream(errorTerm, prefix, EquipmentRoles.Rebinder(mechanism, errorTerm));
             return service.ToDto(removed);
         });

@@ -40,7 +40,7 @@ public sealed class RoleCheckDto
 {
     public string Role { get; init; } = "";
     public string Code { get; init; } = "";
-    public object Args { get; init; }
+    public string[] Args { get; init; }
 }
 
 public sealed class MechanismRolesDto
