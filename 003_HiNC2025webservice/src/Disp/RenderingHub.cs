@@ -23,7 +23,7 @@ public class RenderingHub : Hub
 
     public RenderingService RenderingService { get; }
     public ILogger<RenderingHub> Logger { get; }
-    private Dictionary<string, mat4d_t> SketchViewCache { get; } = new Dictionary<string, mat4d_t>();
+    private static System.Collections.Concurrent.ConcurrentDictionary<string, mat4d_t> SketchViewCache { get; } = new();
 
     public RenderingHub(RenderingService renderingService, ILogger<RenderingHub> logger)
     {
@@ -465,7 +465,7 @@ public class RenderingHub : Hub
     public override async Task OnDisconnectedAsync(Exception exception)
     {
         string connectionId = Context.ConnectionId;
-        SketchViewCache.Remove(connectionId);
+        SketchViewCache.TryRemove(connectionId, out _);
         RenderingService.RemoveEngine(connectionId);
         if (exception != null)
             Logger.LogWarning(exception, "RenderingHub connection {Id} dropped", connectionId);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Hi.Cbtr;
 using Hi.Common;
+using PathUtils = Hi.Common.PathUtils;
 using Hi.MachiningProcs;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -111,7 +112,7 @@ namespace SyleMex_webservice.Geom
             // A path escaping the root is refused.
             if(!Roots.TryHoldUnderRoot(root, absolutePath, PathUtils.PathAccess.Read, out PathUtils.PathRefusal refusal))
                 return BadRequest(Roots.PathRefusalBody(refusal, normalized, new { accepted = false, error = "Path escapes the chosen root" }));
-            if(!File.Exists(absolutePath))
+            if(!System.IO.File.Exists(absolutePath))
                 return BadRequest(new { accepted = false, error = $"File not found: {normalized}" });
 
             // The active project's directory; empty when no project is active.

@@ -38,7 +38,7 @@ public interface IToPresentDto
 public static class KindNameUtil
 {
     /// <summary>The kind name of an object: its type's name, without generic arity.</summary>
-    public static string KindName(object value)
+    public static string KindName(this object value)
     {
         var name = value.GetType().Name;
         var tick = name.IndexOf('`');

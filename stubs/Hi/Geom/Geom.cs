@@ -231,6 +231,6 @@ public class Stl : IExpandToBox3d
 }
 
 /// <summary>Stand-in.</summary>
-public class StlFile
+public partial class StlFile
 {
 }

@@ -144,7 +144,7 @@ public interface IExpandToBox3d
 }
 
 /// <summary>A 4x4 matrix of doubles, row-major, acting on column vectors.</summary>
-public struct mat4d_t
+public partial struct mat4d_t
 {
     private double[] _m;
 

@@ -264,7 +264,7 @@ public sealed class TopologyEditService
         else if (solid.Geom is TransformationGeom placed)
             placed.Transformer = transformer;
         else
-            solid.Geom = new TransformationGeom(solid.Geom) { Transformer = transformer };
+            solid.Geom = new TransformationGeom(solid.Geom as IGetStl) { Transformer = transformer };
         return Register($"{AnchorKey(anchor)}.geom-transform", transformer);
     }
 
