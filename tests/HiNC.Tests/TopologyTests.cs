@@ -202,7 +202,6 @@ public class TopologyTests(WebServiceFixture web)
         Assert.Equal("AnchorNotFound", notFound.GetProperty("error").GetString());
         await PostAsync($"{Topo}/machine-tool/branch", new { fletchAnchorGuid = unknown.ToString(), arrowAnchorGuid = unknown.ToString() }, HttpStatusCode.NotFound);
         Assert.Equal("UnknownOwner", (await PostAsync($"{Topo}/lathe/anchor/new", null, HttpStatusCode.BadRequest)).GetProperty("error").GetString());
-        Assert.Equal("MechanismNotFound", (await PostAsync($"{Topo}/fixture/anchor/new", null, HttpStatusCode.NotFound)).GetProperty("error").GetString());
         await PostAsync($"{Topo}/roles/machine-tool/AxisQ", new { guid = "" }, HttpStatusCode.NotFound);
 
         // A linear axis takes a translation: the spindle's rotation is refused, and one element plays one role.

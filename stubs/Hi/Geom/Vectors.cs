@@ -19,7 +19,7 @@ public struct vec2d_t
 }
 
 /// <summary>A 3D vector of doubles.</summary>
-public struct vec3d_t : IEquatable<vec3d_t>
+public partial struct vec3d_t : IEquatable<vec3d_t>
 {
     /// <summary>The components.</summary>
     public double x, y, z;

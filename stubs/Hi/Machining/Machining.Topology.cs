@@ -2,7 +2,7 @@
 using Hi.Mech;
 using Hi.Mech.Topo;
 
-namespace Hi.Machining;
+namespace Hi.Mech;
 
 public partial interface IMachiningChain : IMechanism
 {

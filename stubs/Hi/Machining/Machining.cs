@@ -8,10 +8,3 @@ namespace Hi.Machining;
 public interface IMachiningTool : IDisplayee, IGetAnchor, IGetAsmb
 {
 }
-
-/// <summary>A machining chain (the machine tool's kinematics): placed at its root anchor, holding its assembly.</summary>
-public partial interface IMachiningChain : IGetAnchor, IGetAsmb
-{
-    /// <summary>Where the table mounts its fixture, or null.</summary>
-    IGetAnchor? GetTableMount();
-}

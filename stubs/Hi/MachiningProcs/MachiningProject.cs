@@ -28,12 +28,14 @@ public partial class MachiningProject : IMakeXmlSource
             progress?.Report(new Message(Severity.WARNING, Category.General, "Project--NewerVersion", "The project file was written by API {0}; this library speaks {1}.", version, ApiVersion));
         if (src.Element(nameof(PlayerCommand)) is { } player)
             PlayerCommand = Hi.SessionCommands.SessionCommandXml.Gen<Hi.SessionCommands.ISessionCommand>(player.Elements().FirstOrDefault(), baseDirectory, progress);
+        ReadMachineSetup(src, baseDirectory, progress);
     }
 
     /// <summary>Registers the XML generators of the project and what it holds.</summary>
     public static void Reg()
     {
         XFactory.Default.Generators.TryAdd(XName, (xml, baseDirectory, relFile, progress, res) => new MachiningProject(xml, baseDirectory, progress));
+        RegMachineSetup();
     }
 
     /// <inheritdoc/>
@@ -41,6 +43,7 @@ public partial class MachiningProject : IMakeXmlSource
     {
         var xml = new XElement(XName, new XAttribute("ApiVersion", ApiVersion?.ToString(3) ?? ""));
         xml.Add(new XElement(nameof(PlayerCommand), PlayerCommand?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
+        WriteMachineSetup(xml, baseDirectory, relFile);
         return xml;
     }
 }

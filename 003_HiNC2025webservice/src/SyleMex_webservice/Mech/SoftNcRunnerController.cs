@@ -894,7 +894,7 @@ namespace SyleMex_webservice.Mech
         {
             vec3d_t xyz = default;
             var equipment = LocalProjectService?.MachiningEquipment;
-            if (equipment == null || !MachiningEquipmentUtil.TryGetMachinePositionAtProgramZero(equipment, ref xyz))
+            if (equipment == null || !MachiningEquipmentUtil.TryGetMachinePositionAtProgramZero(equipment, out xyz))
                 return Ok(new { success = false, error = "Could not get the machine position at program zero" });
             return WithWorkCoordinateProvider(id, cfg => cfg.SetCoordinateOffset(id, xyz));
         }

@@ -1,5 +1,6 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
 using Hi.Geom;
+using Hi.Mech;
 using Hi.Mech.Topo;
 using Hi.NcMech.Fixtures;
 using Hi.NcMech.Workpieces;
@@ -66,7 +67,7 @@ public class MachiningEquipment : IMachiningEquipment
 }
 
 /// <summary>Positions on a machining equipment, read from its assembly graph.</summary>
-public static class MachiningEquipmentUtil
+public static partial class MachiningEquipmentUtil
 {
     /// <summary>
     /// The machine position at the table mount's zero: the table mount's origin in the chain's root frame.

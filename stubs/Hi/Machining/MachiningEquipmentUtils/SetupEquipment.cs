@@ -1,4 +1,6 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
+using Hi.Common.Messages;
+using Hi.Geom;
 using Hi.Mech.Topo;
 using Hi.NcMech.Fixtures;
 using Hi.NcMech.Workpieces;
@@ -6,85 +8,98 @@ using Hi.NcMech.Workpieces;
 namespace Hi.Machining.MachiningEquipmentUtils;
 
 /// <summary>
-/// The equipment as the project sets it up: the machining chain, fixture, workpiece and tool in one assembly,
-/// joined by attachment branches that <see cref="Rewire"/> lays: table mount → fixture (through
-/// <see cref="TableToComp"/>), fixture → workpiece, tool mount → tool.
+/// The project's machine setup: the machine tool (machining chain) with its file, the fixture on its table
+/// and the workpiece on the fixture, joined in one assembly by <see cref="Rewire"/>.
 /// </summary>
-public partial class SetupEquipment : IMachiningEquipment
+public partial class SetupEquipment : MachiningEquipment
 {
-    private readonly List<Branch> _attachments = [];
+    private readonly List<Branch> _wires = [];
 
-    /// <summary>Creates an empty setup.</summary>
-    public SetupEquipment() => Asmb.Track();
+    /// <summary>Creates a setup with a fixture and a workpiece whose role anchors are joined by translations.</summary>
+    public SetupEquipment()
+    {
+        Asmb = new Asmb("SetupEquipment");
+        var fixture = new Fixture();
+        fixture.TableMount = fixture.Root;
+        fixture.GeomAnchor = new Anchor("FixtureGeom");
+        fixture.WorkpieceMount = new Anchor("FixtureWorkpieceMount");
+        fixture.Asmb.Anchors.AddRange([fixture.GeomAnchor, fixture.WorkpieceMount]);
+        _ = new Branch(fixture.TableMount, fixture.GeomAnchor, new StaticTranslation());
+        _ = new Branch(fixture.GeomAnchor, fixture.WorkpieceMount, new StaticTranslation());
+        var workpiece = new Workpiece();
+        workpiece.FixtureMount = workpiece.Root;
+        workpiece.GeomAnchor = workpiece.Root;
+        workpiece.ProgramZeroAnchor = new Anchor("ProgramZero");
+        workpiece.Asmb.Anchors.Add(workpiece.ProgramZeroAnchor);
+        _ = new Branch(workpiece.Root, workpiece.ProgramZeroAnchor, new StaticTranslation());
+        Fixture = fixture;
+        Workpiece = workpiece;
+        Rewire();
+    }
 
-    /// <summary>The assembly that holds the parts' assemblies.</summary>
-    public Asmb Asmb { get; } = new("SetupEquipment");
+    /// <summary>The machine-tool file the chain was read from (project-relative, resource-relative or full), or null.</summary>
+    public string? MachiningChainFile { get; set; }
 
-    /// <summary>The machining chain (the machine tool), or null.</summary>
-    public IMachiningChain? MachiningChain { get; set; }
-
-    /// <summary>The fixture, or null.</summary>
-    public Fixture? Fixture { get; set; }
-
-    /// <summary>The workpiece, or null.</summary>
-    public Workpiece? Workpiece { get; set; }
-
-    /// <summary>The machining tool, or null.</summary>
-    public IMachiningTool? MachiningTool { get; set; }
-
-    /// <summary>The transformer from the table mount to the fixture (or, without one, the workpiece); null is the identity.</summary>
+    /// <summary>The transformer from the chain's table mount to the fixture's table mount; null is identity.</summary>
     public ITransformer? TableToComp { get; set; }
 
-    /// <inheritdoc/>
-    public Asmb GetAsmb() => Asmb;
-
-    /// <inheritdoc/>
-    public IMachiningChain? GetMachiningChain() => MachiningChain;
-
-    /// <summary>The chain's root anchor, or null.</summary>
-    public Anchor? GetAnchor() => MachiningChain?.GetAnchor();
-
     /// <summary>
-    /// Puts the parts' assemblies under <see cref="Asmb"/> and lays the attachment branches again, so the setup
-    /// follows the parts and <see cref="TableToComp"/> as they are now.
+    /// Joins the parts again after an edit: the assembly holds the chain's, the fixture's and the workpiece's
+    /// assemblies; the chain's table mount is linked to the fixture's table mount through
+    /// <see cref="TableToComp"/>, and the fixture's workpiece mount to the workpiece's fixture mount.
     /// </summary>
     public void Rewire()
     {
-        foreach (var branch in _attachments)
-            branch.Detach();
-        _attachments.Clear();
+        foreach (var wire in _wires)
+            wire.Detach();
+        _wires.Clear();
         Asmb.Asmbs.Clear();
-        foreach (var part in new IGetAsmb?[] { MachiningChain, Fixture, Workpiece, MachiningTool })
-            if (part?.GetAsmb() is { } asmb && !Asmb.Asmbs.Contains(asmb))
-                Asmb.Asmbs.Add(asmb);
-
-        var tableMount = MachiningChain?.GetTableMount()?.GetAnchor();
-        var fixtureMount = Fixture != null ? Fixture.TableMount : Workpiece?.FixtureMount;
-        Attach(tableMount, fixtureMount, TableToComp);
-        if (Fixture != null)
-            Attach(Fixture.WorkpieceMount, Workpiece?.FixtureMount, null);
-        Attach(MachiningChain?.GetToolMount()?.GetAnchor(), MachiningTool?.GetAnchor(), null);
+        foreach (var part in new IGetAsmb?[] { MachiningChain, Fixture, Workpiece })
+            if (part != null)
+                Asmb.Asmbs.Add(part.GetAsmb());
+        if (MachiningChain?.GetTableMount()?.GetAnchor() is { } table && (Fixture?.TableMount ?? Fixture?.Root) is { } fixtureTable)
+            _wires.Add(new Branch(table, fixtureTable, TableToComp));
+        if ((Fixture?.WorkpieceMount ?? Fixture?.Root) is { } fixtureMount && (Workpiece?.FixtureMount ?? Workpiece?.Root) is { } workpieceMount)
+            _wires.Add(new Branch(fixtureMount, workpieceMount));
     }
+}
 
-    private void Attach(Anchor? fletch, Anchor? arrow, ITransformer? transformer)
+public static partial class MachiningEquipmentUtil
+{
+    /// <summary>
+    /// Moves the fixture (its geometry anchor against its table mount) so that the workpiece's program zero lies
+    /// at the ISO work coordinate of machine offset <paramref name="isoCoordinateOffset"/>;
+    /// <paramref name="assignedZeroPositionInMc"/> is where the program zero then lies in the chain's root frame.
+    /// False, with the reason reported, when the machine tool, fixture or workpiece is missing or the fixture's
+    /// branch is not a translation.
+    /// </summary>
+    public static bool TryAlignWorkpieceProgramZeroToIso(SetupEquipment equipment, vec3d_t isoCoordinateOffset,
+        out vec3d_t assignedZeroPositionInMc, IProgress<IMessage>? progress)
     {
-        if (fletch == null || arrow == null || ReferenceEquals(fletch, arrow))
-            return;
-        _attachments.Add(new Branch(fletch, arrow, transformer));
-    }
-
-    /// <summary>The displayees of the setup, each at its anchor: the chain's anchors, the fixture, the workpiece's anchors and the tool.</summary>
-    public List<IAnchoredDisplayee> GetAnchoredDisplayeeList()
-    {
-        var list = new List<IAnchoredDisplayee>();
-        if (MachiningChain?.GetAsmb() is { } chainAsmb)
-            list.AddRange(chainAsmb.DescendantAnchors());
-        if (Fixture is { } fixture)
-            list.Add(new AnchoredDisplayee(fixture.GetAnchor(), fixture));
-        if (Workpiece?.Asmb is { } workpieceAsmb)
-            list.AddRange(workpieceAsmb.DescendantAnchors());
-        if (MachiningTool is { } tool)
-            list.Add(new AnchoredDisplayee(tool.GetAnchor(), tool));
-        return list;
+        assignedZeroPositionInMc = default;
+        var fixture = equipment?.Fixture;
+        if (equipment?.MachiningChain == null || fixture == null || equipment.Workpiece == null)
+        {
+            progress?.Report(new Message(Severity.WARNING, Category.Configuration, "Align--Missing", "Workpiece, Fixture, or Xyzabc machine tool missing"));
+            return false;
+        }
+        var branch = Branch.Get(fixture.GeomAnchor, fixture.TableMount);
+        if (branch == null || branch.Transformer is not (null or StaticTranslation))
+        {
+            progress?.Report(new Message(Severity.WARNING, Category.Configuration, "Align--NotTranslation", "The fixture's geometry anchor is not joined to its table mount by a translation."));
+            return false;
+        }
+        if (!TryGetIsoCoordinatePosition(equipment, isoCoordinateOffset, out var target)
+            || !TryGetMachinePositionAtProgramZero(equipment, out var current)
+            || !equipment.Asmb.TryGetMat4d(branch.From, equipment.GetAnchor(), out var fromToRoot))
+        {
+            progress?.Report(new Message(Severity.WARNING, Category.Configuration, "Align--Unlinked", "The program zero is not linked to the machine tool's table."));
+            return false;
+        }
+        var delta = fromToRoot.GetInverse().TransformNormal(target - current);
+        var translation = branch.Transformer is StaticTranslation t ? t.Trans : vec3d_t.Zero;
+        // The fixture's geometry side moves by delta: forward when the branch runs from the table mount.
+        branch.Transformer = new StaticTranslation { Trans = ReferenceEquals(branch.From, fixture.TableMount) ? translation + delta : translation - delta };
+        return TryGetMachinePositionAtProgramZero(equipment, out assignedZeroPositionInMc);
     }
 }

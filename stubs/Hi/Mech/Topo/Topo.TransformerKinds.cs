@@ -1,7 +1,14 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
+using System.Xml.Linq;
+using Hi.Common.XmlUtils;
 using Hi.Geom;
 
 namespace Hi.Mech.Topo;
+
+/// <summary>Every transformer writes itself as XML (a machine tool file holds its branches' transformers).</summary>
+public partial interface ITransformer : IMakeXmlSource
+{
+}
 
 /// <summary>A transformer whose matrix is fixed: it carries no axis value.</summary>
 public interface IStaticTransformer : ITransformer
@@ -26,4 +33,8 @@ public class StackTransformer : ITransformer
 
     /// <summary>The product of the stacked matrices.</summary>
     public mat4d_t GetMat() => _stack.Aggregate(mat4d_t.Idt, (mat, transformer) => mat * transformer.GetMat());
+
+    /// <summary>The stack as XML: its transformers in order.</summary>
+    public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
+        => new(nameof(StackTransformer), _stack.Select(t => t.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
 }

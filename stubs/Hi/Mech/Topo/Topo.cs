@@ -24,7 +24,7 @@ public interface IGetAsmb
 }
 
 /// <summary>A transformation between two frames.</summary>
-public interface ITransformer
+public partial interface ITransformer
 {
     /// <summary>The matrix from the child frame to the parent frame.</summary>
     mat4d_t GetMat();

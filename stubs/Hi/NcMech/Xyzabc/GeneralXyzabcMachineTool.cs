@@ -1,6 +1,7 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
 using Hi.Geom;
 using Hi.Machining;
+using Hi.Mech;
 using Hi.Mech.Topo;
 using Hi.NcMech.Solids;
 
@@ -10,7 +11,7 @@ namespace Hi.NcMech.Xyzabc;
 /// A machine tool of up to three linear axes (xyz), three rotary axes (abc) and a spindle: an assembly whose
 /// branches the axis roles name, with the table mount and the tool mount as its ends.
 /// </summary>
-public class GeneralXyzabcMachineTool : IMachiningChain
+public partial class GeneralXyzabcMachineTool : IMachiningChain
 {
     private readonly Dictionary<Anchor, Solid> _anchorToSolid = new(ReferenceEqualityComparer.Instance);
 
