@@ -29,6 +29,8 @@ public partial class MachiningProject : IMakeXmlSource
         if (src.Element(nameof(PlayerCommand)) is { } player)
             PlayerCommand = Hi.SessionCommands.SessionCommandXml.Gen<Hi.SessionCommands.ISessionCommand>(player.Elements().FirstOrDefault(), baseDirectory, progress);
         ReadMachineSetup(src, baseDirectory, progress);
+        if (src.Element(nameof(MachiningToolHouse)) is { } toolHouse)
+            MachiningToolHouse = new(toolHouse, baseDirectory, progress == null ? null : new ActionProgress<object>(o => { if (o is IMessage m) progress.Report(m); }));
     }
 
     /// <summary>Registers the XML generators of the project and what it holds.</summary>
@@ -36,6 +38,7 @@ public partial class MachiningProject : IMakeXmlSource
     {
         XFactory.Default.Generators.TryAdd(XName, (xml, baseDirectory, relFile, progress, res) => new MachiningProject(xml, baseDirectory, progress));
         RegMachineSetup();
+        Hi.Machining.MachiningToolHouse.Reg();
     }
 
     /// <inheritdoc/>
@@ -44,6 +47,7 @@ public partial class MachiningProject : IMakeXmlSource
         var xml = new XElement(XName, new XAttribute("ApiVersion", ApiVersion?.ToString(3) ?? ""));
         xml.Add(new XElement(nameof(PlayerCommand), PlayerCommand?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
         WriteMachineSetup(xml, baseDirectory, relFile);
+        xml.Add(MachiningToolHouse?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly));
         return xml;
     }
 }

@@ -1515,7 +1515,7 @@ namespace SyleMex_webservice.Mech
             try { absolute = Path.GetFullPath(Path.Combine(root, normalized)); }
             catch (Exception ex) { error = BadRequest(new { success = false, error = "Invalid path: " + ex.Message }); return false; }
 
-            if (!Roots.TryHoldUnderRoot(root, absolute, out var refusal))
+            if (!Roots.TryHoldUnderRoot(root, absolute, Hi.Common.PathUtils.PathAccess.Read, out var refusal))
             {
                 error = BadRequest(Roots.PathRefusalBody(refusal, normalized, new { success = false, error = "Path escapes the chosen root" }));
                 return false;

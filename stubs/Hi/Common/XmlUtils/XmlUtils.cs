@@ -29,7 +29,7 @@ public class XFactory
         => Default.Generate<T>(xml, baseDirectory, null, progress, throwOnUnknown, res);
 
     /// <summary>The object of an XML file under <paramref name="baseDirectory"/>.</summary>
-    public static T? GenByFile<T>(string baseDirectory, string relFile, IProgress<object>? progress, bool throwOnUnknown, params object?[]? res)
+    public static T? GenByFile<T>(string baseDirectory, string relFile, IProgress<object>? progress, bool throwOnUnknown = false, params object?[]? res)
     {
         var path = Path.Combine(baseDirectory ?? "", relFile);
         var xml = XElement.Load(path);

@@ -78,7 +78,12 @@ public partial class Asmb
     }
 
     /// <summary>The assembly that holds this one in its <see cref="Asmbs"/>, or null.</summary>
-    public Asmb? Parent => KnownAsmbs().FirstOrDefault(asmb => asmb.Asmbs.Contains(this));
+    public Asmb? Parent
+    {
+        get => _parent ?? KnownAsmbs().FirstOrDefault(asmb => asmb.Asmbs.Contains(this));
+        set => _parent = value;
+    }
+    private Asmb? _parent;
 
     /// <summary>This assembly, then its parent, up to the top.</summary>
     public IEnumerable<Asmb> AncestorsAndSelf()

@@ -6,7 +6,7 @@ using Hi.Mech.Topo;
 namespace Hi.Milling.Cutters;
 
 /// <summary>A milling cutter, placed at its anchor.</summary>
-public class MillingCutter : IAnchoredDisplayee
+public partial class MillingCutter : IAnchoredDisplayee
 {
     /// <summary>The cutter's anchor.</summary>
     public Anchor? Anchor { get; set; } = new("Cutter");

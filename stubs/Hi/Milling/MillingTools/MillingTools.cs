@@ -8,7 +8,7 @@ using Hi.Milling.Cutters;
 namespace Hi.Milling.MillingTools;
 
 /// <summary>A holder of a milling tool, placed at its anchor.</summary>
-public class MillingHolder : IAnchoredDisplayee
+public partial class MillingHolder : IAnchoredDisplayee
 {
     /// <summary>The holder's anchor.</summary>
     public Anchor? Anchor { get; set; } = new("Holder");
@@ -27,9 +27,9 @@ public class MillingHolder : IAnchoredDisplayee
 }
 
 /// <summary>A milling tool: a cutter in a holder, in one assembly.</summary>
-public class MillingTool : IMachiningTool
+public partial class MillingTool : IMachiningTool
 {
-    private MillingCutter? _cutter;
+    private ICutter? _cutter;
     private MillingHolder? _holder;
 
     /// <summary>Creates a tool whose assembly holds its root anchor.</summary>
@@ -46,10 +46,10 @@ public class MillingTool : IMachiningTool
     public Anchor Root { get; }
 
     /// <summary>The cutter, or null; its anchor joins the tool's assembly.</summary>
-    public MillingCutter? Cutter
+    public ICutter? Cutter
     {
         get => _cutter;
-        set => _cutter = Adopt(_cutter, value, value?.Anchor);
+        set => _cutter = Adopt(_cutter, value, value?.GetAnchor());
     }
 
     /// <summary>The holder, or null; its anchor joins the tool's assembly.</summary>
@@ -61,9 +61,20 @@ public class MillingTool : IMachiningTool
 
     private T? Adopt<T>(T? old, T? value, Anchor? anchor) where T : class, IGetAnchor
     {
-        if (old?.GetAnchor() is { } oldAnchor && !ReferenceEquals(oldAnchor, anchor))
+        if (old is IGetAsmb { } oldPart && !ReferenceEquals(old, value))
+        {
+            Asmb.Asmbs.Remove(oldPart.GetAsmb());
+            oldPart.GetAsmb().Parent = null;
+        }
+        else if (old?.GetAnchor() is { } oldAnchor && !ReferenceEquals(oldAnchor, anchor))
             Asmb.Anchors.Remove(oldAnchor);
-        if (anchor != null && !Asmb.Anchors.Contains(anchor))
+        if (value is IGetAsmb { } part)
+        {
+            if (!Asmb.Asmbs.Contains(part.GetAsmb()))
+                Asmb.Asmbs.Add(part.GetAsmb());
+            part.GetAsmb().Parent = Asmb;
+        }
+        else if (anchor != null && !Asmb.Anchors.Contains(anchor))
             Asmb.Anchors.Add(anchor);
         return value;
     }
