@@ -287,7 +287,7 @@ public sealed class TextLineIndexService
         }
         Span<byte> current = stackalloc byte[ProbeBytes];
         current = current[..probe.Length];
-        return ReadFully(handle, current, snapshot.IndexedEnd - probe.Length) == probe.Length
+        return TextLinePatch.ReadFully(handle, current, snapshot.IndexedEnd - probe.Length) == probe.Length
                && current.SequenceEqual(probe);
     }
 
@@ -316,7 +316,7 @@ public sealed class TextLineIndexService
         {
             generation = Interlocked.Increment(ref _generationSeed);
             Span<byte> bom = stackalloc byte[3];
-            contentStart = ReadFully(handle, bom, 0) == 3 && bom[0] == 0xEF && bom[1] == 0xBB && bom[2] == 0xBF ? 3 : 0;
+            contentStart = TextLinePatch.ReadFully(handle, bom, 0) == 3 && bom[0] == 0xEF && bom[1] == 0xBB && bom[2] == 0xBF ? 3 : 0;
             indexedEnd = contentStart;
             lfCount = 0;
             tailStart = contentStart;
@@ -330,7 +330,7 @@ public sealed class TextLineIndexService
         void Publish()
         {
             var probe = new byte[(int)Math.Min(ProbeBytes, indexedEnd - contentStart)];
-            int got = ReadFully(handle, probe, indexedEnd - probe.Length);
+            int got = TextLinePatch.ReadFully(handle, probe, indexedEnd - probe.Length);
             if (got < probe.Length)
             {
                 probe = [];
@@ -350,7 +350,7 @@ public sealed class TextLineIndexService
             while (indexedEnd < length)
             {
                 int want = (int)Math.Min(ChunkBytes, length - indexedEnd);
-                int got = ReadFully(handle, chunk.AsSpan(0, want), indexedEnd);
+                int got = TextLinePatch.ReadFully(handle, chunk.AsSpan(0, want), indexedEnd);
                 if (got == 0)
                 {
                     // Cut shorter while it was read: the next pass sees the new length.
@@ -442,7 +442,7 @@ public sealed class TextLineIndexService
             while (pos < end && lines.Count < n)
             {
                 int want = (int)Math.Min(WindowChunkBytes, end - pos);
-                int got = ReadFully(handle, chunk.AsSpan(0, want), pos);
+                int got = TextLinePatch.ReadFully(handle, chunk.AsSpan(0, want), pos);
                 if (got == 0)
                 {
                     // The file is shorter than the snapshot says: it was cut since. The next request indexes it anew.
@@ -516,21 +516,4 @@ public sealed class TextLineIndexService
         return snapshot.Checkpoints[lo];
     }
 
-    /// <summary>
-    /// Looped, because one read may return less than was asked for.
-    /// </summary>
-    private static int ReadFully(SafeFileHandle handle, Span<byte> buffer, long at)
-    {
-        int total = 0;
-        while (total < buffer.Length)
-        {
-            int n = RandomAccess.Read(handle, buffer[total..], at + total);
-            if (n <= 0)
-            {
-                break;
-            }
-            total += n;
-        }
-        return total;
-    }
 }

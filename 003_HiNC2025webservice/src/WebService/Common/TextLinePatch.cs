@@ -911,7 +911,7 @@ internal static class TextLinePatch
         return total;
     }
 
-    private static int ReadFully(SafeFileHandle handle, Span<byte> buffer, long at)
+    internal static int ReadFully(SafeFileHandle handle, Span<byte> buffer, long at)
     {
         int total = 0;
         while (total < buffer.Length)

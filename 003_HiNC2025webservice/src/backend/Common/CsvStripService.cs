@@ -846,7 +846,7 @@ public sealed class CsvStripService
             FileShare.ReadWrite | FileShare.Delete, FileOptions.None, 0);
         Span<byte> current = stackalloc byte[ProbeBytes];
         current = current[..probe.Length];
-        return ReadFully(handle, current, committedEnd - probe.Length) == probe.Length && current.SequenceEqual(probe);
+        return TextLinePatch.ReadFully(handle, current, committedEnd - probe.Length) == probe.Length && current.SequenceEqual(probe);
     }
 
     /// <summary>
@@ -944,7 +944,7 @@ public sealed class CsvStripService
         using (var reader = new CsvLineReader(state.Path, length))
         {
             Span<byte> lastByte = stackalloc byte[1];
-            bool endsWithNewline = length > 0 && ReadFully(reader.Handle, lastByte, length - 1) == 1 && lastByte[0] == (byte)'\n';
+            bool endsWithNewline = length > 0 && TextLinePatch.ReadFully(reader.Handle, lastByte, length - 1) == 1 && lastByte[0] == (byte)'\n';
 
             while (reader.TryReadLine(out var span))
             {
@@ -1035,7 +1035,7 @@ public sealed class CsvStripService
             probe = new byte[(int)Math.Min(ProbeBytes, committedEnd)];
             using var handle = File.OpenHandle(state.Path, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete, FileOptions.None, 0);
-            if (ReadFully(handle, probe, committedEnd - probe.Length) < probe.Length)
+            if (TextLinePatch.ReadFully(handle, probe, committedEnd - probe.Length) < probe.Length)
             {
                 probe = [];
             }
@@ -1057,21 +1057,4 @@ public sealed class CsvStripService
         }
     }
 
-    /// <summary>
-    /// Looped, because one read may return less than was asked for.
-    /// </summary>
-    private static int ReadFully(SafeFileHandle handle, Span<byte> buffer, long at)
-    {
-        int total = 0;
-        while (total < buffer.Length)
-        {
-            int n = RandomAccess.Read(handle, buffer[total..], at + total);
-            if (n <= 0)
-            {
-                break;
-            }
-            total += n;
-        }
-        return total;
-    }
 }

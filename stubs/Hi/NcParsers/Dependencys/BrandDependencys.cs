@@ -1,23 +1,23 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
 using Hi.Geom;
 
-namespace Hi.NcParsers.Dependencys.Fanuc
+namespace Hi.NcParsers.Dependencys
 {
     /// <summary>
-    /// The Fanuc parameter table; it also holds the ISO work coordinates (G54…G59) and the canned-cycle
-    /// peck retraction (parameter 4002, mm).
+    /// The parameter table of an ISO controller (Fanuc, Syntec); it also holds the ISO work coordinates (G54…G59)
+    /// and the canned-cycle peck retraction (parameter 4002).
     /// </summary>
-    public class FanucParameterTable : ControllerParameterTableBase, IIsoCoordinateConfig, ICannedCycleConfig
+    public abstract class IsoParameterTableBase : ControllerParameterTableBase, IIsoCoordinateConfig, ICannedCycleConfig
     {
         /// <summary>Creates a table holding <paramref name="axes"/>; <paramref name="rotaryAxes"/> are rotary.</summary>
-        public FanucParameterTable(IEnumerable<string> axes, IEnumerable<string> rotaryAxes) : base(axes, rotaryAxes) { }
+        protected IsoParameterTableBase(IEnumerable<string> axes, IEnumerable<string> rotaryAxes) : base(axes, rotaryAxes) { }
 
         /// <summary>The system number of the cutter compensation type.</summary>
         protected virtual int CutterCompTypeId => 5003;
         /// <summary>The system number of the peck retraction.</summary>
         protected const int PeckRetractionId = 4002;
-        /// <summary>The factor the peck retraction is stored with (1 for mm).</summary>
-        protected virtual double PeckRetractionScale => 1;
+        /// <summary>The factor the peck retraction is stored with (1 for mm, 1000 for µm).</summary>
+        protected abstract double PeckRetractionScale { get; }
 
         /// <inheritdoc/>
         protected override IReadOnlyDictionary<int, string> Labels => new Dictionary<int, string>(base.Labels)
@@ -53,6 +53,19 @@ namespace Hi.NcParsers.Dependencys.Fanuc
 
         /// <inheritdoc/>
         public void SetCoordinateOffset(string id, vec3d_t offset) => IsoCoordinateTable[id] = offset;
+    }
+}
+
+namespace Hi.NcParsers.Dependencys.Fanuc
+{
+    /// <summary>The Fanuc parameter table: the peck retraction (parameter 4002) is kept in mm.</summary>
+    public class FanucParameterTable : IsoParameterTableBase
+    {
+        /// <summary>Creates a table holding <paramref name="axes"/>; <paramref name="rotaryAxes"/> are rotary.</summary>
+        public FanucParameterTable(IEnumerable<string> axes, IEnumerable<string> rotaryAxes) : base(axes, rotaryAxes) { }
+
+        /// <inheritdoc/>
+        protected override double PeckRetractionScale => 1;
     }
 
     /// <summary>The GOTO loop guard: how often one target may be jumped to.</summary>
@@ -72,56 +85,14 @@ namespace Hi.NcParsers.Dependencys.Fanuc
 
 namespace Hi.NcParsers.Dependencys.Syntec
 {
-    /// <summary>
-    /// The Syntec parameter table (Pr…); it also holds the ISO work coordinates (G54…G59) and the canned-cycle
-    /// peck retraction (parameter 4002, µm).
-    /// </summary>
-    public class SyntecParameterTable : ControllerParameterTableBase, IIsoCoordinateConfig, ICannedCycleConfig
+    /// <summary>The Syntec parameter table (Pr…): the peck retraction (parameter 4002) is kept in µm.</summary>
+    public class SyntecParameterTable : IsoParameterTableBase
     {
         /// <summary>Creates a table holding <paramref name="axes"/>; <paramref name="rotaryAxes"/> are rotary.</summary>
         public SyntecParameterTable(IEnumerable<string> axes, IEnumerable<string> rotaryAxes) : base(axes, rotaryAxes) { }
 
-        /// <summary>The system number of the cutter compensation type.</summary>
-        protected virtual int CutterCompTypeId => 5003;
-        /// <summary>The system number of the peck retraction.</summary>
-        protected const int PeckRetractionId = 4002;
-        /// <summary>The factor the peck retraction is stored with (1000: µm).</summary>
-        protected virtual double PeckRetractionScale => 1000;
-
         /// <inheritdoc/>
-        protected override IReadOnlyDictionary<int, string> Labels => new Dictionary<int, string>(base.Labels)
-        {
-            [CutterCompTypeId] = "Cutter compensation type",
-            [PeckRetractionId] = "Peck retraction (G73/G83)",
-        };
-
-        /// <summary>The type of cutter radius compensation.</summary>
-        public CutterCompensationType CutterCompType
-        {
-            get => SystemParams.TryGetValue(CutterCompTypeId, out var v) ? (CutterCompensationType)(int)v : CutterCompensationType.TypeC;
-            set => SystemParams[CutterCompTypeId] = (int)value;
-        }
-
-        /// <inheritdoc/>
-        public double PeckRetractionDistance_mm => SystemParams.TryGetValue(PeckRetractionId, out var v) ? v / PeckRetractionScale : 0;
-
-        /// <summary>The work coordinates by id.</summary>
-        public IsoCoordinateTable IsoCoordinateTable { get; } = new();
-
-        /// <inheritdoc/>
-        public IEnumerable<string> CoordinateIds => IsoCoordinateTable.Keys;
-
-        /// <inheritdoc/>
-        public bool TryGetCoordinateOffset(string id, ref vec3d_t offset)
-        {
-            if (!IsoCoordinateTable.TryGetValue(id, out var found))
-                return false;
-            offset = found;
-            return true;
-        }
-
-        /// <inheritdoc/>
-        public void SetCoordinateOffset(string id, vec3d_t offset) => IsoCoordinateTable[id] = offset;
+        protected override double PeckRetractionScale => 1000;
     }
 }
 
