@@ -32,14 +32,14 @@ public class TopologyTests(WebServiceFixture web)
         => SendAsync(HttpMethod.Post, route, body, expected);
 
     /// <summary>
-    /// A new project whose setup carries a small machine tool: Base → X (AxisX) → Table (TableMount), and
-    /// Base → Z (AxisZ) → Head (Spindle) → ToolMount. The machine is installed in process: loading a chain file
-    /// through api/mech/machine-tool belongs to issue #9.
+    /// A new project whose setup carries a small machine tool, loaded from its file in the project folder:
+    /// Base → X (AxisX) → Table (TableMount), and Base → Z (AxisZ) → Head (Spindle) → ToolMount.
     /// </summary>
-    private async Task<GeneralXyzabcMachineTool> NewProjectWithMachineAsync()
+    private async Task NewProjectWithMachineAsync()
     {
         var name = "topo" + Guid.NewGuid().ToString("N")[..8];
         await PostAsync("/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
+        var projectFolder = Path.Combine(web.AdminDirectory, "Projects", name);
         var machine = new GeneralXyzabcMachineTool();
         Anchor Add(string anchorName)
         {
@@ -59,10 +59,8 @@ public class TopologyTests(WebServiceFixture web)
         _ = new Branch(head, toolMount);
         machine.TableMount = table;
         machine.ToolMount = toolMount;
-        var setup = web.App.Services.GetRequiredService<IProjectService>().GetLocalProjectService().SetupEquipment!;
-        setup.MachiningChain = machine;
-        setup.Rewire();
-        return machine;
+        machine.MakeXmlSource(projectFolder, "machine.xml", false).Save(Path.Combine(projectFolder, "machine.xml"));
+        await PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "machine.xml" });
     }
 
     private async Task<JsonElement> GraphAsync() => await web.GetJsonAsync($"{Topo}/graph");

@@ -30,6 +30,7 @@ public partial class MachiningProject
         SoftNcRunner.Reg();
         Hi.Mech.Topo.TransformerXml.Reg();
         HiMachining.Milling.ClMillingDevice.Reg();
+        Hi.NcMech.Xyzabc.GeneralXyzabcMachineTool.Reg();
     }
 
     /// <summary>Writes the machine setup into the project's element.</summary>
