@@ -2,11 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Hi.Geom;
-using Hi.MachiningProcs;
 using Hi.Mech.Topo;
 using Hi.NcMech.Xyzabc;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace HiNC.Tests;
