@@ -4,7 +4,7 @@ using Hi.Common;
 namespace Hi.Cbtr;
 
 /// <summary>A cube tree kept in a file: the file's path, relative to <see cref="BaseDirectory"/> or absolute.</summary>
-public class CubeTreeFile : IToPresentDto
+public partial class CubeTreeFile : IToPresentDto
 {
     /// <summary>The cube tree file, relative to <see cref="BaseDirectory"/> or absolute; empty for none.</summary>
     public string SourceFile { get; set; } = string.Empty;

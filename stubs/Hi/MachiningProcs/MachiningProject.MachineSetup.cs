@@ -18,20 +18,44 @@ public partial class MachiningProject
     /// <summary>The NC runner suit; a new project runs a Fanuc runner.</summary>
     public NcRunnerSuit NcRunnerSuit { get; } = new() { SoftNcRunner = SoftNcRunner.FanucNcRunner };
 
+    /// <summary>The CL file runner suit: a runner whose tables hold the CL runner's settings.</summary>
+    public NcRunnerSuit ClsfRunnerSuit { get; } = new() { SoftNcRunner = new SoftNcRunner { NcDependencyList = { new Hi.Numerical.ClsfParsers.ClsfRunnerConfig() } } };
+
+    /// <summary>The CSV runner suit: a runner whose tables hold the CSV runner's column tags.</summary>
+    public NcRunnerSuit CsvRunnerSuit { get; } = new() { SoftNcRunner = new SoftNcRunner { NcDependencyList = { new Hi.Numerical.CsvParsers.CsvRunnerConfig() } } };
+
     /// <summary>The machine setup: machine tool, fixture and workpiece.</summary>
     public SetupEquipment SetupEquipment { get; set; } = new();
 
     /// <summary>The settings of the machining acts.</summary>
     public MachiningActRunnerConfig MachiningActRunnerConfig { get; set; } = new();
 
+    /// <summary>The radius (mm) the workpiece's difference overlay is drawn at in a new project.</summary>
+    public const double DefaultDiffVisualRadius_mm = 1.0;
+
+    /// <summary>The radius (mm) the workpiece's difference overlay is drawn at.</summary>
+    public double DiffVisualRadius_mm { get; set; } = DefaultDiffVisualRadius_mm;
+
+    /// <summary>Whether the user chose the workpiece's resolution.</summary>
+    public bool IsInitResolutionChosen { get; set; }
+
     /// <summary>Registers the XML generators of the machine setup's parts.</summary>
     private static void RegMachineSetup()
     {
+        Hi.Physics.WorkpieceMaterial.Reg();
+        Hi.MillingForces.Fittings.CuttingPara.Reg();
+        Hi.Physics.CoolantHeatCondition.Reg();
+        Hi.Milling.SpindleCapability.Reg(null);
+        Hi.Numerical.ClsfParsers.ClsfRunnerConfig.Reg();
+        Hi.Numerical.CsvParsers.CsvRunnerConfig.Reg();
         SoftNcRunner.Reg();
         Hi.Mech.Topo.TransformerXml.Reg();
         HiMachining.Milling.ClMillingDevice.Reg();
         Hi.NcMech.Xyzabc.GeneralXyzabcMachineTool.Reg();
     }
+
+    /// <summary>The runner suits whose settings tables are kept in the project file, by their element names.</summary>
+    private (string Name, NcRunnerSuit Suit)[] RunnerConfigSuits => [(nameof(ClsfRunnerSuit), ClsfRunnerSuit), (nameof(CsvRunnerSuit), CsvRunnerSuit)];
 
     /// <summary>Writes the machine setup into the project's element.</summary>
     private void WriteMachineSetup(XElement xml, string baseDirectory, string relFile)
@@ -42,6 +66,9 @@ public partial class MachiningProject
         if (NcRunnerSuit.SoftNcRunner != null)
             suit.Add(NcRunnerSuit.SoftNcRunner.MakeXmlSource(baseDirectory, relFile, false));
         xml.Add(suit);
+        foreach (var (name, runnerSuit) in RunnerConfigSuits)
+            xml.Add(new XElement(name, runnerSuit.SoftNcRunner?.GetEffectiveNcDependencyList().OfType<IMakeXmlSource>()
+                .Select(d => d.MakeXmlSource(baseDirectory, relFile, false))));
         var setup = new XElement(nameof(SetupEquipment));
         if (SetupEquipment.MachiningChainFile != null)
             setup.Add(new XAttribute("MachiningChainFile", SetupEquipment.MachiningChainFile));
@@ -51,6 +78,22 @@ public partial class MachiningProject
             setup.Add(new XElement("TableToComp", SetupEquipment.TableToComp.MakeXmlSource(baseDirectory, relFile, false)));
         if (Branch.Get(SetupEquipment.Fixture?.TableMount, SetupEquipment.Fixture?.GeomAnchor)?.Transformer is { } fixtureGeom)
             setup.Add(new XElement("FixtureGeom", fixtureGeom.MakeXmlSource(baseDirectory, relFile, false)));
+        if (SetupEquipment.Workpiece is { } workpiece)
+            setup.Add(new XElement(nameof(SetupEquipment.Workpiece),
+                new XAttribute(nameof(workpiece.InitResolution), workpiece.InitResolution),
+                new XAttribute(nameof(IsInitResolutionChosen), IsInitResolutionChosen),
+                new XAttribute(nameof(DiffVisualRadius_mm), DiffVisualRadius_mm),
+                workpiece.WorkpieceMaterialFile == null ? null : new XAttribute(nameof(workpiece.WorkpieceMaterialFile), workpiece.WorkpieceMaterialFile),
+                workpiece.CuttingParaFile == null ? null : new XAttribute(nameof(workpiece.CuttingParaFile), workpiece.CuttingParaFile),
+                new XElement(nameof(workpiece.InitGeom), workpiece.InitGeom?.MakeXmlSource(baseDirectory, relFile, false)),
+                new XElement(nameof(workpiece.IdealGeom), (workpiece.IdealGeom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, relFile, false)),
+                new XElement(nameof(workpiece.WorkpieceMaterial), workpiece.WorkpieceMaterial?.MakeXmlSource(baseDirectory, relFile, false)),
+                new XElement(nameof(workpiece.CuttingPara), workpiece.CuttingPara?.MakeXmlSource(baseDirectory, relFile, false))));
+        setup.Add(new XElement("Environment", new XAttribute(nameof(SetupEquipment.AmbientTemperature_C), SetupEquipment.AmbientTemperature_C),
+            SetupEquipment.CoolantHeatConditionFile == null ? null : new XAttribute(nameof(SetupEquipment.CoolantHeatConditionFile), SetupEquipment.CoolantHeatConditionFile),
+            SetupEquipment.SpindleCapabilityFile == null ? null : new XAttribute(nameof(SetupEquipment.SpindleCapabilityFile), SetupEquipment.SpindleCapabilityFile),
+            SetupEquipment.CoolantHeatCondition?.MakeXmlSource(baseDirectory, relFile, false),
+            SetupEquipment.SpindleCapability?.MakeXmlSource(baseDirectory, relFile, false)));
         xml.Add(setup);
         if (NcEnv is { } env)
             xml.Add(new XElement(nameof(NcEnv), new XAttribute("CncBrand", env.CncBrand),
@@ -71,6 +114,16 @@ public partial class MachiningProject
             if (suit.Element(SoftNcRunner.XName) is { } runner)
                 NcRunnerSuit.SoftNcRunner = SoftNcRunner.FromXml(runner);
         }
+        foreach (var (name, runnerSuit) in RunnerConfigSuits)
+        {
+            if (src.Element(name) is not { } suitXml || runnerSuit.SoftNcRunner is not { } configRunner)
+                continue;
+            var list = configRunner.NcDependencyList;
+            foreach (var e in suitXml.Elements())
+                if (XFactory.Default.Generate<INcDependency>(e, baseDirectory, null, null, false, null) is { } read
+                    && list.FindIndex(d => d.GetType() == read.GetType()) is var at and >= 0)
+                    list[at] = read;
+        }
         if (src.Element(nameof(SetupEquipment)) is { } setup)
         {
             var reports = progress == null ? null : new ActionProgress<object>(o => { if (o is IMessage m) progress.Report(m); });
@@ -80,6 +133,27 @@ public partial class MachiningProject
             if (Branch.Get(SetupEquipment.Fixture?.TableMount, SetupEquipment.Fixture?.GeomAnchor) is { } fixtureBranch
                 && XFactory.Default.Generate<ITransformer>(setup.Element("FixtureGeom")?.Elements().FirstOrDefault(), baseDirectory, null, reports, false, null) is { } fixtureGeom)
                 fixtureBranch.Transformer = fixtureGeom;
+            if (setup.Element(nameof(SetupEquipment.Workpiece)) is { } wpXml && SetupEquipment.Workpiece is { } workpiece)
+            {
+                XElement? Child(string name) => wpXml.Element(name)?.Elements().FirstOrDefault();
+                workpiece.InitResolution = (double?)wpXml.Attribute(nameof(workpiece.InitResolution)) ?? workpiece.InitResolution;
+                IsInitResolutionChosen = (bool?)wpXml.Attribute(nameof(IsInitResolutionChosen)) ?? false;
+                DiffVisualRadius_mm = (double?)wpXml.Attribute(nameof(DiffVisualRadius_mm)) ?? DefaultDiffVisualRadius_mm;
+                workpiece.WorkpieceMaterialFile = (string?)wpXml.Attribute(nameof(workpiece.WorkpieceMaterialFile));
+                workpiece.CuttingParaFile = (string?)wpXml.Attribute(nameof(workpiece.CuttingParaFile));
+                workpiece.InitGeom = XFactory.Default.Generate<IMakeXmlSource>(Child(nameof(workpiece.InitGeom)), baseDirectory, null, reports, false, null);
+                workpiece.IdealGeom = XFactory.Default.Generate<IGetStl>(Child(nameof(workpiece.IdealGeom)), baseDirectory, null, reports, false, null);
+                workpiece.WorkpieceMaterial = XFactory.Default.Generate<Hi.Physics.WorkpieceMaterial>(Child(nameof(workpiece.WorkpieceMaterial)), baseDirectory, null, reports, false, null);
+                workpiece.CuttingPara = XFactory.Default.Generate<Hi.MillingForces.Fittings.ICuttingPara>(Child(nameof(workpiece.CuttingPara)), baseDirectory, null, reports, false, null);
+            }
+            if (setup.Element("Environment") is { } environment)
+            {
+                SetupEquipment.AmbientTemperature_C = (double?)environment.Attribute(nameof(SetupEquipment.AmbientTemperature_C)) ?? SetupEquipment.AmbientTemperature_C;
+                SetupEquipment.CoolantHeatConditionFile = (string?)environment.Attribute(nameof(SetupEquipment.CoolantHeatConditionFile));
+                SetupEquipment.SpindleCapabilityFile = (string?)environment.Attribute(nameof(SetupEquipment.SpindleCapabilityFile));
+                SetupEquipment.CoolantHeatCondition = XFactory.Default.Generate<Hi.Physics.CoolantHeatCondition>(environment.Element(nameof(SetupEquipment.CoolantHeatCondition)), baseDirectory, null, reports, false, null);
+                SetupEquipment.SpindleCapability = XFactory.Default.Generate<Hi.Milling.SpindleCapability>(environment.Element(nameof(SetupEquipment.SpindleCapability)), baseDirectory, null, reports, false, null);
+            }
             SetupEquipment.Rewire();
         }
         if (src.Element(nameof(NcEnv)) is { } envXml && NcEnv is { } env)

@@ -44,7 +44,7 @@ public class ClRunnerController : ControllerBase
             project = Project is not null,
             runner = Runner is not null,
             // whether the project's NC resources use CL files
-            represented = NcSuitUsage.References(LocalProjectService, NcKind.ClsfFile),
+            represented = NcSuitUsage.References(LocalProjectService, Hi.SessionCommands.NcKind.Cl),
             configAttached = cfg is not null,
             rapidFeedrate_mmdmin = cfg?.RapidFeedrate_mmdmin ?? 0,
             rotaryRapidFeedrate_degdmin = cfg?.RotaryRapidFeedrate_degdmin ?? 0,

@@ -43,7 +43,7 @@ public class CsvRunnerController : ControllerBase
             project = Project is not null,
             runner = Runner is not null,
             // whether the project's NC resources use CSV files
-            represented = NcSuitUsage.References(LocalProjectService, NcKind.CsvFile),
+            represented = NcSuitUsage.References(LocalProjectService, Hi.SessionCommands.NcKind.Csv),
             configAttached = cfg is not null,
             machineCoordinatePrefix = cfg?.MachineCoordinatePrefix ?? "",
             cutterLocationPrefix = cfg?.CutterLocationPrefix ?? "",

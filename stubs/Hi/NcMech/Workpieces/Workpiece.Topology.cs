@@ -13,8 +13,8 @@ public partial class Workpiece : IMechanism
     public Dictionary<Anchor, Solid> GetAnchorToSolidDictionary() => _anchorToSolid;
 
     /// <summary>The raw (initial) geometry, or null.</summary>
-    public object? InitGeom { get; set; }
+    public Hi.Common.XmlUtils.IMakeXmlSource? InitGeom { get; set; }
 
     /// <summary>The ideal (finished) geometry, or null.</summary>
-    public object? IdealGeom { get; set; }
+    public Hi.Geom.IGetStl? IdealGeom { get; set; }
 }

@@ -561,8 +561,8 @@ namespace SyleMex_webservice.Mech
                 var thermalMessages = MaterialLoadMessages.OfThermalChecks(
                     material,
                     "Workpiece.WorkpieceMaterial",
-                    sourcePath: null,
-                    instanceKeySuffix: Hi.Physics.MaterialThermalConstantCheck.DescribeContext(
+                    wearCurveRoles: null,
+                    detail: Hi.Physics.MaterialThermalConstantCheck.DescribeContext(
                         null, Workpiece.WorkpieceMaterialFile),
                     logger: Logger,
                     collector: collector);
