@@ -147,12 +147,14 @@ public partial class LocalProjectService
     /// <summary>The persisted NC result under review, or null while none is open.</summary>
     public NcResultReview? NcResultReview { get; private set; }
 
-    /// <summary>The step properties: the built-in presents of <see cref="MachiningStep"/> and the project's step colour trees, by key.</summary>
+    /// <summary>The step properties: the built-in presents of <see cref="MachiningStep"/>, the project's step variables and step colour trees, by key.</summary>
     public IReadOnlyDictionary<string, PropertyAccess<MachiningStep>> StepPropertyAccessDictionary
     {
         get
         {
             var properties = PresentAccess.OfMachiningStep().ToDictionary(p => p.Key, p => (PropertyAccess<MachiningStep>)p.Value);
+            foreach (var (key, variable) in StepVariableAccesses)
+                properties[key] = variable;
             foreach (var (key, tree) in _stepColorTrees)
             {
                 properties[key] = new PresentAccess(tree.ToPresentAttribute(), step => ReadStepColorTreeTrace(tree, step).LeafId,
@@ -185,7 +187,9 @@ public partial class LocalProjectService
         {
             var key = tree.Keys[i];
             if (accesses.TryGetValue(key, out var access) && access.GetQuantityFunc != null)
-                values[i] = access.GetQuantityFunc(step);
+                values[i] = access.GetQuantityFunc(step) ?? double.NaN;
+            else if (StepVariableAccesses.TryGetValue(key, out var variable) && variable.GetQuantityFunc != null)
+                values[i] = variable.GetQuantityFunc(step) ?? double.NaN;
             else if (key != tree.Key && _stepColorTrees.TryGetValue(key, out var inner))
                 values[i] = ReadStepColorTreeTrace(inner, step).LeafValue;
             else

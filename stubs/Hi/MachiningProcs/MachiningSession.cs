@@ -78,7 +78,7 @@ public class MachiningSession
 }
 
 /// <summary>Runs after each machining step the play built, for the pages that follow the play.</summary>
-public class MachiningActRunner
+public partial class MachiningActRunner
 {
     /// <summary>Raised on the play's thread with each built step.</summary>
     public event Action<MachiningStep>? UiPostStepAction;

@@ -11,7 +11,7 @@ namespace Hi.MachiningSteps;
 /// its name, unit and print format.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
-public sealed class PresentAttribute : Attribute
+public sealed partial class PresentAttribute : Attribute
 {
     /// <summary>Creates a present without a name (the property's name serves).</summary>
     public PresentAttribute()
@@ -55,7 +55,7 @@ public sealed class PresentAttribute : Attribute
 public class PropertyAccess<T>
 {
     /// <summary>Creates the access of a present read as a value and as a quantity.</summary>
-    public PropertyAccess(PresentAttribute present, Func<T, object?>? getValueFunc, Func<T, double>? getQuantityFunc)
+    public PropertyAccess(PresentAttribute present, Func<T, object?>? getValueFunc, Func<T, double?>? getQuantityFunc)
     {
         Present = present;
         GetValueFunc = getValueFunc;
@@ -72,7 +72,7 @@ public class PropertyAccess<T>
     public Func<T, object?>? GetValueFunc { get; }
 
     /// <summary>Reads the present's value as a number (NaN when it has none), or null for a present that is no quantity.</summary>
-    public Func<T, double>? GetQuantityFunc { get; }
+    public Func<T, double?>? GetQuantityFunc { get; }
 }
 
 /// <summary>A present of a machining step and how to read it from a step.</summary>
@@ -85,7 +85,7 @@ public class PresentAccess : PropertyAccess<MachiningStep>
     }
 
     /// <summary>Creates the access of a present read as a value and as a quantity.</summary>
-    public PresentAccess(PresentAttribute present, Func<MachiningStep, object?>? getValueFunc, Func<MachiningStep, double>? getQuantityFunc)
+    public PresentAccess(PresentAttribute present, Func<MachiningStep, object?>? getValueFunc, Func<MachiningStep, double?>? getQuantityFunc)
         : base(present, getValueFunc, getQuantityFunc)
     {
     }

@@ -4,7 +4,7 @@ using Hi.Coloring;
 namespace Hi.Milling;
 
 /// <summary>The milling guide of a project: how its steps are coloured and charted.</summary>
-public class MillingGuide
+public partial class MillingGuide
 {
     /// <summary>The colour guides of the steps, by key; it exists from construction and is never replaced.</summary>
     public DictionaryColorGuide DictionaryColorGuide { get; } = new();

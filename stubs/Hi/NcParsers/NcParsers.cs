@@ -26,7 +26,7 @@ public class IndexedFileLine
 }
 
 /// <summary>One NC sentence (block): the file lines it spans.</summary>
-public class Sentence
+public partial class Sentence
 {
     /// <summary>Creates a sentence over its lines.</summary>
     public Sentence(IReadOnlyList<IndexedFileLine> lines) => IndexedFileLines = lines;

@@ -1,5 +1,6 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
 using Hi.Common;
+using Hi.Parallels;
 using Hi.Disp;
 using Hi.Geom;
 using Hi.MachiningSteps;

@@ -18,7 +18,7 @@ public interface IMachiningEquipment : IGetAnchor, IGetAsmb
 }
 
 /// <summary>The equipment of a run: the machining chain, fixture, workpiece and tool, in one assembly.</summary>
-public class MachiningEquipment : IMachiningEquipment
+public partial class MachiningEquipment : IMachiningEquipment
 {
     /// <summary>The assembly that holds the parts' assemblies.</summary>
     public Asmb Asmb { get; set; } = new("MachiningEquipment");

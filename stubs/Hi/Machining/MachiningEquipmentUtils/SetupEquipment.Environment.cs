@@ -15,8 +15,6 @@ public partial class SetupEquipment
     /// <summary>The file the coolant condition is tracked by (project-relative), or null.</summary>
     public string? CoolantHeatConditionFile { get; set; }
 
-    /// <summary>The spindle's capability, or null when none is installed.</summary>
-    public SpindleCapability? SpindleCapability { get; set; }
 
     /// <summary>The file the spindle capability is tracked by (project-relative), or null.</summary>
     public string? SpindleCapabilityFile { get; set; }

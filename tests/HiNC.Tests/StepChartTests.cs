@@ -1,0 +1,199 @@
+using System.Globalization;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Hi.MachiningProcs;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace HiNC.Tests;
+
+/// <summary>After a play: the strip chart and step properties (api/execution), step colour trees and step variables.</summary>
+[Collection(WebServiceCollection.Name)]
+public class StepChartTests(WebServiceFixture web)
+{
+    /// <summary>Feed rates of the NC program's feed moves, one a line.</summary>
+    private static readonly double[] Feeds = [300, 600, 900];
+
+    private async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(HttpMethod method, string route, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, route) { Content = body == null ? null : JsonContent.Create(body) };
+        var response = await web.Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement);
+    }
+
+    private async Task<JsonElement> OkAsync(HttpMethod method, string route, object? body = null)
+    {
+        var (status, json) = await SendAsync(method, route, body);
+        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.Created, $"{method} {route}: {(int)status} {json}");
+        return json;
+    }
+
+    /// <summary>
+    /// A new project whose mission plays a small NC file, played to its end. No play route is in this build
+    /// (api/Execution/start comes with the play controls), so the play is started on the service the way
+    /// that route does: <see cref="LocalProjectService.TryStartPlayer"/>, after a reset (as api/Execution/reset does:
+    /// the finished state of an earlier project's play outlives the project switch).
+    /// </summary>
+    private async Task PlayAsync(string name)
+    {
+        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
+        File.WriteAllText(Path.Combine(web.AdminDirectory, "Projects", name, "part.nc"),
+            $"G90 G0 X0 Y0 Z5\nG1 Z0 F{Feeds[0]}\nG1 X10 F{Feeds[1]}\nG1 X20 F{Feeds[2]}\nM30\n");
+        await OkAsync(HttpMethod.Post, "/api/Mission/player-command", new { commandType = "list" });
+        var nc = (await OkAsync(HttpMethod.Post, "/api/Mission/list-command/entries", new { commandType = "ncfile" })).GetProperty("entryPath").GetString();
+        await OkAsync(HttpMethod.Put, $"/api/Mission/commands/{nc}/fields/ncFile/pick", new { rootName = "ProjectDirectory", rel = "part.nc" });
+        await OkAsync(HttpMethod.Put, $"/api/Mission/commands/{nc}/fields/ncKind", "Nc");
+
+        var service = web.App.Services.GetRequiredService<LocalProjectService>();
+        Assert.True(service.ResetPlayer(null));
+        Assert.True(service.TryStartPlayer(null, out var launched) && launched);
+        for (int i = 0; i < 200 && !service.PacePlayer.IsFinished; i++)
+            await Task.Delay(50);
+        Assert.True(service.PacePlayer.IsFinished);
+    }
+
+    /// <summary>The numbers of a JSON array; the service writes NaN as the string "NaN".</summary>
+    private static double[] Numbers(JsonElement array)
+        => array.EnumerateArray().Select(v => v.ValueKind == JsonValueKind.String ? double.Parse(v.GetString()!, CultureInfo.InvariantCulture) : v.GetDouble()).ToArray();
+
+    /// <summary>A colour tree on the feed rate: Slow below 700 mm/min, Fast otherwise.</summary>
+    private static object FeedTree(string key, string termKey = "Feedrate_mmdmin") => new
+    {
+        key,
+        name = "Feed class",
+        nodes = new object[]
+        {
+            new { kind = "leaf", name = "Slow", hue = 240.0, when = new { join = "all", terms = new[] { new { key = termKey, op = "less", threshold = 700.0 } } } },
+            new { kind = "leaf", name = "Fast", hue = 0.0 },
+        },
+    };
+
+    [Fact]
+    public async Task StripChart_GivesTheMinAndMaxOfTheFeedRatePerBucket()
+    {
+        await PlayAsync("chart");
+        await OkAsync(HttpMethod.Post, "/api/execution/inspecting-key", new { inspectingKey = "Feedrate_mmdmin" });
+
+        var chart = await OkAsync(HttpMethod.Get, "/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&widthHint=2&inspectingKey=Feedrate_mmdmin");
+        Assert.True(chart.GetProperty("bucketed").GetBoolean());
+        Assert.False(chart.GetProperty("pending").GetBoolean());
+        var item = chart.GetProperty("items").EnumerateArray().Single();
+        Assert.Equal("Feedrate_mmdmin", item.GetProperty("key").GetString());
+        // Steps 0 (the rapid) and 1 share the first bucket; the feed moves at 600 and 900 fall into their own.
+        Assert.Equal(Feeds, Numbers(item.GetProperty("min")));
+        var max = Numbers(item.GetProperty("max"));
+        Assert.True(max[0] > Feeds[2], "the rapid's rate tops the first bucket");
+        Assert.Equal(Feeds[1..], max[1..]);
+        Assert.Equal([1, 2, 3], Numbers(item.GetProperty("minStep")));
+    }
+
+    [Fact]
+    public async Task CycleLinesOfThePhysics_AreEmptyWithoutThePhysicsLicence()
+    {
+        await PlayAsync("physics");
+        foreach (var route in new[] { "cycle-line/force", "cycle-line/sim-spindle-moment" })
+        {
+            var line = await OkAsync(HttpMethod.Get, "/api/execution/" + route);
+            Assert.False(line.GetProperty("ready").GetBoolean());
+            Assert.All(Numbers(line.GetProperty("valueX")), v => Assert.True(double.IsNaN(v)));
+        }
+    }
+
+    [Fact]
+    public async Task ColorTreeOnTheFeedRate_IsPutCheckedPreviewedAndDeleted()
+    {
+        await PlayAsync("tree");
+        var put = await OkAsync(HttpMethod.Put, "/api/execution/step-color-trees/FeedClass", FeedTree("FeedClass"));
+        Assert.Equal("registered", put.GetProperty("tree").GetProperty("state").GetString());
+        var leafIds = put.GetProperty("tree").GetProperty("leaves").EnumerateArray().Select(l => l.GetProperty("id").GetInt32()).ToArray();
+        Assert.Equal(2, leafIds.Distinct().Count());
+
+        var check = await OkAsync(HttpMethod.Post, "/api/execution/step-color-trees/check", FeedTree("FeedClass"));
+        Assert.Empty(check.GetProperty("problems").EnumerateArray());
+        Assert.Equal(["Feedrate_mmdmin"], check.GetProperty("referencedKeys").EnumerateArray().Select(k => k.GetString()));
+
+        // The rapid (10000) and the 900 move are Fast; the 300 and 600 moves are Slow.
+        var preview = await OkAsync(HttpMethod.Post, "/api/execution/step-color-trees/preview", new { key = "FeedClass", stepIndex = 2 });
+        var leaves = preview.GetProperty("scan").GetProperty("leaves").EnumerateArray().ToDictionary(l => l.GetProperty("name").GetString()!);
+        Assert.Equal(2, leaves["Slow"].GetProperty("scanCount").GetInt32());
+        Assert.Equal(1, leaves["Slow"].GetProperty("firstStepIndex").GetInt32());
+        Assert.Equal(2, leaves["Fast"].GetProperty("scanCount").GetInt32());
+        Assert.Equal(0, leaves["Fast"].GetProperty("firstStepIndex").GetInt32());
+        Assert.Equal("Slow", preview.GetProperty("step").GetProperty("leafName").GetString());
+
+        await OkAsync(HttpMethod.Delete, "/api/execution/step-color-trees/FeedClass");
+        Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Get, "/api/execution/step-color-trees/FeedClass")).Status);
+    }
+
+    [Fact]
+    public async Task ColorTree_IsRefusedWithATermWithoutThresholdOrARepeatedId()
+    {
+        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = "Projects/refusedTree/refusedTree.hincproj" });
+        var noThreshold = await SendAsync(HttpMethod.Put, "/api/execution/step-color-trees/T", new
+        {
+            nodes = new[] { new { kind = "leaf", when = new { terms = new[] { new { key = "Feedrate_mmdmin", op = "greater" } } } } },
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, noThreshold.Status);
+        Assert.Equal("nodes[0].when.terms[0]", noThreshold.Body.GetProperty("args").GetProperty("path").GetString());
+
+        var repeated = await SendAsync(HttpMethod.Put, "/api/execution/step-color-trees/T", new
+        {
+            nodes = new[] { new { kind = "leaf", id = 3 }, new { kind = "leaf", id = 3 } },
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, repeated.Status);
+        Assert.Equal("StepColorTreeIdRepeated", repeated.Body.GetProperty("error").GetString());
+        Assert.Equal("nodes[1]", repeated.Body.GetProperty("args").GetProperty("path").GetString());
+    }
+
+    [Fact]
+    public async Task StepVariable_CompilesPreviewsTheDoubledFeedAndShowsInStepProperties()
+    {
+        await PlayAsync("variable");
+        const string body = "step.Feedrate_mmdmin * 2";
+        var check = await OkAsync(HttpMethod.Post, "/api/execution/step-variables/compile-check", new { body });
+        Assert.True(check.GetProperty("compiles").GetBoolean());
+        var preview = await OkAsync(HttpMethod.Post, "/api/execution/step-variables/preview", new { body, stepIndex = 2 });
+        Assert.Equal(2 * Feeds[1], preview.GetProperty("value").GetDouble());
+
+        var put = await OkAsync(HttpMethod.Put, "/api/execution/step-variables/DoubleFeed", new { name = "Double feed", body, format = "F1" });
+        Assert.Equal("compiled", put.GetProperty("value").GetProperty("state").GetString());
+        var properties = await OkAsync(HttpMethod.Get, "/api/execution/step-properties");
+        var property = properties.GetProperty("properties").EnumerateArray().Single(p => p.GetProperty("key").GetString() == "DoubleFeed");
+        Assert.Equal("Double feed", property.GetProperty("name").GetString());
+        Assert.Equal("projectVariable", property.GetProperty("source").GetString());
+
+        await OkAsync(HttpMethod.Post, "/api/execution/inspecting-key", new { inspectingKey = "DoubleFeed" });
+        var chart = await OkAsync(HttpMethod.Get, "/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&inspectingKey=DoubleFeed");
+        Assert.Equal(Feeds.Select(f => 2 * f), Numbers(chart.GetProperty("items")[0].GetProperty("min"))[1..]);
+    }
+
+    [Fact]
+    public async Task StepVariableFormulaWithAnError_IsRefusedAtItsPlace()
+    {
+        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = "Projects/badFormula/badFormula.hincproj" });
+        var refused = await SendAsync(HttpMethod.Put, "/api/execution/step-variables/Bad", new { body = "step.Feedrate_mmdmin\n  * step.NoSuchQuantity" });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+        Assert.Equal("StepVariableCompileFailed", refused.Body.GetProperty("errorId").GetString());
+        var error = refused.Body.GetProperty("errors").EnumerateArray().Single();
+        Assert.Equal("CS1061", error.GetProperty("id").GetString());
+        Assert.Equal(2, error.GetProperty("line").GetInt32());
+        Assert.Equal(10, error.GetProperty("column").GetInt32());
+        Assert.Equal(0, (await OkAsync(HttpMethod.Get, "/api/execution/step-variables")).GetProperty("storyFields").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task RenamingAStepVariable_RewritesTheColorTreesThatReadIt()
+    {
+        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = "Projects/rename/rename.hincproj" });
+        await OkAsync(HttpMethod.Put, "/api/execution/step-variables/DoubleFeed", new { body = "step.Feedrate_mmdmin * 2" });
+        await OkAsync(HttpMethod.Put, "/api/execution/step-color-trees/ByDouble", FeedTree("ByDouble", "DoubleFeed"));
+
+        var renamed = await OkAsync(HttpMethod.Put, "/api/execution/step-variables/DoubleFeed", new { key = "TwiceFeed", body = "step.Feedrate_mmdmin * 2" });
+        Assert.Equal("DoubleFeed", renamed.GetProperty("oldKey").GetString());
+        var tree = (await OkAsync(HttpMethod.Get, "/api/execution/step-color-trees/ByDouble")).GetProperty("tree");
+        Assert.Equal(["TwiceFeed"], tree.GetProperty("referencedKeys").EnumerateArray().Select(k => k.GetString()));
+        Assert.Equal("registered", tree.GetProperty("state").GetString());
+    }
+}
