@@ -57,7 +57,7 @@ namespace SyleMex_webservice.Disp
 
         private readonly SubstractionSurfaceDisplayee surface = new SubstractionSurfaceDisplayee(null);
         private readonly MillingCutterEditorDisplayee cutterEditor = new MillingCutterEditorDisplayee { ShowClampedPortion = true };
-        private SpindleDirection cutterSpindleDirection = SpindleDirection.Clockwise;
+        private SpindleDirection cutterSpindleDirection = SpindleDirection.CW;
         
         public StepSubstractionDisplayee(string originTag = "TR", string unit = "mm")
         {
@@ -93,7 +93,7 @@ namespace SyleMex_webservice.Disp
 
         private void UpdateCutterRotation()
         {
-            var dirSign = cutterSpindleDirection == SpindleDirection.CounterClockwise ? -1.0 : 1.0;  // 逆时针时反向
+            var dirSign = cutterSpindleDirection == SpindleDirection.CCW ? -1.0 : 1.0;  // 逆时针时反向
             var angle = dirSign * cutterSpindleAngle_deg * Math.PI / 180.0;
             cutterInToolRunning.TransformingMat = new mat4d_t(new vec3d_t(0, 0, 1), angle);
         }

@@ -52,7 +52,7 @@ public class ClStripController : ControllerBase
       var clStrip = _projectService?.ClStrip;
       if (clStrip == null)
         return Ok(new {
-          hasStrip = true, dispBegin = 0, dispEnd = -1, absDispEnd = 0, stripPosesCount = 0,
+          hasStrip = false, dispBegin = 0, dispEnd = -1, absDispEnd = 0, stripPosesCount = 0,
           selectedIndex = (int?)null, enteredIndex = (int?)null, physicsRevision });
 
       var selectedPos = clStrip.GetSelectedPos();

@@ -14,7 +14,7 @@ public partial struct vec3d_t
 }
 
 /// <summary>Angle and speed conversions.</summary>
-public static class MathUtil
+public static partial class MathUtil
 {
     /// <summary>Radians to degrees.</summary>
     public static double ToDeg(double rad) => rad * 180 / Math.PI;

@@ -258,8 +258,8 @@ public partial class LocalProjectService
     private void OnProjectChangingForPlay(MachiningProject project, string projectPath)
     {
         _hostTeardown = true;
-        PacePlayer.Terminate();
-        ClearPlay();
+        // Terminates the play and clears what it built and the finished state: the next project plays afresh.
+        PacePlayer.Reset();
         _stepColorTrees.Clear();
     }
 

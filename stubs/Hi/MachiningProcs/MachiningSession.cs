@@ -3,6 +3,10 @@ using Hi.Common.Messages;
 using Hi.CutterLocations.ClStrips;
 using Hi.Geom;
 using Hi.MachiningSteps;
+using Hi.NcParsers;
+using Hi.NcParsers.Dependencys;
+using Hi.NcParsers.NcWriteback;
+using Hi.Numerical;
 
 namespace Hi.MachiningProcs;
 
@@ -28,14 +32,17 @@ public class MachiningSession
 {
     internal MachiningSession()
     {
+        NcRunnerSessionState = new NcRunnerSessionState(this);
     }
 
     /// <summary>The session is running NC lines.</summary>
     public bool IsRunningNcLines { get; internal set; }
 
-    /// <summary>The session's NC runner state as text (the modal state the last line left).</summary>
-    public string NcRunnerSessionState => FormattableString.Invariant(
-        $"{Motion ?? "-"} {(Absolute ? "G90" : "G91")} {(Inch ? "G20" : "G21")} {Plane} X{Position.x} Y{Position.y} Z{Position.z} A{Abc_deg.x} B{Abc_deg.y} C{Abc_deg.z} F{Feedrate_mmdmin} S{SpindleSpeed_rpm} T{ToolId}");
+    /// <summary>The session's NC runner state: the runner that read its NC lines and the modal state the last line left.</summary>
+    public NcRunnerSessionState NcRunnerSessionState { get; }
+
+    /// <summary>The NC conversions (write-backs) of the session; this engine writes none back.</summary>
+    public List<NcConversion> NcConversions { get; } = [];
 
     /// <summary>How motions are cut into steps.</summary>
     public NcResolutionMode ResolutionMode { get; internal set; }
@@ -68,6 +75,7 @@ public class MachiningSession
     internal double Feedrate_mmdmin;
     internal double SpindleSpeed_rpm;
     internal bool SpindleOn;
+    internal SpindleDirection SpindleDirection = SpindleDirection.STOP;
     internal int ToolId;
     internal int PendingToolId;
     internal TimeSpan Time;
@@ -77,9 +85,63 @@ public class MachiningSession
     internal MachiningStep? LastStep;
 }
 
+/// <summary>The NC runner state of a session: the runner that read its NC lines, its tables, and the modal state.</summary>
+public class NcRunnerSessionState
+{
+    private readonly MachiningSession _session;
+
+    internal NcRunnerSessionState(MachiningSession session) => _session = session;
+
+    /// <summary>The runner the session's NC lines were read with, or null before any line ran.</summary>
+    public SoftNcRunner? InitializedByNcRunner { get; private set; }
+
+    /// <summary>The runner's effective tables when it was taken, or null before any line ran.</summary>
+    public List<INcDependency>? EffectiveNcDependencyList { get; private set; }
+
+    /// <summary>Takes <paramref name="runner"/> as the runner of the session's NC lines (the first one stays).</summary>
+    internal void Initialize(SoftNcRunner? runner)
+    {
+        if (InitializedByNcRunner != null || runner == null)
+            return;
+        InitializedByNcRunner = runner;
+        EffectiveNcDependencyList = runner.GetEffectiveNcDependencyList();
+    }
+
+    /// <summary>The modal state the last line left, as text.</summary>
+    public override string ToString()
+    {
+        var s = _session;
+        return FormattableString.Invariant(
+            $"{s.Motion ?? "-"} {(s.Absolute ? "G90" : "G91")} {(s.Inch ? "G20" : "G21")} {s.Plane} X{s.Position.x} Y{s.Position.y} Z{s.Position.z} A{s.Abc_deg.x} B{s.Abc_deg.y} C{s.Abc_deg.z} F{s.Feedrate_mmdmin} S{s.SpindleSpeed_rpm} T{s.ToolId}");
+    }
+}
+
+/// <summary>The highest stress a tool met so far and the breakage probability it gives.</summary>
+public class ToolStressMark
+{
+    /// <summary>The tool's id.</summary>
+    public int ToolId { get; set; }
+
+    /// <summary>The highest ratio of stress to the tool's strength met so far.</summary>
+    public double StressRatio { get; set; }
+
+    /// <summary>The breakage probability at that stress, in percent, or NaN when unknown.</summary>
+    public double BreakageProbability_percent { get; set; } = double.NaN;
+}
+
+/// <summary>The high-water marks of the tools' stress over the run (cutting physics, behind the licence: this engine adds none).</summary>
+public class ToolStressHighWater
+{
+    /// <summary>The marks, one per tool that met stress.</summary>
+    public List<ToolStressMark> Marks { get; } = [];
+}
+
 /// <summary>Runs after each machining step the play built, for the pages that follow the play.</summary>
 public partial class MachiningActRunner
 {
+    /// <summary>The tools' stress high-water marks of the run; exists from construction.</summary>
+    public ToolStressHighWater ToolStressHighWater { get; } = new();
+
     /// <summary>Raised on the play's thread with each built step.</summary>
     public event Action<MachiningStep>? UiPostStepAction;
 

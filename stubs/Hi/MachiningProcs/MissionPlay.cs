@@ -2,10 +2,14 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Hi.Common.Messages;
+using Hi.Common.PathUtils;
 using Hi.Geom;
+using Hi.Milling.MillingTools;
+using Hi.MachiningProcs.Pacing;
 using Hi.MachiningSteps;
 using Hi.NcParsers;
 using Hi.NcParsers.Syntaxs;
+using Hi.Numerical;
 using Hi.Scripting;
 using Hi.SessionCommands;
 using Microsoft.CodeAnalysis;
@@ -125,13 +129,20 @@ internal sealed class MissionPlay
             _service.ReportShell(Severity.WARNING, "Play--KindNotPlayed", "[{0}] is a {1} file; this engine plays NC files only, so it is skipped.", file.NcFile!, kind);
             return;
         }
-        var path = Path.IsPathRooted(file.NcFile) || string.IsNullOrEmpty(baseDirectory)
-            ? file.NcFile!
-            : Path.Combine(baseDirectory, file.NcFile!);
-        string[] lines;
+        var policy = PathPolicy.Current;
+        var lines = new List<string>();
         try
         {
-            lines = File.ReadAllLines(path);
+            if (!policy.TryResolve(baseDirectory, file.NcFile, PathAccess.Read, out var path, out var refusal)
+                || !policy.TryOpenConfirmed(path, FileMode.Open, FileAccess.Read, FileShare.Read, out var stream, out refusal))
+            {
+                _service.ReportShell(Severity.ERROR, "Play--NcFileRefused", "The NC file [{0}] is not read: {1}", file.NcFile!,
+                    PathRefusalUtil.Describe(refusal, file.NcFile));
+                return;
+            }
+            using var reader = new StreamReader(stream);
+            while (reader.ReadLine() is { } line)
+                lines.Add(line);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
@@ -181,6 +192,7 @@ internal sealed class MissionPlay
     private void RunLines(string path, IReadOnlyList<string> lines)
     {
         var fileIndex = _session.NextFileIndex++;
+        _session.NcRunnerSessionState.Initialize(_service.SoftNcRunner);
         _session.IsRunningNcLines = true;
         try
         {
@@ -243,12 +255,12 @@ internal sealed class MissionPlay
         {
             switch (m)
             {
-                case 3:
-                case 4: s.SpindleOn = true; break;
-                case 5: s.SpindleOn = false; break;
+                case 3: s.SpindleOn = true; s.SpindleDirection = SpindleDirection.CW; break;
+                case 4: s.SpindleOn = true; s.SpindleDirection = SpindleDirection.CCW; break;
+                case 5: s.SpindleOn = false; s.SpindleDirection = SpindleDirection.STOP; break;
                 case 6: s.ToolId = s.PendingToolId; break;
                 case 2:
-                case 30: programEnd = true; s.SpindleOn = false; break;
+                case 30: programEnd = true; s.SpindleOn = false; s.SpindleDirection = SpindleDirection.STOP; break;
             }
         }
 
@@ -340,6 +352,13 @@ internal sealed class MissionPlay
         json["Unit"] = s.Inch ? "inch" : "mm";
         json["Plane"] = s.Plane;
         json["Position"] = new JsonObject
+        {
+            ["X"] = to.x, ["Y"] = to.y, ["Z"] = to.z,
+            ["A"] = toAbc.x, ["B"] = toAbc.y, ["C"] = toAbc.z,
+        };
+        json["ProgramXyz"] = new JsonObject { ["X"] = to.x, ["Y"] = to.y, ["Z"] = to.z };
+        // This engine applies no work offset or transform: the machine stands at the program position.
+        json["MachineCoordinateState"] = new JsonObject
         {
             ["X"] = to.x, ["Y"] = to.y, ["Z"] = to.z,
             ["A"] = toAbc.x, ["B"] = toAbc.y, ["C"] = toAbc.z,
@@ -480,6 +499,7 @@ internal sealed class MissionPlay
 
         var flags = dwell != null ? "Dwell" : rapid ? "Rapid" : arc != null ? (motion == "G2" ? "ArcCW" : "ArcCCW") : "Linear";
         var line = piece.Sentence!.FirstIndexedFileLine!;
+        var tool = _service.MachiningToolHouse is { } house && house.TryGetValue(s.ToolId, out var held) ? held as MillingTool : null;
         for (var k = 0; k < count; k++)
         {
             CheckGoOn();
@@ -513,6 +533,8 @@ internal sealed class MissionPlay
                 Abc_deg = fromAbc + (toAbc - fromAbc) * f1,
                 MoveOnProgramCoordinate = p1 - p0,
                 MovingLength_mm = length / count,
+                MachineMotionStep = new MachineMotionStep { ToolId = s.ToolId, SpindleDirection = s.SpindleDirection },
+                MachiningTool = tool,
             };
             s.Time = step.EndTimecode;
             s.SpindleAngle_deg = (s.SpindleAngle_deg + spindle * 360 * duration.TotalMinutes) % 360;

@@ -40,7 +40,7 @@ public class NcResultReviewMeta
 }
 
 /// <summary>A recorded NC result opened for review: the steps, positions and pieces written to its folder.</summary>
-public class NcResultReview
+public partial class NcResultReview
 {
     /// <summary>Opens the review of the recording in <paramref name="directory"/>.</summary>
     public NcResultReview(string directory, NcResultReviewMeta meta)

@@ -1,16 +1,8 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
+using Hi.MachiningProcs.Pacing;
 using Hi.NcParsers;
 
 namespace Hi.MachiningProcs;
-
-/// <summary>Where the play stands when it calls <see cref="PacePlayer.Pace"/>.</summary>
-public enum PaceKind
-{
-    /// <summary>A machining step was built.</summary>
-    Step,
-    /// <summary>An NC line (sentence) was run to its end.</summary>
-    LineEnd,
-}
 
 /// <summary>
 /// Plays the project's player command on a thread of its own, pace by pace: a run can be paused and resumed,

@@ -151,7 +151,7 @@ public partial class MachiningStep
     public int SentenceIndex { get; set; } = -1;
 
     /// <summary>The command the step came from (the NC line's syntax piece), or null.</summary>
-    public object? SourceCommand { get; set; }
+    public Hi.NcParsers.ISentenceCarrier? SourceCommand { get; set; }
 
     /// <summary>The index of the NC file among the files the play read, or -1.</summary>
     [Present("File No.", "File", IsCategorical = true, DataFormatString = "D")]

@@ -926,7 +926,7 @@ public class ExecutionController : ControllerBase
             executionDisplayee.CutterShapeMode = UserService.EnablePhysics
                 ? Hi.Milling.Cutters.MillingCutterEditorDisplayee.ShapeModeEnum.FromTools
                 : Hi.Milling.Cutters.MillingCutterEditorDisplayee.ShapeModeEnum.Rough;
-            var spindleDirection = mill?.SpindleDirection ?? Hi.Numerical.SpindleDirection.Positive;
+            var spindleDirection = mill?.SpindleDirection ?? Hi.Numerical.SpindleDirection.CW;
             executionDisplayee.SetStep(
                 hasSubstraction ? substraction : null,
                 transform,

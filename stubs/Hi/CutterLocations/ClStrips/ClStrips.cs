@@ -43,7 +43,7 @@ public class ChartRange
 /// selected and entered positions. Positions are appended by the play and removed only all at once by
 /// <see cref="Clear"/>, under the write hold of <see cref="StripPosesClearLock"/>.
 /// </summary>
-public class ClStrip : IDisplayee
+public partial class ClStrip : IDisplayee
 {
     private readonly List<ClStripPos> _poses = [];
     private readonly object _dispGate = new();

@@ -172,7 +172,7 @@ public class NcProgramController : ControllerBase
 		var prev = Registry.GetPreviousPiece(piece);
 		string? prevJson = prev != null ? SerializePiece(prev).Json : null;
 		var stepRange = Registry.GetStepsOfPiece(piece) ?? Registry.GetStepsOfSentence(piece.SentenceIndex);
-		var pass = ifIndexedFileLine != null ? Registry.GetPass(ifIndexedFileLine.FileIndex) : (fileIndex: -1, totalPasses: 0);
+		var pass = ifIndexedFileLine != null ? Registry.GetPass(ifIndexedFileLine.FileIndex) : (Index: -1, Count: 0);
 		var call = Registry.GetCallSections(piece);
 		// Runner and controller brand of the play
 		var (playRunner, playBrand) = GetPlaySource();
@@ -187,10 +187,10 @@ public class NcProgramController : ControllerBase
 			fileIndex = ifIndexedFileLine?.FileIndex ?? -1,
 			lineIndex = ifIndexedFileLine?.LineIndex ?? -1,
 			fileLine = ifIndexedFileLine != null ? ifIndexedFileLine.LineIndex + 1 : 0,
-			passIndex = pass.fileIndex,
-			totalPasses = pass.totalPasses,
-			startStep = stepRange?.Begin ?? -1,
-			endStep = stepRange?.End ?? -1,
+			passIndex = pass.Index,
+			totalPasses = pass.Count,
+			startStep = stepRange?.First ?? -1,
+			endStep = stepRange?.Last + 1 ?? -1,
 			pieceJson,
 			parseError = pieceParseError,
 			prevSn = prev?.SentenceIndex ?? -1,
@@ -380,7 +380,7 @@ public class NcProgramController : ControllerBase
 			return Ok(new { success = true, HasData = false });
 		var nmRange = Registry.GetStepsOfSentence(sentenceIndex);
 		if (nmRange is { } range)
-			return Ok(new { success = true, HasData = true, beginStep = range.Begin, endStep = range.End });
+			return Ok(new { success = true, HasData = true, beginStep = range.First, endStep = range.Last + 1 });
 		return Ok(new { success = true, HasData = false });
 	}
 
