@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Hi.MachiningProcs;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace HiNC.Tests;
@@ -30,12 +28,7 @@ public class StepChartTests(WebServiceFixture web)
         return json;
     }
 
-    /// <summary>
-    /// A new project whose mission plays a small NC file, played to its end. No play route is in this build
-    /// (api/Execution/start comes with the play controls), so the play is started on the service the way
-    /// that route does: <see cref="LocalProjectService.TryStartPlayer"/>, after a reset (as api/Execution/reset does:
-    /// the finished state of an earlier project's play outlives the project switch).
-    /// </summary>
+    /// <summary>A new project whose mission plays a small NC file, played to its end through api/Execution.</summary>
     private async Task PlayAsync(string name)
     {
         await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
@@ -46,12 +39,14 @@ public class StepChartTests(WebServiceFixture web)
         await OkAsync(HttpMethod.Put, $"/api/Mission/commands/{nc}/fields/ncFile/pick", new { rootName = "ProjectDirectory", rel = "part.nc" });
         await OkAsync(HttpMethod.Put, $"/api/Mission/commands/{nc}/fields/ncKind", "Nc");
 
-        var service = web.App.Services.GetRequiredService<LocalProjectService>();
-        Assert.True(service.ResetPlayer(null));
-        Assert.True(service.TryStartPlayer(null, out var launched) && launched);
-        for (int i = 0; i < 200 && !service.PacePlayer.IsFinished; i++)
+        await OkAsync(HttpMethod.Post, "/api/Execution/start");
+        string? status = null;
+        for (int i = 0; i < 200 && status != "Finished"; i++)
+        {
             await Task.Delay(50);
-        Assert.True(service.PacePlayer.IsFinished);
+            status = (await web.GetJsonAsync("/api/Execution/status")).GetProperty("executionStatus").GetString();
+        }
+        Assert.Equal("Finished", status);
     }
 
     /// <summary>The numbers of a JSON array; the service writes NaN as the string "NaN".</summary>
