@@ -7,8 +7,8 @@ using Xunit;
 namespace HiNC.Tests;
 
 /// <summary>
-/// The file explorer under the AdminDirectory root (the ProjectDirectory root needs an open project, which no route of this build opens
-/// yet). Each test works in a folder of its own under the Admin directory.
+/// The file explorer under the named roots: the open project's folder, and the AdminDirectory root, where each test
+/// works in a folder of its own.
 /// </summary>
 [Collection(WebServiceCollection.Name)]
 public class FileExplorerTests(WebServiceFixture web)
@@ -43,19 +43,16 @@ public class FileExplorerTests(WebServiceFixture web)
     }
 
     [Fact]
-    public async Task AdminFolder_IsListed()
+    public async Task ProjectFolder_IsListed()
     {
-        var file = WriteNc("fx-list", "part.nc", 3);
-        Directory.CreateDirectory(Path.Combine(web.AdminDirectory, "fx-list", "sub"));
+        (await PostAsync("/api/Project/new", new { relativePath = "Projects/fx-list/fx-list.hincproj" })).EnsureSuccessStatusCode();
+        var file = WriteNc("Projects/fx-list", "part.nc", 3);
+        Directory.CreateDirectory(Path.Combine(web.AdminDirectory, "Projects", "fx-list", "sub"));
 
-        var root = await web.GetJsonAsync($"/api/file-explorer/list?{Root}");
-        Assert.Contains(root.GetProperty("entries").EnumerateArray(),
-            e => e.GetProperty("name").GetString() == "fx-list" && e.GetProperty("isDirectory").GetBoolean());
-
-        var folder = await web.GetJsonAsync($"/api/file-explorer/list?{Root}&relativePath=fx-list");
+        var folder = await web.GetJsonAsync("/api/file-explorer/list?rootName=ProjectDirectory");
         var entries = folder.GetProperty("entries").EnumerateArray().ToList();
-        Assert.Equal(["sub", "part.nc"], entries.Select(e => e.GetProperty("name").GetString()));
-        Assert.Equal(new FileInfo(Path.Combine(web.AdminDirectory, file)).Length, entries[1].GetProperty("length").GetInt64());
+        Assert.Equal(["sub", ".gitignore", "fx-list.hincproj", "part.nc"], entries.Select(e => e.GetProperty("name").GetString()));
+        Assert.Equal(new FileInfo(Path.Combine(web.AdminDirectory, file)).Length, entries[3].GetProperty("length").GetInt64());
     }
 
     [Fact]

@@ -12,7 +12,6 @@ using Hi.MillingForces.Fittings;
 using Hi.NcMech.Workpieces;
 using Hi.Common.XmlUtils;
 using Hi.Common.Messages;
-using Hi.NcMech.MachineTools;
 using SyleMex_webservice.Common;
 using SyleMex_webservice.Execution;
 using SyleMex_webservice.Geom;

@@ -1,6 +1,0 @@
-// Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
-namespace Hi.MachiningSteps.NcProcs;
-
-internal static class ZzMarker
-{
-}
