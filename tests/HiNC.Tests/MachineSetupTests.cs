@@ -9,29 +9,14 @@ namespace HiNC.Tests;
 [Collection(WebServiceCollection.Name)]
 public class MachineSetupTests(WebServiceFixture web)
 {
-    private async Task<JsonElement> SendAsync(HttpMethod method, string route, object? body = null)
-    {
-        var request = new HttpRequestMessage(method, route);
-        if (body != null)
-            request.Content = JsonContent.Create(body);
-        var response = await web.Client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{method} {route}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    private Task<JsonElement> PostAsync(string route, object? body = null) => SendAsync(HttpMethod.Post, route, body ?? new { });
-    private Task<JsonElement> PutAsync(string route, object body) => SendAsync(HttpMethod.Put, route, body);
 
     private static void AssertSuccess(JsonElement json) => Assert.True(json.GetProperty("success").GetBoolean(), json.ToString());
 
-    private async Task NewProjectAsync(string name)
-        => await PostAsync("/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
 
     private async Task SaveAndReloadAsync()
     {
-        await PostAsync("/api/Project/save");
-        await PostAsync("/api/Project/reload");
+        await web.PostAsync("/api/Project/save");
+        await web.PostAsync("/api/Project/reload");
     }
 
     private static JsonElement Row(JsonElement list, string key, string value)
@@ -40,18 +25,18 @@ public class MachineSetupTests(WebServiceFixture web)
     [Fact]
     public async Task ControllerBrand_IsSwitchedCarryingWorkCoordinatesAndItsTablesAreEditedAndKept()
     {
-        await NewProjectAsync("softnc");
+        await web.NewProjectAsync("softnc");
         Assert.Equal("Fanuc", (await web.GetJsonAsync("/api/mech/soft-nc-runner")).GetProperty("brand").GetString());
-        AssertSuccess(await PutAsync("/api/mech/soft-nc-runner/work-coordinates/G55", new { x = 10.5, y = -2, z = 300 }));
+        AssertSuccess(await web.PutAsync("/api/mech/soft-nc-runner/work-coordinates/G55", new { x = 10.5, y = -2, z = 300 }));
 
-        AssertSuccess(await PostAsync("/api/mech/soft-nc-runner/brand", new { brand = "Siemens", copyWorkCoordinates = true }));
+        AssertSuccess(await web.PostAsync("/api/mech/soft-nc-runner/brand", new { brand = "Siemens", copyWorkCoordinates = true }));
         var runner = await web.GetJsonAsync("/api/mech/soft-nc-runner");
         Assert.Equal("Siemens", runner.GetProperty("brand").GetString());
         Assert.Equal("siemens", runner.GetProperty("workCoordinateKind").GetString());
         Assert.Equal(300, Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/work-coordinates"), "id", "G55").GetProperty("z").GetDouble());
 
-        AssertSuccess(await PutAsync("/api/mech/soft-nc-runner/tool-offsets/3", new { idealHeight_mm = 120.25, axialWear_mm = 0.01, idealRadius_mm = 5, radialWear_mm = 0 }));
-        AssertSuccess(await PutAsync("/api/mech/soft-nc-runner/machine-limits/x", new { positive = 500.0 }));
+        AssertSuccess(await web.PutAsync("/api/mech/soft-nc-runner/tool-offsets/3", new { idealHeight_mm = 120.25, axialWear_mm = 0.01, idealRadius_mm = 5, radialWear_mm = 0 }));
+        AssertSuccess(await web.PutAsync("/api/mech/soft-nc-runner/machine-limits/x", new { positive = 500.0 }));
         await SaveAndReloadAsync();
 
         Assert.Equal("Siemens", (await web.GetJsonAsync("/api/mech/soft-nc-runner")).GetProperty("brand").GetString());
@@ -63,28 +48,28 @@ public class MachineSetupTests(WebServiceFixture web)
     [Fact]
     public async Task ControllerBrand_UnknownIsRefusedAndWithoutCarryingTheCoordinatesStartFresh()
     {
-        await NewProjectAsync("softnc-fresh");
+        await web.NewProjectAsync("softnc-fresh");
         var unknown = await web.Client.PostAsJsonAsync("/api/mech/soft-nc-runner/brand", new { brand = "Okuma" });
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
 
-        AssertSuccess(await PutAsync("/api/mech/soft-nc-runner/work-coordinates/G54", new { x = 1, y = 2, z = 3 }));
-        AssertSuccess(await PostAsync("/api/mech/soft-nc-runner/brand", new { brand = "Syntec", copyWorkCoordinates = false }));
+        AssertSuccess(await web.PutAsync("/api/mech/soft-nc-runner/work-coordinates/G54", new { x = 1, y = 2, z = 3 }));
+        AssertSuccess(await web.PostAsync("/api/mech/soft-nc-runner/brand", new { brand = "Syntec", copyWorkCoordinates = false }));
         Assert.Equal(0, Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/work-coordinates"), "id", "G54").GetProperty("x").GetDouble());
 
-        var axis = await PutAsync("/api/mech/soft-nc-runner/home-positions/Q", new { value = 1 });
+        var axis = await web.PutAsync("/api/mech/soft-nc-runner/home-positions/Q", new { value = 1 });
         Assert.False(axis.GetProperty("success").GetBoolean());
     }
 
     [Fact]
     public async Task MachineTool_IsCreatedWrittenAsXmlLoadedFromTheProjectAndKept()
     {
-        await NewProjectAsync("machine");
-        AssertSuccess(await PostAsync("/api/mech/machine-tool/create", new { typeName = "ClMillingDevice" }));
+        await web.NewProjectAsync("machine");
+        AssertSuccess(await web.PostAsync("/api/mech/machine-tool/create", new { typeName = "ClMillingDevice" }));
         var xml = await (await web.Client.PostAsync("/api/mech/machine-tool/xml", null)).Content.ReadAsStringAsync();
         Assert.StartsWith("<ClMillingDevice", xml);
         await File.WriteAllTextAsync(Path.Combine(web.AdminDirectory, "Projects", "machine", "mill.xml"), xml.Replace("Name=\"\"", "Name=\"Mill A\""));
 
-        var loaded = await PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "mill.xml" });
+        var loaded = await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "mill.xml" });
         AssertSuccess(loaded);
         Assert.Equal("Mill A", loaded.GetProperty("name").GetString());
         await SaveAndReloadAsync();
@@ -98,10 +83,10 @@ public class MachineSetupTests(WebServiceFixture web)
     [Fact]
     public async Task MachineTool_UnknownTypeAndMissingFileAreRefused()
     {
-        await NewProjectAsync("machine-refused");
+        await web.NewProjectAsync("machine-refused");
         var unknown = await web.Client.PostAsJsonAsync("/api/mech/machine-tool/create", new { typeName = "Lathe" });
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
-        var missing = await PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "none.xml" });
+        var missing = await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "none.xml" });
         Assert.False(missing.GetProperty("success").GetBoolean());
         var outside = await web.Client.PostAsJsonAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "../../escape.xml" });
         Assert.Equal(HttpStatusCode.BadRequest, outside.StatusCode);
@@ -111,9 +96,9 @@ public class MachineSetupTests(WebServiceFixture web)
     [Fact]
     public async Task Fixture_IsIndexedAndInstalledOnTheSetup()
     {
-        await NewProjectAsync("fixture");
-        var key = (await PostAsync("/api/Fixture/Initialize")).GetProperty("fixtureKey").GetString();
-        var updated = await PostAsync($"/api/Fixture/UpdateFixture?fixtureKey={key}");
+        await web.NewProjectAsync("fixture");
+        var key = (await web.PostAsync("/api/Fixture/Initialize")).GetProperty("fixtureKey").GetString();
+        var updated = await web.PostAsync($"/api/Fixture/UpdateFixture?fixtureKey={key}");
         Assert.Contains(updated.GetProperty("messages").EnumerateArray(), m => m.ToString().Contains("Setup--NoMachineTool"));
         var wrong = await web.Client.PostAsync("/api/Fixture/UpdateFixture?fixtureKey=nothing", null);
         Assert.Equal(HttpStatusCode.NotFound, wrong.StatusCode);
@@ -122,30 +107,30 @@ public class MachineSetupTests(WebServiceFixture web)
     [Fact]
     public async Task IsoTable_IsEditedAndTheProgramZeroAlignedToItSetFromItRevertedAndKept()
     {
-        await NewProjectAsync("iso");
-        AssertSuccess(await PostAsync("/api/mech/machine-tool/create", new { typeName = "ClMillingDevice" }));
-        await PutAsync("/api/Controller/iso-coordinate-table/G54", new { index = "G54", x = 100, y = 50, z = -20 });
+        await web.NewProjectAsync("iso");
+        AssertSuccess(await web.PostAsync("/api/mech/machine-tool/create", new { typeName = "ClMillingDevice" }));
+        await web.PutAsync("/api/Controller/iso-coordinate-table/G54", new { index = "G54", x = 100, y = 50, z = -20 });
         var g54 = (await web.GetJsonAsync("/api/Controller/iso-coordinate-table")).EnumerateArray().Single(e => e.GetProperty("index").GetString() == "G54");
         Assert.Equal(50, g54.GetProperty("y").GetDouble());
 
-        var aligned = await PostAsync("/api/Controller/iso-coordinate-table/G54/align-workpiece-program-zero");
+        var aligned = await web.PostAsync("/api/Controller/iso-coordinate-table/G54/align-workpiece-program-zero");
         Assert.Equal(100, aligned.GetProperty("assignedX").GetDouble());
-        var zero = await PostAsync("/api/Controller/iso-coordinate-table/G55/set-to-program-zero");
+        var zero = await web.PostAsync("/api/Controller/iso-coordinate-table/G55/set-to-program-zero");
         Assert.Equal(-20, zero.GetProperty("z").GetDouble());
-        AssertSuccess(await PostAsync("/api/mech/soft-nc-runner/work-coordinates/G56/set-to-program-zero"));
+        AssertSuccess(await web.PostAsync("/api/mech/soft-nc-runner/work-coordinates/G56/set-to-program-zero"));
         Assert.Equal(100, Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/work-coordinates"), "id", "G56").GetProperty("x").GetDouble());
         await SaveAndReloadAsync();
 
-        Assert.Equal(-20, (await PostAsync("/api/Controller/iso-coordinate-table/G57/set-to-program-zero")).GetProperty("z").GetDouble());
-        await PostAsync("/api/Controller/iso-coordinate-table/revert-align-workpiece-program-zero",
+        Assert.Equal(-20, (await web.PostAsync("/api/Controller/iso-coordinate-table/G57/set-to-program-zero")).GetProperty("z").GetDouble());
+        await web.PostAsync("/api/Controller/iso-coordinate-table/revert-align-workpiece-program-zero",
             new { transformerXml = aligned.GetProperty("previousTransformerXml").GetString() });
-        Assert.Equal(0, (await PostAsync("/api/Controller/iso-coordinate-table/G58/set-to-program-zero")).GetProperty("x").GetDouble());
+        Assert.Equal(0, (await web.PostAsync("/api/Controller/iso-coordinate-table/G58/set-to-program-zero")).GetProperty("x").GetDouble());
     }
 
     [Fact]
     public async Task IsoTable_UnknownIdAndAlignmentWithoutAMachineToolAreRefused()
     {
-        await NewProjectAsync("iso-refused");
+        await web.NewProjectAsync("iso-refused");
         var unknown = await web.Client.PutAsJsonAsync("/api/Controller/iso-coordinate-table/G99", new { index = "G99", x = 1 });
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
         var align = await web.Client.PostAsync("/api/Controller/iso-coordinate-table/G54/align-workpiece-program-zero", null);

@@ -64,6 +64,27 @@ public sealed class WebServiceFixture : IAsyncLifetime
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
+    /// <summary>Sends a request with a JSON body, asserts a success status and reads the JSON answer (default when empty).</summary>
+    public async Task<JsonElement> SendAsync(HttpMethod method, string route, object? body = null)
+    {
+        var request = new HttpRequestMessage(method, route);
+        if (body != null)
+            request.Content = JsonContent.Create(body);
+        var response = await Client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{method} {route}: {(int)response.StatusCode} {text}");
+        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    /// <summary>POSTs a JSON body (an empty object when none), asserting success.</summary>
+    public Task<JsonElement> PostAsync(string route, object? body = null) => SendAsync(HttpMethod.Post, route, body ?? new { });
+
+    /// <summary>PUTs a JSON body, asserting success.</summary>
+    public Task<JsonElement> PutAsync(string route, object body) => SendAsync(HttpMethod.Put, route, body);
+
+    /// <summary>Creates and opens the project Projects/NAME/NAME.hincproj.</summary>
+    public Task<JsonElement> NewProjectAsync(string name) => PostAsync("/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
+
     /// <inheritdoc/>
     public async Task DisposeAsync()
     {
