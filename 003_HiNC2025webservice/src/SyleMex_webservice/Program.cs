@@ -566,7 +566,7 @@ public class Program
         var notCompletedNotices = new HostNotices();
         services.AddSingleton(notCompletedNotices);
         services.AddSingleton<ProxyProjectService>();
-        services.AddSingleton<IProjectService, ProxyProjectService>();
+        services.AddSingleton<IProjectService>(sp => sp.GetRequiredService<ProxyProjectService>());
         services.AddSingleton<NamedRootResolver>();
         services.AddSingleton<TextLineIndexService>();
         services.AddSingleton<CsvStripService>();
