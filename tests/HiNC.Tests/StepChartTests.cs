@@ -162,6 +162,12 @@ public class StepChartTests(WebServiceFixture web)
         await OkAsync(HttpMethod.Post, "/api/execution/inspecting-key", new { inspectingKey = "DoubleFeed" });
         var chart = await OkAsync(HttpMethod.Get, "/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&inspectingKey=DoubleFeed");
         Assert.Equal(Feeds.Select(f => 2 * f), Numbers(chart.GetProperty("items")[0].GetProperty("min"))[1..]);
+
+        // The variable is kept with the project.
+        await OkAsync(HttpMethod.Post, "/api/Project/save");
+        await OkAsync(HttpMethod.Post, "/api/Project/reload");
+        var reloaded = await OkAsync(HttpMethod.Get, "/api/execution/step-properties");
+        Assert.Contains(reloaded.GetProperty("properties").EnumerateArray(), p => p.GetProperty("key").GetString() == "DoubleFeed");
     }
 
     [Fact]

@@ -29,6 +29,8 @@ public partial class MachiningProject : IMakeXmlSource
         if (src.Element(nameof(PlayerCommand)) is { } player)
             PlayerCommand = Hi.SessionCommands.SessionCommandXml.Gen<Hi.SessionCommands.ISessionCommand>(player.Elements().FirstOrDefault(), baseDirectory, progress);
         ReadMachineSetup(src, baseDirectory, progress);
+        if (src.Element("StepVariables") is { } variables)
+            StepVariableList = variables.Elements(StepVariable.XName).Select(v => new StepVariable(v)).ToList();
         if (src.Element(nameof(MachiningToolHouse)) is { } toolHouse)
             MachiningToolHouse = new(toolHouse, baseDirectory, progress == null ? null : new ActionProgress<object>(o => { if (o is IMessage m) progress.Report(m); }));
     }
@@ -47,6 +49,7 @@ public partial class MachiningProject : IMakeXmlSource
         var xml = new XElement(XName, new XAttribute("ApiVersion", ApiVersion?.ToString(3) ?? ""));
         xml.Add(new XElement(nameof(PlayerCommand), PlayerCommand?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
         WriteMachineSetup(xml, baseDirectory, relFile);
+        xml.Add(new XElement("StepVariables", StepVariableList?.Select(v => v.MakeXmlSource(baseDirectory, relFile, exhibitionOnly))));
         xml.Add(MachiningToolHouse?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly));
         return xml;
     }
