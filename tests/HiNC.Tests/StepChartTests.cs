@@ -118,6 +118,12 @@ public class StepChartTests(WebServiceFixture web)
         Assert.Equal(0, leaves["Fast"].GetProperty("firstStepIndex").GetInt32());
         Assert.Equal("Slow", preview.GetProperty("step").GetProperty("leafName").GetString());
 
+        // The tree is kept with the project.
+        await OkAsync(HttpMethod.Post, "/api/Project/save");
+        await OkAsync(HttpMethod.Post, "/api/Project/reload");
+        var reloaded = await OkAsync(HttpMethod.Get, "/api/execution/step-color-trees/FeedClass");
+        Assert.Equal(leafIds, reloaded.GetProperty("tree").GetProperty("leaves").EnumerateArray().Select(l => l.GetProperty("id").GetInt32()));
+
         await OkAsync(HttpMethod.Delete, "/api/execution/step-color-trees/FeedClass");
         Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Get, "/api/execution/step-color-trees/FeedClass")).Status);
     }

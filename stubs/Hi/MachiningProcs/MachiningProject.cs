@@ -31,6 +31,7 @@ public partial class MachiningProject : IMakeXmlSource
         ReadMachineSetup(src, baseDirectory, progress);
         if (src.Element("StepVariables") is { } variables)
             StepVariableList = variables.Elements(StepVariable.XName).Select(v => new StepVariable(v)).ToList();
+        ReadStepColorTrees(src.Element("StepColorTrees"));
         if (src.Element(nameof(MachiningToolHouse)) is { } toolHouse)
             MachiningToolHouse = new(toolHouse, baseDirectory, progress == null ? null : new ActionProgress<object>(o => { if (o is IMessage m) progress.Report(m); }));
     }
@@ -50,6 +51,7 @@ public partial class MachiningProject : IMakeXmlSource
         xml.Add(new XElement(nameof(PlayerCommand), PlayerCommand?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
         WriteMachineSetup(xml, baseDirectory, relFile);
         xml.Add(new XElement("StepVariables", StepVariableList?.Select(v => v.MakeXmlSource(baseDirectory, relFile, exhibitionOnly))));
+        xml.Add(WriteStepColorTrees());
         xml.Add(MachiningToolHouse?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly));
         return xml;
     }

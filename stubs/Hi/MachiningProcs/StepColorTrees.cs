@@ -87,6 +87,9 @@ public class StepColorCondition
 }
 
 /// <summary>A node of a step colour tree: a leaf (a class of steps) or a group of nodes.</summary>
+[System.Text.Json.Serialization.JsonPolymorphic(TypeDiscriminatorPropertyName = "kind")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(StepColorLeaf), "leaf")]
+[System.Text.Json.Serialization.JsonDerivedType(typeof(StepColorGroup), "group")]
 public abstract class StepColorNode
 {
     /// <summary>The node's id, unique in its tree; 0 while unnumbered.</summary>
