@@ -72,25 +72,14 @@ public sealed class TextLineIndexService
         _logger = logger;
     }
 
-    private sealed class Entry
+    private sealed class Entry : FileScanEntry
     {
-        public readonly string Path;
-        public readonly object Gate = new();
+        public string Path => Key;
 
         /// The latest published index; replaced whole, never changed in place.
         public volatile TextLineSnapshot Snapshot;
 
-        /// The pass that is running or ran last; replaced under <see cref="Gate"/>.
-        public volatile Task Indexing = Task.CompletedTask;
-
-        /// Why the last pass failed, and the file as it was then: an unchanged file is not indexed again.
-        public Exception Failure;
-        public long FailedLength;
-        public DateTime FailedWriteUtc;
-
-        public long LastUsed;
-
-        public Entry(string path) => Path = path;
+        public Entry(string path) : base(path) { }
     }
 
     /// <summary>
@@ -141,7 +130,7 @@ public sealed class TextLineIndexService
         var waited = Stopwatch.StartNew();
         while (true)
         {
-            var indexing = entry.Indexing;
+            var indexing = entry.Pass;
             var current = entry.Snapshot;
             if (indexing.IsCompleted
                 || current is not null && (current.IsBinary || firstLine >= 0 && current.LfCount >= firstLine + count) && current.ObservedLength == info.Length && current.ObservedWriteUtc == info.LastWriteTimeUtc
@@ -154,7 +143,7 @@ public sealed class TextLineIndexService
         }
 
         var snapshot = entry.Snapshot;
-        var running = !entry.Indexing.IsCompleted;
+        var running = !entry.Pass.IsCompleted;
         var failure = Volatile.Read(ref entry.Failure);
         if (!running && failure is not null)
         {
@@ -177,59 +166,16 @@ public sealed class TextLineIndexService
         return new TextLineWindow(snapshot, fileLength, running, first, lines, clipped);
     }
 
-    private Entry EntryOf(string fullPath)
-    {
-        var entry = _entries.GetOrAdd(fullPath, p => new Entry(p));
-        Volatile.Write(ref entry.LastUsed, Stopwatch.GetTimestamp());
-        if (_entries.Count > MaxFiles)
-        {
-            // The least recently used idle index goes; one still being built stays.
-            Entry oldest = null;
-            foreach (var candidate in _entries.Values)
-            {
-                if (candidate != entry && candidate.Indexing.IsCompleted
-                    && (oldest is null || Volatile.Read(ref candidate.LastUsed) < Volatile.Read(ref oldest.LastUsed)))
-                {
-                    oldest = candidate;
-                }
-            }
-            if (oldest is not null)
-            {
-                _entries.TryRemove(new KeyValuePair<string, Entry>(oldest.Path, oldest));
-            }
-        }
-        return entry;
-    }
+    private Entry EntryOf(string fullPath) => FileScanEntry.Use(_entries, fullPath, p => new Entry(p), MaxFiles);
 
     /// <summary>
-    /// Starts a pass unless one is running or the index already covers the file as it is. A file unchanged since its last pass failed is
-    /// not tried again: the failure is thrown instead.
+    /// Starts a pass unless one is running or the index already covers the file as it is (see <see cref="FileScanEntry.StartIfStale"/>).
     /// </summary>
     private void StartIfStale(Entry entry, long length, DateTime writeUtc)
-    {
-        lock (entry.Gate)
-        {
-            if (!entry.Indexing.IsCompleted)
-            {
-                return;
-            }
-            if (entry.Failure is not null)
-            {
-                if (entry.FailedLength == length && entry.FailedWriteUtc == writeUtc)
-                {
-                    throw new IOException(entry.Failure.Message, entry.Failure);
-                }
-                entry.Failure = null;
-            }
-            var snapshot = entry.Snapshot;
-            if (snapshot is not null && snapshot.ObservedLength == length && snapshot.ObservedWriteUtc == writeUtc
-                && (snapshot.IsBinary || snapshot.IndexedEnd == length))
-            {
-                return;
-            }
-            entry.Indexing = Task.Run(() => Index(entry));
-        }
-    }
+        => entry.StartIfStale(length, writeUtc, () => entry.Snapshot is { } snapshot
+                && snapshot.ObservedLength == length && snapshot.ObservedWriteUtc == writeUtc
+                && (snapshot.IsBinary || snapshot.IndexedEnd == length),
+            () => Index(entry));
 
     /// <summary>
     /// One background pass: brings the index up to the file's length, going on until the file stops growing.

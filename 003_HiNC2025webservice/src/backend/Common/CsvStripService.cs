@@ -91,13 +91,11 @@ public sealed class CsvStripService
         public long LastUsed;
     }
 
-    private sealed class FileState
+    private sealed class FileState : FileScanEntry
     {
         public readonly string Path;
         public readonly int HeaderLine;
         public readonly int SkipLines;
-        public readonly string Key;
-        public readonly object Gate = new();
 
         // Published under Gate.
         public long Generation;
@@ -117,18 +115,11 @@ public sealed class CsvStripService
         public long CommittedEnd;
         public byte[] Probe = [];
 
-        public volatile Task Scan = Task.CompletedTask;
-        public Exception Failure;
-        public long FailedLength;
-        public DateTime FailedWriteUtc;
-        public long LastUsed;
-
-        public FileState(string path, int headerLine, int skipLines, string key)
+        public FileState(string path, int headerLine, int skipLines, string key) : base(key)
         {
             Path = path;
             HeaderLine = headerLine;
             SkipLines = skipLines;
-            Key = key;
         }
 
         public long DataStart => (long)HeaderLine + 1 + SkipLines;
@@ -476,7 +467,7 @@ public sealed class CsvStripService
                 taken[k] = state.Stores.TryGetValue(keys[k], out var store) ? (store.Values, store.Parsed) : (Array.Empty<double>(), 0);
             }
         }
-        bool parsing = !state.Scan.IsCompleted;
+        bool parsing = !state.Pass.IsCompleted;
 
         int total = committed + (tailRow is not null ? 1 : 0);
         var tailValues = new double[keys.Count];
@@ -650,7 +641,7 @@ public sealed class CsvStripService
 
         lock (state.Gate)
         {
-            bool parsing = !state.Scan.IsCompleted;
+            bool parsing = !state.Pass.IsCompleted;
             int committed = state.RowCount;
             int total = committed + (state.TailRow is not null ? 1 : 0);
             if (total == 0)
@@ -682,54 +673,17 @@ public sealed class CsvStripService
         headerLine = Math.Max(0, headerLine);
         skipLines = Math.Max(0, skipLines);
         var key = $"{fullPath}\n{headerLine}\n{skipLines}";
-        var state = _files.GetOrAdd(key, k => new FileState(fullPath, headerLine, skipLines, k));
-        Volatile.Write(ref state.LastUsed, Stopwatch.GetTimestamp());
-        if (_files.Count > MaxFiles)
-        {
-            FileState oldest = null;
-            foreach (var candidate in _files.Values)
-            {
-                if (candidate != state && candidate.Scan.IsCompleted
-                    && (oldest is null || Volatile.Read(ref candidate.LastUsed) < Volatile.Read(ref oldest.LastUsed)))
-                {
-                    oldest = candidate;
-                }
-            }
-            if (oldest is not null)
-            {
-                _files.TryRemove(new KeyValuePair<string, FileState>(oldest.Key, oldest));
-            }
-        }
-        return state;
+        return FileScanEntry.Use(_files, key, k => new FileState(fullPath, headerLine, skipLines, k), MaxFiles);
     }
 
     /// <summary>
-    /// Starts a pass unless one is running or the index is current, with every column asked for parsed. A file unchanged since its last
-    /// pass failed is not tried again: the failure is thrown instead.
+    /// Starts a pass unless one is running or the index is current, with every column asked for parsed (see
+    /// <see cref="FileScanEntry.StartIfStale"/>).
     /// </summary>
     private void StartIfStale(FileState state, long length, DateTime writeUtc)
-    {
-        lock (state.Gate)
-        {
-            if (!state.Scan.IsCompleted)
-            {
-                return;
-            }
-            if (state.Failure is not null)
-            {
-                if (state.FailedLength == length && state.FailedWriteUtc == writeUtc)
-                {
-                    throw new IOException(state.Failure.Message, state.Failure);
-                }
-                state.Failure = null;
-            }
-            if (state.Scanned && state.ObservedLength == length && state.ObservedWriteUtc == writeUtc && !state.Behind())
-            {
-                return;
-            }
-            state.Scan = Task.Run(() => RunPasses(state));
-        }
-    }
+        => state.StartIfStale(length, writeUtc,
+            () => state.Scanned && state.ObservedLength == length && state.ObservedWriteUtc == writeUtc && !state.Behind(),
+            () => RunPasses(state));
 
     /// <summary>
     /// Waits until <paramref name="ready"/> holds (checked under the file's gate), the pass ends, or <see cref="WaitBudget"/> has passed.
@@ -740,7 +694,7 @@ public sealed class CsvStripService
         var waited = Stopwatch.StartNew();
         while (true)
         {
-            var scan = state.Scan;
+            var scan = state.Pass;
             if (scan.IsCompleted)
             {
                 break;
