@@ -125,25 +125,6 @@ public class Stl : IExpandToBox3d
         }
     }
 
-    /// <summary>Writes the mesh as ASCII STL.</summary>
-    public void WriteAscii(TextWriter writer, string name = "HiNC")
-    {
-        writer.WriteLine($"solid {name}");
-        foreach (var tri in Tris)
-        {
-            writer.WriteLine("  facet normal " + Text(tri.GetNormal()));
-            writer.WriteLine("    outer loop");
-            writer.WriteLine("      vertex " + Text(tri.P0));
-            writer.WriteLine("      vertex " + Text(tri.P1));
-            writer.WriteLine("      vertex " + Text(tri.P2));
-            writer.WriteLine("    endloop");
-            writer.WriteLine("  endfacet");
-        }
-        writer.WriteLine($"endsolid {name}");
-
-        static string Text(vec3d_t v) => string.Join(' ', new[] { v.x, v.y, v.z }.Select(d => d.ToString("R", CultureInfo.InvariantCulture)));
-    }
-
     private void Read(Stream stream, StlType type, CancellationToken token)
     {
         byte[] data;

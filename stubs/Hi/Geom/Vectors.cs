@@ -44,9 +44,6 @@ public partial struct vec3d_t : IEquatable<vec3d_t>
     /// <summary>The vector scaled to length 1.</summary>
     public readonly vec3d_t GetNormalized() => this / Length;
 
-    /// <summary>The dot product.</summary>
-    public readonly double Dot(vec3d_t o) => x * o.x + y * o.y + z * o.z;
-
     /// <summary>The cross product.</summary>
     public readonly vec3d_t Cross(vec3d_t o) => new(y * o.z - z * o.y, z * o.x - x * o.z, x * o.y - y * o.x);
 

@@ -144,8 +144,8 @@ public partial class LocalProjectService
         StepPropertiesGenerationChanged?.Invoke(generation);
     }
 
-    /// <summary>The persisted NC result under review, or null while none is open.</summary>
-    public NcResultReview? NcResultReview { get; private set; }
+    /// <summary>The persisted NC result under review, or null while none is open; the stand-in records no results, so none opens.</summary>
+    public NcResultReview? NcResultReview { get; }
 
     /// <summary>The step properties: the built-in presents of <see cref="MachiningStep"/>, the project's step variables and step colour trees, by key.</summary>
     public IReadOnlyDictionary<string, PropertyAccess<MachiningStep>> StepPropertyAccessDictionary

@@ -17,16 +17,6 @@ public partial class NcResultReview
     /// <summary>The source files of the recording, by file index.</summary>
     public List<NcResultSourceFile> NcFiles { get; } = [];
 
-    /// <summary>Adds a recorded piece; its id is its order. <paramref name="stepBegin"/> and <paramref name="stepEnd"/> (exclusive) give its steps, if any.</summary>
-    internal int AddPiece(SyntaxPieceRecord record, int? stepBegin = null, int? stepEnd = null)
-    {
-        _pieces.Add(record);
-        var id = _pieces.Count - 1;
-        if (stepBegin is { } begin && stepEnd is { } end)
-            _stepRangeOfPiece[id] = (begin, end);
-        return id;
-    }
-
     /// <summary>The recorded piece of <paramref name="pieceId"/>; false when there is none.</summary>
     public bool TryGetSyntaxPiece(int pieceId, out SyntaxPieceRecord record)
     {

@@ -28,11 +28,4 @@ public static class ReaderWriterLockUtil
         rwLock.EnterWriteLock();
         return new Hold(rwLock.ExitWriteLock);
     }
-
-    /// <summary>Enters the upgradeable read lock until the returned hold is disposed.</summary>
-    public static Hold UpgradeableReadLock(this ReaderWriterLockSlim rwLock)
-    {
-        rwLock.EnterUpgradeableReadLock();
-        return new Hold(rwLock.ExitUpgradeableReadLock);
-    }
 }

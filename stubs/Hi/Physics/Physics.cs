@@ -2,14 +2,9 @@
 namespace Hi.Physics;
 
 /// <summary>
-/// The sequential physics state of a step (spindle and tool temperatures and the like). Physics are behind
-/// the licence: without it every quantity is NaN.
+/// The sequential physics state of a step (spindle and tool temperatures and the like), as mission scripts name it.
+/// Physics are behind the licence: the stand-in carries none of its quantities.
 /// </summary>
 public class SeqPhysicsState
 {
-    /// <summary>The spindle's working temperature at the step's end.</summary>
-    public double SpindleTemperature_C { get; set; } = double.NaN;
-
-    /// <summary>The tool's temperature at the step's end.</summary>
-    public double ToolTemperature_C { get; set; } = double.NaN;
 }

@@ -91,8 +91,10 @@ public partial class ClStrip : IDisplayee
     /// <summary>Raised with the new entered (hovered) position; the sender is who entered it.</summary>
     public event EventHandler<ClStripPos?>? PosEntered;
 
+#pragma warning disable CS0067 // Raised by the viewers of the renderer this stand-in does not rebuild.
     /// <summary>Raised when a viewer clicks a position; the sender is the viewer's display engine.</summary>
     public event EventHandler<ClStripPos?>? PosClicked;
+#pragma warning restore CS0067
 
     /// <summary>Raised after the strip was emptied.</summary>
     public event Action? Cleared;
@@ -123,17 +125,6 @@ public partial class ClStrip : IDisplayee
         }
         RaiseAbsDispEndIfMoved(this);
         return pos;
-    }
-
-    /// <summary>Sets the step of a position whose step was built after it was appended.</summary>
-    public void SetMachiningStep(ClStripPos pos, MachiningStep step)
-    {
-        using (StripPosesClearLock.WriteLock())
-        {
-            step.StepIndex = pos.Index;
-            pos.MachiningStep = step;
-            CallRefreshDrawing = true;
-        }
     }
 
     /// <summary>Removes every position, clears the selection and the displayed segment, and raises <see cref="Cleared"/>.</summary>
@@ -259,9 +250,6 @@ public partial class ClStrip : IDisplayee
         lock (_dispGate) _entered = pos;
         PosEntered?.Invoke(sender ?? this, pos);
     }
-
-    /// <summary>Tells that a viewer clicked a position: raises <see cref="PosClicked"/> with the viewer as sender.</summary>
-    public void ClickPos(ClStripPos? pos, object? viewer) => PosClicked?.Invoke(viewer, pos);
 
     /// <summary>Brings the strip's drawing up to date within a frame; this stand-in draws nothing, so it only marks the drawing fresh.</summary>
     /// <param name="force">Refresh even when nothing changed.</param>

@@ -1,5 +1,6 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
 using Hi.Geom;
+using Hi.NcParsers.Keywords.Generic;
 using Hi.Numerical;
 
 namespace Hi.NcParsers.Dependencys;
@@ -28,14 +29,11 @@ public partial class HardNcEnv
 /// <summary>The ISO work coordinate table: each id's offset from the machine's program-zero reference.</summary>
 public class IsoCoordinateTable : Dictionary<string, vec3d_t>
 {
-    /// <summary>The ids every ISO controller has.</summary>
-    public static readonly string[] StandardIds = ["G54", "G55", "G56", "G57", "G58", "G59"];
-
-    /// <summary>A table with the standard ids at zero.</summary>
+    /// <summary>A table with the ids every ISO controller has (<see cref="IsoKeywords.G54Series"/>) at zero.</summary>
     public IsoCoordinateTable()
         : base(StringComparer.OrdinalIgnoreCase)
     {
-        foreach (var id in StandardIds)
+        foreach (var id in IsoKeywords.G54Series)
             this[id] = vec3d_t.Zero;
     }
 
