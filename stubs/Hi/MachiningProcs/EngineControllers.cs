@@ -1,6 +1,8 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
 using Hi.Common.Messages;
+using Hi.Common.PathUtils;
 using Hi.Common.XmlUtils;
+using Hi.MachiningSteps;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Hi.MachiningProcs;
@@ -161,7 +163,7 @@ public class SessionShellController : EngineControllerBase
         return Ok(new { success = true, ncResolutionMode = mode.ToString(), ncResolutionValue = value });
     }
 
-    /// <summary>Forgets the session's measured time data files.</summary>
+    /// <summary>Forgets the session's measured time data files and the shots they mapped onto the steps.</summary>
     [HttpPost("time-mapping/clear")]
     public IActionResult ClearTimeMappingData()
     {
@@ -169,10 +171,14 @@ public class SessionShellController : EngineControllerBase
             return refusal;
         lock (session.TimeMappingFiles)
             session.TimeMappingFiles.Clear();
+        Service.MachiningProject?.TimeMapping.Clear();
         return Ok(new { success = true });
     }
 
-    /// <summary>Adds a file of measured time data (relative to the project's folder, or absolute) to the session.</summary>
+    /// <summary>
+    /// Adds a file of measured time data (relative to the project's folder, or absolute; held to the path roots) to the
+    /// session: its rows become shots on the steps played so far whose time spans hold them (<see cref="Mapping.TimeMapping.AddCsv"/>).
+    /// </summary>
     [HttpPost("time-mapping/add-file")]
     public IActionResult AddTimeDataByFile([FromBody] string file)
     {
@@ -180,13 +186,15 @@ public class SessionShellController : EngineControllerBase
             return refusal;
         if (string.IsNullOrWhiteSpace(file))
             return BadRequest(new { success = false, message = "The file is required." });
-        var baseDirectory = Service.MachiningProject?.BaseDirectory;
-        var path = Path.IsPathRooted(file) || string.IsNullOrEmpty(baseDirectory) ? file : Path.Combine(baseDirectory, file);
+        var path = PathPolicy.Current.Resolve(Service.MachiningProject?.BaseDirectory, file, PathAccess.Read);
         if (!System.IO.File.Exists(path))
             return NotFound(new { success = false, message = $"The file [{file}] does not exist." });
+        var steps = Enumerable.Range(0, Service.ClStrip.StripPosesCount).Select(i => Service.ClStrip.GetStripPos(i, false)?.MachiningStep).OfType<MachiningStep>().ToList();
+        using var reader = System.IO.File.OpenText(path);
+        var shots = Service.MachiningProject?.TimeMapping.AddCsv(reader, steps) ?? 0;
         lock (session.TimeMappingFiles)
-            session.TimeMappingFiles.Add(Path.GetFullPath(path));
-        return Ok(new { success = true, count = session.TimeMappingFiles.Count });
+            session.TimeMappingFiles.Add(path);
+        return Ok(new { success = true, count = session.TimeMappingFiles.Count, shots });
     }
 }
 
@@ -249,7 +257,7 @@ public class SetupController : EngineControllerBase
         return Ok(new { success = true, path });
     }
 
-    /// <summary>Reads a fixture file (relative to the project's folder, or absolute) through the registered XML generators.</summary>
+    /// <summary>Reads a fixture file (relative to the project's folder, or absolute; held to the path roots) through the registered XML generators.</summary>
     [HttpPost("load-fixture")]
     public IActionResult LoadFixture([FromBody] string relFile)
     {
@@ -258,7 +266,7 @@ public class SetupController : EngineControllerBase
         if (string.IsNullOrWhiteSpace(relFile))
             return BadRequest(new { success = false, message = "The file is required." });
         var baseDirectory = project.BaseDirectory ?? Path.GetDirectoryName(Service.MachiningProjectPath) ?? "";
-        var path = Path.IsPathRooted(relFile) ? relFile : Path.Combine(baseDirectory, relFile);
+        var path = PathPolicy.Current.Resolve(baseDirectory, relFile, PathAccess.Read);
         if (!System.IO.File.Exists(path))
             return NotFound(new { success = false, message = $"The file [{relFile}] does not exist." });
         var collector = new MessageCollector();

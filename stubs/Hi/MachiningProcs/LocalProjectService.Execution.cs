@@ -182,7 +182,7 @@ public partial class LocalProjectService
     public StepColorTreeTrace ReadStepColorTreeTrace(CompiledStepColorTree tree, MachiningStep step)
     {
         var accesses = PresentAccess.OfMachiningStep();
-        var values = new double[tree.Keys.Count];
+        var values = Enumerable.Repeat(double.NaN, tree.Keys.Count).ToArray();
         for (var i = 0; i < values.Length; i++)
         {
             var key = tree.Keys[i];
@@ -228,11 +228,13 @@ public partial class LocalProjectService
         ReportShell(Severity.ERROR, "Play--Failed", "The play failed: {0}", ex.Message);
     }
 
-    /// <summary>Empties what the play built: the strip, the NC and step diagnostics, and the session.</summary>
+    /// <summary>Empties what the play built: the strip, the shell's messages, the NC and step diagnostics, the time data and the session.</summary>
     private void ClearPlay()
     {
         _session = null;
         ClStrip.Clear();
+        ShellProgress.Clear();
+        MachiningProject?.TimeMapping.Clear();
         NcDiagnosticProgress.Clear();
         NcManipulationDiagnosticProgress.Clear();
         StepDiagnosticProgress.Clear();
@@ -296,9 +298,9 @@ public partial class LocalProjectService
         return false;
     }
 
-    /// <summary>Starts the player, or lets a paused run go on.</summary>
+    /// <summary>Starts the player (after a play that went to its end, the mission plays again on the open session), or lets a paused run go on.</summary>
     /// <param name="progress">Told why a start is refused.</param>
-    /// <param name="launched">True when a run was started or resumed; false when a run was already playing or the player is finished.</param>
+    /// <param name="launched">True when a run was started or resumed; false when a run was already playing.</param>
     /// <returns>False when the start was refused.</returns>
     public bool TryStartPlayer(IProgress<IMessage>? progress, out bool launched)
     {
@@ -306,8 +308,6 @@ public partial class LocalProjectService
         if (!IsPlayerStartAdmitted(progress))
             return false;
         launched = PacePlayer.Start();
-        if (!launched && PacePlayer.IsFinished)
-            progress?.Report(new Message(Severity.INFO, Category.General, "Start--Finished", "The mission was played to its end: reset the player to play it again."));
         return true;
     }
 
@@ -322,7 +322,7 @@ public partial class LocalProjectService
     private bool Refuse(IProgress<IMessage>? progress)
     {
         var (id, text) = PacePlayer.IsFinished
-            ? ("Start--Finished", "The mission was played to its end: reset the player to play it again.")
+            ? ("Start--Finished", "The mission was played to its end: start it to play it again, or reset the player.")
             : ("Start--Running", "The play is running: pause it first.");
         progress?.Report(new Message(Severity.WARNING, Category.General, id, text));
         return false;

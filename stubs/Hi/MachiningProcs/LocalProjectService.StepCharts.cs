@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using Hi.Coloring;
 using Hi.Common.Messages;
+using Hi.Geom;
 using Hi.MachiningSteps;
 
 namespace Hi.MachiningProcs;
@@ -45,8 +46,15 @@ public partial class LocalProjectService
     /// <summary>The generation of the inspecting slots: advanced each time the slots are filled again.</summary>
     public int InspectingSlotGeneration => Volatile.Read(ref _inspectingSlotGeneration);
 
-    /// <summary>The open project's colour guides, or null while no project is open.</summary>
-    public DictionaryColorGuide? DictionaryColorGuide => MachiningProject?.DictionaryColorGuide;
+    /// <summary>The open project's colour guides (its step definitions compiled into them), or null while no project is open.</summary>
+    public DictionaryColorGuide? DictionaryColorGuide
+    {
+        get
+        {
+            EnsureStepDefinitions();
+            return MachiningProject?.DictionaryColorGuide;
+        }
+    }
 
     /// <summary>The step keys the play left without values, and why; this engine computes no spindle quantities to miss, so empty.</summary>
     public StepKeyAbsence StepKeyAbsence => StepKeyAbsence.None;
@@ -135,7 +143,10 @@ public partial class LocalProjectService
             {
                 foreach (var (key, compiled) in _stepColorTrees)
                     guide.KeyToColorGuide[key] = new FuncDiscreteColorGuide(null, compiled.Leaves.ToDictionary(l => l.Id, l => l.Hue));
-                foreach (var key in accesses.Keys)
+                // A range guide for each numeric step property: the built-in quantities (not the vectors) and the step variables.
+                var numeric = PresentAccess.OfMachiningStep().Where(p => !p.Value.Present.IsCategorical
+                    && typeof(MachiningStep).GetProperty(p.Key)!.PropertyType != typeof(vec3d_t)).Select(p => p.Key);
+                foreach (var key in numeric.Concat(accesses.Keys))
                     guide.KeyToColorGuide.TryAdd(key, new FuncRangeColorGuide(null, new RangeColorRule()));
                 guide.RefreshSelectedColorGuide();
             }

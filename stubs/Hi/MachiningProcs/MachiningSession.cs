@@ -59,7 +59,7 @@ public class MachiningSession
     /// <summary>The height at which a stick machining tool is observed.</summary>
     public double StickMachiningToolObservationHeight_mm { get; internal set; } = double.NaN;
 
-    /// <summary>The rate of rapid moves (G0): the machine's rapid rate is not known to this engine, so a common 10 m/min serves.</summary>
+    /// <summary>The rate of rapid moves (G0): the project's NC environment's, taken as each run starts (a common 10 m/min before).</summary>
     public double RapidFeedrate_mmdmin { get; internal set; } = 10000;
 
     /// <summary>The files of measured time data mapped onto the steps.</summary>

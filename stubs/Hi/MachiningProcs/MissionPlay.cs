@@ -47,6 +47,7 @@ internal sealed class MissionPlay
         _token = token;
         _generation = service.ProjectGeneration;
         _shortestRotary = service.MachiningProject?.NcEnv?.EnableShortestRotary == true;
+        session.RapidFeedrate_mmdmin = service.MachiningProject?.NcEnv?.RapidFeedrate_mmdmin ?? session.RapidFeedrate_mmdmin;
     }
 
     /// <summary>The turn of least size that reaches the same angle modulo 360°, in (-180°, 180°].</summary>

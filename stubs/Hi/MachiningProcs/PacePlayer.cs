@@ -11,7 +11,8 @@ namespace Hi.MachiningProcs;
 /// <remarks>
 /// A run is <see cref="IsLocked"/> from its start until it ends (paused runs stay locked), and
 /// <see cref="IsRunning"/> while it is not paused. A run that played its command to the end leaves the player
-/// <see cref="IsFinished"/> until a reset. Events are raised outside the player's lock, on the thread that
+/// <see cref="IsFinished"/> until a reset or the next <see cref="Start"/>, which plays the command again from there
+/// (the other launches are refused meanwhile). Events are raised outside the player's lock, on the thread that
 /// made the change (the play's own thread for pauses and the end).
 /// </remarks>
 public class PacePlayer
@@ -54,7 +55,7 @@ public class PacePlayer
         get { lock (_gate) return _isLocked; }
     }
 
-    /// <summary>The last run played the command to its end; cleared by <see cref="Reset"/>.</summary>
+    /// <summary>The last run played the command to its end; cleared by <see cref="Reset"/> and by the next <see cref="Start"/>.</summary>
     public bool IsFinished
     {
         get { lock (_gate) return _isFinished; }
@@ -75,8 +76,8 @@ public class PacePlayer
     /// <summary>Raised after the player was reset.</summary>
     public event Action? ResetedEvent;
 
-    /// <summary>Starts a run that plays freely, or lets a paused run go on freely.</summary>
-    /// <returns>True when a run was started or resumed; false when a run is already playing or the player is finished.</returns>
+    /// <summary>Starts a run that plays freely (a finished player plays its command again), or lets a paused run go on freely.</summary>
+    /// <returns>True when a run was started or resumed; false when a run is already playing.</returns>
     public bool Start() => Launch(Target.Free);
 
     /// <summary>Starts or resumes a run that pauses at the next machining step.</summary>
@@ -186,7 +187,7 @@ public class PacePlayer
 
     private bool Launch(Target target)
     {
-        bool started;
+        bool started, finishedCleared = false;
         Thread thread;
         lock (_gate)
         {
@@ -203,8 +204,9 @@ public class PacePlayer
             }
             else
             {
-                if (_isFinished)
+                if (_isFinished && target != Target.Free)
                     return false;
+                (finishedCleared, _isFinished) = (_isFinished, false);
                 Interlocked.Increment(ref _runCount);
                 _target = target;
                 _pauseRequested = false;
@@ -217,6 +219,8 @@ public class PacePlayer
                 started = true;
             }
         }
+        if (finishedCleared)
+            IsFinishedChangedEvent?.Invoke(false);
         if (started)
         {
             IsLockedChangedEvent?.Invoke(true);

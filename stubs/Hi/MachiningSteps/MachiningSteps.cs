@@ -177,11 +177,11 @@ public partial class MachiningStep
     public TimeSpan BeginTimecode { get; set; }
 
     /// <summary>When the step ends, from the start of the play.</summary>
-    [Present("End Timecode", "End", UnitName = "Time", TailUnitString = "", DataFormatString = "c")]
+    [Present("End Timecode", "End", Unit = PhysicsUnit.Time_s, TailUnitString = "", DataFormatString = "c")]
     public TimeSpan EndTimecode { get; set; }
 
     /// <summary>How long the step takes.</summary>
-    [Present("Step Duration", "Duration", UnitName = "Time", TailUnitString = "", DataFormatString = "c")]
+    [Present("Step Duration", "Duration", Unit = PhysicsUnit.Time_s, TailUnitString = "", DataFormatString = "c")]
     public TimeSpan StepDuration { get; set; }
 
     /// <summary>The tool's id (the T number in use), or 0.</summary>
@@ -189,15 +189,15 @@ public partial class MachiningStep
     public int ToolId { get; set; }
 
     /// <summary>The spindle speed.</summary>
-    [Present("Spindle Speed", "S", UnitName = "RevolutionPerMinute", TailUnitString = "rpm", DataFormatString = "F0")]
+    [Present("Spindle Speed", "S", Unit = PhysicsUnit.SpindleSpeed_rpm, TailUnitString = "rpm", DataFormatString = "F0")]
     public double SpindleSpeed_rpm { get; set; }
 
     /// <summary>The programmed feed rate (the rapid rate on a rapid step).</summary>
-    [Present("Feed Rate", "F", UnitName = "MillimeterPerMinute", TailUnitString = "mm/min", DataFormatString = "F1")]
+    [Present("Feed Rate", "F", Unit = PhysicsUnit.Feedrate_mmdmin, TailUnitString = "mm/min", DataFormatString = "F1")]
     public double Feedrate_mmdmin { get; set; }
 
     /// <summary>The feed rate the tool tip moves at.</summary>
-    [Present("Actual Tip Feed Rate", "Tip F", UnitName = "MillimeterPerMinute", TailUnitString = "mm/min", DataFormatString = "F1")]
+    [Present("Actual Tip Feed Rate", "Tip F", Unit = PhysicsUnit.Feedrate_mmdmin, TailUnitString = "mm/min", DataFormatString = "F1")]
     public double ActualTipFeedrate_mmdmin { get; set; }
 
     /// <summary>The step is a rapid move.</summary>
@@ -209,31 +209,31 @@ public partial class MachiningStep
     public bool IsRapidCut { get; set; }
 
     /// <summary>The feed per tooth (needs the tool's flute count: NaN when unknown).</summary>
-    [Present("Feed per Tooth", "fz", UnitName = "Millimeter", TailUnitString = "mm", DataFormatString = "F4")]
+    [Present("Feed per Tooth", "fz", Unit = PhysicsUnit.Length_mm, TailUnitString = "mm", DataFormatString = "F4")]
     public double FeedPerTooth_mm { get; set; } = double.NaN;
 
     /// <summary>The feed per spindle revolution: feed rate over spindle speed (NaN without spindle speed).</summary>
-    [Present("Feed per Cycle", "f", UnitName = "Millimeter", TailUnitString = "mm", DataFormatString = "F4")]
+    [Present("Feed per Cycle", "f", Unit = PhysicsUnit.Length_mm, TailUnitString = "mm", DataFormatString = "F4")]
     public double FeedPerCycle_mm { get; set; } = double.NaN;
 
     /// <summary>The time a tooth takes over its arc (needs the tool's flute count: NaN when unknown).</summary>
-    [Present("Tooth Arc Duration", "Tooth t", UnitName = "Second", TailUnitString = "s", DataFormatString = "G4")]
+    [Present("Tooth Arc Duration", "Tooth t", Unit = PhysicsUnit.Time_s, TailUnitString = "s", DataFormatString = "G4")]
     public double ToothArcDuration_s { get; set; } = double.NaN;
 
     /// <summary>The time of one spindle revolution (NaN without spindle speed).</summary>
-    [Present("Spindle Cycle Period", "Cycle t", UnitName = "Second", TailUnitString = "s", DataFormatString = "G4")]
+    [Present("Spindle Cycle Period", "Cycle t", Unit = PhysicsUnit.Time_s, TailUnitString = "s", DataFormatString = "G4")]
     public double SpindleCyclePeriod_s { get; set; } = double.NaN;
 
     /// <summary>The cutting speed (needs the tool's diameter: NaN when unknown).</summary>
-    [Present("Cutting Speed", "Vc", UnitName = "MillimeterPerSecond", TailUnitString = "mm/s", DataFormatString = "F1")]
+    [Present("Cutting Speed", "Vc", Unit = PhysicsUnit.Speed_mmds, TailUnitString = "mm/s", DataFormatString = "F1")]
     public double CuttingSpeed_mmds { get; set; } = double.NaN;
 
     /// <summary>The spindle angle when the step begins, from the spindle's turning since the play started.</summary>
-    [Present("Begin Spindle Angle", "Angle", UnitName = "Degree", TailUnitString = "<sup>o</sup>", DataFormatString = "F1")]
+    [Present("Begin Spindle Angle", "Angle", Unit = PhysicsUnit.Angle_deg, TailUnitString = "<sup>o</sup>", DataFormatString = "F1")]
     public double BeginSpindleAngle_deg { get; set; } = double.NaN;
 
     /// <summary>The cutter location at the step's end, on the program coordinate.</summary>
-    [Present("Cutter Location", "CL", UnitName = "Millimeter", TailUnitString = "mm", DataFormatString = "")]
+    [Present("Cutter Location", "CL", Unit = PhysicsUnit.Length_mm, TailUnitString = "mm", DataFormatString = "")]
     public vec3d_t Cl { get; set; }
 
     /// <summary>The cutter location at the step's begin, on the program coordinate.</summary>
@@ -243,31 +243,31 @@ public partial class MachiningStep
     public vec3d_t Abc_deg { get; set; }
 
     /// <summary>The step's move on the program coordinate (end minus begin).</summary>
-    [Present("Move on Program Coordinate", "Move", UnitName = "Millimeter", TailUnitString = "mm", DataFormatString = "")]
+    [Present("Move on Program Coordinate", "Move", Unit = PhysicsUnit.Length_mm, TailUnitString = "mm", DataFormatString = "")]
     public vec3d_t MoveOnProgramCoordinate { get; set; }
 
     /// <summary>The length of the tool tip's path over the step.</summary>
-    [Present("Moving Length", "Length", UnitName = "Millimeter", TailUnitString = "mm", DataFormatString = "F3")]
+    [Present("Moving Length", "Length", Unit = PhysicsUnit.Length_mm, TailUnitString = "mm", DataFormatString = "F3")]
     public double MovingLength_mm { get; set; }
 
     /// <summary>The material removal rate (cutting physics: NaN without it).</summary>
-    [Present("Material Removal Rate", "MRR", UnitName = "CubicMillimeterPerSecond", TailUnitString = "mm<sup>3</sup>/s", DataFormatString = "F2")]
+    [Present("Material Removal Rate", "MRR", Unit = PhysicsUnit.VolumeRate_mm3ds, TailUnitString = "mm<sup>3</sup>/s", DataFormatString = "F2")]
     public double Mrr_mm3ds { get; set; } = double.NaN;
 
     /// <summary>The mean absolute spindle torque (cutting physics: NaN without it).</summary>
-    [Present("Average Absolute Torque", "Torque", UnitName = "NewtonMeter", TailUnitString = "Nm", DataFormatString = "F3")]
+    [Present("Average Absolute Torque", "Torque", Unit = PhysicsUnit.Torque_Nm, TailUnitString = "Nm", DataFormatString = "F3")]
     public double AvgAbsTorque_Nm { get; set; } = double.NaN;
 
     /// <summary>The cusp height left on the program side (cutting geometry: NaN without it).</summary>
-    [Present("Program-side Cusp", "Cusp", UnitName = "Micrometer", TailUnitString = "µm", DataFormatString = "F2")]
+    [Present("Program-side Cusp", "Cusp", Unit = PhysicsUnit.Length_um, TailUnitString = "µm", DataFormatString = "F2")]
     public double ProgramSideCusp_um { get; set; } = double.NaN;
 
     /// <summary>The height at which the section's stress becomes critical (cutting physics: NaN without it).</summary>
-    [Present("Stress Critical Height", "Crit. H", UnitName = "Millimeter", TailUnitString = "mm", DataFormatString = "F3")]
+    [Present("Stress Critical Height", "Crit. H", Unit = PhysicsUnit.Length_mm, TailUnitString = "mm", DataFormatString = "F3")]
     public double StressCriticalHeight_mm { get; set; } = double.NaN;
 
     /// <summary>The height at which the section's stress sets on (cutting physics: NaN without it).</summary>
-    [Present("Stress Onset Height", "Onset H", UnitName = "Millimeter", TailUnitString = "mm", DataFormatString = "F3")]
+    [Present("Stress Onset Height", "Onset H", Unit = PhysicsUnit.Length_mm, TailUnitString = "mm", DataFormatString = "F3")]
     public double StressOnsetHeight_mm { get; set; } = double.NaN;
 
     /// <inheritdoc/>

@@ -34,6 +34,10 @@ public enum PhysicsUnit
     VolumeRate_mm3ds,
     /// <summary>Degrees Celsius.</summary>
     Temperature_C,
+    /// <summary>Micrometres.</summary>
+    Length_um,
+    /// <summary>Millimetres per second.</summary>
+    Speed_mmds,
 }
 
 /// <summary>Unit conversions for presenting values.</summary>
@@ -49,9 +53,11 @@ public static class UnitConvertUtil
         PhysicsUnit.Quantity => "",
         PhysicsUnit.Ratio or PhysicsUnit.ChanceRaitio => "%",
         PhysicsUnit.Length_mm => "mm",
+        PhysicsUnit.Length_um => "µm",
         PhysicsUnit.Time_s => "s",
         PhysicsUnit.Angle_deg => "deg",
         PhysicsUnit.Feedrate_mmdmin => "mm/min",
+        PhysicsUnit.Speed_mmds => "mm/s",
         PhysicsUnit.SpindleSpeed_rpm => "rpm",
         PhysicsUnit.Force_N => "N",
         PhysicsUnit.Torque_Nm => "N·m",
