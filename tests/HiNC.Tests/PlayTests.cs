@@ -133,6 +133,35 @@ public class PlayTests(WebServiceFixture web)
     }
 
     [Fact]
+    public async Task StartAfterAFinishedPlay_PlaysTheMissionAgainAtTheRapidRate_AndResetAndALoadEmptyTheShellMessages()
+    {
+        await NewPlayProjectAsync("again");
+        await web.PutAsync("/api/Controller/rapid-feedrate", 5000);
+        await web.PostAsync("/api/Project/save");
+        await web.PostAsync("/api/Execution/start");
+        await WaitForStatusAsync("Finished");
+        Assert.False((await web.PostAsync("/api/Execution/start")).GetProperty("ignored").GetBoolean());
+        await WaitForStatusAsync("Finished");
+        Assert.Equal(10, (await web.GetJsonAsync("/api/execution/cl-strip/range")).GetProperty("stripPosesCount").GetInt32());
+        // Step 0 is the G0 of 10 mm: 10 mm at 5000 mm/min.
+        await web.PostAsync("/api/execution/inspecting-key", new { inspectingKey = "StepDuration" });
+        var chart = await web.GetJsonAsync("/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&inspectingKey=StepDuration");
+        Assert.Equal(0.12, chart.GetProperty("items")[0].GetProperty("min")[0].GetDouble(), 9);
+
+        async Task<string> ShellAsync() => (await web.GetJsonAsync("/api/Execution/messages?kinds=shell")).GetProperty("shell").ToString();
+        Assert.Contains("Play--Finished", await ShellAsync());
+        await web.PostAsync("/api/Execution/reset");
+        Assert.DoesNotContain("Play--Finished", await ShellAsync());
+        await using var hub = await web.ConnectAsync("/shellMessageHub");
+        Assert.DoesNotContain("Play--Finished", (await ReceiveAsync(hub, "MessagesUpdate", () => hub.InvokeAsync("GetMessages", 1000))).ToString());
+
+        await web.PostAsync("/api/Execution/start");
+        await WaitForStatusAsync("Finished");
+        await web.PostAsync("/api/Project/load", new { relativePath = "Projects/again/again.hincproj" });
+        Assert.DoesNotContain("Play--Finished", await ShellAsync());
+    }
+
+    [Fact]
     public async Task Messages_TheRouteAndTheHubsShowTheRunsMessagesAndTheNcDiagnostic()
     {
         await PlayedProjectAsync("messages");

@@ -97,6 +97,21 @@ public class StepChartTests(WebServiceFixture web)
     }
 
     [Fact]
+    public async Task FeedRate_ShowsItsUnitAndIsPickedInTheColorGuide_AndATreeOnAGoneKeyLeavesItUnread()
+    {
+        await PlayAsync("feedUnit");
+        var feed = (await web.GetJsonAsync("/api/execution/step-properties")).GetProperty("properties").EnumerateArray()
+            .Single(p => p.GetProperty("key").GetString() == "Feedrate_mmdmin");
+        Assert.Equal(("Feedrate_mmdmin", "mm/min"), (feed.GetProperty("unit").GetString(), feed.GetProperty("unitLabel").GetString()));
+        var guide = await web.PostAsync("/api/execution/color-guide", new { selectedKey = "Feedrate_mmdmin", floor = 300.0, ceiling = 900.0 });
+        Assert.Equal("Feedrate_mmdmin", guide.GetProperty("selectedKey").GetString());
+        Assert.Equal(("mm/min", 900.0), (guide.GetProperty("rangeColorRule").GetProperty("unit").GetString(), guide.GetProperty("rangeColorRule").GetProperty("ceiling").GetDouble()));
+
+        var preview = await web.PostAsync("/api/execution/step-color-trees/preview", new { tree = FeedTree("Gone", "NoSuchKey"), stepIndex = 1 });
+        Assert.Equal("NaN", preview.GetProperty("step").GetProperty("values")[0].GetProperty("value").ToString());
+    }
+
+    [Fact]
     public async Task ColorTreeOnTheFeedRate_IsPutCheckedPreviewedAndDeleted()
     {
         await PlayAsync("tree");
@@ -202,5 +217,60 @@ public class StepChartTests(WebServiceFixture web)
         var tree = (await OkAsync(HttpMethod.Get, "/api/execution/step-color-trees/ByDouble")).GetProperty("tree");
         Assert.Equal(["TwiceFeed"], tree.GetProperty("referencedKeys").EnumerateArray().Select(k => k.GetString()));
         Assert.Equal("registered", tree.GetProperty("state").GetString());
+    }
+}
+
+/// <summary>
+/// The engine's own routes (api/engine/…) on the web service run as its own process, as an operator starts it: MVC
+/// finds the SDK's controllers through the program's dependencies, which a test host does not carry.
+/// </summary>
+public class EngineRouteTests
+{
+    [Fact]
+    public async Task TimeDataAddedToAPlayedSession_GivesTheSensorLinesOfTheStepsItCovers_AndAPathOutsideTheRootsIsRefused()
+    {
+        var run = Directory.CreateTempSubdirectory("hinc-engine-").FullName;
+        var project = Directory.CreateDirectory(Path.Combine(run, "admin", "Projects", "timeData")).FullName;
+        var port = ServiceProcess.FreePort();
+        using var service = ServiceProcess.Start(ServiceProcess.BuiltAssembly("003_HiNC2025webservice", "SyleMex_webservice"),
+            Directory.CreateDirectory(Path.Combine(run, "work")).FullName,
+            "--urls", $"http://127.0.0.1:{port}", "--ProxyConfig:AdminDirectory=" + Path.Combine(run, "admin"));
+        Assert.True(await service.WaitForAsync(" is running (", TimeSpan.FromSeconds(60)), service.Output);
+        using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+
+        // Step 1 (5 mm at 300 mm/min) runs from 0.03 s to 1.03 s, step 2 (10 mm at 600 mm/min) from 1.03 s to 2.03 s.
+        (await client.PostAsJsonAsync("/api/Project/new", new { relativePath = "Projects/timeData/timeData.hincproj" })).EnsureSuccessStatusCode();
+        File.WriteAllText(Path.Combine(project, "part.nc"), "G90 G0 X0 Y0 Z5\nG1 Z0 F300\nG1 X10 F600\nM30\n");
+        (await client.PostAsJsonAsync("/api/Mission/player-command", new { commandType = "list" })).EnsureSuccessStatusCode();
+        var entry = await (await client.PostAsJsonAsync("/api/Mission/list-command/entries", new { commandType = "ncfile" })).Content.ReadFromJsonAsync<JsonElement>();
+        (await client.PutAsJsonAsync($"/api/Mission/commands/{entry.GetProperty("entryPath").GetString()}/fields/ncFile/pick",
+            new { rootName = "ProjectDirectory", rel = "part.nc" })).EnsureSuccessStatusCode();
+        (await client.PostAsJsonAsync("/api/Execution/start", new { })).EnsureSuccessStatusCode();
+        for (var i = 0; i < 200 && (await client.GetFromJsonAsync<JsonElement>("/api/Execution/status")).GetProperty("executionStatus").GetString() != "Finished"; i++)
+            await Task.Delay(50);
+
+        const string csv = "Time_s,Force_N.X,Force_N.Y,Force_N.Z,Moment_Nm.X,Moment_Nm.Y,Moment_Nm.Z\n0.5,10,20,30,1,2,3\n1.5,11,21,31,4,5,6\n";
+        File.WriteAllText(Path.Combine(project, "shots.csv"), csv);
+        var added = await client.PostAsJsonAsync("/api/engine/session-shell/time-mapping/add-file", "shots.csv");
+        Assert.Equal(2, (await added.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("shots").GetInt32());
+        (await client.PostAsJsonAsync("/api/execution/cl-strip/select-step", new { stepIndex = 1 })).EnsureSuccessStatusCode();
+        var moment = await client.GetFromJsonAsync<JsonElement>("/api/execution/cycle-line/sensor-spindle-moment");
+        Assert.Equal((0.5, 1.0), (moment.GetProperty("timeSecond")[0].GetDouble(), moment.GetProperty("valueX")[0].GetDouble()));
+        var force = await client.GetFromJsonAsync<JsonElement>("/api/execution/cycle-line/dynamometer-force");
+        Assert.Equal([30.0], force.GetProperty("valueZ").EnumerateArray().Select(v => v.GetDouble()));
+
+        (await client.PostAsJsonAsync("/api/engine/session-shell/time-mapping/clear", new { })).EnsureSuccessStatusCode();
+        force = await client.GetFromJsonAsync<JsonElement>("/api/execution/cycle-line/dynamometer-force");
+        Assert.False(force.GetProperty("ready").GetBoolean());
+
+        var outside = Path.Combine(run, "shots.csv");
+        File.WriteAllText(outside, csv);
+        foreach (var route in new[] { "session-shell/time-mapping/add-file", "setup/load-fixture" })
+        {
+            var refused = await client.PostAsJsonAsync("/api/engine/" + route, outside);
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Equal("PathOutsideRoots", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+        }
+        Assert.True(await service.InterruptAsync(TimeSpan.FromSeconds(30)), service.Output);
     }
 }
