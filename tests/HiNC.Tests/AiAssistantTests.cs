@@ -2,10 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using SyleMex_webservice.Ai;
-using SyleMex_webservice.Common;
 using Xunit;
 
 namespace HiNC.Tests;
@@ -109,49 +106,11 @@ public class AiAssistantTests(WebServiceFixture web, AiAssistantTests.Provider p
         Assert.Equal(404, notFound.GetProperty("args").GetProperty("status").GetInt32());
     }
 
-    [Fact]
-    public async Task Turn_WithHandsPresentButNotGranted_KeepsTheApiTools()
-    {
-        var services = web.App.Services;
-        var chat = new AiChatService(services.GetRequiredService<AiSettingsProvider>(), services.GetRequiredService<AiChatClientFactory>(),
-            services.GetRequiredService<ILogger<AiChatService>>(), services.GetRequiredService<AiApprovals>(),
-            services.GetRequiredService<AiTurnTokens>(), services.GetRequiredService<ApiToolExecutor>(),
-            services.GetRequiredService<AuthConfig>(), services.GetRequiredService<ProxyConfig>(), new UngrantedHands(), new UngrantedHands());
-        try
-        {
-            Assert.Equal(HttpStatusCode.OK, (await web.Client.PutAsJsonAsync("/api/ai/settings", Settings())).StatusCode);
-            var types = new List<string>();
-            await foreach (var e in chat.AskAsync(Ask("Call GET api/host/notices."), null, CancellationToken.None))
-                types.Add(e.Type);
-            Assert.Equal(["toolStart", "toolEnd"], types.Take(2));
-            Assert.Equal("done", types[^1]);
-            Assert.DoesNotContain("error", types);
-        }
-        finally
-        {
-            await web.Client.DeleteAsync("/api/ai/settings");
-        }
-    }
-
     private static AiAskRequest Ask(string text) => new()
     {
         ConversationId = "c-" + Guid.NewGuid().ToString("N"),
         Messages = [new AiChatMessage { Role = "user", Text = text }],
     };
-
-    /// <summary>Hands of a sandbox host whose Windows administrator has not given the permission yet.</summary>
-    private sealed class UngrantedHands : IAgentHands, IAgentHandsSetup
-    {
-        public AgentHandsAvailability Availability { get; } = new("AiHandsAdminSetupNeeded", null, []);
-        public event Action<AgentHandsAvailability> AvailabilityChanged { add { } remove { } }
-        public bool IsSandboxConnection(IPAddress remoteAddress, int remotePort, IPAddress localAddress, int localPort) => false;
-        public IAgentHandsTurn StartTurn(string turnId, IReadOnlyDictionary<string, string> environment, bool internet) => throw new InvalidOperationException();
-        public AgentHandsSetupState State { get; } = new(false, "user", "setup", "remove", new AgentGitState(false, "", "", ""));
-        public Task<AgentAdminSetupResult> RunAdminSetupAsync(bool remove, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<AgentGitInstallResult> InstallGitAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<AgentGitState> RedetectGitAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task<bool> RecheckAdminSetupAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-    }
 
     /// <summary>The provider stand-in, started as its own process on a free port of 127.0.0.1.</summary>
     public sealed class Provider : IAsyncLifetime

@@ -31,7 +31,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task AdminDirectory_IsReadSavedToTheLocalSettingsFileAndRefusedInsideTheInstallFolder()
+    public async Task AdminDirectory_IsReadAndSavedToTheLocalSettingsFile()
     {
         using var host = await HostRun.StartAsync();
 
@@ -47,12 +47,6 @@ public class HostTests
         Assert.True(Directory.Exists(fresh));
         using (var file = JsonDocument.Parse(File.ReadAllText(host.LocalSettings), CommentedJson))
             Assert.Equal(fresh, file.RootElement.GetProperty("ProxyConfig").GetProperty("AdminDirectory").GetString());
-
-        var inside = Path.Combine(Path.GetDirectoryName(HostRun.Assembly)!, "admin-" + Guid.NewGuid().ToString("N"));
-        var refused = await host.Client.PutAsJsonAsync("/api/admin-directory", new { directory = inside });
-        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
-        Assert.Equal("AdminDirectoryInsideInstall", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
-        Assert.False(Directory.Exists(inside));
     }
 
     [Fact]

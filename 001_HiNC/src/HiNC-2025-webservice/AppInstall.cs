@@ -92,10 +92,6 @@ public static class AppInstall
     /// <summary>True when HiNC runs from its Velopack installation.</summary>
     public static bool IsInstalled => Locator is not null;
 
-    /// <summary>The folder HiNC is installed in, which an update replaces and an uninstall deletes; for a HiNC not
-    /// installed by its installer, the folder its program files are in.</summary>
-    public static string InstallRoot => Locator?.RootAppDir ?? AppContext.BaseDirectory;
-
     /// <summary>The folder of the local settings files (a full path), or null when this HiNC has none: it was not
     /// installed by its installer and no <c>--data-directory</c> names one.</summary>
     public static string? DataDirectory { get; private set; }

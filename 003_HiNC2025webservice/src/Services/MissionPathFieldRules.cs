@@ -149,7 +149,7 @@ public static partial class MissionPathFieldRules
         if (string.IsNullOrWhiteSpace(value))
             return MissionPathFieldStatus.Warn(loading ? "notSetNothingRead" : "emptyFailsAtRun");
 
-        var refused = RefusedOrLooked(value, context, loading ? PathAccess.Read : PathAccess.Write, out var there);
+        var refused = RefusedOrLooked(value, context, loading ? PathAccess.Read : PathAccess.Output, out var there);
         if (refused != null) return refused;
         if (string.IsNullOrEmpty(context?.BaseDirectory)) return null;
 
@@ -185,7 +185,7 @@ public static partial class MissionPathFieldRules
     private static MissionPathFieldStatus FileStatus(string value, MissionFieldContext context, bool output)
     {
         if (string.IsNullOrWhiteSpace(value) || string.IsNullOrEmpty(context?.BaseDirectory)) return null;
-        var refused = RefusedOrLooked(value, context, output ? PathAccess.Write : PathAccess.Read, out var there);
+        var refused = RefusedOrLooked(value, context, output ? PathAccess.Output : PathAccess.Read, out var there);
         if (refused != null) return refused;
         return output
             ? (there ? MissionPathFieldStatus.Muted("existsOverwrite") : null)

@@ -115,7 +115,7 @@ public static class AdminDirectorySetting
         var one = new PathPolicy([root]);
 
         // The folder must be able to hold HiNC's Projects folder.
-        if (!one.TryResolveUnder(noTrailing, "Projects", PathAccess.None, out _, out PathRefusal refusal)
+        if (!one.TryResolveUnder(noTrailing, "Projects", PathAccess.Use, out _, out PathRefusal refusal)
             && refusal == PathRefusal.InvalidName)
         {
             return new AdminDirectoryRefusal(

@@ -92,7 +92,7 @@ namespace SyleMex.HostSettings
             AdminDirectoryRefusal? refusal = AdminDirectorySetting.CheckFolder(
                 request?.Directory,
                 PathRootsStartup.ProtectedPlaces(environment.ContentRootPath),
-                AppInstall.InstallRoot,
+                AppInstall.Locator?.RootAppDir,
                 out string wanted);
 
             if (refusal is not null)

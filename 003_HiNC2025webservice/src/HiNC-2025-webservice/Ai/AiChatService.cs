@@ -295,7 +295,7 @@ public sealed partial class AiChatService
     private AiChatEvent? PermissionRefusal()
     {
         var permission = AiPermissions.Of(_hands, _setup);
-        if (permission == null || permission == "granted" || !AgentTools.OffersHands(_hands!.Availability.Code, true)) { return null; }
+        if (permission == null || permission == "granted") { return null; }
         return AiChatEvent.OfError(AiErrors.PermissionNeeded(_hands!.Availability.Code));
     }
 

@@ -11,7 +11,7 @@ namespace SyleMex_webservice.Common;
 /// A name that is absolute or still climbs out is refused too: unequal roots would
 /// otherwise copy an un-named file under another project's directory.
 /// </summary>
-public static partial class ProjectFileCopy
+public static class ProjectFileCopy
 {
     /// <summary>
     /// Copies <paramref name="absSource"/> into <paramref name="subFolder"/> of <paramref name="projectDir"/> and

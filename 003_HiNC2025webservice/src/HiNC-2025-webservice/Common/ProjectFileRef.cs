@@ -33,7 +33,7 @@ public static class ProjectFileRef
         var rel = roots is not null && roots.TryResolveRoot("ResourceDir", out var resourceDir, out _) && IsDescendant(resourceDir, absolute)
             ? Path.GetRelativePath(resourceDir, absolute).Replace('\\', '/')
             : Path.GetFileName(absolute);
-        if (!PathPolicy.Current.TryResolveUnder(projectDir, rel, PathAccess.Write, out _, out var reason))
+        if (!PathPolicy.Current.TryResolveUnder(projectDir, rel, PathAccess.MayCreate, out _, out var reason))
             throw new PathRefusedException(reason, PathUtil.Combine(projectDir, rel));
         // fileExists is false on purpose: the reference is stored before the file is
         // copied in, and the reference must not be dropped for that.

@@ -11,7 +11,7 @@ namespace SyleMex_webservice.Common;
 /// A sparse checkpoint of a line index: line <see cref="Line"/> (0-based, counted from the content start, after any byte-order mark)
 /// begins at byte <see cref="Offset"/>.
 /// </summary>
-public readonly record struct LineCheckpoint(long Line, long Offset);
+internal readonly record struct LineCheckpoint(long Line, long Offset);
 
 /// <summary>
 /// Line index over text files that may be large or still growing, so that any window of lines can be read without reading the file up
@@ -114,7 +114,7 @@ public sealed class TextLineIndexService
     /// <see cref="TextLineWindow.Offset"/> is the index of the first line returned, and <see cref="TextLineWindow.Indexing"/> says more of
     /// the file is still being indexed. Null when the file does not exist; a binary file gives a window without lines.
     /// </summary>
-    public async Task<TextLineWindow> ReadWindowAsync(string path, long firstLine, int count, CancellationToken ct)
+    internal async Task<TextLineWindow> ReadWindowAsync(string path, long firstLine, int count, CancellationToken ct)
     {
         var fullPath = Path.GetFullPath(path);
         var info = new FileInfo(fullPath);

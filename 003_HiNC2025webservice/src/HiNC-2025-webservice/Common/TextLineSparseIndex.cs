@@ -5,7 +5,7 @@ namespace SyleMex_webservice.Common;
 
 // Snapshot of the LF-checkpoint index over the text range ContentStart .. IndexedEnd.
 // The trailing partial line (after the last LF) starts at TailStart and counts as one extra line while open.
-public sealed record TextLineSnapshot(long Generation, bool IsBinary, long ContentStart, long IndexedEnd,
+internal sealed record TextLineSnapshot(long Generation, bool IsBinary, long ContentStart, long IndexedEnd,
     long LfCount, long TailStart, long LongestLineBytes, LineCheckpoint[] Checkpoints, int CheckpointCount,
     long ObservedLength, DateTime ObservedWriteUtc, byte[] TailProbe)
 {
@@ -13,7 +13,7 @@ public sealed record TextLineSnapshot(long Generation, bool IsBinary, long Conte
     public bool TailOpen => IndexedEnd > TailStart;
 }
 
-public sealed record TextLineWindow(TextLineSnapshot Snapshot, long FileLength, bool Indexing, long Offset,
+internal sealed record TextLineWindow(TextLineSnapshot Snapshot, long FileLength, bool Indexing, long Offset,
     List<string> Lines, List<ClippedTextLine> Clipped);
 
-public readonly record struct ClippedTextLine(long Index, long OmittedBytes);
+internal readonly record struct ClippedTextLine(long Index, long OmittedBytes);
