@@ -53,4 +53,13 @@ public class ProjectTests(WebServiceFixture web)
         var missing = await web.Client.PostAsJsonAsync("/api/Project/load", new { relativePath = "Projects/none/none.hincproj" });
         Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
     }
+
+    [Fact]
+    public async Task ProjectFileHeldByAnotherProgram_AnswersConflict()
+    {
+        await web.NewProjectAsync("held");
+        using (new FileStream(Path.Combine(web.AdminDirectory, "Projects", "held", "held.hincproj"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Equal(HttpStatusCode.Conflict, (await web.Client.PostAsJsonAsync("/api/Project/save", new { })).StatusCode);
+        await web.PostAsync("/api/Project/save");
+    }
 }

@@ -26,7 +26,8 @@ public partial class LocalProjectService
         {
             action();
         }
-        catch (IOException ex) when (ex is not PathRefusedException and not ProjectFileBusyException && ex.HResult is 32 or 33 or -2147024864)
+        // Windows' sharing and lock violations; on Linux the lock .NET takes for FileShare.None refuses with EWOULDBLOCK (11).
+        catch (IOException ex) when (ex is not PathRefusedException and not ProjectFileBusyException && ex.HResult is 32 or 33 or -2147024864 or 11)
         {
             throw new ProjectFileBusyException($"The project file is in use ({what}): {ex.Message}", ex);
         }
