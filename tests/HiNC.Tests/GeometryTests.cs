@@ -361,7 +361,7 @@ public class GeometryTests(WebServiceFixture web)
     }
 
     [Fact]
-    public async Task GeneralTransform_KeepsCopiesOfTheGivenPartsAndAFreeformRefusesAShortMatrix()
+    public async Task GeneralTransform_KeepsCopiesOfTheGivenPartsAndAFreeformRefusesAShortMatrixAndASingularInverse()
     {
         var translation = await NewAsync("/api/StaticTranslation/NewWithValue?x=1");
         var general = await NewAsync($"/api/GeneralTransform/NewWithKey?staticTranslationKey={translation}");
@@ -372,6 +372,10 @@ public class GeometryTests(WebServiceFixture web)
         var freeform = await NewAsync("/api/StaticFreeform/New");
         var shortMatrix = await web.Client.PostAsJsonAsync($"/api/StaticFreeform/Update?staticFreeformKey={freeform}", new double[] { 1, 2, 3 });
         Assert.Equal(HttpStatusCode.BadRequest, shortMatrix.StatusCode);
+        await PostAsync($"/api/StaticFreeform/Update?staticFreeformKey={freeform}", new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1 });
+        var singular = await web.Client.PostAsync($"/api/StaticFreeform/InvertMat?staticFreeformKey={freeform}", null);
+        Assert.Equal(HttpStatusCode.BadRequest, singular.StatusCode);
+        Assert.Equal("Matrix is not invertible", await singular.Content.ReadAsStringAsync());
     }
 
     [Fact]

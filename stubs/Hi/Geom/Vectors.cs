@@ -228,7 +228,7 @@ public partial struct mat4d_t
             m[8] * v.x + m[9] * v.y + m[10] * v.z);
     }
 
-    /// <summary>The inverse (Gauss-Jordan); throws on a singular matrix.</summary>
+    /// <summary>The inverse (Gauss-Jordan); a singular matrix has none and gives a matrix of NaN (not <see cref="IsFinite"/>).</summary>
     public mat4d_t GetInverse()
     {
         var a = (double[])M.Clone();
@@ -238,7 +238,7 @@ public partial struct mat4d_t
             int pivot = col;
             for (int r = col + 1; r < 4; r++)
                 if (Math.Abs(a[r * 4 + col]) > Math.Abs(a[pivot * 4 + col])) pivot = r;
-            if (Math.Abs(a[pivot * 4 + col]) < 1e-300) throw new InvalidOperationException("The matrix is singular.");
+            if (Math.Abs(a[pivot * 4 + col]) < 1e-300) return new mat4d_t { _m = Enumerable.Repeat(double.NaN, 16).ToArray() };
             if (pivot != col)
                 for (int k = 0; k < 4; k++)
                 {
