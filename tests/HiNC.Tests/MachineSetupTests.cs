@@ -81,6 +81,16 @@ public class MachineSetupTests(WebServiceFixture web)
     }
 
     [Fact]
+    public async Task MachineTool_ThePresetSeededInTheResourceFolderLoads()
+    {
+        await web.NewProjectAsync("machine-preset");
+        var loaded = await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ResourceDir", relFile = "MachineTool/ThreeAxisXyz.xml" });
+        AssertSuccess(loaded);
+        Assert.Equal("GeneralXyzabcMachineTool", loaded.GetProperty("typeName").GetString());
+        Assert.True((await web.GetJsonAsync("/api/mech/machine-tool")).GetProperty("hasMachineTool").GetBoolean());
+    }
+
+    [Fact]
     public async Task MachineTool_UnknownTypeAndMissingFileAreRefused()
     {
         await web.NewProjectAsync("machine-refused");

@@ -41,15 +41,38 @@ public static class HiNcHost
 /// <summary>Puts the resource files a first page needs in place.</summary>
 public static class ResourceSeeder
 {
-    /// <summary>Creates the resource folder when it is missing; the stand-in ships no resource files of its own.</summary>
+    /// <summary>The name prefix of the resource files this assembly carries (HiNcKits/Resource in its sources).</summary>
+    private const string ResourcePrefix = "Resource/";
+
+    /// <summary>Creates the resource folder when it is missing and puts in it each resource file it lacks (a plain
+    /// three-axis machine tool, MachineTool/ThreeAxisXyz.xml); a file already there is kept as it is.</summary>
     public static void Seed(string? resourceDirectory, ILogger? logger)
     {
         if (string.IsNullOrEmpty(resourceDirectory))
             return;
-        if (PathPolicy.Current.TryResolve(null, resourceDirectory, PathAccess.Create, out var full, out var refusal))
-            Directory.CreateDirectory(full);
-        else
+        if (!PathPolicy.Current.TryResolve(null, resourceDirectory, PathAccess.Create, out var full, out var refusal))
+        {
             logger?.LogWarning("The resource folder {Folder} is not created: {Reason}", resourceDirectory, PathRefusalUtil.Describe(refusal, resourceDirectory));
+            return;
+        }
+        Directory.CreateDirectory(full);
+        var assembly = typeof(ResourceSeeder).Assembly;
+        foreach (var name in assembly.GetManifestResourceNames().Where(n => n.StartsWith(ResourcePrefix, StringComparison.Ordinal)))
+        {
+            var file = Path.Combine(full, name[ResourcePrefix.Length..].Replace('\\', '/'));
+            if (File.Exists(file))
+                continue;
+            if (!PathPolicy.Current.TryCreateDirectoryConfirmedUnder(full, Path.GetDirectoryName(file)!, out refusal)
+                || !PathPolicy.Current.TryOpenConfirmed(file, FileMode.CreateNew, FileAccess.Write, FileShare.None, out var target, out refusal))
+            {
+                logger?.LogWarning("The resource file {File} is not seeded: {Reason}", file, PathRefusalUtil.Describe(refusal, file));
+                continue;
+            }
+            using (target)
+            using (var source = assembly.GetManifestResourceStream(name)!)
+                source.CopyTo(target);
+            logger?.LogInformation("The resource file {File} is seeded.", file);
+        }
     }
 }
 
