@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Hi.Cbtr;
+using Hi.Common.PathUtils;
 using Hi.Common.XmlUtils;
 using Hi.Mech.Topo;
 
@@ -23,9 +24,16 @@ public partial class Cylindroid : IMakeXmlSource
             new XAttribute("Z", GeomXml.Text(p.Z)), new XAttribute("R", GeomXml.Text(p.R)))));
 }
 
+public partial class ExtendedCylinder : IMakeXmlSource
+{
+    /// <summary>The full length; the start section is wired by the host again when it reads the cylinder.</summary>
+    public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
+        => new(nameof(ExtendedCylinder), new XAttribute(nameof(FullLength), GeomXml.Text(FullLength)));
+}
+
 public partial class TransformationGeom : IMakeXmlSource
 {
-    /// <summary>The geometry and the transformer; a geometry that writes no XML (one wired by its host) is left out.</summary>
+    /// <summary>The geometry and the transformer; a geometry that writes no XML is left out.</summary>
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         => new(nameof(TransformationGeom),
             new XElement(nameof(Geom), (Geom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)),
@@ -41,9 +49,22 @@ public partial class GeomCombination : IMakeXmlSource
 
 public partial class StlFile : IMakeXmlSource
 {
-    /// <summary>The source file as it is referenced; the mesh is read back from it.</summary>
+    /// <summary>
+    /// The source file as it is referenced; the mesh is read back from it. A held mesh whose source file is not there
+    /// under <paramref name="baseDirectory"/> (one picked from outside the project) is written to it, unless no side
+    /// file may be written (<paramref name="exhibitionOnly"/>).
+    /// </summary>
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
-        => new(nameof(StlFile), new XAttribute(nameof(SourceFile), SourceFile));
+    {
+        if (CacheStl != null && !exhibitionOnly
+            && PathPolicy.Current.TryResolveUnder(baseDirectory, SourceFile, PathAccess.Create, out var path, out _) && !File.Exists(path))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            using var writer = new BinaryWriter(File.Create(path));
+            CacheStl.WriteBin(writer);
+        }
+        return new(nameof(StlFile), new XAttribute(nameof(SourceFile), SourceFile));
+    }
 }
 
 /// <summary>The XML of the geometries, and their generators in <see cref="XFactory.Default"/>.</summary>
@@ -59,6 +80,7 @@ internal static class GeomXml
         generators.TryAdd(nameof(Box3d), (x, _, _, _, _) => new Box3d { Box = new box3d_t(ReadVec(x, "Min"), ReadVec(x, "Max")) });
         generators.TryAdd(nameof(Cylindroid), (x, _, _, _, _) => new Cylindroid(x.Elements(nameof(PairZr))
             .Select(e => new PairZr(Num((string?)e.Attribute("Z")), Num((string?)e.Attribute("R"))))));
+        generators.TryAdd(nameof(ExtendedCylinder), (x, _, _, _, _) => new ExtendedCylinder { FullLength = Num((string?)x.Attribute(nameof(ExtendedCylinder.FullLength))) });
         generators.TryAdd(nameof(TransformationGeom), (x, b, r, p, res) => new TransformationGeom(
             XFactory.Default.Generate<IGetStl>(x.Element(nameof(TransformationGeom.Geom))?.Elements().FirstOrDefault(), b, r, null, false, res))
         {
@@ -84,7 +106,8 @@ internal static class GeomXml
 
     private static double Num(string? text) => double.Parse(text ?? "", NumberStyles.Float, CultureInfo.InvariantCulture);
 
-    private static vec3d_t ReadVec(XElement xml, string name)
+    /// <summary>The vector an element <paramref name="name"/> of <paramref name="xml"/> holds as "x,y,z".</summary>
+    public static vec3d_t ReadVec(XElement xml, string name)
     {
         var parts = ((string?)xml.Element(name) ?? throw new InvalidDataException($"<{xml.Name.LocalName}> has no <{name}>.")).Split(',');
         if (parts.Length != 3)

@@ -8,6 +8,8 @@ using Hi.Mech;
 using Hi.Mech.Topo;
 using Hi.Machining.MachiningActs;
 using Hi.Machining.MachiningEquipmentUtils;
+using Hi.Machining.NcMachiningEquipments.Cncs;
+using Hi.NcMech.Fixtures;
 using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
 
@@ -76,8 +78,7 @@ public partial class MachiningProject
             setup.Add(new XElement("MachiningChain", SetupEquipment.MachiningChain.MakeXmlSource(baseDirectory, relFile, false)));
         if (SetupEquipment.TableToComp != null)
             setup.Add(new XElement("TableToComp", SetupEquipment.TableToComp.MakeXmlSource(baseDirectory, relFile, false)));
-        if (Branch.Get(SetupEquipment.Fixture?.TableMount, SetupEquipment.Fixture?.GeomAnchor)?.Transformer is { } fixtureGeom)
-            setup.Add(new XElement("FixtureGeom", fixtureGeom.MakeXmlSource(baseDirectory, relFile, false)));
+        setup.Add(SetupEquipment.Fixture?.MakeXmlSource(baseDirectory, relFile, false));
         if (SetupEquipment.Workpiece is { } workpiece)
             setup.Add(new XElement(nameof(SetupEquipment.Workpiece),
                 new XAttribute(nameof(workpiece.InitResolution), workpiece.InitResolution),
@@ -98,12 +99,31 @@ public partial class MachiningProject
         if (NcEnv is { } env)
             xml.Add(new XElement(nameof(NcEnv), new XAttribute("CncBrand", env.CncBrand),
                 new XAttribute("RapidFeedrate_mmdmin", env.RapidFeedrate_mmdmin), new XAttribute("ToolingTime_s", env.ToolingTime.TotalSeconds),
-                env.IsoCoordinateTable.Select(p => new XElement("Iso", new XAttribute("Id", p.Key),
-                    new XAttribute("X", p.Value.x), new XAttribute("Y", p.Value.y), new XAttribute("Z", p.Value.z)))));
+                new XAttribute(nameof(env.EnableShortestRotary), env.EnableShortestRotary),
+                new XAttribute(nameof(env.HeidenhainMasterAxisChar), env.HeidenhainMasterAxisChar),
+                Xyz(nameof(env.MaxRotarySpeedABC_radds), env.MaxRotarySpeedABC_radds),
+                env.IsoCoordinateTable.Select(p => Xyz("Iso", p.Value, new XAttribute("Id", p.Key))),
+                env.MillingToolOffsetTable == null ? null : new XElement(nameof(env.MillingToolOffsetTable),
+                    env.MillingToolOffsetTable.Select(o => new XElement("Row", new XAttribute("Tool", o.Key),
+                        new XAttribute(nameof(o.Value.IdealHeight_mm), o.Value.IdealHeight_mm), new XAttribute(nameof(o.Value.AxialWear_mm), o.Value.AxialWear_mm),
+                        new XAttribute(nameof(o.Value.IdealRadius_mm), o.Value.IdealRadius_mm), new XAttribute(nameof(o.Value.RadialWear_mm), o.Value.RadialWear_mm))))));
+        var config = MachiningActRunnerConfig;
         xml.Add(new XElement(nameof(MachiningActRunnerConfig),
-            new XAttribute("IsIdealOffsetDependentOnToolHouse", MachiningActRunnerConfig.IsIdealOffsetDependentOnToolHouse),
-            new XAttribute("RadiusOffsetBasis", MachiningActRunnerConfig.RadiusOffsetBasis)));
+            new XAttribute("IsIdealOffsetDependentOnToolHouse", config.IsIdealOffsetDependentOnToolHouse),
+            new XAttribute("RadiusOffsetBasis", config.RadiusOffsetBasis),
+            new XAttribute(nameof(config.EnableDeflectionTransformation), config.EnableDeflectionTransformation),
+            new XAttribute(nameof(config.EnableStrokeLimitCheck), config.EnableStrokeLimitCheck),
+            new XAttribute(nameof(config.EnableChipStockTruncation), config.EnableChipStockTruncation),
+            new XAttribute(nameof(config.EnableSpindleSlowdownFeedback), config.EnableSpindleSlowdownFeedback),
+            new XAttribute(nameof(config.RapidCutVolumeThreshold_mm3), config.RapidCutVolumeThreshold_mm3)));
     }
+
+    /// <summary>An element holding a vector as its X, Y and Z attributes.</summary>
+    private static XElement Xyz(string name, vec3d_t v, params object[] more)
+        => new(name, more, new XAttribute("X", v.x), new XAttribute("Y", v.y), new XAttribute("Z", v.z));
+
+    /// <summary>The vector an element written by <see cref="Xyz"/> holds.</summary>
+    private static vec3d_t Xyz(XElement e) => new((double)e.Attribute("X")!, (double)e.Attribute("Y")!, (double)e.Attribute("Z")!);
 
     /// <summary>Reads the machine setup from the project's element.</summary>
     private void ReadMachineSetup(XElement src, string baseDirectory, IProgress<IMessage>? progress)
@@ -130,9 +150,8 @@ public partial class MachiningProject
             SetupEquipment.MachiningChainFile = (string?)setup.Attribute("MachiningChainFile");
             SetupEquipment.MachiningChain = XFactory.Default.Generate<IMachiningChain>(setup.Element("MachiningChain")?.Elements().FirstOrDefault(), baseDirectory, null, reports, false, null);
             SetupEquipment.TableToComp = XFactory.Default.Generate<ITransformer>(setup.Element("TableToComp")?.Elements().FirstOrDefault(), baseDirectory, null, reports, false, null);
-            if (Branch.Get(SetupEquipment.Fixture?.TableMount, SetupEquipment.Fixture?.GeomAnchor) is { } fixtureBranch
-                && XFactory.Default.Generate<ITransformer>(setup.Element("FixtureGeom")?.Elements().FirstOrDefault(), baseDirectory, null, reports, false, null) is { } fixtureGeom)
-                fixtureBranch.Transformer = fixtureGeom;
+            if (setup.Element(Fixture.XName) is { } fixture)
+                SetupEquipment.Fixture = new Fixture(fixture, baseDirectory);
             if (setup.Element(nameof(SetupEquipment.Workpiece)) is { } wpXml && SetupEquipment.Workpiece is { } workpiece)
             {
                 XElement? Child(string name) => wpXml.Element(name)?.Elements().FirstOrDefault();
@@ -162,14 +181,36 @@ public partial class MachiningProject
                 env.CncBrand = brand;
             env.RapidFeedrate_mmdmin = (double?)envXml.Attribute("RapidFeedrate_mmdmin") ?? env.RapidFeedrate_mmdmin;
             env.ToolingTime = TimeSpan.FromSeconds((double?)envXml.Attribute("ToolingTime_s") ?? env.ToolingTime.TotalSeconds);
+            env.EnableShortestRotary = (bool?)envXml.Attribute(nameof(env.EnableShortestRotary)) ?? env.EnableShortestRotary;
+            env.HeidenhainMasterAxisChar = ((string?)envXml.Attribute(nameof(env.HeidenhainMasterAxisChar)))?.FirstOrDefault() ?? env.HeidenhainMasterAxisChar;
+            if (envXml.Element(nameof(env.MaxRotarySpeedABC_radds)) is { } speeds)
+                env.MaxRotarySpeedABC_radds = Xyz(speeds);
             foreach (var iso in envXml.Elements("Iso"))
-                env.IsoCoordinateTable[(string)iso.Attribute("Id")!] = new vec3d_t((double)iso.Attribute("X")!, (double)iso.Attribute("Y")!, (double)iso.Attribute("Z")!);
+                env.IsoCoordinateTable[(string)iso.Attribute("Id")!] = Xyz(iso);
+            if (envXml.Element(nameof(env.MillingToolOffsetTable)) is { } offsets)
+            {
+                env.MillingToolOffsetTable = new MillingToolOffsetTable();
+                foreach (var row in offsets.Elements("Row"))
+                    env.MillingToolOffsetTable[(int)row.Attribute("Tool")!] = new MillingToolOffsetTableRow
+                    {
+                        IdealHeight_mm = (double)row.Attribute(nameof(MillingToolOffsetTableRow.IdealHeight_mm))!,
+                        AxialWear_mm = (double)row.Attribute(nameof(MillingToolOffsetTableRow.AxialWear_mm))!,
+                        IdealRadius_mm = (double)row.Attribute(nameof(MillingToolOffsetTableRow.IdealRadius_mm))!,
+                        RadialWear_mm = (double)row.Attribute(nameof(MillingToolOffsetTableRow.RadialWear_mm))!,
+                    };
+            }
         }
-        if (src.Element(nameof(MachiningActRunnerConfig)) is { } config)
+        if (src.Element(nameof(MachiningActRunnerConfig)) is { } configXml)
         {
-            MachiningActRunnerConfig.IsIdealOffsetDependentOnToolHouse = (bool?)config.Attribute("IsIdealOffsetDependentOnToolHouse") ?? false;
-            if (Enum.TryParse<RadiusOffsetBasis>((string?)config.Attribute("RadiusOffsetBasis"), out var basis))
-                MachiningActRunnerConfig.RadiusOffsetBasis = basis;
+            var config = MachiningActRunnerConfig;
+            config.IsIdealOffsetDependentOnToolHouse = (bool?)configXml.Attribute("IsIdealOffsetDependentOnToolHouse") ?? false;
+            if (Enum.TryParse<RadiusOffsetBasis>((string?)configXml.Attribute("RadiusOffsetBasis"), out var basis))
+                config.RadiusOffsetBasis = basis;
+            config.EnableDeflectionTransformation = (bool?)configXml.Attribute(nameof(config.EnableDeflectionTransformation)) ?? config.EnableDeflectionTransformation;
+            config.EnableStrokeLimitCheck = (bool?)configXml.Attribute(nameof(config.EnableStrokeLimitCheck)) ?? config.EnableStrokeLimitCheck;
+            config.EnableChipStockTruncation = (bool?)configXml.Attribute(nameof(config.EnableChipStockTruncation)) ?? config.EnableChipStockTruncation;
+            config.EnableSpindleSlowdownFeedback = (bool?)configXml.Attribute(nameof(config.EnableSpindleSlowdownFeedback)) ?? config.EnableSpindleSlowdownFeedback;
+            config.RapidCutVolumeThreshold_mm3 = (double?)configXml.Attribute(nameof(config.RapidCutVolumeThreshold_mm3)) ?? config.RapidCutVolumeThreshold_mm3;
         }
     }
 }

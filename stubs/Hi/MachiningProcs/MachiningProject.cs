@@ -32,6 +32,7 @@ public partial class MachiningProject : IMakeXmlSource
         if (src.Element("StepVariables") is { } variables)
             StepVariableList = variables.Elements(StepVariable.XName).Select(v => new StepVariable(v)).ToList();
         ReadStepColorTrees(src.Element("StepColorTrees"));
+        ReadChartSettings(src.Element("ChartSettings"));
         if (src.Element(nameof(MachiningToolHouse)) is { } toolHouse)
             MachiningToolHouse = new(toolHouse, baseDirectory, progress == null ? null : new ActionProgress<object>(o => { if (o is IMessage m) progress.Report(m); }));
     }
@@ -52,6 +53,7 @@ public partial class MachiningProject : IMakeXmlSource
         WriteMachineSetup(xml, baseDirectory, relFile);
         xml.Add(new XElement("StepVariables", StepVariableList?.Select(v => v.MakeXmlSource(baseDirectory, relFile, exhibitionOnly))));
         xml.Add(WriteStepColorTrees());
+        xml.Add(WriteChartSettings());
         xml.Add(MachiningToolHouse?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly));
         return xml;
     }

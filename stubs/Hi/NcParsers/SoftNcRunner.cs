@@ -1,5 +1,6 @@
 // Stand-in for the closed HiNC SDK (Hi.*), written from this project's callers.
 using System.Globalization;
+using System.Reflection;
 using System.Xml.Linq;
 using Hi.Common.XmlUtils;
 using Hi.Geom;
@@ -90,9 +91,14 @@ namespace Hi.NcParsers
             => new(name, new XAttribute("Id", id), new XAttribute("X", F(v.x)), new XAttribute("Y", F(v.y)), new XAttribute("Z", F(v.z)));
         private static vec3d_t Xyz(XElement e) => new(D(e.Attribute("X")), D(e.Attribute("Y")), D(e.Attribute("Z")));
 
+        /// <summary>The lengths, radius and wears of a Siemens tool edge, written as attributes of their names.</summary>
+        private static readonly PropertyInfo[] EdgeFields = typeof(SiemensToolEdgeOffset).GetProperties().Where(p => p.PropertyType == typeof(double)).ToArray();
+
         /// <summary>
         /// The runner as XML: its brand, the native parameters, M-codes and block skip of its parameter table,
-        /// the work coordinates, the tool change, the tool offsets and the subprogram folders.
+        /// the work coordinates, the tool change, the tool offsets and the subprogram folders, and the tables kept
+        /// with the project case: the variables (retained variables, R parameters), the Siemens tool edges and tool
+        /// names, and the Heidenhain datum shifts.
         /// </summary>
         public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
         {
@@ -128,6 +134,16 @@ namespace Hi.NcParsers
                     new XAttribute("IdealRadius", F(o.Value.IdealRadius_mm)), new XAttribute("RadialWear", F(o.Value.RadialWear_mm))))));
             if (deps.OfType<SubProgramFolderConfig>().FirstOrDefault() is { } folders)
                 xml.Add(new XElement("SubProgramFolders", new XAttribute("Internal", folders.InternalFolder ?? ""), new XAttribute("External", folders.ExternalFolder ?? "")));
+            foreach (var variables in deps.OfType<VariableTable>())
+                xml.Add(new XElement(variables.GetType().Name, variables.Variables.Select(v => new XElement("Variable", new XAttribute("Id", v.Key),
+                    v.Value is { } value ? new XAttribute("Value", F(value)) : null))));
+            if (deps.OfType<SiemensToolOffsetTable>().FirstOrDefault() is { } edges)
+                xml.Add(new XElement("SiemensToolOffsets",
+                    edges.Edges.Select(e => new XElement("Edge", new XAttribute("Tool", e.Key.Item1), new XAttribute("Edge", e.Key.Item2),
+                        EdgeFields.Select(p => new XAttribute(p.Name, F((double)p.GetValue(e.Value)!))))),
+                    edges.ToolNames.Select(n => new XElement("ToolName", new XAttribute("Name", n.Key), new XAttribute("Tool", n.Value)))));
+            if (deps.OfType<HeidenhainDatumTable>().FirstOrDefault() is { } datums)
+                xml.Add(new XElement("DatumShifts", datums.DatumShiftTable.Select(p => Xyz("Shift", p.Key.ToString(CultureInfo.InvariantCulture), p.Value))));
             return xml;
         }
 
@@ -179,6 +195,23 @@ namespace Hi.NcParsers
                 folders.InternalFolder = string.IsNullOrEmpty((string?)f.Attribute("Internal")) ? null : (string?)f.Attribute("Internal");
                 folders.ExternalFolder = string.IsNullOrEmpty((string?)f.Attribute("External")) ? null : (string?)f.Attribute("External");
             }
+            foreach (var variables in deps.OfType<VariableTable>())
+                foreach (var e in xml.Element(variables.GetType().Name)?.Elements("Variable") ?? [])
+                    variables.SetVariable((int)e.Attribute("Id")!, e.Attribute("Value") == null ? null : D(e.Attribute("Value")));
+            if (deps.OfType<SiemensToolOffsetTable>().FirstOrDefault() is { } edges && xml.Element("SiemensToolOffsets") is { } edgesXml)
+            {
+                foreach (var e in edgesXml.Elements("Edge"))
+                {
+                    var edge = edges.Edges[((int)e.Attribute("Tool")!, (int)e.Attribute("Edge")!)] = new SiemensToolEdgeOffset();
+                    foreach (var p in EdgeFields)
+                        p.SetValue(edge, D(e.Attribute(p.Name)));
+                }
+                foreach (var e in edgesXml.Elements("ToolName"))
+                    edges.ToolNames[(string)e.Attribute("Name")!] = (int)e.Attribute("Tool")!;
+            }
+            if (deps.OfType<HeidenhainDatumTable>().FirstOrDefault() is { } datums)
+                foreach (var e in xml.Element("DatumShifts")?.Elements("Shift") ?? [])
+                    datums.SetDatumShift((int)e.Attribute("Id")!, Xyz(e));
             return runner;
         }
     }

@@ -147,8 +147,16 @@ public partial class MillingCutter : ICutter, IGetZrList, IDuplicate, IClearCach
         return profile;
     }
 
-    /// <summary>The body above the flutes (the upper beam), or null.</summary>
-    public IGetStl? UpperBeamGeom { get; set; }
+    /// <summary>The body above the flutes (the upper beam), or null; the cutter, as its host, starts an extended cylinder at its flute top.</summary>
+    public IGetStl? UpperBeamGeom { get => _upperBeamGeom; set => _upperBeamGeom = WireFluteTop(value); }
+    private IGetStl? _upperBeamGeom;
+
+    private IGetStl? WireFluteTop(IGetStl? geom)
+    {
+        if (geom is ExtendedCylinder cylinder)
+            cylinder.BeginPairZrSource = () => GetZrList() is { Count: > 0 } zrs ? new PairZr(FluteHeight_mm, zrs[^1].R) : null;
+        return geom;
+    }
 
     /// <summary>Reports what is wrong with the upper-beam body: a body with no mesh, or an extended cylinder that ends below the flutes.</summary>
     public void ReportUpperBeamGeometryIssues(IProgress<object> progress)

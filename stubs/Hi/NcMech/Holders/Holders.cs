@@ -96,11 +96,17 @@ public class FreeformHolder : MillingHolder
 
     /// <inheritdoc/>
     protected override void WriteMore(XElement x, string baseDirectory, string relFile, bool exhibitionOnly)
-        => x.Add(new XElement(nameof(Geom), (Geom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
+        => x.Add(new XElement(nameof(Geom), (Geom as IMakeXmlSource)?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)),
+            new XElement(nameof(GeomToSpindleTransformer), GeomToSpindleTransformer?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)),
+            new XElement(nameof(GeomToCutterTransformer), GeomToCutterTransformer?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)));
 
     /// <inheritdoc/>
     protected override void ReadMore(XElement x, string baseDirectory, IProgress<object>? progress)
-        => Geom = XFactory.Gen<IStlSource>(x.Element(nameof(Geom))?.Elements().FirstOrDefault(), baseDirectory, progress, false);
+    {
+        Geom = XFactory.Gen<IStlSource>(x.Element(nameof(Geom))?.Elements().FirstOrDefault(), baseDirectory, progress, false);
+        GeomToSpindleTransformer = XFactory.Gen<ITransformer>(x.Element(nameof(GeomToSpindleTransformer))?.Elements().FirstOrDefault(), baseDirectory, progress, false);
+        GeomToCutterTransformer = XFactory.Gen<ITransformer>(x.Element(nameof(GeomToCutterTransformer))?.Elements().FirstOrDefault(), baseDirectory, progress, false);
+    }
 }
 
 /// <summary>How a holder is drawn in the tool editor (the stand-in renderer draws nothing).</summary>
