@@ -23,9 +23,6 @@ public class ProjectRoundTripTests(WebServiceFixture web)
         => graph.GetProperty(list).EnumerateArray().Single(e => e.GetProperty("owner").GetString() == owner && e.GetProperty("name").GetString() == name)
             .GetProperty("guid").GetString()!;
 
-    private static JsonElement Row(JsonElement list, string key, string value)
-        => list.GetProperty("items").EnumerateArray().Single(r => r.GetProperty(key).ToString() == value);
-
     [Fact]
     public async Task ProjectSavedClosedAndLoaded_KeepsWhatTheApiEdited()
     {
@@ -52,8 +49,8 @@ public class ProjectRoundTripTests(WebServiceFixture web)
         await web.PutAsync("/api/Controller/heidenhain-master-axis-char", "A");
         await web.PutAsync("/api/Controller/milling-tool-offset-table/4", new { idealHeight_mm = 80, axialWear_mm = 0.02, idealRadius_mm = 5, radialWear_mm = 0.01 });
 
-        // 3. The machine tool (its assembly, an anchor's solid and colour, an error term) and the fixture (a new anchor,
-        // 7. and on FixtureGeom an STL picked from outside the project).
+        // 3. The machine tool (its assembly's name, an anchor's solid and colour, an error term) and the fixture (a new
+        // anchor, and on FixtureGeom the geometry of 7.: an STL picked from outside the project).
         var machine = new GeneralXyzabcMachineTool();
         var x = new Anchor("X");
         machine.Asmb.Anchors.Add(x);
@@ -97,10 +94,12 @@ public class ProjectRoundTripTests(WebServiceFixture web)
 
         await SaveCloseAndLoadAsync(Name);
 
-        Assert.Equal(2.5, Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/r-parameters"), "id", "7").GetProperty("value").GetDouble());
-        var edge = Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/siemens-tool-offsets"), "tool", "3");
-        Assert.Equal((1, 120.5, 4), (edge.GetProperty("edge").GetInt32(), edge.GetProperty("length1_mm").GetDouble(), edge.GetProperty("radius_mm").GetDouble()));
-        Assert.Equal(3, Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/tool-names"), "name", "ROUGH").GetProperty("toolId").GetInt32());
+        var parameter = (await web.GetJsonAsync("/api/mech/soft-nc-runner/r-parameters")).GetProperty("items").EnumerateArray().Single();
+        Assert.Equal((7, 2.5), (parameter.GetProperty("id").GetInt32(), parameter.GetProperty("value").GetDouble()));
+        var edge = (await web.GetJsonAsync("/api/mech/soft-nc-runner/siemens-tool-offsets")).GetProperty("items").EnumerateArray().Single();
+        Assert.Equal((3, 1, 120.5, 4), (edge.GetProperty("tool").GetInt32(), edge.GetProperty("edge").GetInt32(), edge.GetProperty("length1_mm").GetDouble(), edge.GetProperty("radius_mm").GetDouble()));
+        var toolName = (await web.GetJsonAsync("/api/mech/soft-nc-runner/tool-names")).GetProperty("items").EnumerateArray().Single();
+        Assert.Equal(("ROUGH", 3), (toolName.GetProperty("name").GetString(), toolName.GetProperty("toolId").GetInt32()));
 
         for (int i = 0; i < environment.Length; i++)
             Assert.Equal(environmentRead[i], (await web.GetJsonAsync($"/api/Controller/{environment[i].Route}")).GetRawText());
@@ -112,7 +111,7 @@ public class ProjectRoundTripTests(WebServiceFixture web)
         xGuid = GuidOf(graph, "anchors", "machine-tool", "X");
         Assert.Equal("#ff8000", (await web.GetJsonAsync($"{Topo}/machine-tool/anchor/{xGuid}/rgb")).GetProperty("rgb").GetString());
         Assert.True(graph.GetProperty("branches").EnumerateArray().Single(b => b.GetProperty("name").GetString() == "AxisXerr").GetProperty("isErrorTerm").GetBoolean());
-        GuidOf(graph, "anchors", "fixture", "Clamp");
+        Assert.Contains(graph.GetProperty("anchors").EnumerateArray(), a => a.GetProperty("owner").GetString() == "fixture" && a.GetProperty("name").GetString() == "Clamp");
         fixtureGeom = GuidOf(graph, "anchors", "fixture", "FixtureGeom");
         Assert.Equal("StlFile", await web.Client.GetStringAsync($"{Topo}/fixture/anchor/{fixtureGeom}/geom-type"));
         Assert.True(File.Exists(Path.Combine(folder, "Geom", "part.stl")));

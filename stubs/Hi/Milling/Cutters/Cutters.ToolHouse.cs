@@ -38,6 +38,7 @@ public partial class MillingCutter : ICutter, IGetZrList, IDuplicate, IClearCach
     private IInnerBeamProfile? _innerBeamAreaProfile;
     private double _shankMass_g = double.NaN;
     private IReadOnlyList<PairZr>? _zrCache;
+    private IGetStl? _upperBeamGeom;
 
     /// <summary>A 10 mm column (flat) end mill of 30 mm flute height with two constant-helix flutes.</summary>
     public MillingCutter()
@@ -149,7 +150,6 @@ public partial class MillingCutter : ICutter, IGetZrList, IDuplicate, IClearCach
 
     /// <summary>The body above the flutes (the upper beam), or null; the cutter, as its host, starts an extended cylinder at its flute top.</summary>
     public IGetStl? UpperBeamGeom { get => _upperBeamGeom; set => _upperBeamGeom = WireFluteTop(value); }
-    private IGetStl? _upperBeamGeom;
 
     private IGetStl? WireFluteTop(IGetStl? geom)
     {
