@@ -96,12 +96,7 @@ public sealed class AiHandsTests : IDisposable
     /// Admin directory.</summary>
     private static Process StartHelper(string workingFolder)
     {
-        // The tests run from bin/<Configuration>/net10.0: the helper is looked for in the same configuration.
-        var configuration = Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory))!);
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "HiNC.slnx")))
-            root = root.Parent ?? throw new InvalidOperationException("HiNC.slnx is above no folder of the tests.");
-        var dll = Path.Combine(root.FullName, "002_Plugins", "HiNC-AiHands", "bin", configuration, "net10.0", "HiNC-AiHands.dll");
+        var dll = ServiceProcess.BuiltAssembly("002_Plugins/HiNC-AiHands", "HiNC-AiHands");
         Assert.True(File.Exists(dll), dll + " is not built.");
         var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {

@@ -31,8 +31,6 @@ public class FileExplorerTests(WebServiceFixture web)
     private Task<JsonElement> ReadLinesAsync(string file, long first, int count)
         => web.GetJsonAsync($"/api/file-explorer/lines?{Root}&relativePath={file}&firstLine={first}&count={count}");
 
-    private Task<HttpResponseMessage> PostAsync(string route, object body) => web.Client.PostAsJsonAsync(route, body);
-
     /// <summary>The refusal's status and code.</summary>
     private static async Task AssertRefusedAsync(HttpResponseMessage response, HttpStatusCode status, string code)
     {
@@ -45,9 +43,9 @@ public class FileExplorerTests(WebServiceFixture web)
     [Fact]
     public async Task ProjectFolder_IsListed()
     {
-        (await PostAsync("/api/Project/new", new { relativePath = "Projects/fx-list/fx-list.hincproj" })).EnsureSuccessStatusCode();
+        var project = await web.NewProjectAsync("fx-list");
         var file = WriteNc("Projects/fx-list", "part.nc", 3);
-        Directory.CreateDirectory(Path.Combine(web.AdminDirectory, "Projects", "fx-list", "sub"));
+        Directory.CreateDirectory(Path.Combine(project, "sub"));
 
         var folder = await web.GetJsonAsync("/api/file-explorer/list?rootName=ProjectDirectory");
         var entries = folder.GetProperty("entries").EnumerateArray().ToList();
@@ -74,7 +72,7 @@ public class FileExplorerTests(WebServiceFixture web)
         var before = await ReadLinesAsync(file, 0, 30);
         var lines = before.GetProperty("lines").EnumerateArray().Select(l => l.GetString()).ToList();
 
-        var response = await PostAsync("/api/file-explorer/lines", new
+        var response = await web.Client.PostAsJsonAsync("/api/file-explorer/lines", new
         {
             rootName = "AdminDirectory",
             relativePath = file,
@@ -97,7 +95,7 @@ public class FileExplorerTests(WebServiceFixture web)
         var file = WriteNc("fx-stale", "part.nc", 5);
         var length = new FileInfo(Path.Combine(web.AdminDirectory, file)).Length;
 
-        var response = await PostAsync("/api/file-explorer/lines", new
+        var response = await web.Client.PostAsJsonAsync("/api/file-explorer/lines", new
         {
             rootName = "AdminDirectory",
             relativePath = file,
@@ -113,9 +111,9 @@ public class FileExplorerTests(WebServiceFixture web)
     {
         var file = WriteNc("fx-copy", "part.nc", 4);
 
-        var first = await (await PostAsync("/api/file-explorer/copy", new { rootName = "AdminDirectory", relativePath = file }))
+        var first = await (await web.Client.PostAsJsonAsync("/api/file-explorer/copy", new { rootName = "AdminDirectory", relativePath = file }))
             .Content.ReadFromJsonAsync<JsonElement>();
-        var second = await (await PostAsync("/api/file-explorer/copy", new { rootName = "AdminDirectory", relativePath = file }))
+        var second = await (await web.Client.PostAsJsonAsync("/api/file-explorer/copy", new { rootName = "AdminDirectory", relativePath = file }))
             .Content.ReadFromJsonAsync<JsonElement>();
 
         Assert.Equal("fx-copy/part-Copy-00.nc", first.GetProperty("relativePath").GetString());
@@ -131,7 +129,7 @@ public class FileExplorerTests(WebServiceFixture web)
         for (int i = 0; i < 20; i++)
             File.WriteAllText(Path.Combine(web.AdminDirectory, "fx-copies-full", $"part-Copy-{i:00}.nc"), "");
 
-        await AssertRefusedAsync(await PostAsync("/api/file-explorer/copy", new { rootName = "AdminDirectory", relativePath = file }),
+        await AssertRefusedAsync(await web.Client.PostAsJsonAsync("/api/file-explorer/copy", new { rootName = "AdminDirectory", relativePath = file }),
             HttpStatusCode.Conflict, "FileExplorerCopyNamesTaken");
     }
 
@@ -140,7 +138,7 @@ public class FileExplorerTests(WebServiceFixture web)
     {
         var file = WriteNc("fx-rename", "part.nc", 2);
 
-        var renamed = await PostAsync("/api/file-explorer/rename", new { rootName = "AdminDirectory", relativePath = file, newName = "op10.nc" });
+        var renamed = await web.Client.PostAsJsonAsync("/api/file-explorer/rename", new { rootName = "AdminDirectory", relativePath = file, newName = "op10.nc" });
         Assert.Equal("fx-rename/op10.nc", (await renamed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("relativePath").GetString());
         Assert.True(File.Exists(Path.Combine(web.AdminDirectory, "fx-rename", "op10.nc")));
 
@@ -156,9 +154,9 @@ public class FileExplorerTests(WebServiceFixture web)
         var file = WriteNc("fx-rename-bad", "part.nc", 2);
         WriteNc("fx-rename-bad", "taken.nc", 1);
 
-        await AssertRefusedAsync(await PostAsync("/api/file-explorer/rename",
+        await AssertRefusedAsync(await web.Client.PostAsJsonAsync("/api/file-explorer/rename",
             new { rootName = "AdminDirectory", relativePath = file, newName = "../up.nc" }), HttpStatusCode.BadRequest, "FileExplorerInvalidName");
-        await AssertRefusedAsync(await PostAsync("/api/file-explorer/rename",
+        await AssertRefusedAsync(await web.Client.PostAsJsonAsync("/api/file-explorer/rename",
             new { rootName = "AdminDirectory", relativePath = file, newName = "taken.nc" }), HttpStatusCode.Conflict, "FileExplorerPathTaken");
         Assert.Equal(NcLine(0) + "\r\n" + NcLine(1) + "\r\n", File.ReadAllText(Path.Combine(web.AdminDirectory, file)));
     }
@@ -172,7 +170,7 @@ public class FileExplorerTests(WebServiceFixture web)
         var cacheFile = Path.GetRelativePath(web.AdminDirectory, cache).Replace('\\', '/');
         var cacheFolder = Path.GetDirectoryName(cacheFile)!;
 
-        await AssertRefusedAsync(await PostAsync("/api/file-explorer/rename",
+        await AssertRefusedAsync(await web.Client.PostAsJsonAsync("/api/file-explorer/rename",
             new { rootName = "AdminDirectory", relativePath = cacheFile, newName = "old.db" }), HttpStatusCode.Conflict, "FileExplorerStepCacheInUse");
         await AssertRefusedAsync(await web.Client.DeleteAsync($"/api/file-explorer/entry?{Root}&relativePath={cacheFolder}"),
             HttpStatusCode.Conflict, "FileExplorerStepCacheInUse");
@@ -202,7 +200,7 @@ public class FileExplorerTests(WebServiceFixture web)
         await AssertRefusedAsync(await web.Client.GetAsync($"/api/file-explorer/lines?{Root}&relativePath=fx-links/out.nc"),
             HttpStatusCode.BadRequest, "PathLinkLeavesRoots");
         var length = new FileInfo(Path.Combine(web.AdminDirectory, file)).Length;
-        await AssertRefusedAsync(await PostAsync("/api/file-explorer/lines", new
+        await AssertRefusedAsync(await web.Client.PostAsJsonAsync("/api/file-explorer/lines", new
         {
             rootName = "AdminDirectory",
             relativePath = "fx-links/in.nc",
@@ -218,7 +216,7 @@ public class FileExplorerTests(WebServiceFixture web)
         var full = Path.Combine(web.AdminDirectory, file);
         File.SetAttributes(full, FileAttributes.ReadOnly);
 
-        await AssertRefusedAsync(await PostAsync("/api/file-explorer/lines", new
+        await AssertRefusedAsync(await web.Client.PostAsJsonAsync("/api/file-explorer/lines", new
         {
             rootName = "AdminDirectory",
             relativePath = file,

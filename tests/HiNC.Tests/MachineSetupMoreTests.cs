@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Xunit;
+using static HiNC.Tests.WebServiceFixture;
 
 namespace HiNC.Tests;
 
@@ -9,18 +10,6 @@ namespace HiNC.Tests;
 [Collection(WebServiceCollection.Name)]
 public class MachineSetupMoreTests(WebServiceFixture web)
 {
-
-    private static void AssertSuccess(JsonElement json) => Assert.True(json.GetProperty("success").GetBoolean(), json.ToString());
-
-
-    private string ProjectFile(string name, string file) => Path.Combine(web.AdminDirectory, "Projects", name, file);
-
-    private async Task SaveAndReloadAsync()
-    {
-        await web.PostAsync("/api/Project/save");
-        await web.PostAsync("/api/Project/reload");
-    }
-
     private async Task<HttpStatusCode> StatusOfPostAsync(string route, object? body = null)
         => (await web.Client.PostAsJsonAsync(route, body ?? new { })).StatusCode;
 
@@ -40,7 +29,7 @@ public class MachineSetupMoreTests(WebServiceFixture web)
         await web.PostAsync("/api/Workpiece/SetRawGeometryTransform?geometryKey=raw&transformerType=StaticTranslation");
         Assert.False((await web.GetJsonAsync("/api/Workpiece/meshed-geom")).GetProperty("built").GetBoolean());
         await web.PostAsync("/api/Workpiece/CreateIdealGeometry?geometryKey=ideal&geometryType=Cylindroid");
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         var status = await web.GetJsonAsync("/api/Workpiece/Status");
         Assert.Equal("TransformationGeom", status.GetProperty("rawGeomType").GetString());
@@ -54,9 +43,9 @@ public class MachineSetupMoreTests(WebServiceFixture web)
     public async Task Workpiece_MaterialAndCuttingParameterFilesAreLoadedCheckedKeptAndUntracked()
     {
         await web.NewProjectAsync("material");
-        await File.WriteAllTextAsync(ProjectFile("material", "al.xml"),
+        await File.WriteAllTextAsync(Path.Combine(web.ProjectFolder("material"), "al.xml"),
             "<WorkpieceMaterial><Name>Al6061</Name><Note>plate</Note><Density_kg_m3>2700</Density_kg_m3></WorkpieceMaterial>");
-        await File.WriteAllTextAsync(ProjectFile("material", "para.xml"),
+        await File.WriteAllTextAsync(Path.Combine(web.ProjectFolder("material"), "para.xml"),
             "<CuttingPara><Name>Al roughing</Name><Note>fitted</Note><Coefficient Name=\"Ktc\" Value=\"800\" /></CuttingPara>");
 
         var material = await web.PostAsync("/api/Workpiece/workpiece-material/load", new { rootName = "ProjectDirectory", relFile = "al.xml" });
@@ -64,7 +53,7 @@ public class MachineSetupMoreTests(WebServiceFixture web)
         Assert.Equal("al.xml", material.GetProperty("relFile").GetString());
         Assert.Contains(material.GetProperty("shell").EnumerateArray(), m => m.GetProperty("id").GetString() == "MaterialThermalConstant--NotGiven");
         AssertSuccess(await web.PostAsync("/api/Workpiece/cutting-parameter/load", new { rootName = "ProjectDirectory", relFile = "para.xml" }));
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         var status = await web.GetJsonAsync("/api/Workpiece/Status");
         Assert.Equal("Al6061", status.GetProperty("workpieceMaterialName").GetString());
@@ -90,7 +79,7 @@ public class MachineSetupMoreTests(WebServiceFixture web)
         Assert.Equal("rawGeomBounds", cap.GetProperty("referenceSource").GetString());
         await web.PostAsync("/api/Workpiece/meshed-geom/build");
         Assert.Equal("meshedGeom", (await web.GetJsonAsync("/api/Workpiece/resolution-cap")).GetProperty("referenceSource").GetString());
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         Assert.Equal(0.25, (await web.GetJsonAsync("/api/Workpiece/diff-settings")).GetProperty("diffVisualRadius").GetDouble());
     }
@@ -121,7 +110,7 @@ public class MachineSetupMoreTests(WebServiceFixture web)
     public async Task Coolant_FileIsLoadedItsValuesChangedSavedAsTrackedKeptAndUntracked()
     {
         await web.NewProjectAsync("coolant");
-        await File.WriteAllTextAsync(ProjectFile("coolant", "flood.CoolantHeatCondition"),
+        await File.WriteAllTextAsync(Path.Combine(web.ProjectFolder("coolant"), "flood.CoolantHeatCondition"),
             "<CoolantHeatCondition><Name>Flood</Name><Note>emulsion</Note><CoolantTemperature_C>22</CoolantTemperature_C></CoolantHeatCondition>");
         var loaded = await web.PostAsync("/api/mech/background-coolant/load", new { rootName = "ProjectDirectory", relFile = "flood.CoolantHeatCondition" });
         AssertSuccess(loaded);
@@ -134,8 +123,8 @@ public class MachineSetupMoreTests(WebServiceFixture web)
         AssertSuccess(await web.PutAsync("/api/mech/background-coolant/off-convection-coefficient-wdm2k", new { value = 0.2 }));
         var saved = await web.PostAsync("/api/mech/background-coolant/save-as", new { rootName = "ProjectDirectory", relFile = "cold" });
         Assert.Equal("cold.CoolantHeatCondition", saved.GetProperty("file").GetString());
-        Assert.Contains("<CoolantTemperature_C>18</CoolantTemperature_C>", await File.ReadAllTextAsync(ProjectFile("coolant", "cold.CoolantHeatCondition")));
-        await SaveAndReloadAsync();
+        Assert.Contains("<CoolantTemperature_C>18</CoolantTemperature_C>", await File.ReadAllTextAsync(Path.Combine(web.ProjectFolder("coolant"), "cold.CoolantHeatCondition")));
+        await web.SaveAndReloadAsync();
 
         var coolant = await web.GetJsonAsync("/api/mech/background-coolant");
         Assert.Equal(24.5, coolant.GetProperty("backgroundTemperature_C").GetDouble());
@@ -174,12 +163,12 @@ public class MachineSetupMoreTests(WebServiceFixture web)
         AssertSuccess(await web.PutAsync("/api/mech/spindle-capability/gear-shift-spindle-speed-rpm", new { value = 4500 }));
 
         var xml = (await web.GetJsonAsync("/api/mech/spindle-capability/xml")).GetProperty("xml").GetString()!;
-        await File.WriteAllTextAsync(ProjectFile("spindle", "spindle.xml"), xml.Replace("<EnergyEfficiency>0.85<", "<EnergyEfficiency>0.9<"));
+        await File.WriteAllTextAsync(Path.Combine(web.ProjectFolder("spindle"), "spindle.xml"), xml.Replace("<EnergyEfficiency>0.85<", "<EnergyEfficiency>0.9<"));
         var fromFile = await web.PostAsync("/api/mech/spindle-capability/load-file", new { rootName = "ProjectDirectory", relFile = "spindle.xml" });
         Assert.Equal("spindle.xml", fromFile.GetProperty("file").GetString());
         AssertSuccess(await web.PutAsync("/api/mech/spindle-capability/energy-efficiency", new { value = 0.5 }));
         AssertSuccess(await web.PostAsync("/api/mech/spindle-capability/reload"));
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         var summary = await web.GetJsonAsync("/api/mech/spindle-capability");
         Assert.Equal("HSK 15kW", summary.GetProperty("name").GetString());
@@ -223,7 +212,7 @@ public class MachineSetupMoreTests(WebServiceFixture web)
 
         AssertSuccess(await web.PutAsync("/api/mech/cl-runner/config", new { rapidFeedrate_mmdmin = 8000, rotaryRapidFeedrate_degdmin = 1800, preferToolHouse = false, excludedWords = new[] { " PPRINT ", "", "TLAXIS" } }));
         AssertSuccess(await web.PostAsync("/api/mech/machine-tool/create", new { typeName = "ClMillingDevice" }));
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         var cl = await web.GetJsonAsync("/api/mech/cl-runner");
         Assert.True(cl.GetProperty("represented").GetBoolean());
@@ -247,14 +236,14 @@ public class MachineSetupMoreTests(WebServiceFixture web)
     public async Task CsvRunner_TagsAreEditedAndKeptAndACsvFileOfTheMissionCountsAsUsingCsv()
     {
         await web.NewProjectAsync("csv-runner");
-        await File.WriteAllTextAsync(ProjectFile("csv-runner", "run.csv"), "MC.X,MC.Y\n0,0\n");
+        await File.WriteAllTextAsync(Path.Combine(web.ProjectFolder("csv-runner"), "run.csv"), "MC.X,MC.Y\n0,0\n");
         AssertSuccess(await web.PostAsync("/api/Mission/player-command", new { commandType = "list" }));
         var nc = (await web.PostAsync("/api/Mission/list-command/entries", new { commandType = "ncfile" })).GetProperty("entryPath").GetString();
         Assert.False((await web.GetJsonAsync("/api/mech/csv-runner")).GetProperty("represented").GetBoolean());
         AssertSuccess(await web.PutAsync($"/api/Mission/commands/{nc}/fields/ncFile/pick", new { rootName = "ProjectDirectory", rel = "run.csv" }));
 
         AssertSuccess(await web.PutAsync("/api/mech/csv-runner/config", new { machineCoordinatePrefix = "M_", feedrateTag_mmdmin = "F" }));
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         var csv = await web.GetJsonAsync("/api/mech/csv-runner");
         Assert.True(csv.GetProperty("represented").GetBoolean());

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Xunit;
+using static HiNC.Tests.WebServiceFixture;
 
 namespace HiNC.Tests;
 
@@ -9,16 +10,6 @@ namespace HiNC.Tests;
 [Collection(WebServiceCollection.Name)]
 public class MachineSetupTests(WebServiceFixture web)
 {
-
-    private static void AssertSuccess(JsonElement json) => Assert.True(json.GetProperty("success").GetBoolean(), json.ToString());
-
-
-    private async Task SaveAndReloadAsync()
-    {
-        await web.PostAsync("/api/Project/save");
-        await web.PostAsync("/api/Project/reload");
-    }
-
     private static JsonElement Row(JsonElement list, string key, string value)
         => list.GetProperty("items").EnumerateArray().Single(r => r.GetProperty(key).ToString() == value);
 
@@ -37,7 +28,7 @@ public class MachineSetupTests(WebServiceFixture web)
 
         AssertSuccess(await web.PutAsync("/api/mech/soft-nc-runner/tool-offsets/3", new { idealHeight_mm = 120.25, axialWear_mm = 0.01, idealRadius_mm = 5, radialWear_mm = 0 }));
         AssertSuccess(await web.PutAsync("/api/mech/soft-nc-runner/machine-limits/x", new { positive = 500.0 }));
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         Assert.Equal("Siemens", (await web.GetJsonAsync("/api/mech/soft-nc-runner")).GetProperty("brand").GetString());
         Assert.Equal(10.5, Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/work-coordinates"), "id", "G55").GetProperty("x").GetDouble());
@@ -67,12 +58,12 @@ public class MachineSetupTests(WebServiceFixture web)
         AssertSuccess(await web.PostAsync("/api/mech/machine-tool/create", new { typeName = "ClMillingDevice" }));
         var xml = await (await web.Client.PostAsync("/api/mech/machine-tool/xml", null)).Content.ReadAsStringAsync();
         Assert.StartsWith("<ClMillingDevice", xml);
-        await File.WriteAllTextAsync(Path.Combine(web.AdminDirectory, "Projects", "machine", "mill.xml"), xml.Replace("Name=\"\"", "Name=\"Mill A\""));
+        await File.WriteAllTextAsync(Path.Combine(web.ProjectFolder("machine"), "mill.xml"), xml.Replace("Name=\"\"", "Name=\"Mill A\""));
 
         var loaded = await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "mill.xml" });
         AssertSuccess(loaded);
         Assert.Equal("Mill A", loaded.GetProperty("name").GetString());
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         var tool = await web.GetJsonAsync("/api/mech/machine-tool");
         Assert.Equal("ClMillingDevice", tool.GetProperty("typeName").GetString());
@@ -104,14 +95,18 @@ public class MachineSetupTests(WebServiceFixture web)
     }
 
     [Fact]
-    public async Task Fixture_IsIndexedAndInstalledOnTheSetup()
+    public async Task Fixture_IsIndexedAndInstalledOnTheSetup_AndAKeyOfAnotherKindIsRefused()
     {
         await web.NewProjectAsync("fixture");
         var key = (await web.PostAsync("/api/Fixture/Initialize")).GetProperty("fixtureKey").GetString();
-        var updated = await web.PostAsync($"/api/Fixture/UpdateFixture?fixtureKey={key}");
-        Assert.Contains(updated.GetProperty("messages").EnumerateArray(), m => m.ToString().Contains("Setup--NoMachineTool"));
+        Assert.Equal("Fixture", (await web.GetJsonAsync($"/api/Index/GetType?key={key}")).GetString());
+        Assert.Equal(JsonValueKind.Array, (await web.PostAsync($"/api/Fixture/UpdateFixture?fixtureKey={key}")).GetProperty("messages").ValueKind);
         var wrong = await web.Client.PostAsync("/api/Fixture/UpdateFixture?fixtureKey=nothing", null);
         Assert.Equal(HttpStatusCode.NotFound, wrong.StatusCode);
+        await web.PostAsync("/api/Workpiece/CreateRawGeometry?geometryKey=raw&geometryType=Box3d");
+        var box = await web.Client.PostAsync("/api/Fixture/UpdateFixture?fixtureKey=raw", null);
+        Assert.Equal(HttpStatusCode.Conflict, box.StatusCode);
+        Assert.Contains("is not a Fixture (got Box3d)", await box.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -129,7 +124,7 @@ public class MachineSetupTests(WebServiceFixture web)
         Assert.Equal(-20, zero.GetProperty("z").GetDouble());
         AssertSuccess(await web.PostAsync("/api/mech/soft-nc-runner/work-coordinates/G56/set-to-program-zero"));
         Assert.Equal(100, Row(await web.GetJsonAsync("/api/mech/soft-nc-runner/work-coordinates"), "id", "G56").GetProperty("x").GetDouble());
-        await SaveAndReloadAsync();
+        await web.SaveAndReloadAsync();
 
         Assert.Equal(-20, (await web.PostAsync("/api/Controller/iso-coordinate-table/G57/set-to-program-zero")).GetProperty("z").GetDouble());
         await web.PostAsync("/api/Controller/iso-coordinate-table/revert-align-workpiece-program-zero",

@@ -11,14 +11,6 @@ namespace HiNC.Tests;
 [Collection(WebServiceCollection.Name)]
 public class PreferenceAndRegistryTests(WebServiceFixture web)
 {
-    private async Task<JsonElement> PostAsync(string route, object? body = null)
-    {
-        var response = await web.Client.PostAsJsonAsync(route, body ?? new { });
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"POST {route}: {(int)response.StatusCode} {text}");
-        return JsonDocument.Parse(text).RootElement;
-    }
-
     private async Task<XElement> GetXmlAsync(string objectKey)
     {
         var response = await web.Client.PostAsync($"/api/ObjectManagement/GetXml?objectKey={objectKey}", null);
@@ -32,18 +24,18 @@ public class PreferenceAndRegistryTests(WebServiceFixture web)
     [Fact]
     public async Task RegistryObject_IsWrittenToAnXmlFileAndReadBackChanged()
     {
-        await PostAsync("/api/ObjectManagement/ApplyXml?objectKey=prefs",
+        await web.PostAsync("/api/ObjectManagement/ApplyXml?objectKey=prefs",
             new { xmlText = "<UserConfig><LanguageCode>ja</LanguageCode><EnableFullControl>true</EnableFullControl></UserConfig>" });
         Assert.Equal("ja", (string?)(await GetXmlAsync("prefs")).Element("LanguageCode"));
 
-        await PostAsync($"/api/ObjectManagement/SaveAs?objectKey=prefs&filePath=objects/prefs.xml&baseDirectory={Admin}");
+        await web.PostAsync($"/api/ObjectManagement/SaveAs?objectKey=prefs&filePath=objects/prefs.xml&baseDirectory={Admin}");
         var file = Path.Combine(web.AdminDirectory, "objects", "prefs.xml");
         var written = XElement.Load(file);
         Assert.Equal("true", (string?)written.Element("EnableFullControl"));
         written.Element("LanguageCode")!.Value = "vi";
         written.Save(file);
 
-        var loaded = await PostAsync($"/api/ObjectManagement/Load?objectKey=fromFile&filePath=objects/prefs.xml&baseDirectory={Admin}");
+        var loaded = await web.PostAsync($"/api/ObjectManagement/Load?objectKey=fromFile&filePath=objects/prefs.xml&baseDirectory={Admin}");
         Assert.Equal("UserConfig", loaded.GetProperty("type").GetString());
         var readBack = await GetXmlAsync("fromFile");
         Assert.Equal("vi", (string?)readBack.Element("LanguageCode"));
@@ -53,16 +45,16 @@ public class PreferenceAndRegistryTests(WebServiceFixture web)
     [Fact]
     public async Task CopiedObject_IsTheSelectedItemAndPastesUnderAnotherKey()
     {
-        await PostAsync("/api/ObjectManagement/ApplyXml?objectKey=source",
+        await web.PostAsync("/api/ObjectManagement/ApplyXml?objectKey=source",
             new { xmlText = "<UserConfig><LanguageCode>zh-Hant</LanguageCode></UserConfig>" });
-        var copied = await PostAsync("/api/ObjectManagement/Copy?objectKey=source");
+        var copied = await web.PostAsync("/api/ObjectManagement/Copy?objectKey=source");
         Assert.Equal("zh-Hant", (string?)XElement.Parse(copied.GetProperty("xmlText").GetString()!).Element("LanguageCode"));
 
         var selected = await web.GetJsonAsync("/api/ObjectManagement/GetSelectedItem");
         Assert.True(selected.GetProperty("hasSelectedItem").GetBoolean());
         Assert.True(selected.GetProperty("supportsXml").GetBoolean());
 
-        await PostAsync("/api/ObjectManagement/Paste?objectKey=pasted");
+        await web.PostAsync("/api/ObjectManagement/Paste?objectKey=pasted");
         Assert.True((await web.GetJsonAsync("/api/ObjectManagement/SupportsXml?objectKey=pasted")).GetBoolean());
         Assert.Equal("zh-Hant", (string?)(await GetXmlAsync("pasted")).Element("LanguageCode"));
     }
@@ -78,7 +70,7 @@ public class PreferenceAndRegistryTests(WebServiceFixture web)
         var notXml = await web.Client.PostAsJsonAsync("/api/ObjectManagement/ApplyXml?objectKey=bad", new { xmlText = "<UserConfig>" });
         Assert.Equal(HttpStatusCode.BadRequest, notXml.StatusCode);
 
-        await PostAsync("/api/ObjectManagement/ApplyXml?objectKey=kept", new { xmlText = "<UserConfig/>" });
+        await web.PostAsync("/api/ObjectManagement/ApplyXml?objectKey=kept", new { xmlText = "<UserConfig/>" });
         var outside = Uri.EscapeDataString(Path.Combine(web.RunDirectory, "outside"));
         var saved = await web.Client.PostAsync($"/api/ObjectManagement/SaveAs?objectKey=kept&filePath=kept.xml&baseDirectory={outside}", null);
         Assert.Equal(HttpStatusCode.BadRequest, saved.StatusCode);
@@ -89,7 +81,7 @@ public class PreferenceAndRegistryTests(WebServiceFixture web)
     [Fact]
     public async Task PhysicsOptions_StayOffUnderTheRefusingLicence()
     {
-        var set = await PostAsync("/api/Preference/show-physics-options", new { value = true });
+        var set = await web.PostAsync("/api/Preference/show-physics-options", new { value = true });
         Assert.False(set.GetProperty("value").GetBoolean());
         Assert.False(set.GetProperty("isLicensed").GetBoolean());
         Assert.False((await web.GetJsonAsync("/api/Preference/show-physics-options")).GetProperty("value").GetBoolean());
@@ -100,7 +92,7 @@ public class PreferenceAndRegistryTests(WebServiceFixture web)
         Assert.Equal(0, caps.GetProperty("leaseStepsLeft").GetInt64());
 
         // The saved physics keys are kept but neither offered nor answered while physics are off.
-        var keys = await PostAsync("/api/Preference/step-present-keys", new { displayedKeys = new[] { "LineNo", "Mrr_mm3ds" } });
+        var keys = await web.PostAsync("/api/Preference/step-present-keys", new { displayedKeys = new[] { "LineNo", "Mrr_mm3ds" } });
         Assert.Equal(["LineNo"], keys.GetProperty("displayedKeys").EnumerateArray().Select(k => k.GetString()));
         var offered = await web.GetJsonAsync("/api/Preference/step-present-keys");
         Assert.DoesNotContain(offered.GetProperty("categories").EnumerateArray().SelectMany(c => c.GetProperty("keys").EnumerateArray()),
@@ -116,9 +108,9 @@ public class PreferenceAndRegistryTests(WebServiceFixture web)
         Assert.Equal(HttpStatusCode.BadRequest, language.StatusCode);
         Assert.Equal("en", (await web.GetJsonAsync("/api/Preference/language")).GetProperty("languageCode").GetString());
 
-        var cache = await PostAsync("/api/Preference/graphic-cache", new { lowerLimit = 20, upperLimit = 500, value = 900 });
+        var cache = await web.PostAsync("/api/Preference/graphic-cache", new { lowerLimit = 20, upperLimit = 500, value = 900 });
         Assert.Equal(500, cache.GetProperty("value").GetInt64());
-        cache = await PostAsync("/api/Preference/graphic-cache", new { value = 5 });
+        cache = await web.PostAsync("/api/Preference/graphic-cache", new { value = 5 });
         Assert.Equal(20, cache.GetProperty("value").GetInt64());
     }
 
@@ -171,12 +163,8 @@ public class PreferenceRestartTests
 
         async Task RunAsync(Func<HttpClient, Task> use)
         {
-            var port = ServiceProcess.FreePort();
-            using var service = ServiceProcess.Start(ServiceProcess.BuiltAssembly("003_HiNC2025webservice", "SyleMex_webservice"), work,
-                "--urls", $"http://127.0.0.1:{port}", "--ProxyConfig:AdminDirectory=" + admin);
-            Assert.True(await service.WaitForAsync(" is running (", TimeSpan.FromSeconds(60)), service.Output);
-            using (var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") })
-                await use(client);
+            using var service = await ServiceProcess.StartWebServiceAsync(work, "--ProxyConfig:AdminDirectory=" + admin);
+            await use(service.Client);
             Assert.True(await service.InterruptAsync(TimeSpan.FromSeconds(30)), service.Output);
         }
 

@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Hi.Geom;
-using Hi.Mech.Topo;
-using Hi.NcMech.Xyzabc;
 using Xunit;
 
 namespace HiNC.Tests;
@@ -27,8 +24,7 @@ public class ProjectRoundTripTests(WebServiceFixture web)
     public async Task ProjectSavedClosedAndLoaded_KeepsWhatTheApiEdited()
     {
         const string Name = "roundtrip";
-        await web.NewProjectAsync(Name);
-        var folder = Path.Combine(web.AdminDirectory, "Projects", Name);
+        var folder = await web.NewProjectAsync(Name);
 
         // 1. The Siemens controller's per-case tables.
         await web.PostAsync("/api/mech/soft-nc-runner/brand", new { brand = "Siemens" });
@@ -49,21 +45,15 @@ public class ProjectRoundTripTests(WebServiceFixture web)
         await web.PutAsync("/api/Controller/heidenhain-master-axis-char", "A");
         await web.PutAsync("/api/Controller/milling-tool-offset-table/4", new { idealHeight_mm = 80, axialWear_mm = 0.02, idealRadius_mm = 5, radialWear_mm = 0.01 });
 
-        // 3. The machine tool (its assembly's name, an anchor's solid and colour, an error term) and the fixture (a new
-        // anchor, and on FixtureGeom the geometry of 7.: an STL picked from outside the project).
-        var machine = new GeneralXyzabcMachineTool();
-        var x = new Anchor("X");
-        machine.Asmb.Anchors.Add(x);
-        machine.AxisX = new Branch(machine.Root, x, new DynamicTranslation(new vec3d_t(1, 0, 0), 0)) { Name = "AxisX" };
-        machine.TableMount = x;
-        machine.MakeXmlSource(folder, "machine.xml", false).Save(Path.Combine(folder, "machine.xml"));
-        await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "machine.xml" });
+        // 3. The machine tool, the preset of the resource folder (its assembly's name, an anchor's solid and colour, an
+        // error term) and the fixture (a new anchor, and on FixtureGeom the geometry of 7.: an STL picked from outside the project).
+        await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ResourceDir", relFile = "MachineTool/ThreeAxisXyz.xml" });
         var graph = await web.GetJsonAsync($"{Topo}/graph");
         var machineAsmb = graph.GetProperty("mechanisms").EnumerateArray().Single(m => m.GetProperty("owner").GetString() == "machine-tool").GetProperty("asmbGuid").GetString();
         await web.PostAsync($"{Topo}/machine-tool/asmb/{machineAsmb}/rename", new { name = "Mill" });
-        var xGuid = GuidOf(graph, "anchors", "machine-tool", "X");
-        await web.PostAsync($"{Topo}/machine-tool/anchor/{xGuid}/enable-geom");
-        await web.PostAsync($"{Topo}/machine-tool/anchor/{xGuid}/rgb?rgb=%23ff8000");
+        var tableGuid = GuidOf(graph, "anchors", "machine-tool", "Table");
+        await web.PostAsync($"{Topo}/machine-tool/anchor/{tableGuid}/enable-geom");
+        await web.PostAsync($"{Topo}/machine-tool/anchor/{tableGuid}/rgb?rgb=%23ff8000");
         await web.PostAsync($"{Topo}/roles/machine-tool/AxisX/error-term");
         await web.PostAsync($"{Topo}/fixture/anchor/new?name=Clamp");
         var fixtureGeom = GuidOf(graph, "anchors", "fixture", "FixtureGeom");
@@ -108,8 +98,8 @@ public class ProjectRoundTripTests(WebServiceFixture web)
 
         graph = await web.GetJsonAsync($"{Topo}/graph");
         Assert.Contains(graph.GetProperty("asmbs").EnumerateArray(), a => a.GetProperty("owner").GetString() == "machine-tool" && a.GetProperty("name").GetString() == "Mill");
-        xGuid = GuidOf(graph, "anchors", "machine-tool", "X");
-        Assert.Equal("#ff8000", (await web.GetJsonAsync($"{Topo}/machine-tool/anchor/{xGuid}/rgb")).GetProperty("rgb").GetString());
+        tableGuid = GuidOf(graph, "anchors", "machine-tool", "Table");
+        Assert.Equal("#ff8000", (await web.GetJsonAsync($"{Topo}/machine-tool/anchor/{tableGuid}/rgb")).GetProperty("rgb").GetString());
         Assert.True(graph.GetProperty("branches").EnumerateArray().Single(b => b.GetProperty("name").GetString() == "AxisXerr").GetProperty("isErrorTerm").GetBoolean());
         Assert.Contains(graph.GetProperty("anchors").EnumerateArray(), a => a.GetProperty("owner").GetString() == "fixture" && a.GetProperty("name").GetString() == "Clamp");
         fixtureGeom = GuidOf(graph, "anchors", "fixture", "FixtureGeom");

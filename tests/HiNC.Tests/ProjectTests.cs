@@ -9,37 +9,29 @@ namespace HiNC.Tests;
 [Collection(WebServiceCollection.Name)]
 public class ProjectTests(WebServiceFixture web)
 {
-    private async Task<JsonElement> PostAsync(string route, object? body = null)
-    {
-        var response = await web.Client.PostAsJsonAsync(route, body ?? new { });
-        var json = await response.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.True(response.IsSuccessStatusCode, $"POST {route}: {(int)response.StatusCode} {json}");
-        return json;
-    }
-
     [Fact]
     public async Task Project_IsCreatedSavedClosedLoadedReloadedAndSavedUnderAnotherName()
     {
-        var created = await PostAsync("/api/Project/new", new { relativePath = "Projects/demo/demo.hincproj" });
-        var file = Path.Combine(web.AdminDirectory, "Projects", "demo", "demo.hincproj");
+        var created = await web.PostAsync("/api/Project/new", new { relativePath = "Projects/demo/demo.hincproj" });
+        var file = Path.Combine(web.ProjectFolder("demo"), "demo.hincproj");
         Assert.True(File.Exists(file));
-        Assert.True(File.Exists(Path.Combine(web.AdminDirectory, "Projects", "demo", ".gitignore")));
+        Assert.True(File.Exists(Path.Combine(web.ProjectFolder("demo"), ".gitignore")));
         var status = await web.GetJsonAsync("/api/Project/status");
         Assert.True(status.GetProperty("hasProject").GetBoolean());
         Assert.Equal(created.GetProperty("projectGeneration").GetInt64(), status.GetProperty("projectGeneration").GetInt64());
 
-        await PostAsync("/api/Project/save");
-        await PostAsync("/api/Project/close");
+        await web.PostAsync("/api/Project/save");
+        await web.PostAsync("/api/Project/close");
         Assert.False((await web.GetJsonAsync("/api/Project/status")).GetProperty("hasProject").GetBoolean());
 
-        var loaded = await PostAsync("/api/Project/load", new { relativePath = "Projects/demo/demo.hincproj" });
+        var loaded = await web.PostAsync("/api/Project/load", new { relativePath = "Projects/demo/demo.hincproj" });
         Assert.True(loaded.GetProperty("projectGeneration").GetInt64() > created.GetProperty("projectGeneration").GetInt64());
         Assert.NotEmpty(loaded.GetProperty("messages").EnumerateArray());
-        await PostAsync("/api/Project/reload");
+        await web.PostAsync("/api/Project/reload");
 
-        await PostAsync("/api/Project/saveas", new { relativePath = "Projects/copy/copy.hincproj" });
-        Assert.True(File.Exists(Path.Combine(web.AdminDirectory, "Projects", "copy", "copy.hincproj")));
-        Assert.True(File.Exists(Path.Combine(web.AdminDirectory, "Projects", "copy", ".gitignore")));
+        await web.PostAsync("/api/Project/saveas", new { relativePath = "Projects/copy/copy.hincproj" });
+        Assert.True(File.Exists(Path.Combine(web.ProjectFolder("copy"), "copy.hincproj")));
+        Assert.True(File.Exists(Path.Combine(web.ProjectFolder("copy"), ".gitignore")));
         Assert.EndsWith("copy/copy.hincproj", (await web.GetJsonAsync("/api/Project/status")).GetProperty("relativeProjectPath").GetString()!.Replace('\\', '/'));
     }
 
@@ -57,8 +49,8 @@ public class ProjectTests(WebServiceFixture web)
     [Fact]
     public async Task ProjectFileHeldByAnotherProgram_AnswersConflict()
     {
-        await web.NewProjectAsync("held");
-        using (new FileStream(Path.Combine(web.AdminDirectory, "Projects", "held", "held.hincproj"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        var folder = await web.NewProjectAsync("held");
+        using (new FileStream(Path.Combine(folder, "held.hincproj"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             Assert.Equal(HttpStatusCode.Conflict, (await web.Client.PostAsJsonAsync("/api/Project/save", new { })).StatusCode);
         await web.PostAsync("/api/Project/save");
     }

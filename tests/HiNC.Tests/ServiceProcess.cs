@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Xunit;
 
 namespace HiNC.Tests;
 
@@ -28,6 +29,12 @@ public sealed class ServiceProcess : IDisposable
 
     /// <summary>The process.</summary>
     public Process Process => _process;
+
+    /// <summary>A client of the web service started by <see cref="StartWebServiceAsync"/>.</summary>
+    public HttpClient Client { get; private set; } = null!;
+
+    /// <summary>The web service's built program.</summary>
+    public static string WebService => BuiltAssembly("003_HiNC2025webservice", "SyleMex_webservice");
 
     /// <summary>The built assembly of a project, in the configuration these tests were built in.</summary>
     public static string BuiltAssembly(string projectFolder, string assemblyName)
@@ -67,6 +74,19 @@ public sealed class ServiceProcess : IDisposable
         return new ServiceProcess(Process.Start(start)!);
     }
 
+    /// <summary>
+    /// Starts the web service in <paramref name="workingDirectory"/> on a free port of 127.0.0.1 with <paramref name="args"/>,
+    /// asserting that it says it is running within a minute.
+    /// </summary>
+    public static async Task<ServiceProcess> StartWebServiceAsync(string workingDirectory, params string[] args)
+    {
+        var port = FreePort();
+        var service = Start(WebService, workingDirectory, ["--urls", $"http://127.0.0.1:{port}", .. args]);
+        Assert.True(await service.WaitForAsync(" is running (", TimeSpan.FromSeconds(60)), service.Output);
+        service.Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        return service;
+    }
+
     /// <summary>Waits until the output holds <paramref name="text"/>; false when the process ended or the time ran out first.</summary>
     public async Task<bool> WaitForAsync(string text, TimeSpan timeout)
     {
@@ -95,6 +115,7 @@ public sealed class ServiceProcess : IDisposable
     /// <inheritdoc/>
     public void Dispose()
     {
+        Client?.Dispose();
         if (!_process.HasExited) _process.Kill(entireProcessTree: true);
         _process.Dispose();
     }

@@ -13,13 +13,10 @@ public class SignInGateTests
         var run = Directory.CreateTempSubdirectory("hinc-gate-").FullName;
         var admin = Directory.CreateDirectory(Path.Combine(run, "admin")).FullName;
         var work = Directory.CreateDirectory(Path.Combine(run, "work")).FullName;
-        var port = ServiceProcess.FreePort();
-        using var service = ServiceProcess.Start(ServiceProcess.BuiltAssembly("003_HiNC2025webservice", "SyleMex_webservice"), work,
-            "--urls", $"http://127.0.0.1:{port}", "--ProxyConfig:AdminDirectory=" + admin,
+        using var service = await ServiceProcess.StartWebServiceAsync(work, "--ProxyConfig:AdminDirectory=" + admin,
             "--Auth:Enabled=true", "--Auth:Users:0:Username=operator", "--Auth:Users:0:Password=secret", "--Auth:Users:0:Admin=true");
-        Assert.True(await service.WaitForAsync(" is running (", TimeSpan.FromSeconds(60)), service.Output);
-
-        using var client = new HttpClient(new HttpClientHandler { UseCookies = true }) { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        // The client keeps the sign-in cookie.
+        var client = service.Client;
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/host/notices")).StatusCode);
         var status = await client.GetFromJsonAsync<System.Text.Json.JsonElement>("/api/auth/status");
         Assert.True(status.GetProperty("enabled").GetBoolean());

@@ -13,40 +13,11 @@ public class StepChartTests(WebServiceFixture web)
     /// <summary>Feed rates of the NC program's feed moves, one a line.</summary>
     private static readonly double[] Feeds = [300, 600, 900];
 
-    private async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(HttpMethod method, string route, object? body = null)
-    {
-        using var request = new HttpRequestMessage(method, route) { Content = body == null ? null : JsonContent.Create(body) };
-        var response = await web.Client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement);
-    }
-
-    private async Task<JsonElement> OkAsync(HttpMethod method, string route, object? body = null)
-    {
-        var (status, json) = await SendAsync(method, route, body);
-        Assert.True(status is HttpStatusCode.OK or HttpStatusCode.Created, $"{method} {route}: {(int)status} {json}");
-        return json;
-    }
-
     /// <summary>A new project whose mission plays a small NC file, played to its end through api/Execution.</summary>
     private async Task PlayAsync(string name)
     {
-        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
-        File.WriteAllText(Path.Combine(web.AdminDirectory, "Projects", name, "part.nc"),
-            $"G90 G0 X0 Y0 Z5\nG1 Z0 F{Feeds[0]}\nG1 X10 F{Feeds[1]}\nG1 X20 F{Feeds[2]}\nM30\n");
-        await OkAsync(HttpMethod.Post, "/api/Mission/player-command", new { commandType = "list" });
-        var nc = (await OkAsync(HttpMethod.Post, "/api/Mission/list-command/entries", new { commandType = "ncfile" })).GetProperty("entryPath").GetString();
-        await OkAsync(HttpMethod.Put, $"/api/Mission/commands/{nc}/fields/ncFile/pick", new { rootName = "ProjectDirectory", rel = "part.nc" });
-        await OkAsync(HttpMethod.Put, $"/api/Mission/commands/{nc}/fields/ncKind", "Nc");
-
-        await OkAsync(HttpMethod.Post, "/api/Execution/start");
-        string? status = null;
-        for (int i = 0; i < 200 && status != "Finished"; i++)
-        {
-            await Task.Delay(50);
-            status = (await web.GetJsonAsync("/api/Execution/status")).GetProperty("executionStatus").GetString();
-        }
-        Assert.Equal("Finished", status);
+        await web.NewPlayProjectAsync(name, $"G90 G0 X0 Y0 Z5\nG1 Z0 F{Feeds[0]}\nG1 X10 F{Feeds[1]}\nG1 X20 F{Feeds[2]}\nM30\n");
+        await web.PlayToTheEndAsync();
     }
 
     /// <summary>The numbers of a JSON array; the service writes NaN as the string "NaN".</summary>
@@ -69,9 +40,9 @@ public class StepChartTests(WebServiceFixture web)
     public async Task StripChart_GivesTheMinAndMaxOfTheFeedRatePerBucket()
     {
         await PlayAsync("chart");
-        await OkAsync(HttpMethod.Post, "/api/execution/inspecting-key", new { inspectingKey = "Feedrate_mmdmin" });
+        await web.PostAsync("/api/execution/inspecting-key", new { inspectingKey = "Feedrate_mmdmin" });
 
-        var chart = await OkAsync(HttpMethod.Get, "/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&widthHint=2&inspectingKey=Feedrate_mmdmin");
+        var chart = await web.GetJsonAsync("/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&widthHint=2&inspectingKey=Feedrate_mmdmin");
         Assert.True(chart.GetProperty("bucketed").GetBoolean());
         Assert.False(chart.GetProperty("pending").GetBoolean());
         var item = chart.GetProperty("items").EnumerateArray().Single();
@@ -90,7 +61,7 @@ public class StepChartTests(WebServiceFixture web)
         await PlayAsync("physics");
         foreach (var route in new[] { "cycle-line/force", "cycle-line/sim-spindle-moment" })
         {
-            var line = await OkAsync(HttpMethod.Get, "/api/execution/" + route);
+            var line = await web.GetJsonAsync("/api/execution/" + route);
             Assert.False(line.GetProperty("ready").GetBoolean());
             Assert.All(Numbers(line.GetProperty("valueX")), v => Assert.True(double.IsNaN(v)));
         }
@@ -115,17 +86,17 @@ public class StepChartTests(WebServiceFixture web)
     public async Task ColorTreeOnTheFeedRate_IsPutCheckedPreviewedAndDeleted()
     {
         await PlayAsync("tree");
-        var put = await OkAsync(HttpMethod.Put, "/api/execution/step-color-trees/FeedClass", FeedTree("FeedClass"));
+        var put = await web.PutAsync("/api/execution/step-color-trees/FeedClass", FeedTree("FeedClass"));
         Assert.Equal("registered", put.GetProperty("tree").GetProperty("state").GetString());
         var leafIds = put.GetProperty("tree").GetProperty("leaves").EnumerateArray().Select(l => l.GetProperty("id").GetInt32()).ToArray();
         Assert.Equal(2, leafIds.Distinct().Count());
 
-        var check = await OkAsync(HttpMethod.Post, "/api/execution/step-color-trees/check", FeedTree("FeedClass"));
+        var check = await web.PostAsync("/api/execution/step-color-trees/check", FeedTree("FeedClass"));
         Assert.Empty(check.GetProperty("problems").EnumerateArray());
         Assert.Equal(["Feedrate_mmdmin"], check.GetProperty("referencedKeys").EnumerateArray().Select(k => k.GetString()));
 
         // The rapid (10000) and the 900 move are Fast; the 300 and 600 moves are Slow.
-        var preview = await OkAsync(HttpMethod.Post, "/api/execution/step-color-trees/preview", new { key = "FeedClass", stepIndex = 2 });
+        var preview = await web.PostAsync("/api/execution/step-color-trees/preview", new { key = "FeedClass", stepIndex = 2 });
         var leaves = preview.GetProperty("scan").GetProperty("leaves").EnumerateArray().ToDictionary(l => l.GetProperty("name").GetString()!);
         Assert.Equal(2, leaves["Slow"].GetProperty("scanCount").GetInt32());
         Assert.Equal(1, leaves["Slow"].GetProperty("firstStepIndex").GetInt32());
@@ -134,33 +105,34 @@ public class StepChartTests(WebServiceFixture web)
         Assert.Equal("Slow", preview.GetProperty("step").GetProperty("leafName").GetString());
 
         // The tree is kept with the project.
-        await OkAsync(HttpMethod.Post, "/api/Project/save");
-        await OkAsync(HttpMethod.Post, "/api/Project/reload");
-        var reloaded = await OkAsync(HttpMethod.Get, "/api/execution/step-color-trees/FeedClass");
+        await web.SaveAndReloadAsync();
+        var reloaded = await web.GetJsonAsync("/api/execution/step-color-trees/FeedClass");
         Assert.Equal(leafIds, reloaded.GetProperty("tree").GetProperty("leaves").EnumerateArray().Select(l => l.GetProperty("id").GetInt32()));
 
-        await OkAsync(HttpMethod.Delete, "/api/execution/step-color-trees/FeedClass");
-        Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Get, "/api/execution/step-color-trees/FeedClass")).Status);
+        await web.SendAsync(HttpMethod.Delete, "/api/execution/step-color-trees/FeedClass");
+        Assert.Equal(HttpStatusCode.NotFound, (await web.Client.GetAsync("/api/execution/step-color-trees/FeedClass")).StatusCode);
     }
 
     [Fact]
     public async Task ColorTree_IsRefusedWithATermWithoutThresholdOrARepeatedId()
     {
-        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = "Projects/refusedTree/refusedTree.hincproj" });
-        var noThreshold = await SendAsync(HttpMethod.Put, "/api/execution/step-color-trees/T", new
+        await web.NewProjectAsync("refusedTree");
+        var noThreshold = await web.Client.PutAsJsonAsync("/api/execution/step-color-trees/T", new
         {
             nodes = new[] { new { kind = "leaf", when = new { terms = new[] { new { key = "Feedrate_mmdmin", op = "greater" } } } } },
         });
-        Assert.Equal(HttpStatusCode.BadRequest, noThreshold.Status);
-        Assert.Equal("nodes[0].when.terms[0]", noThreshold.Body.GetProperty("args").GetProperty("path").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, noThreshold.StatusCode);
+        var noThresholdBody = await noThreshold.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("nodes[0].when.terms[0]", noThresholdBody.GetProperty("args").GetProperty("path").GetString());
 
-        var repeated = await SendAsync(HttpMethod.Put, "/api/execution/step-color-trees/T", new
+        var repeated = await web.Client.PutAsJsonAsync("/api/execution/step-color-trees/T", new
         {
             nodes = new[] { new { kind = "leaf", id = 3 }, new { kind = "leaf", id = 3 } },
         });
-        Assert.Equal(HttpStatusCode.BadRequest, repeated.Status);
-        Assert.Equal("StepColorTreeIdRepeated", repeated.Body.GetProperty("error").GetString());
-        Assert.Equal("nodes[1]", repeated.Body.GetProperty("args").GetProperty("path").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, repeated.StatusCode);
+        var repeatedBody = await repeated.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("StepColorTreeIdRepeated", repeatedBody.GetProperty("error").GetString());
+        Assert.Equal("nodes[1]", repeatedBody.GetProperty("args").GetProperty("path").GetString());
     }
 
     [Fact]
@@ -168,109 +140,81 @@ public class StepChartTests(WebServiceFixture web)
     {
         await PlayAsync("variable");
         const string body = "step.Feedrate_mmdmin * 2";
-        var check = await OkAsync(HttpMethod.Post, "/api/execution/step-variables/compile-check", new { body });
+        var check = await web.PostAsync("/api/execution/step-variables/compile-check", new { body });
         Assert.True(check.GetProperty("compiles").GetBoolean());
-        var preview = await OkAsync(HttpMethod.Post, "/api/execution/step-variables/preview", new { body, stepIndex = 2 });
+        var preview = await web.PostAsync("/api/execution/step-variables/preview", new { body, stepIndex = 2 });
         Assert.Equal(2 * Feeds[1], preview.GetProperty("value").GetDouble());
 
-        var put = await OkAsync(HttpMethod.Put, "/api/execution/step-variables/DoubleFeed", new { name = "Double feed", body, format = "F1" });
+        var put = await web.PutAsync("/api/execution/step-variables/DoubleFeed", new { name = "Double feed", body, format = "F1" });
         Assert.Equal("compiled", put.GetProperty("value").GetProperty("state").GetString());
-        var properties = await OkAsync(HttpMethod.Get, "/api/execution/step-properties");
+        var properties = await web.GetJsonAsync("/api/execution/step-properties");
         var property = properties.GetProperty("properties").EnumerateArray().Single(p => p.GetProperty("key").GetString() == "DoubleFeed");
         Assert.Equal("Double feed", property.GetProperty("name").GetString());
         Assert.Equal("projectVariable", property.GetProperty("source").GetString());
 
-        await OkAsync(HttpMethod.Post, "/api/execution/inspecting-key", new { inspectingKey = "DoubleFeed" });
-        var chart = await OkAsync(HttpMethod.Get, "/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&inspectingKey=DoubleFeed");
+        await web.PostAsync("/api/execution/inspecting-key", new { inspectingKey = "DoubleFeed" });
+        var chart = await web.GetJsonAsync("/api/execution/strip-chart?aspect=Individual&xValueCategory=IndexByStep&inspectingKey=DoubleFeed");
         Assert.Equal(Feeds.Select(f => 2 * f), Numbers(chart.GetProperty("items")[0].GetProperty("min"))[1..]);
 
         // The variable is kept with the project.
-        await OkAsync(HttpMethod.Post, "/api/Project/save");
-        await OkAsync(HttpMethod.Post, "/api/Project/reload");
-        var reloaded = await OkAsync(HttpMethod.Get, "/api/execution/step-properties");
+        await web.SaveAndReloadAsync();
+        var reloaded = await web.GetJsonAsync("/api/execution/step-properties");
         Assert.Contains(reloaded.GetProperty("properties").EnumerateArray(), p => p.GetProperty("key").GetString() == "DoubleFeed");
     }
 
     [Fact]
     public async Task StepVariableFormulaWithAnError_IsRefusedAtItsPlace()
     {
-        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = "Projects/badFormula/badFormula.hincproj" });
-        var refused = await SendAsync(HttpMethod.Put, "/api/execution/step-variables/Bad", new { body = "step.Feedrate_mmdmin\n  * step.NoSuchQuantity" });
-        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
-        Assert.Equal("StepVariableCompileFailed", refused.Body.GetProperty("errorId").GetString());
-        var error = refused.Body.GetProperty("errors").EnumerateArray().Single();
+        await web.NewProjectAsync("badFormula");
+        var refused = await web.Client.PutAsJsonAsync("/api/execution/step-variables/Bad", new { body = "step.Feedrate_mmdmin\n  * step.NoSuchQuantity" });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        var refusedBody = await refused.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("StepVariableCompileFailed", refusedBody.GetProperty("errorId").GetString());
+        var error = refusedBody.GetProperty("errors").EnumerateArray().Single();
         Assert.Equal("CS1061", error.GetProperty("id").GetString());
         Assert.Equal(2, error.GetProperty("line").GetInt32());
         Assert.Equal(10, error.GetProperty("column").GetInt32());
-        Assert.Equal(0, (await OkAsync(HttpMethod.Get, "/api/execution/step-variables")).GetProperty("storyFields").GetArrayLength());
+        Assert.Equal(0, (await web.GetJsonAsync("/api/execution/step-variables")).GetProperty("storyFields").GetArrayLength());
     }
 
     [Fact]
     public async Task RenamingAStepVariable_RewritesTheColorTreesThatReadIt()
     {
-        await OkAsync(HttpMethod.Post, "/api/Project/new", new { relativePath = "Projects/rename/rename.hincproj" });
-        await OkAsync(HttpMethod.Put, "/api/execution/step-variables/DoubleFeed", new { body = "step.Feedrate_mmdmin * 2" });
-        await OkAsync(HttpMethod.Put, "/api/execution/step-color-trees/ByDouble", FeedTree("ByDouble", "DoubleFeed"));
+        await web.NewProjectAsync("rename");
+        await web.PutAsync("/api/execution/step-variables/DoubleFeed", new { body = "step.Feedrate_mmdmin * 2" });
+        await web.PutAsync("/api/execution/step-color-trees/ByDouble", FeedTree("ByDouble", "DoubleFeed"));
 
-        var renamed = await OkAsync(HttpMethod.Put, "/api/execution/step-variables/DoubleFeed", new { key = "TwiceFeed", body = "step.Feedrate_mmdmin * 2" });
+        var renamed = await web.PutAsync("/api/execution/step-variables/DoubleFeed", new { key = "TwiceFeed", body = "step.Feedrate_mmdmin * 2" });
         Assert.Equal("DoubleFeed", renamed.GetProperty("oldKey").GetString());
-        var tree = (await OkAsync(HttpMethod.Get, "/api/execution/step-color-trees/ByDouble")).GetProperty("tree");
+        var tree = (await web.GetJsonAsync("/api/execution/step-color-trees/ByDouble")).GetProperty("tree");
         Assert.Equal(["TwiceFeed"], tree.GetProperty("referencedKeys").EnumerateArray().Select(k => k.GetString()));
         Assert.Equal("registered", tree.GetProperty("state").GetString());
     }
-}
 
-/// <summary>
-/// The engine's own routes (api/engine/…) on the web service run as its own process, as an operator starts it: MVC
-/// finds the SDK's controllers through the program's dependencies, which a test host does not carry.
-/// </summary>
-public class EngineRouteTests
-{
     [Fact]
     public async Task TimeDataAddedToAPlayedSession_GivesTheSensorLinesOfTheStepsItCovers_AndAPathOutsideTheRootsIsRefused()
     {
-        var run = Directory.CreateTempSubdirectory("hinc-engine-").FullName;
-        var project = Directory.CreateDirectory(Path.Combine(run, "admin", "Projects", "timeData")).FullName;
-        var port = ServiceProcess.FreePort();
-        using var service = ServiceProcess.Start(ServiceProcess.BuiltAssembly("003_HiNC2025webservice", "SyleMex_webservice"),
-            Directory.CreateDirectory(Path.Combine(run, "work")).FullName,
-            "--urls", $"http://127.0.0.1:{port}", "--ProxyConfig:AdminDirectory=" + Path.Combine(run, "admin"));
-        Assert.True(await service.WaitForAsync(" is running (", TimeSpan.FromSeconds(60)), service.Output);
-        using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
-
         // Step 1 (5 mm at 300 mm/min) runs from 0.03 s to 1.03 s, step 2 (10 mm at 600 mm/min) from 1.03 s to 2.03 s.
-        (await client.PostAsJsonAsync("/api/Project/new", new { relativePath = "Projects/timeData/timeData.hincproj" })).EnsureSuccessStatusCode();
-        File.WriteAllText(Path.Combine(project, "part.nc"), "G90 G0 X0 Y0 Z5\nG1 Z0 F300\nG1 X10 F600\nM30\n");
-        (await client.PostAsJsonAsync("/api/Mission/player-command", new { commandType = "list" })).EnsureSuccessStatusCode();
-        var entry = await (await client.PostAsJsonAsync("/api/Mission/list-command/entries", new { commandType = "ncfile" })).Content.ReadFromJsonAsync<JsonElement>();
-        (await client.PutAsJsonAsync($"/api/Mission/commands/{entry.GetProperty("entryPath").GetString()}/fields/ncFile/pick",
-            new { rootName = "ProjectDirectory", rel = "part.nc" })).EnsureSuccessStatusCode();
-        (await client.PostAsJsonAsync("/api/Execution/start", new { })).EnsureSuccessStatusCode();
-        for (var i = 0; i < 200 && (await client.GetFromJsonAsync<JsonElement>("/api/Execution/status")).GetProperty("executionStatus").GetString() != "Finished"; i++)
-            await Task.Delay(50);
-
+        await PlayAsync("timeData");
         const string csv = "Time_s,Force_N.X,Force_N.Y,Force_N.Z,Moment_Nm.X,Moment_Nm.Y,Moment_Nm.Z\n0.5,10,20,30,1,2,3\n1.5,11,21,31,4,5,6\n";
-        File.WriteAllText(Path.Combine(project, "shots.csv"), csv);
-        var added = await client.PostAsJsonAsync("/api/engine/session-shell/time-mapping/add-file", "shots.csv");
-        Assert.Equal(2, (await added.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("shots").GetInt32());
-        (await client.PostAsJsonAsync("/api/execution/cl-strip/select-step", new { stepIndex = 1 })).EnsureSuccessStatusCode();
-        var moment = await client.GetFromJsonAsync<JsonElement>("/api/execution/cycle-line/sensor-spindle-moment");
+        File.WriteAllText(Path.Combine(web.ProjectFolder("timeData"), "shots.csv"), csv);
+        Assert.Equal(2, (await web.PostAsync("/api/engine/session-shell/time-mapping/add-file", "shots.csv")).GetProperty("shots").GetInt32());
+        await web.PostAsync("/api/execution/cl-strip/select-step", new { stepIndex = 1 });
+        var moment = await web.GetJsonAsync("/api/execution/cycle-line/sensor-spindle-moment");
         Assert.Equal((0.5, 1.0), (moment.GetProperty("timeSecond")[0].GetDouble(), moment.GetProperty("valueX")[0].GetDouble()));
-        var force = await client.GetFromJsonAsync<JsonElement>("/api/execution/cycle-line/dynamometer-force");
+        var force = await web.GetJsonAsync("/api/execution/cycle-line/dynamometer-force");
         Assert.Equal([30.0], force.GetProperty("valueZ").EnumerateArray().Select(v => v.GetDouble()));
 
-        (await client.PostAsJsonAsync("/api/engine/session-shell/time-mapping/clear", new { })).EnsureSuccessStatusCode();
-        force = await client.GetFromJsonAsync<JsonElement>("/api/execution/cycle-line/dynamometer-force");
-        Assert.False(force.GetProperty("ready").GetBoolean());
+        await web.PostAsync("/api/engine/session-shell/time-mapping/clear");
+        Assert.False((await web.GetJsonAsync("/api/execution/cycle-line/dynamometer-force")).GetProperty("ready").GetBoolean());
 
-        var outside = Path.Combine(run, "shots.csv");
+        var outside = Path.Combine(web.RunDirectory, "shots.csv");
         File.WriteAllText(outside, csv);
         foreach (var route in new[] { "session-shell/time-mapping/add-file", "setup/load-fixture" })
         {
-            var refused = await client.PostAsJsonAsync("/api/engine/" + route, outside);
+            var refused = await web.Client.PostAsJsonAsync("/api/engine/" + route, outside);
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             Assert.Equal("PathOutsideRoots", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
         }
-        Assert.True(await service.InterruptAsync(TimeSpan.FromSeconds(30)), service.Output);
     }
 }

@@ -10,25 +10,12 @@ namespace HiNC.Tests;
 [Collection(WebServiceCollection.Name)]
 public class ToolHouseTests(WebServiceFixture web)
 {
-    private static async Task<JsonElement> ReadAsync(HttpResponseMessage response, string what)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{what}: {(int)response.StatusCode} {text}");
-        return text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone();
-    }
-
-    private async Task<JsonElement> PostAsync(string route, object? body = null)
-        => await ReadAsync(await web.Client.PostAsJsonAsync(route, body ?? new { }), "POST " + route);
-
-    private async Task<JsonElement> PutAsync(string route, object body)
-        => await ReadAsync(await web.Client.PutAsJsonAsync(route, body), "PUT " + route);
-
     /// <summary>Opens a new project of its own with a started tool house and one new tool; returns the tool id.</summary>
     private async Task<int> NewProjectWithToolAsync(string name)
     {
-        await PostAsync("/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
-        await PostAsync("/api/ToolHouse/Initialize");
-        return (await PostAsync("/api/ToolHouse/CreateTool")).GetProperty("toolId").GetInt32();
+        await web.NewProjectAsync(name);
+        await web.PostAsync("/api/ToolHouse/Initialize");
+        return (await web.PostAsync("/api/ToolHouse/CreateTool")).GetProperty("toolId").GetInt32();
     }
 
     private async Task<JsonElement> CutterOfAsync(int id)
@@ -38,10 +25,10 @@ public class ToolHouseTests(WebServiceFixture web)
     public async Task ToolPool_ToolsAreCreatedDuplicatedRenamedDeletedAndSavedWithTheProject()
     {
         int id = await NewProjectWithToolAsync("pool");
-        await PutAsync($"/api/ToolHouse/{id}/note", "roughing");
-        int copy = (await PostAsync($"/api/ToolHouse/DuplicateTool?toolId={id}")).GetProperty("toolId").GetInt32();
+        await web.PutAsync($"/api/ToolHouse/{id}/note", "roughing");
+        int copy = (await web.PostAsync($"/api/ToolHouse/DuplicateTool?toolId={id}")).GetProperty("toolId").GetInt32();
         Assert.NotEqual(id, copy);
-        await PostAsync($"/api/ToolHouse/RenameTool?toolId={copy}&newId=7");
+        await web.PostAsync($"/api/ToolHouse/RenameTool?toolId={copy}&newId=7");
         var taken = await web.Client.PostAsync($"/api/ToolHouse/RenameTool?toolId=7&newId={id}", null);
         Assert.Equal(HttpStatusCode.Conflict, taken.StatusCode);
 
@@ -53,8 +40,8 @@ public class ToolHouseTests(WebServiceFixture web)
         Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await web.Client.GetAsync("/api/ToolHouse/7")).StatusCode);
 
-        await PostAsync("/api/Project/save");
-        await PostAsync("/api/Project/load", new { relativePath = "Projects/pool/pool.hincproj" });
+        await web.PostAsync("/api/Project/save");
+        await web.PostAsync("/api/Project/load", new { relativePath = "Projects/pool/pool.hincproj" });
         var reloaded = await web.GetJsonAsync($"/api/ToolHouse/{id}");
         Assert.Equal("roughing", reloaded.GetProperty("note").GetString());
         Assert.Single((await web.GetJsonAsync("/api/ToolHouse")).EnumerateArray());
@@ -64,12 +51,12 @@ public class ToolHouseTests(WebServiceFixture web)
     public async Task Cutter_ShaperProfileAndFlutingReadBackAndSurviveTheProjectFile()
     {
         int id = await NewProjectWithToolAsync("cutter");
-        var profiled = await PutAsync($"/api/Cutter/{id}/shaper-profile", new { aptType = "ball", diameter_mm = 8, fluteHeight_mm = 20 });
+        var profiled = await web.PutAsync($"/api/Cutter/{id}/shaper-profile", new { aptType = "ball", diameter_mm = 8, fluteHeight_mm = 20 });
         Assert.Equal(8, profiled.GetProperty("effectiveCuttingDiameter_mm").GetDouble(), 6);
-        await PutAsync($"/api/Cutter/{id}/fluting", new { type = "uniform", trackNum = 3, sideContour = new { type = "ConstHelix", helix_deg = 35 } });
+        await web.PutAsync($"/api/Cutter/{id}/fluting", new { type = "uniform", trackNum = 3, sideContour = new { type = "ConstHelix", helix_deg = 35 } });
 
-        await PostAsync("/api/Project/save");
-        await PostAsync("/api/Project/load", new { relativePath = "Projects/cutter/cutter.hincproj" });
+        await web.PostAsync("/api/Project/save");
+        await web.PostAsync("/api/Project/load", new { relativePath = "Projects/cutter/cutter.hincproj" });
         var cutter = await CutterOfAsync(id);
         Assert.Equal("BallApt", cutter.GetProperty("shaperProfile").GetProperty("aptType").GetString());
         Assert.Equal(20, cutter.GetProperty("shaperProfile").GetProperty("fluteHeight_mm").GetDouble());
@@ -96,7 +83,7 @@ public class ToolHouseTests(WebServiceFixture web)
         var custom = await web.Client.PutAsJsonAsync($"/api/Cutter/{id}/general", new { shankMassAssignmentMode = "Custom" });
         Assert.Equal(HttpStatusCode.BadRequest, custom.StatusCode);
         Assert.Contains("estimate cannot be read", await custom.Content.ReadAsStringAsync());
-        await PutAsync($"/api/Cutter/{id}/general", new { shankMass_g = 42.5 });
+        await web.PutAsync($"/api/Cutter/{id}/general", new { shankMass_g = 42.5 });
         var general = (await CutterOfAsync(id)).GetProperty("general");
         Assert.Equal("Custom", general.GetProperty("shankMassAssignmentMode").GetString());
         Assert.Equal(42.5, general.GetProperty("shankMass_g").GetDouble());
@@ -106,11 +93,11 @@ public class ToolHouseTests(WebServiceFixture web)
     public async Task FluteMaterial_LoadsFromANamedRootWithItsThermalWarningsAndAnEscapingPathIsRefused()
     {
         int id = await NewProjectWithToolAsync("material");
-        var folder = Path.Combine(web.AdminDirectory, "Projects", "material");
+        var folder = web.ProjectFolder("material");
         File.WriteAllText(Path.Combine(folder, "carbide.CutterMaterial"),
             "<CutterMaterial><Name>K20 carbide</Name><Density_kg_m3>14500</Density_kg_m3><ThermalConductivity_W_mK>80</ThermalConductivity_W_mK></CutterMaterial>");
 
-        var loaded = await PostAsync($"/api/Cutter/{id}/flute-material/load", new { rootName = "ProjectDirectory", relFile = "carbide.CutterMaterial" });
+        var loaded = await web.PostAsync($"/api/Cutter/{id}/flute-material/load", new { rootName = "ProjectDirectory", relFile = "carbide.CutterMaterial" });
         Assert.Equal("K20 carbide", loaded.GetProperty("fluteMaterial").GetProperty("name").GetString());
         Assert.Equal("K20 carbide", loaded.GetProperty("shankMaterial").GetProperty("name").GetString());
         var messages = loaded.GetProperty("messages").EnumerateArray().Select(m => m.ToString()).ToList();
@@ -128,10 +115,10 @@ public class ToolHouseTests(WebServiceFixture web)
     public async Task Holders_ACylindroidAndAFreeformHolderAreSetNamedAndShowInTheSilhouette()
     {
         int id = await NewProjectWithToolAsync("holder");
-        var set = await PostAsync($"/api/ToolHouse/SetHolderType?toolId={id}&holderType=cylindroid");
+        var set = await web.PostAsync($"/api/ToolHouse/SetHolderType?toolId={id}&holderType=cylindroid");
         Assert.Equal("CylindroidHolder", set.GetProperty("holderType").GetString());
-        await PostAsync($"/api/CylindroidHolder/SetName?toolId={id}&name=HSK63");
-        var holder = await PostAsync($"/api/CylindroidHolder/Get?toolId={id}&sessionKey=s1");
+        await web.PostAsync($"/api/CylindroidHolder/SetName?toolId={id}&name=HSK63");
+        var holder = await web.PostAsync($"/api/CylindroidHolder/Get?toolId={id}&sessionKey=s1");
         Assert.Equal("HSK63", holder.GetProperty("name").GetString());
         Assert.Equal("s1-HolderCylindroid", holder.GetProperty("cylindroidKey").GetString());
         var silhouette = (await web.GetJsonAsync("/api/ToolHouse/silhouettes")).EnumerateArray().Single();
@@ -140,10 +127,10 @@ public class ToolHouseTests(WebServiceFixture web)
 
         var wrongKind = await web.Client.PostAsync($"/api/FreeformHolder/Get?toolId={id}", null);
         Assert.Equal(HttpStatusCode.BadRequest, wrongKind.StatusCode);
-        await PostAsync($"/api/ToolHouse/SetHolderType?toolId={id}&holderType=freeform");
+        await web.PostAsync($"/api/ToolHouse/SetHolderType?toolId={id}&holderType=freeform");
         var created = await web.Client.PostAsync($"/api/FreeformHolder/CreateGeometry?toolId={id}&geometryKey=g1&geometryType=Box3d", null);
         Assert.Equal("g1", await created.Content.ReadAsStringAsync());
-        var freeform = await PostAsync($"/api/FreeformHolder/Get?toolId={id}");
+        var freeform = await web.PostAsync($"/api/FreeformHolder/Get?toolId={id}");
         Assert.Equal("Box3d", freeform.GetProperty("geomKind").GetString());
         Assert.Equal("FreeformHolder", (await web.GetJsonAsync($"/api/ToolHouse/GetHolder?toolId={id}")).GetProperty("holderType").GetString());
     }
@@ -155,20 +142,16 @@ public class ToolHouseTests(WebServiceFixture web)
         var noCanvas = await web.Client.PostAsync("/api/mech/tool-house-display/initialize/nobody", null);
         Assert.Equal(HttpStatusCode.NotFound, noCanvas.StatusCode);
 
-        await using var hub = await web.ConnectAsync("/renderingHub");
-        var initialized = new TaskCompletionSource<string>();
-        hub.On<string>("CanvasInitialized", cid => initialized.TrySetResult(cid));
-        await hub.InvokeAsync("InitializeCanvas", 320, 240);
-        await initialized.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await using var hub = await web.CanvasAsync();
         string cid = hub.ConnectionId!;
 
-        var view = await PostAsync($"/api/mech/tool-house-display/initialize/{cid}");
+        var view = await web.PostAsync($"/api/mech/tool-house-display/initialize/{cid}");
         Assert.True(view.GetProperty("showCutter").GetBoolean());
         Assert.Equal("CYLINDERS", view.GetProperty("cutterShapeMode").GetString());
-        Assert.True((await PostAsync($"/api/mech/tool-house-display/select-tool/{cid}", id)).GetProperty("applied").GetBoolean());
-        Assert.False((await PostAsync($"/api/mech/tool-house-display/select-tool/{cid}", id)).GetProperty("applied").GetBoolean());
-        await PostAsync($"/api/mech/tool-house-display/show-holder/{cid}", false);
-        await PostAsync($"/api/mech/tool-house-display/holder-rendering-mode/{cid}", "Wire");
+        Assert.True((await web.PostAsync($"/api/mech/tool-house-display/select-tool/{cid}", id)).GetProperty("applied").GetBoolean());
+        Assert.False((await web.PostAsync($"/api/mech/tool-house-display/select-tool/{cid}", id)).GetProperty("applied").GetBoolean());
+        await web.PostAsync($"/api/mech/tool-house-display/show-holder/{cid}", false);
+        await web.PostAsync($"/api/mech/tool-house-display/holder-rendering-mode/{cid}", "Wire");
         var badMode = await web.Client.PostAsJsonAsync($"/api/mech/tool-house-display/cutter-shape-mode/{cid}", "Sketch");
         Assert.Equal(HttpStatusCode.BadRequest, badMode.StatusCode);
     }

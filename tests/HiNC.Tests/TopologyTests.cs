@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Hi.Geom;
-using Hi.Mech.Topo;
-using Hi.NcMech.Xyzabc;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
 
@@ -15,50 +12,40 @@ public class TopologyTests(WebServiceFixture web)
 {
     private const string Topo = "/api/mech/equipment-topology";
 
-    private async Task<JsonElement> SendAsync(HttpMethod method, string route, object? body = null, HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        using var request = new HttpRequestMessage(method, route) { Content = body == null ? null : JsonContent.Create(body) };
-        var response = await web.Client.SendAsync(request);
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{method} {route}: {(int)response.StatusCode} {text}");
-        return response.Content.Headers.ContentType?.MediaType?.Contains("json") == true
-            ? JsonDocument.Parse(text).RootElement.Clone()
-            : JsonSerializer.SerializeToElement(text);
-    }
-
-    private Task<JsonElement> PostAsync(string route, object? body = null, HttpStatusCode expected = HttpStatusCode.OK)
-        => SendAsync(HttpMethod.Post, route, body, expected);
-
     /// <summary>
-    /// A new project whose setup carries a small machine tool, loaded from its file in the project folder:
-    /// Base → X (AxisX) → Table (TableMount), and Base → Z (AxisZ) → Head (Spindle) → ToolMount.
+    /// A small machine tool's file: Base → X (AxisX) → Table (TableMount), and Base → Z (AxisZ) → Head (Spindle) → ToolMount.
     /// </summary>
+    private const string Machine = """
+        <GeneralXyzabcMachineTool>
+          <Anchors>
+            <Anchor Name="Base" /><Anchor Name="X" /><Anchor Name="Table" /><Anchor Name="Z" /><Anchor Name="Head" /><Anchor Name="ToolMount" />
+          </Anchors>
+          <Branches>
+            <Branch From="0" To="1" Name="AxisX"><DynamicTranslation><Axis>1,0,0</Axis><Step>0</Step></DynamicTranslation></Branch>
+            <Branch From="1" To="2" />
+            <Branch From="0" To="3" Name="AxisZ"><DynamicTranslation><Axis>0,0,1</Axis><Step>0</Step></DynamicTranslation></Branch>
+            <Branch From="3" To="4" Name="Spindle"><DynamicRotation><Axis>0,0,1</Axis><Angle_deg>0</Angle_deg><Pivot>0,0,0</Pivot></DynamicRotation></Branch>
+            <Branch From="4" To="5" />
+          </Branches>
+          <Roles TableMount="2" ToolMount="5" AxisX="0" AxisZ="2" Spindle="3" />
+        </GeneralXyzabcMachineTool>
+        """;
+
+    /// <summary>A new project whose setup carries the machine tool of <see cref="Machine"/>, loaded from its file in the project folder.</summary>
     private async Task NewProjectWithMachineAsync()
     {
         var name = "topo" + Guid.NewGuid().ToString("N")[..8];
-        await PostAsync("/api/Project/new", new { relativePath = $"Projects/{name}/{name}.hincproj" });
-        var projectFolder = Path.Combine(web.AdminDirectory, "Projects", name);
-        var machine = new GeneralXyzabcMachineTool();
-        Anchor Add(string anchorName)
-        {
-            var anchor = new Anchor(anchorName);
-            machine.Asmb.Anchors.Add(anchor);
-            return anchor;
-        }
-        var x = Add("X");
-        var table = Add("Table");
-        var z = Add("Z");
-        var head = Add("Head");
-        var toolMount = Add("ToolMount");
-        machine.AxisX = new Branch(machine.Root, x, new DynamicTranslation(new vec3d_t(1, 0, 0), 0)) { Name = "AxisX" };
-        _ = new Branch(x, table);
-        machine.AxisZ = new Branch(machine.Root, z, new DynamicTranslation(new vec3d_t(0, 0, 1), 0)) { Name = "AxisZ" };
-        machine.Spindle = new Branch(z, head, new DynamicRotation()) { Name = "Spindle" };
-        _ = new Branch(head, toolMount);
-        machine.TableMount = table;
-        machine.ToolMount = toolMount;
-        machine.MakeXmlSource(projectFolder, "machine.xml", false).Save(Path.Combine(projectFolder, "machine.xml"));
-        await PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "machine.xml" });
+        File.WriteAllText(Path.Combine(await web.NewProjectAsync(name), "machine.xml"), Machine);
+        await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "machine.xml" });
+    }
+
+    /// <summary>Sends a request that is to be refused with <paramref name="expected"/>; the refusal's JSON body, if any.</summary>
+    private async Task<JsonElement> RefusedAsync(HttpMethod method, string route, HttpStatusCode expected, object? body = null)
+    {
+        var response = await web.Client.SendAsync(new HttpRequestMessage(method, route) { Content = body == null ? null : JsonContent.Create(body) });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == expected, $"{method} {route}: {(int)response.StatusCode} {text}");
+        return response.Content.Headers.ContentType?.MediaType?.Contains("json") == true ? JsonDocument.Parse(text).RootElement.Clone() : default;
     }
 
     private async Task<JsonElement> GraphAsync() => await web.GetJsonAsync($"{Topo}/graph");
@@ -83,13 +70,13 @@ public class TopologyTests(WebServiceFixture web)
         var axisX = graph.GetProperty("branches").EnumerateArray().Single(b => b.GetProperty("name").GetString() == "AxisX");
         Assert.Equal(["AxisX"], axisX.GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
 
-        var anchor = (await PostAsync($"{Topo}/machine-tool/anchor/new?name=Probe")).GetProperty("value");
+        var anchor = (await web.PostAsync($"{Topo}/machine-tool/anchor/new?name=Probe")).GetProperty("value");
         var anchorGuid = anchor.GetProperty("guid").GetString()!;
-        var branch = (await PostAsync($"{Topo}/machine-tool/branch",
+        var branch = (await web.PostAsync($"{Topo}/machine-tool/branch",
             new { fletchAnchorGuid = baseGuid, arrowAnchorGuid = anchorGuid })).GetProperty("value");
         var branchGuid = branch.GetProperty("guid").GetString()!;
-        await PostAsync($"{Topo}/machine-tool/anchor/{anchorGuid}/rename", new { name = "Touch" });
-        await PostAsync($"{Topo}/machine-tool/branch/{branchGuid}/rename", new { name = "ToTouch" });
+        await web.PostAsync($"{Topo}/machine-tool/anchor/{anchorGuid}/rename", new { name = "Touch" });
+        await web.PostAsync($"{Topo}/machine-tool/branch/{branchGuid}/rename", new { name = "ToTouch" });
 
         graph = await GraphAsync();
         Assert.Equal("Touch", Find(graph, "anchors", anchorGuid)!.Value.GetProperty("name").GetString());
@@ -99,10 +86,10 @@ public class TopologyTests(WebServiceFixture web)
         Assert.Equal(anchorGuid, added.GetProperty("arrowAnchorGuid").GetString());
         Assert.Equal("machine-tool", added.GetProperty("owner").GetString());
 
-        await SendAsync(HttpMethod.Delete, $"{Topo}/machine-tool/branch/{branchGuid}");
+        await web.SendAsync(HttpMethod.Delete, $"{Topo}/machine-tool/branch/{branchGuid}");
         Assert.Null(Find(await GraphAsync(), "branches", branchGuid));
-        var extended = (await PostAsync($"{Topo}/machine-tool/anchor/extend-from/{anchorGuid}")).GetProperty("value");
-        var deleted = await SendAsync(HttpMethod.Delete, $"{Topo}/machine-tool/anchor/{anchorGuid}");
+        var extended = (await web.PostAsync($"{Topo}/machine-tool/anchor/extend-from/{anchorGuid}")).GetProperty("value");
+        var deleted = await web.SendAsync(HttpMethod.Delete, $"{Topo}/machine-tool/anchor/{anchorGuid}");
         Assert.True(deleted.GetProperty("value").GetProperty("success").GetBoolean());
         graph = await GraphAsync();
         Assert.Null(Find(graph, "anchors", anchorGuid));
@@ -119,11 +106,11 @@ public class TopologyTests(WebServiceFixture web)
         var xGuid = GuidByName(graph, "anchors", "X");
         var axisXGuid = GuidByName(graph, "branches", "AxisX");
 
-        var bound = (await PostAsync($"{Topo}/roles/machine-tool/TableMount", new { guid = xGuid })).GetProperty("value");
+        var bound = (await web.PostAsync($"{Topo}/roles/machine-tool/TableMount", new { guid = xGuid })).GetProperty("value");
         var tableMount = bound.GetProperty("roles").EnumerateArray().Single(r => r.GetProperty("key").GetString() == "TableMount");
         Assert.Equal(xGuid, tableMount.GetProperty("boundGuid").GetString());
 
-        var added = (await PostAsync($"{Topo}/roles/machine-tool/AxisX/error-term")).GetProperty("value");
+        var added = (await web.PostAsync($"{Topo}/roles/machine-tool/AxisX/error-term")).GetProperty("value");
         Assert.Equal("AxisXerr", added.GetProperty("errorTerm").GetProperty("name").GetString());
         Assert.True(added.GetProperty("errorTerm").GetProperty("isErrorTerm").GetBoolean());
         var prefixGuid = added.GetProperty("branch").GetProperty("guid").GetString()!;
@@ -136,7 +123,7 @@ public class TopologyTests(WebServiceFixture web)
         var axisX = roles.GetProperty("roles").EnumerateArray().Single(r => r.GetProperty("key").GetString() == "AxisX");
         Assert.Equal(errorTerm.GetProperty("guid").GetString(), axisX.GetProperty("errorTermBranchGuid").GetString());
 
-        var joined = (await SendAsync(HttpMethod.Delete, $"{Topo}/roles/machine-tool/AxisX/error-term")).GetProperty("value");
+        var joined = (await web.SendAsync(HttpMethod.Delete, $"{Topo}/roles/machine-tool/AxisX/error-term")).GetProperty("value");
         graph = await GraphAsync();
         Assert.DoesNotContain(graph.GetProperty("branches").EnumerateArray(), b => b.GetProperty("isErrorTerm").GetBoolean());
         Assert.Equal(GuidByName(graph, "anchors", "Base"), joined.GetProperty("fletchAnchorGuid").GetString());
@@ -152,15 +139,15 @@ public class TopologyTests(WebServiceFixture web)
         var headGuid = GuidByName(await GraphAsync(), "anchors", "Head");
         Assert.False((await web.GetJsonAsync($"{Topo}/machine-tool/anchor/{headGuid}/has-geom")).GetBoolean());
 
-        await PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/enable-geom");
-        await PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/rgb?rgb=%23ff8000");
+        await web.PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/enable-geom");
+        await web.PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/rgb?rgb=%23ff8000");
         Assert.True((await web.GetJsonAsync($"{Topo}/machine-tool/anchor/{headGuid}/has-geom")).GetBoolean());
         Assert.Equal("#ff8000", (await web.GetJsonAsync($"{Topo}/machine-tool/anchor/{headGuid}/rgb")).GetProperty("rgb").GetString());
         Assert.True(Find(await GraphAsync(), "anchors", headGuid)!.Value.GetProperty("hasSolid").GetBoolean());
 
-        var geomKey = (await PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/create-geom?geometryType=StlFile")).GetProperty("value").GetString();
+        var geomKey = (await web.PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/create-geom?geometryType=StlFile")).GetProperty("value").GetString();
         Assert.False(string.IsNullOrEmpty(geomKey));
-        await PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/set-geom-transform?transformerType=StaticTranslation");
+        await web.PostAsync($"{Topo}/machine-tool/anchor/{headGuid}/set-geom-transform?transformerType=StaticTranslation");
         Assert.Equal("TransformationGeom", await web.Client.GetStringAsync($"{Topo}/machine-tool/anchor/{headGuid}/geom-type"));
     }
 
@@ -178,12 +165,12 @@ public class TopologyTests(WebServiceFixture web)
         Assert.Equal(HttpStatusCode.OK, key.StatusCode);
         var spindleKey = await (await web.Client.PostAsync($"{Topo}/machine-tool/branch/{spindle}/index-transformer", null)).Content.ReadAsStringAsync();
         // One transformer goes on one branch only.
-        await PostAsync($"{Topo}/machine-tool/branch/{toTable}/update-transformer?transformerKey={spindleKey}", null, HttpStatusCode.Conflict);
-        await PostAsync($"{Topo}/machine-tool/branch/{spindle}/update-transformer?transformerKey={tableKey}", null, HttpStatusCode.Conflict);
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{toTable}/update-transformer?transformerKey={spindleKey}", HttpStatusCode.Conflict);
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{spindle}/update-transformer?transformerKey={tableKey}", HttpStatusCode.Conflict);
         Assert.Equal("NoTransform", Find(await GraphAsync(), "branches", toTable!)!.Value.GetProperty("transformerType").GetString());
 
         Assert.False((await web.GetJsonAsync($"{Topo}/error-terms")).GetBoolean());
-        var set = await SendAsync(HttpMethod.Put, $"{Topo}/error-terms", true);
+        var set = await web.SendAsync(HttpMethod.Put, $"{Topo}/error-terms", true);
         Assert.True(set.GetProperty("enabled").GetBoolean());
         Assert.True((await GraphAsync()).GetProperty("errorTermsEnabled").GetBoolean());
     }
@@ -194,25 +181,25 @@ public class TopologyTests(WebServiceFixture web)
         await NewProjectWithMachineAsync();
         var graph = await GraphAsync();
         var unknown = Guid.NewGuid();
-        var notFound = await PostAsync($"{Topo}/machine-tool/anchor/{unknown}/rename", new { name = "x" }, HttpStatusCode.NotFound);
+        var notFound = await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/anchor/{unknown}/rename", HttpStatusCode.NotFound, new { name = "x" });
         Assert.Equal("AnchorNotFound", notFound.GetProperty("error").GetString());
-        await PostAsync($"{Topo}/machine-tool/branch", new { fletchAnchorGuid = unknown.ToString(), arrowAnchorGuid = unknown.ToString() }, HttpStatusCode.NotFound);
-        Assert.Equal("UnknownOwner", (await PostAsync($"{Topo}/lathe/anchor/new", null, HttpStatusCode.BadRequest)).GetProperty("error").GetString());
-        await PostAsync($"{Topo}/roles/machine-tool/AxisQ", new { guid = "" }, HttpStatusCode.NotFound);
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch", HttpStatusCode.NotFound, new { fletchAnchorGuid = unknown.ToString(), arrowAnchorGuid = unknown.ToString() });
+        Assert.Equal("UnknownOwner", (await RefusedAsync(HttpMethod.Post, $"{Topo}/lathe/anchor/new", HttpStatusCode.BadRequest)).GetProperty("error").GetString());
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisQ", HttpStatusCode.NotFound, new { guid = "" });
 
         // A linear axis takes a translation: the spindle's rotation is refused, and one element plays one role.
         var spindle = GuidByName(graph, "branches", "Spindle");
-        await PostAsync($"{Topo}/roles/machine-tool/AxisY", new { guid = spindle }, HttpStatusCode.Conflict);
-        await PostAsync($"{Topo}/roles/machine-tool/AxisA", new { guid = spindle }, HttpStatusCode.Conflict);
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisY", HttpStatusCode.Conflict, new { guid = spindle });
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisA", HttpStatusCode.Conflict, new { guid = spindle });
 
         // An error term: one per role, none between the spindle and the tool mount, none on an unbound role.
-        await PostAsync($"{Topo}/roles/machine-tool/AxisZ/error-term");
-        await PostAsync($"{Topo}/roles/machine-tool/AxisZ/error-term", null, HttpStatusCode.Conflict);
-        await PostAsync($"{Topo}/roles/machine-tool/AxisY/error-term", null, HttpStatusCode.Conflict);
-        await SendAsync(HttpMethod.Delete, $"{Topo}/roles/machine-tool/AxisX/error-term", null, HttpStatusCode.Conflict);
+        await web.PostAsync($"{Topo}/roles/machine-tool/AxisZ/error-term");
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisZ/error-term", HttpStatusCode.Conflict);
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisY/error-term", HttpStatusCode.Conflict);
+        await RefusedAsync(HttpMethod.Delete, $"{Topo}/roles/machine-tool/AxisX/error-term", HttpStatusCode.Conflict);
         var toTool = graph.GetProperty("branches").EnumerateArray().Single(b =>
             b.GetProperty("arrowAnchorGuid").GetString() == GuidByName(graph, "anchors", "ToolMount")).GetProperty("guid").GetString();
-        await PostAsync($"{Topo}/machine-tool/branch/{toTool}/error-term", new { value = true }, HttpStatusCode.Conflict);
+        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{toTool}/error-term", HttpStatusCode.Conflict, new { value = true });
     }
 
     [Fact]
@@ -220,21 +207,20 @@ public class TopologyTests(WebServiceFixture web)
     {
         await NewProjectWithMachineAsync();
         const string Display = "/api/mech/equipment-setup-display";
-        await SendAsync(HttpMethod.Get, $"{Display}/options/nobody", null, HttpStatusCode.NotFound);
+        await RefusedAsync(HttpMethod.Get, $"{Display}/options/nobody", HttpStatusCode.NotFound);
 
-        await using var hub = await web.ConnectAsync("/renderingHub");
-        await hub.InvokeAsync("InitializeCanvas", 320, 240);
+        await using var hub = await web.CanvasAsync();
         var cid = hub.ConnectionId!;
-        await PostAsync($"{Display}/initialize/{cid}");
+        await web.PostAsync($"{Display}/initialize/{cid}");
 
-        await PostAsync($"{Display}/show-machine/{cid}", true);
-        await PostAsync($"{Display}/fixture-rendering-mode/{cid}", "Wire");
-        await PostAsync($"{Display}/ideal-geom-rendering-mode/{cid}", "Sideways", HttpStatusCode.BadRequest);
+        await web.PostAsync($"{Display}/show-machine/{cid}", true);
+        await web.PostAsync($"{Display}/fixture-rendering-mode/{cid}", "Wire");
+        await RefusedAsync(HttpMethod.Post, $"{Display}/ideal-geom-rendering-mode/{cid}", HttpStatusCode.BadRequest, "Sideways");
         var options = await web.GetJsonAsync($"{Display}/options/{cid}");
         Assert.True(options.GetProperty("showMachine").GetBoolean());
         Assert.Equal("Wire", options.GetProperty("fixtureRenderingMode").GetString());
 
-        await PostAsync($"{Display}/controller-coordinate-id", "G55");
+        await web.PostAsync($"{Display}/controller-coordinate-id", "G55");
         Assert.Equal("G55", (await web.GetJsonAsync($"{Display}/controller-coordinate-id")).GetProperty("id").GetString());
         Assert.Equal("G55", (await web.GetJsonAsync($"{Display}/options/{cid}")).GetProperty("controllerCoordinateId").GetString());
     }
