@@ -39,15 +39,6 @@ public class TopologyTests(WebServiceFixture web)
         await web.PostAsync("/api/mech/machine-tool/load", new { rootName = "ProjectDirectory", relFile = "machine.xml" });
     }
 
-    /// <summary>Sends a request that is to be refused with <paramref name="expected"/>; the refusal's JSON body, if any.</summary>
-    private async Task<JsonElement> RefusedAsync(HttpMethod method, string route, HttpStatusCode expected, object? body = null)
-    {
-        var response = await web.Client.SendAsync(new HttpRequestMessage(method, route) { Content = body == null ? null : JsonContent.Create(body) });
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{method} {route}: {(int)response.StatusCode} {text}");
-        return response.Content.Headers.ContentType?.MediaType?.Contains("json") == true ? JsonDocument.Parse(text).RootElement.Clone() : default;
-    }
-
     private async Task<JsonElement> GraphAsync() => await web.GetJsonAsync($"{Topo}/graph");
 
     private static JsonElement? Find(JsonElement graph, string list, string guid) =>
@@ -165,8 +156,8 @@ public class TopologyTests(WebServiceFixture web)
         Assert.Equal(HttpStatusCode.OK, key.StatusCode);
         var spindleKey = await (await web.Client.PostAsync($"{Topo}/machine-tool/branch/{spindle}/index-transformer", null)).Content.ReadAsStringAsync();
         // One transformer goes on one branch only.
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{toTable}/update-transformer?transformerKey={spindleKey}", HttpStatusCode.Conflict);
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{spindle}/update-transformer?transformerKey={tableKey}", HttpStatusCode.Conflict);
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{toTable}/update-transformer?transformerKey={spindleKey}", null, HttpStatusCode.Conflict);
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{spindle}/update-transformer?transformerKey={tableKey}", null, HttpStatusCode.Conflict);
         Assert.Equal("NoTransform", Find(await GraphAsync(), "branches", toTable!)!.Value.GetProperty("transformerType").GetString());
 
         Assert.False((await web.GetJsonAsync($"{Topo}/error-terms")).GetBoolean());
@@ -181,25 +172,25 @@ public class TopologyTests(WebServiceFixture web)
         await NewProjectWithMachineAsync();
         var graph = await GraphAsync();
         var unknown = Guid.NewGuid();
-        var notFound = await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/anchor/{unknown}/rename", HttpStatusCode.NotFound, new { name = "x" });
+        var notFound = await web.SendAsync(HttpMethod.Post, $"{Topo}/machine-tool/anchor/{unknown}/rename", new { name = "x" }, HttpStatusCode.NotFound);
         Assert.Equal("AnchorNotFound", notFound.GetProperty("error").GetString());
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch", HttpStatusCode.NotFound, new { fletchAnchorGuid = unknown.ToString(), arrowAnchorGuid = unknown.ToString() });
-        Assert.Equal("UnknownOwner", (await RefusedAsync(HttpMethod.Post, $"{Topo}/lathe/anchor/new", HttpStatusCode.BadRequest)).GetProperty("error").GetString());
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisQ", HttpStatusCode.NotFound, new { guid = "" });
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch", new { fletchAnchorGuid = unknown.ToString(), arrowAnchorGuid = unknown.ToString() }, HttpStatusCode.NotFound);
+        Assert.Equal("UnknownOwner", (await web.SendAsync(HttpMethod.Post, $"{Topo}/lathe/anchor/new", null, HttpStatusCode.BadRequest)).GetProperty("error").GetString());
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisQ", new { guid = "" }, HttpStatusCode.NotFound);
 
         // A linear axis takes a translation: the spindle's rotation is refused, and one element plays one role.
         var spindle = GuidByName(graph, "branches", "Spindle");
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisY", HttpStatusCode.Conflict, new { guid = spindle });
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisA", HttpStatusCode.Conflict, new { guid = spindle });
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisY", new { guid = spindle }, HttpStatusCode.Conflict);
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisA", new { guid = spindle }, HttpStatusCode.Conflict);
 
         // An error term: one per role, none between the spindle and the tool mount, none on an unbound role.
         await web.PostAsync($"{Topo}/roles/machine-tool/AxisZ/error-term");
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisZ/error-term", HttpStatusCode.Conflict);
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisY/error-term", HttpStatusCode.Conflict);
-        await RefusedAsync(HttpMethod.Delete, $"{Topo}/roles/machine-tool/AxisX/error-term", HttpStatusCode.Conflict);
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisZ/error-term", null, HttpStatusCode.Conflict);
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/roles/machine-tool/AxisY/error-term", null, HttpStatusCode.Conflict);
+        await web.SendAsync(HttpMethod.Delete, $"{Topo}/roles/machine-tool/AxisX/error-term", null, HttpStatusCode.Conflict);
         var toTool = graph.GetProperty("branches").EnumerateArray().Single(b =>
             b.GetProperty("arrowAnchorGuid").GetString() == GuidByName(graph, "anchors", "ToolMount")).GetProperty("guid").GetString();
-        await RefusedAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{toTool}/error-term", HttpStatusCode.Conflict, new { value = true });
+        await web.SendAsync(HttpMethod.Post, $"{Topo}/machine-tool/branch/{toTool}/error-term", new { value = true }, HttpStatusCode.Conflict);
     }
 
     [Fact]
@@ -207,7 +198,7 @@ public class TopologyTests(WebServiceFixture web)
     {
         await NewProjectWithMachineAsync();
         const string Display = "/api/mech/equipment-setup-display";
-        await RefusedAsync(HttpMethod.Get, $"{Display}/options/nobody", HttpStatusCode.NotFound);
+        await web.SendAsync(HttpMethod.Get, $"{Display}/options/nobody", null, HttpStatusCode.NotFound);
 
         await using var hub = await web.CanvasAsync();
         var cid = hub.ConnectionId!;
@@ -215,7 +206,7 @@ public class TopologyTests(WebServiceFixture web)
 
         await web.PostAsync($"{Display}/show-machine/{cid}", true);
         await web.PostAsync($"{Display}/fixture-rendering-mode/{cid}", "Wire");
-        await RefusedAsync(HttpMethod.Post, $"{Display}/ideal-geom-rendering-mode/{cid}", HttpStatusCode.BadRequest, "Sideways");
+        await web.SendAsync(HttpMethod.Post, $"{Display}/ideal-geom-rendering-mode/{cid}", "Sideways", HttpStatusCode.BadRequest);
         var options = await web.GetJsonAsync($"{Display}/options/{cid}");
         Assert.True(options.GetProperty("showMachine").GetBoolean());
         Assert.Equal("Wire", options.GetProperty("fixtureRenderingMode").GetString());

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -57,17 +58,17 @@ public sealed class WebServiceFixture : IAsyncLifetime
     public Task<JsonElement> GetJsonAsync(string route) => SendAsync(HttpMethod.Get, route);
 
     /// <summary>
-    /// Sends a request with a JSON body, asserts a success status and reads the answer: JSON as it is, a plain-text
-    /// answer (a key, a type name) as a JSON string, default when empty.
+    /// Sends a request with a JSON body, asserts a success status (or <paramref name="expected"/>) and reads the answer:
+    /// JSON as it is, a plain-text answer (a key, a type name) as a JSON string, default when empty.
     /// </summary>
-    public async Task<JsonElement> SendAsync(HttpMethod method, string route, object? body = null)
+    public async Task<JsonElement> SendAsync(HttpMethod method, string route, object? body = null, HttpStatusCode? expected = null)
     {
         var request = new HttpRequestMessage(method, route);
         if (body != null)
             request.Content = JsonContent.Create(body);
         var response = await Client.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{method} {route}: {(int)response.StatusCode} {text}");
+        Assert.True(expected == null ? response.IsSuccessStatusCode : response.StatusCode == expected, $"{method} {route}: {(int)response.StatusCode} {text}");
         if (text.Length == 0)
             return default;
         return response.Content.Headers.ContentType?.MediaType?.Contains("json") == true
