@@ -44,6 +44,8 @@ public class ProjectRoundTripTests(WebServiceFixture web)
         }
         await web.PutAsync("/api/Controller/heidenhain-master-axis-char", "A");
         await web.PutAsync("/api/Controller/milling-tool-offset-table/4", new { idealHeight_mm = 80, axialWear_mm = 0.02, idealRadius_mm = 5, radialWear_mm = 0.01 });
+        await web.PutAsync("/api/Controller/heidenhain-datum-preset-table/1", new { index = 1, x = 11, y = 12, z = 13 });
+        await web.PutAsync("/api/Controller/heidenhain-datum-shift-table/2", new { index = 2, x = 21, y = 22, z = 23 });
 
         // 3. The machine tool, the preset of the resource folder (its assembly's name, an anchor's solid and colour, an
         // error term) and the fixture (a new anchor, and on FixtureGeom the geometry of 7.: an STL picked from outside the project).
@@ -56,6 +58,8 @@ public class ProjectRoundTripTests(WebServiceFixture web)
         await web.PostAsync($"{Topo}/machine-tool/anchor/{tableGuid}/rgb?rgb=%23ff8000");
         await web.PostAsync($"{Topo}/roles/machine-tool/AxisX/error-term");
         await web.PostAsync($"{Topo}/fixture/anchor/new?name=Clamp");
+        await web.PostAsync($"{Topo}/workpiece/anchor/new?name=Probe");
+        await web.PostAsync($"{Topo}/workpiece/anchor/{GuidOf(graph, "anchors", "workpiece", "WorkpieceRoot")}/rename", new { name = "WpBase" });
         var fixtureGeom = GuidOf(graph, "anchors", "fixture", "FixtureGeom");
         await web.PostAsync($"{Topo}/fixture/anchor/{fixtureGeom}/enable-geom");
         var stlKey = (await web.PostAsync($"{Topo}/fixture/anchor/{fixtureGeom}/create-geom?geometryType=StlFile")).GetProperty("value").GetString();
@@ -95,6 +99,11 @@ public class ProjectRoundTripTests(WebServiceFixture web)
             Assert.Equal(environmentRead[i], (await web.GetJsonAsync($"/api/Controller/{environment[i].Route}")).GetRawText());
         Assert.Equal("A", await web.Client.GetStringAsync("/api/Controller/heidenhain-master-axis-char"));
         Assert.Equal(0.02, (await web.GetJsonAsync("/api/Controller/milling-tool-offset-table")).GetProperty("4").GetProperty("axialWear_mm").GetDouble());
+        foreach (var (table, index, x) in new[] { ("preset", 1, 11), ("shift", 2, 21) })
+        {
+            var datum = (await web.GetJsonAsync($"/api/Controller/heidenhain-datum-{table}-table")).EnumerateArray().Single();
+            Assert.Equal((index, x, x + 2), (datum.GetProperty("index").GetInt32(), datum.GetProperty("x").GetDouble(), datum.GetProperty("z").GetDouble()));
+        }
 
         graph = await web.GetJsonAsync($"{Topo}/graph");
         Assert.Contains(graph.GetProperty("asmbs").EnumerateArray(), a => a.GetProperty("owner").GetString() == "machine-tool" && a.GetProperty("name").GetString() == "Mill");
@@ -102,6 +111,8 @@ public class ProjectRoundTripTests(WebServiceFixture web)
         Assert.Equal("#ff8000", (await web.GetJsonAsync($"{Topo}/machine-tool/anchor/{tableGuid}/rgb")).GetProperty("rgb").GetString());
         Assert.True(graph.GetProperty("branches").EnumerateArray().Single(b => b.GetProperty("name").GetString() == "AxisXerr").GetProperty("isErrorTerm").GetBoolean());
         Assert.Contains(graph.GetProperty("anchors").EnumerateArray(), a => a.GetProperty("owner").GetString() == "fixture" && a.GetProperty("name").GetString() == "Clamp");
+        Assert.Equal(["WpBase", "ProgramZero", "Probe"], graph.GetProperty("anchors").EnumerateArray()
+            .Where(a => a.GetProperty("owner").GetString() == "workpiece").Select(a => a.GetProperty("name").GetString()));
         fixtureGeom = GuidOf(graph, "anchors", "fixture", "FixtureGeom");
         Assert.Equal("StlFile", await web.Client.GetStringAsync($"{Topo}/fixture/anchor/{fixtureGeom}/geom-type"));
         Assert.True(File.Exists(Path.Combine(folder, "Geom", "part.stl")));

@@ -9,7 +9,9 @@ using Hi.Mech.Topo;
 using Hi.Machining.MachiningActs;
 using Hi.Machining.MachiningEquipmentUtils;
 using Hi.Machining.NcMachiningEquipments.Cncs;
+using Hi.NcMech;
 using Hi.NcMech.Fixtures;
+using Hi.NcMech.Workpieces;
 using Hi.NcParsers;
 using Hi.NcParsers.Dependencys;
 
@@ -84,6 +86,7 @@ public partial class MachiningProject
                 new XAttribute(nameof(workpiece.InitResolution), workpiece.InitResolution),
                 new XAttribute(nameof(IsInitResolutionChosen), IsInitResolutionChosen),
                 new XAttribute(nameof(DiffVisualRadius_mm), DiffVisualRadius_mm),
+                MechanismXml.Write("Graph", workpiece, WorkpieceRoles(workpiece), baseDirectory, relFile, false),
                 workpiece.WorkpieceMaterialFile == null ? null : new XAttribute(nameof(workpiece.WorkpieceMaterialFile), workpiece.WorkpieceMaterialFile),
                 workpiece.CuttingParaFile == null ? null : new XAttribute(nameof(workpiece.CuttingParaFile), workpiece.CuttingParaFile),
                 new XElement(nameof(workpiece.InitGeom), workpiece.InitGeom?.MakeXmlSource(baseDirectory, relFile, false)),
@@ -103,6 +106,10 @@ public partial class MachiningProject
                 new XAttribute(nameof(env.HeidenhainMasterAxisChar), env.HeidenhainMasterAxisChar),
                 Xyz(nameof(env.MaxRotarySpeedABC_radds), env.MaxRotarySpeedABC_radds),
                 env.IsoCoordinateTable.Select(p => Xyz("Iso", p.Value, new XAttribute("Id", p.Key))),
+                env.HeidenhainDatumPresetTable.Select(p => Xyz("HeidenhainDatumPreset", p.Value, new XAttribute("Id", p.Key))),
+                env.HeidenhainDatumShiftTable.Select(p => Xyz("HeidenhainDatumShift", p.Value, new XAttribute("Id", p.Key))),
+                new XElement(nameof(env.StrokeLimitXyz_mm), Xyz("Min", env.StrokeLimitXyz_mm.Min), Xyz("Max", env.StrokeLimitXyz_mm.Max)),
+                new XElement(nameof(env.StrokeLimitAbc_rad), Xyz("Min", env.StrokeLimitAbc_rad.Min), Xyz("Max", env.StrokeLimitAbc_rad.Max)),
                 env.MillingToolOffsetTable == null ? null : new XElement(nameof(env.MillingToolOffsetTable),
                     env.MillingToolOffsetTable.Select(o => new XElement("Row", new XAttribute("Tool", o.Key),
                         new XAttribute(nameof(o.Value.IdealHeight_mm), o.Value.IdealHeight_mm), new XAttribute(nameof(o.Value.AxialWear_mm), o.Value.AxialWear_mm),
@@ -124,6 +131,14 @@ public partial class MachiningProject
 
     /// <summary>The vector an element written by <see cref="Xyz"/> holds.</summary>
     private static vec3d_t Xyz(XElement e) => new((double)e.Attribute("X")!, (double)e.Attribute("Y")!, (double)e.Attribute("Z")!);
+
+    /// <summary>The box an element holding its corners as <c>Min</c> and <c>Max</c> vectors holds.</summary>
+    private static box3d_t Box(XElement e) => new(Xyz(e.Element("Min")!), Xyz(e.Element("Max")!));
+
+    /// <summary>The workpiece's role anchors as its graph's XML names them.</summary>
+    private static (string Role, object? Element)[] WorkpieceRoles(Workpiece workpiece)
+        => [(nameof(workpiece.FixtureMount), workpiece.FixtureMount), (nameof(workpiece.GeomAnchor), workpiece.GeomAnchor),
+            (nameof(workpiece.ProgramZeroAnchor), workpiece.ProgramZeroAnchor)];
 
     /// <summary>Reads the machine setup from the project's element.</summary>
     private void ReadMachineSetup(XElement src, string baseDirectory, IProgress<IMessage>? progress)
@@ -155,6 +170,13 @@ public partial class MachiningProject
             if (setup.Element(nameof(SetupEquipment.Workpiece)) is { } wpXml && SetupEquipment.Workpiece is { } workpiece)
             {
                 XElement? Child(string name) => wpXml.Element(name)?.Elements().FirstOrDefault();
+                if (wpXml.Element("Graph") is { } graph)
+                {
+                    var read = MechanismXml.Read(graph, SetupEquipment.Workpiece = workpiece = new Workpiece(), baseDirectory);
+                    workpiece.FixtureMount = read.AnchorOf(nameof(workpiece.FixtureMount));
+                    workpiece.GeomAnchor = read.AnchorOf(nameof(workpiece.GeomAnchor));
+                    workpiece.ProgramZeroAnchor = read.AnchorOf(nameof(workpiece.ProgramZeroAnchor));
+                }
                 workpiece.InitResolution = (double?)wpXml.Attribute(nameof(workpiece.InitResolution)) ?? workpiece.InitResolution;
                 IsInitResolutionChosen = (bool?)wpXml.Attribute(nameof(IsInitResolutionChosen)) ?? false;
                 DiffVisualRadius_mm = (double?)wpXml.Attribute(nameof(DiffVisualRadius_mm)) ?? DefaultDiffVisualRadius_mm;
@@ -187,6 +209,14 @@ public partial class MachiningProject
                 env.MaxRotarySpeedABC_radds = Xyz(speeds);
             foreach (var iso in envXml.Elements("Iso"))
                 env.IsoCoordinateTable[(string)iso.Attribute("Id")!] = Xyz(iso);
+            foreach (var preset in envXml.Elements("HeidenhainDatumPreset"))
+                env.HeidenhainDatumPresetTable[(int)preset.Attribute("Id")!] = Xyz(preset);
+            foreach (var shift in envXml.Elements("HeidenhainDatumShift"))
+                env.HeidenhainDatumShiftTable[(int)shift.Attribute("Id")!] = Xyz(shift);
+            if (envXml.Element(nameof(env.StrokeLimitXyz_mm)) is { } xyzLimits)
+                env.StrokeLimitXyz_mm = Box(xyzLimits);
+            if (envXml.Element(nameof(env.StrokeLimitAbc_rad)) is { } abcLimits)
+                env.StrokeLimitAbc_rad = Box(abcLimits);
             if (envXml.Element(nameof(env.MillingToolOffsetTable)) is { } offsets)
             {
                 env.MillingToolOffsetTable = new MillingToolOffsetTable();
