@@ -108,8 +108,7 @@ public partial class MachiningProject
                 env.IsoCoordinateTable.Select(p => Xyz("Iso", p.Value, new XAttribute("Id", p.Key))),
                 env.HeidenhainDatumPresetTable.Select(p => Xyz("HeidenhainDatumPreset", p.Value, new XAttribute("Id", p.Key))),
                 env.HeidenhainDatumShiftTable.Select(p => Xyz("HeidenhainDatumShift", p.Value, new XAttribute("Id", p.Key))),
-                new XElement(nameof(env.StrokeLimitXyz_mm), Xyz("Min", env.StrokeLimitXyz_mm.Min), Xyz("Max", env.StrokeLimitXyz_mm.Max)),
-                new XElement(nameof(env.StrokeLimitAbc_rad), Xyz("Min", env.StrokeLimitAbc_rad.Min), Xyz("Max", env.StrokeLimitAbc_rad.Max)),
+                Box(nameof(env.StrokeLimitXyz_mm), env.StrokeLimitXyz_mm), Box(nameof(env.StrokeLimitAbc_rad), env.StrokeLimitAbc_rad),
                 env.MillingToolOffsetTable == null ? null : new XElement(nameof(env.MillingToolOffsetTable),
                     env.MillingToolOffsetTable.Select(o => new XElement("Row", new XAttribute("Tool", o.Key),
                         new XAttribute(nameof(o.Value.IdealHeight_mm), o.Value.IdealHeight_mm), new XAttribute(nameof(o.Value.AxialWear_mm), o.Value.AxialWear_mm),
@@ -132,7 +131,10 @@ public partial class MachiningProject
     /// <summary>The vector an element written by <see cref="Xyz"/> holds.</summary>
     private static vec3d_t Xyz(XElement e) => new((double)e.Attribute("X")!, (double)e.Attribute("Y")!, (double)e.Attribute("Z")!);
 
-    /// <summary>The box an element holding its corners as <c>Min</c> and <c>Max</c> vectors holds.</summary>
+    /// <summary>An element holding a box's corners as its <c>Min</c> and <c>Max</c> vectors.</summary>
+    private static XElement Box(string name, box3d_t box) => new(name, Xyz("Min", box.Min), Xyz("Max", box.Max));
+
+    /// <summary>The box an element written by <see cref="Box(string, box3d_t)"/> holds.</summary>
     private static box3d_t Box(XElement e) => new(Xyz(e.Element("Min")!), Xyz(e.Element("Max")!));
 
     /// <summary>The workpiece's role anchors as its graph's XML names them.</summary>
