@@ -14,7 +14,8 @@ public class SignInGateTests
         var admin = Directory.CreateDirectory(Path.Combine(run, "admin")).FullName;
         var work = Directory.CreateDirectory(Path.Combine(run, "work")).FullName;
         using var service = await ServiceProcess.StartWebServiceAsync(work, "--ProxyConfig:AdminDirectory=" + admin,
-            "--Auth:Enabled=true", "--Auth:Users:0:Username=operator", "--Auth:Users:0:Password=secret", "--Auth:Users:0:Admin=true");
+            "--Auth:Enabled=true", "--Auth:Users:0:Username=operator", "--Auth:Users:0:Password=secret", "--Auth:Users:0:Admin=true",
+            "--Auth:Users:1:Username=viewer");
         // The client keeps the sign-in cookie.
         var client = service.Client;
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/host/notices")).StatusCode);
@@ -24,6 +25,9 @@ public class SignInGateTests
 
         var wrong = await client.PostAsJsonAsync("/api/auth/login", new { username = "operator", password = "guess" });
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        // A user configured with no password is not signed in by a login that leaves the password out.
+        var noPassword = await client.PostAsJsonAsync("/api/auth/login", new { username = "viewer" });
+        Assert.Equal(HttpStatusCode.Unauthorized, noPassword.StatusCode);
         var login = await client.PostAsJsonAsync("/api/auth/login", new { username = "operator", password = "secret" });
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/host/notices")).StatusCode);

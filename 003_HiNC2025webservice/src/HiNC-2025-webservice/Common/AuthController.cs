@@ -65,6 +65,7 @@ namespace SyleMex_webservice.Common {
             // caller cannot read the user list off the two apart.
             var match = _auth.Users?.FirstOrDefault(u =>
                 u.Username == request?.Username &&
+                u.Password != null &&
                 u.Password == request?.Password);
             if (match == null) {
                 _logger.LogWarning("Login refused for user {Username} from {RemoteIp}", ForLog(request?.Username), RemoteIp);
