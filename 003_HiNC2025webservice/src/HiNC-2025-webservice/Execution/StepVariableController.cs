@@ -110,7 +110,8 @@ public class StepVariableController : ControllerBase {
             if (keyRefusal != null) {
                 return this.BadRequest(keyRefusal);
             }
-            object? textRefusal = TextRefusal("name", request.Name) ?? TextRefusal("format", request.Format);
+            object? textRefusal = TextRefusal("name", request.Name) ?? TextRefusal("format", request.Format)
+                ?? TextRefusal("body", request.Body);
             if (textRefusal != null) {
                 return this.BadRequest(textRefusal);
             }
