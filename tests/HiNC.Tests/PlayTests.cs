@@ -129,6 +129,11 @@ public class PlayTests(WebServiceFixture web)
         var outOfRange = await web.GetJsonAsync("/api/Execution/messages?kinds=nc&sentenceMin=3");
         Assert.Equal(0, outOfRange.GetProperty("nc").GetProperty("matched").GetInt32());
         Assert.False((await web.GetJsonAsync("/api/Execution/messages?kinds=log")).GetProperty("success").GetBoolean());
+        // A poll since an index gets the oldest messages after it first, tail of them: the first play's before the second's.
+        await web.PostAsync("/api/Execution/start");
+        await web.WaitForStatusAsync("Finished");
+        var since = await web.GetJsonAsync("/api/Execution/messages?kinds=shell&sinceIndex=-1&tail=1");
+        Assert.Equal(0, since.GetProperty("shell").GetProperty("messages")[0].GetProperty("index").GetInt32());
 
         await using var ncHub = await web.ConnectAsync("/ncDiagnosticHub");
         var pushed = await ReceiveAsync(ncHub, "MessagesUpdate", () => ncHub.InvokeAsync("GetMessages", 100));

@@ -150,7 +150,9 @@ public RunOutputController(LocalProjectService localProjectService, ExecutionSta
 
 		IEnumerable<(int index, T msg)> window = head > 0
 			? matched.Take(head)
-			: matched.Skip(Math.Max(0, matched.Count - tail));
+			: sinceIndex != null
+				? matched.Take(tail)
+				: matched.Skip(Math.Max(0, matched.Count - tail));
 
 		var dtos = window.Select(t => toDto(t.index, t.msg)).ToList<object>();
 		return new { total = snapshot.Count, matched = matched.Count, returned = dtos.Count, messages = dtos, sessionActive };
