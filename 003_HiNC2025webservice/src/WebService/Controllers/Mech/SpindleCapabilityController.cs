@@ -401,6 +401,7 @@ namespace SyleMex_webservice.Mech
             try
             {
                 XElement el = XElement.Parse(request.XmlText);
+                if (!string.IsNullOrWhiteSpace(request.BaseDirectory) && !Roots.TryHoldRawPath(request.BaseDirectory, null, PathAccess.Read, out _, out object baseDirRefusal)) return BadRequest(baseDirRefusal);
                 string baseDir = string.IsNullOrWhiteSpace(request.BaseDirectory)
                     ? LocalProjectService?.ProjectDirectory ?? ""
                     : request.BaseDirectory;
