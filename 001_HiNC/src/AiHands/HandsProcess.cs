@@ -78,7 +78,7 @@ public sealed class HandsProcess : IDisposable
         var stderrRead = IntPtr.Zero;
         var stderrWrite = IntPtr.Zero;
         var attributeList = IntPtr.Zero;
-        var processStarted = false;
+        var attributeListInitialized = false;
         try
         {
             if (!AiHandsNative.ConvertStringSidToSidW(launch.AppContainerSid, out var containerSid))
@@ -134,7 +134,7 @@ public sealed class HandsProcess : IDisposable
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "InitializeProcThreadAttributeList failed.");
             }
 
-            processStarted = true;
+            attributeListInitialized = true;
             if (!AiHandsNative.UpdateProcThreadAttribute(attributeList, 0,
                     AiHandsNative.ProcThreadAttributeSecurityCapabilities, securityCapabilities,
                     24, IntPtr.Zero, IntPtr.Zero))
@@ -250,7 +250,7 @@ public sealed class HandsProcess : IDisposable
                 }
             }
 
-            if (processStarted)
+            if (attributeListInitialized)
             {
                 AiHandsNative.DeleteProcThreadAttributeList(attributeList);
             }

@@ -170,7 +170,7 @@ public sealed class AiHandsSetup
         try
         {
             // Where the re-check changed nothing, a run that ended done (or with exit code 1) is noted.
-            if (!await host.RecheckAdminSetupAsync() && (result.Outcome == "done" || result.ExitCode == 1))
+            if (!await host.RecheckAdminSetupAsync() && (result.Outcome == "done" || result.ExitCode == AdminSetupScript.StepFailed))
                 host.NoteAdminSetupRun(result.Outcome == "done" && !remove);
         }
         catch (OperationCanceledException) { }

@@ -78,10 +78,10 @@ public sealed class AiHandsHost : IAgentHands, IHostedService, IDisposable
             var env = sp.GetRequiredService<IWebHostEnvironment>();
             var logger = sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<AiHandsHost>>();
 
-            var awraw = cfg[AssumeAdminSetupForTestKey];
-            var awok = bool.TryParse(awraw, out var assume);
+            var assumeRaw = cfg[AssumeAdminSetupForTestKey];
+            var assumeOk = bool.TryParse(assumeRaw, out var assume);
             if (assume) logger.LogWarning("{Key} is set: the AI's hands count the administrator's one-time setup as done -- do not take it for a product setting.", AssumeAdminSetupForTestKey);
-            else if (!awok && !string.IsNullOrWhiteSpace(awraw)) logger.LogError("{Key}={Value} is not true or false and is NOT taken.", AssumeAdminSetupForTestKey, awraw);
+            else if (!assumeOk && !string.IsNullOrWhiteSpace(assumeRaw)) logger.LogError("{Key}={Value} is not true or false and is NOT taken.", AssumeAdminSetupForTestKey, assumeRaw);
             var shellraw = cfg[CmdShellForTestKey];
             var shellok = bool.TryParse(shellraw, out var cmdShell);
             if (cmdShell) logger.LogWarning("{Key} is set: the AI's hands run commands in cmd although PowerShell 7 may be installed -- do not take it for a product setting.", CmdShellForTestKey);
@@ -379,16 +379,16 @@ public sealed class AiHandsHost : IAgentHands, IHostedService, IDisposable
         }
         WarnOfNestedAdmins(name!, af!);
 
-        var cwkey = AppContainerProfile.CreateOrOpen(name!, af!, out bool registered);
-        if (cwkey != profileSid)
-            throw new InvalidOperationException($"The profile {name} has the SID {cwkey}, not the {profileSid} derived from its name.");
+        var openedSid = AppContainerProfile.CreateOrOpen(name!, af!, out bool registered);
+        if (openedSid != profileSid)
+            throw new InvalidOperationException($"The profile {name} has the SID {openedSid}, not the {profileSid} derived from its name.");
         var folder = AppContainerProfile.FolderPath(profileSid);
         logger.LogInformation("AI hands: profile {Name} ({Sid}) {How} for the Admin directory {Admin}.", name, profileSid, registered ? "registered" : "reused", af);
 
         GrantToolFolderCore(name!, profileSid, options.HelperFolder, cancellationToken);
         string[] folders;
         lock (state) folders = toolFolders.ToArray();
-        foreach (var by in folders) GrantToolFolderCore(name!, profileSid, by, cancellationToken);
+        foreach (var toolFolder in folders) GrantToolFolderCore(name!, profileSid, toolFolder, cancellationToken);
 
         var report = AclTools.GrantTree(af!, profileSid, "(OI)(CI)M", alreadyGranted, cancellationToken);
         if (report.Refused)
@@ -428,7 +428,7 @@ public sealed class AiHandsHost : IAgentHands, IHostedService, IDisposable
     /// <summary>Drops this instance's ownership and this process's claims from every profile but <paramref name="keep"/>, and takes back the profiles no one holds any longer.</summary>
     private void TakeBackOthers(string? keep, ManifestClaim me, CancellationToken cancellationToken)
     {
-        var owned = store.Update(m =>
+        var unheld = store.Update(m =>
         {
             DropDeadClaims(m);
             foreach (var e in m.Profiles.Where(p => !p.Name.Equals(keep ?? "", StringComparison.OrdinalIgnoreCase)))
@@ -441,7 +441,7 @@ public sealed class AiHandsHost : IAgentHands, IHostedService, IDisposable
                 && (p.RemovingBy == null || !p.RemovingBy.IsAlive()))
                 .Select(p => p.Name).ToList();
         }, true, false);
-        foreach (var name in owned) TakeBack(name, me, cancellationToken);
+        foreach (var name in unheld) TakeBack(name, me, cancellationToken);
     }
 
     /// <summary>Warns when the Admin directory and another profile's Admin directory lie one inside the other.</summary>
@@ -491,8 +491,7 @@ public sealed class AiHandsHost : IAgentHands, IHostedService, IDisposable
                 setupDone ? null : faked ? "HiNC:AiHandsAdminSetupLaunchForTest faked the setup." : $"{AssumeAdminSetupForTestKey} is set.", [.. ungranted]));
         else
         {
-            var code = "AiHandsAdminSetupNeeded";
-            SetAvailability(new AgentHandsAvailability(code, $"{withAce.Count} of {ancestors.Count} folders above the Admin directory carry the container's entry; HiNC's address is {(loopback ? "" : "not ")}reached from the container.", [.. ungranted]));
+            SetAvailability(new AgentHandsAvailability("AiHandsAdminSetupNeeded", $"{withAce.Count} of {ancestors.Count} folders above the Admin directory carry the container's entry; HiNC's address is {(loopback ? "" : "not ")}reached from the container.", [.. ungranted]));
         }
     }
 

@@ -190,8 +190,7 @@ public static class AdminDirectorySetting
         // An IPv6 address written as a '.ipv6-literal.net' name: a dash for each colon, an 's' for the scope's '%'
         if (named.EndsWith(".ipv6-literal.net", StringComparison.OrdinalIgnoreCase))
         {
-            string rendered = named;
-            named = rendered[..^".ipv6-literal.net".Length].Replace('-', ':').Replace('s', '%');
+            named = named[..^".ipv6-literal.net".Length].Replace('-', ':').Replace('s', '%');
         }
 
         if (string.Equals(named, "localhost", StringComparison.OrdinalIgnoreCase))

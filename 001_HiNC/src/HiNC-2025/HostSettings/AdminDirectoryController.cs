@@ -100,7 +100,7 @@ namespace SyleMex.HostSettings
                 return Refused(StatusCodes.Status400BadRequest, refusal);
             }
 
-            refusal = AdminDirectorySetting.ProbeWritable(wanted, out string probe);
+            refusal = AdminDirectorySetting.ProbeWritable(wanted, out string madeFrom);
 
             if (refusal is not null)
             {
@@ -119,7 +119,7 @@ namespace SyleMex.HostSettings
 
             if (saved is not null)
             {
-                AdminDirectorySetting.RemoveMade(wanted, probe);
+                AdminDirectorySetting.RemoveMade(wanted, madeFrom);
                 logger.LogWarning("The Admin directory {Directory} was not saved: {Reason}", wanted, saved);
                 return Refused(StatusCodes.Status500InternalServerError, new(
                     "AdminDirectorySettingsNotWritten",

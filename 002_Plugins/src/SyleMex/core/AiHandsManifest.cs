@@ -34,11 +34,11 @@ namespace SyleMex.AiHands
         internal static int StartDetached(string commandLine, string currentDirectory)
         {
             var info = new StartupInfo { cb = Marshal.SizeOf<StartupInfo>() };
-            const uint extended = 0x00000200 | 0x00000400 | 0x00000008;
-            if (!CreatePlainProcessW(null, new System.Text.StringBuilder(commandLine), 0, 0, false, extended | 0x01000000, 0, currentDirectory, ref info, out var process))
+            const uint detachedFlags = 0x00000200 | 0x00000400 | 0x00000008;
+            if (!CreatePlainProcessW(null, new System.Text.StringBuilder(commandLine), 0, 0, false, detachedFlags | 0x01000000, 0, currentDirectory, ref info, out var process))
             {
                 var error = Marshal.GetLastWin32Error();
-                if (error != 5 || !CreatePlainProcessW(null, new System.Text.StringBuilder(commandLine), 0, 0, false, extended, 0, currentDirectory, ref info, out process))
+                if (error != 5 || !CreatePlainProcessW(null, new System.Text.StringBuilder(commandLine), 0, 0, false, detachedFlags, 0, currentDirectory, ref info, out process))
                     throw new System.ComponentModel.Win32Exception(error == 5 ? Marshal.GetLastWin32Error() : error);
             }
             CloseHandle(process.hThread);

@@ -39,9 +39,9 @@ public sealed class AdminSetupLauncher
             await Task.Delay(TimeSpan.FromMilliseconds(500), cancellationToken);
             return outcome switch
             {
-                "done" => 0,
+                "done" => AdminSetupScript.Done,
                 "cancelled" => throw new Win32Exception(ErrorCancelled),
-                _ => 1,
+                _ => AdminSetupScript.StepFailed,
             };
         };
 
@@ -100,11 +100,11 @@ public sealed class AdminSetupLauncher
 
         return code switch
         {
-            0 => new("done", code, null),
-            1 => new("failed", code,
+            AdminSetupScript.Done => new("done", code, null),
+            AdminSetupScript.StepFailed => new("failed", code,
                 "A step of it failed; the others were done."),
-            2 => new("failed", code, "It ran without elevation; nothing was changed."),
-            64 => new("failed", code, "Its command line was refused; nothing was changed."),
+            AdminSetupScript.NotElevated => new("failed", code, "It ran without elevation; nothing was changed."),
+            AdminSetupScript.CommandLineRefused => new("failed", code, "Its command line was refused; nothing was changed."),
             _ => new("failed", code, $"It ended with exit code {code}."),
         };
     }
