@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace SyleMex_webservice.Common;
 
 /// <summary>
-/// Problems the host found while starting, kept for the 'in-product alert' queue
-/// (PRODUCT.md § product-owned alerts). A code may appear more than once.
+/// Problems the host found while starting, kept for the 'in-product alert' queue.
+/// A code may appear more than once.
 /// </summary>
 public sealed class HostNotices
 {

@@ -10,9 +10,8 @@ using System.Runtime.InteropServices;
 namespace SyleMex_webservice.Common;
 
 /// <summary>
-/// Reading <c>Paths:ExtraRoots</c> as <see cref="PathRoot"/>s (PRODUCT.md § the
-/// configurable path roots), and refusing to run while one of them takes in a folder
-/// no root may hold (PRODUCT.md § what no configured root may take in). The settings
+/// Reading <c>Paths:ExtraRoots</c> as <see cref="PathRoot"/>s, and refusing to run
+/// while one of them takes in a folder no root may hold. The settings
 /// files sit in the folder the program is started from and the admin folder may be
 /// named in them, so allowing them under a root would make an unwatched settings file
 /// and let the login gate be switched off. Turning the gate off therefore lifts the
@@ -73,9 +72,8 @@ public static class PathRootsStartup
     /// <summary>
     /// The protected places, as they are resolved at a given start. The folder the
     /// executable runs from is checked against the two a 'console launcher' install can
-    /// move apart (PRODUCT.md § 'console launcher' install keeps system folders out of
-    /// reach): a root holding where the program's files sit is refused like one holding
-    /// where its settings are read from.
+    /// move apart: a root holding where the program's files sit is refused like one
+    /// holding where its settings are read from.
     /// </summary>
     public static IReadOnlyList<ProtectedPlace> ProtectedPlaces(string contentRoot)
     {
@@ -145,7 +143,7 @@ public static class PathRootsStartup
     /// <summary>
     /// Stops a start when the process-wide policy is not the one the settings state:
     /// every file HiNC reads or writes is judged by it, so an instance would not keep to
-    /// the folders its settings name (PRODUCT.md § path root override). A host reaches
+    /// the folders its settings name. A host reaches
     /// this when something read a file through HiNC before it called Program.BuildApp,
     /// which fixes the policy before the settings are read; a host that has to set the
     /// policy itself calls PathPolicy.Configure at its very start. The log line carries

@@ -7,7 +7,7 @@ namespace SyleMex_webservice.Common;
 /// <summary>
 /// Copies a file named relative to one project directory into another project directory,
 /// refusing a source that resolves outside its root -- where a plain copy would follow a
-/// link out of it (PRODUCT.md § 'Save as' carries every file the project names along).
+/// link out of it.
 /// A name that is absolute or still climbs out is refused too: unequal roots would
 /// otherwise copy an un-named file under another project's directory.
 /// </summary>

@@ -8,8 +8,7 @@ namespace SyleMex_webservice.Common;
 /// <summary>
 /// Writes a reference to one project file into the project's content XML, so the reference
 /// is a path relative to the project directory and the refusal of a reference that climbs
-/// out is one agreement (PRODUCT.md § references written into project content are
-/// re-obtained and verified wherever they enter control of the machine).
+/// out is one agreement.
 /// </summary>
 public static class ProjectFileRef
 {
@@ -17,8 +16,7 @@ public static class ProjectFileRef
     /// Stores a reference to the file at <paramref name="absolute"/>: its form inside the
     /// project directory, and otherwise its form in the program's resource directory,
     /// otherwise its bare file name, copied into the project directory along with
-    /// everything the content XML names (PRODUCT.md § 'Save as' carries every file the
-    /// project names along). Returns the relative form stored.
+    /// everything the content XML names. Returns the relative form stored.
     /// </summary>
     public static string StoreForProject(IMakeXmlSource content, string absolute, string projectDir, NamedRootResolver roots)
     {

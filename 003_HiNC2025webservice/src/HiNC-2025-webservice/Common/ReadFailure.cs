@@ -5,8 +5,7 @@ using System.IO;
 namespace SyleMex_webservice.Common;
 
 /// <summary>
-/// Gives the text that says why a read-back could not happen in machine vocabulary
-/// (PRODUCT.md § the type and reason of a failed read say what not to do), with
+/// Gives the text that says why a read-back could not happen in machine vocabulary, with
 /// absolute paths scrubbed from it.
 ///
 /// This does not rename the exception itself; its reason rides along as

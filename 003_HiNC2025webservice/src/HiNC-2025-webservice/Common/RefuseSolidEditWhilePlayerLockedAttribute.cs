@@ -15,8 +15,7 @@ namespace SyleMex_webservice.Common;
 /// Refuses a mutating request once the solid that request names is on the toolpath: the part or
 /// group key in its body (or a named parameter) is resolved through the disp index
 /// (<see cref="IndexService"/>), and an edit of a solid the executing step holds is a
-/// <see cref="ConflictObjectResult"/> (PACKAGES.md § What the tool house may change while the
-/// run is in progress; PRODUCT.md § Changing the house the player is executing here).
+/// <see cref="ConflictObjectResult"/>.
 ///
 /// Where <see cref="RefuseWhilePlayerLockedAttribute"/> locks the whole house while the run
 /// is in progress, this locks only what the executing step holds, per body: a part the run does

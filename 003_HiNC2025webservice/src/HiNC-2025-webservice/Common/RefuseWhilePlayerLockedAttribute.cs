@@ -15,9 +15,7 @@ namespace SyleMex_webservice.Common;
 /// Refuses a mutating request while the project is on the toolpath: the project's
 /// <see cref="PacePlayer"/> lock against the tool house's mutations, or the project's
 /// executing step against the solid house's writes, so the action's code never runs
-/// while the run is in progress (PACKAGES.md § What the tool house may change while the
-/// run is in progress -- the Tool House lock; PRODUCT.md § Changing the house the player
-/// is executing here). A GET request, or an action marked with
+/// while the run is in progress. A GET request, or an action marked with
 /// <see cref="AllowWhilePlayerLockedAttribute"/>, gets past.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = false, Inherited = true)]

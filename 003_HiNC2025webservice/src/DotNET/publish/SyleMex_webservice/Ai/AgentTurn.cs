@@ -6,7 +6,7 @@ using Microsoft.Extensions.AI;
 namespace SyleMex_webservice.Ai;
 
 /// <summary>
-/// One AI turn's use of its hands, plus its tool calls (per TECH).
+/// One AI turn's use of its hands, plus its tool calls.
 ///
 /// A turn starts its hands lazily: the first of its own tools that needs the shell or the files opens the sandbox, so a
 /// turn that never touches the helper leaves nothing behind. The sandbox ends when the turn does.
@@ -20,13 +20,13 @@ internal sealed class AgentTurn : IDisposable
     /// <summary>Also in role.md.</summary>
     public const string ReadOnlyRefusal = "Refused: the person set the AI to read only (\"Read only\"), so it cannot change anything now.";
 
-    /// <summary>The person chose not to wait while HiNC prepares the folders for the AI's commands (per TECH, hands: "Decline" on the wait card).</summary>
+    /// <summary>The person chose not to wait while HiNC prepares the folders for the AI's commands (hands: "Decline" on the wait card).</summary>
     public const string NotSetUpPreparing = "Not run: HiNC is still preparing the folders for the AI's commands, and the person chose not to wait. The shell, read_file and write_file stay unavailable for the rest of this turn; use call_api, search_api and read_guide instead.";
 
-    /// <summary>The person chose not to install Git while a command needed it (per TECH, hands: "Decline" on the install card).</summary>
+    /// <summary>The person chose not to install Git while a command needed it (hands: "Decline" on the install card).</summary>
     public const string NotSetUpGit = "Not run: this command runs git, and Git is not installed for the AI's commands on this computer -- the person chose not to install it now. Commands without git still run; do the rest of this turn without git, or tell the person that the setup under the chat's input box can install it.";
 
-    /// <summary>Prepended to the first command's answer after Git is installed while the AI kept the same helper (per TECH, hands).</summary>
+    /// <summary>Prepended to the first command's answer after Git is installed while the AI kept the same helper.</summary>
     public const string HandsRestartedForGit = "(HiNC restarted the AI's shell before this command so that Git, installed or found since the shell started, is on its PATH; programs that earlier commands of this turn left running were ended.)";
 
     private readonly string _turnId;
@@ -50,42 +50,42 @@ internal sealed class AgentTurn : IDisposable
         Token = tokens == null || asker?.User == null ? null : tokens.Issue(asker.User);
     }
 
-    /// <summary>The mode this turn has (agent for now; readOnly refuses the applicable tools; per TECH, Modes).</summary>
+    /// <summary>The mode this turn has (agent for now; readOnly refuses the applicable tools).</summary>
     public string Mode { get; }
 
     /// <summary>Whether the AI was allowed the network when this turn started; fixed for the turn's one sandbox.</summary>
     public bool Network { get; }
 
-    /// <summary>Whether the computer has the AI's hands now (the sandbox's helper is installed and can work; per TECH, hands).</summary>
+    /// <summary>Whether the computer has the AI's hands now (the sandbox's helper is installed and can work).</summary>
     public bool HasHands => _hands != null;
 
-    /// <summary>The AI's hands, so a tool can tell a host change apart (per TECH, hands: the sandbox moves with Admin/AI/).</summary>
+    /// <summary>The AI's hands, so a tool can tell a host change apart (hands: the sandbox moves with Admin/AI/).</summary>
     public IAgentHands Hands => _hands;
 
-    /// <summary>How the person answered the wait card that asked about the folder setup (per TECH, hands).</summary>
+    /// <summary>How the person answered the wait card that asked about the folder setup.</summary>
     public string HandsDeclined { get; set; }
 
-    /// <summary>Whether the person declined the install card that asked about Git, for the folders the AI is using (per TECH, hands).</summary>
+    /// <summary>Whether the person declined the install card that asked about Git, for the folders the AI is using.</summary>
     public bool GitDeclined { get; set; }
 
-    /// <summary>How this computer's Git states "now", for checking whether one was installed since the shell started, or null where that is not said (a test host; per TECH, hands).</summary>
+    /// <summary>How this computer's Git states "now", for checking whether one was installed since the shell started, or null where that is not said (a test host).</summary>
     public Func<AgentGitState> GitNow { get; init; }
 
     /// <summary>
-    /// Whether a shell command must see new PATH entries that an already running shell cannot give, for Git (per TECH, hands).
+    /// Whether a shell command must see new PATH entries that an already running shell cannot give, for Git.
     /// False where no shell runs yet or Git is not installed now.
     /// </summary>
     public bool LacksGit(AgentGitState now)
     {
-        // Git is new since the shell started, or found somewhere else than then (per TECH, hands).
+        // Git is new since the shell started, or found somewhere else than then.
         return _handsTurn != null && now?.Installed == true && (_gitAtStart?.Installed != true || !string.Equals(_gitAtStart.Path, now.Path, StringComparison.OrdinalIgnoreCase));
     }
 
-    /// <summary>The API token this turn's agent loop holds (per TECH, hands); the shell and file tools get it as HINC_TOKEN and call_api sends it, so those act as the person rather than signed out.</summary>
+    /// <summary>The API token this turn's agent loop holds; the shell and file tools get it as HINC_TOKEN and call_api sends it, so those act as the person rather than signed out.</summary>
     public string Token { get; private set; }
 
     /// <summary>
-    /// Fully reads one tool call's arguments before anything else (per TECH, agent tools): a malformed list must not end the
+    /// Fully reads one tool call's arguments before anything else: a malformed list must not end the
     /// turn, so a bad one is recorded as the call's error. Never touches the hands or the network.
     /// </summary>
     public Call Prepare(FunctionCallContent call, string callId)
@@ -143,14 +143,14 @@ internal sealed class AgentTurn : IDisposable
         }
         prepared.Changes = AgentTools.Changes(prepared.Tool, prepared.Method);
         // Without hands, a shell or file call says how the AI can go on; a change in readOnly is left to the read-only
-        // refusal instead (per TECH, Modes).
+        // refusal instead.
         if (prepared.Error == null && AgentTools.IsHands(prepared.Tool) && _hands == null
             && !(Mode == "readOnly" && prepared.Changes))
             prepared.Error = "The AI has no shell and no file tools on this HiNC now; use call_api, search_api and read_guide.";
         return prepared;
     }
 
-    /// <summary>The read of call_api's method, path, query and body (per TECH, agent tools); an unusable one stays the call's error.</summary>
+    /// <summary>The read of call_api's method, path, query and body; an unusable one stays the call's error.</summary>
     private static void PrepareCallApi(Call c, IDictionary<string, object> args)
     {
         string body = null;
@@ -167,7 +167,7 @@ internal sealed class AgentTurn : IDisposable
         c.Method = AgentTools.TakeMethod(method);
         c.StartArgs = new { method = c.Method ?? method ?? "", path };
         c.QueryString = AgentTools.TryArg(args, "query", out JsonElement query) ? ApiToolExecutor.QueryOf(query) : pathQuery ?? "";
-        // A "body" that comes over as text holding a JSON object or array continues as that JSON (per TECH, agent tools);
+        // A "body" that comes over as text holding a JSON object or array continues as that JSON;
         // anything else goes on as the JSON it came over as.
         if (AgentTools.TryArg(args, "body", out JsonElement bodyArgument))
         {
@@ -186,8 +186,8 @@ internal sealed class AgentTurn : IDisposable
     }
 
     /// <summary>
-    /// Runs one prepared call and returns its result; null when the turn was canceled so no answer goes out (per TECH,
-    /// agent loop). A tool's own failure is the call's result, truthful to the model (per TECH, agent tools).
+    /// Runs one prepared call and returns its result; null when the turn was canceled so no answer goes out.
+    /// A tool's own failure is the call's result, truthful to the model.
     /// </summary>
     public async Task<AgentToolResult> RunAsync(Call c, CancellationToken stop)
     {
@@ -232,7 +232,7 @@ internal sealed class AgentTurn : IDisposable
             _handsTurn = null;
             return new AgentToolResult(false, "HiNC stopped the AI's hands while the call ran (the AI was turned off, or the Admin directory taken back); what it started was ended. Use call_api, search_api and read_guide.");
         }
-        // A failure of the sandbox's helper is the call's result, with the sandbox disposed (per TECH, hands).
+        // A failure of the sandbox's helper is the call's result, with the sandbox disposed.
         catch (AgentHandsException e)
         {
             _handsTurn?.Dispose();
@@ -254,12 +254,12 @@ internal sealed class AgentTurn : IDisposable
             ["GIT_COMMITTER_EMAIL"] = GitEmail,
         };
         if (!string.IsNullOrWhiteSpace(_adminDirectory)) extra["HINC_ADMIN"] = Path.TrimEndingDirectorySeparator(_adminDirectory);
-        // The address this app is at, so HiNC's own commands find it (per TECH, hands).
+        // The address this app is at, so HiNC's own commands find it.
         Uri address = _api.SelfAddress;
         if (address != null) extra["HINC_URL"] = address.GetLeftPart(UriPartial.Authority);
         if (Token != null) extra["HINC_TOKEN"] = Token;
         try { _gitAtStart = ReadGit(); _handsTurn = _hands.StartTurn(_turnId, extra, Network); }
-        // No helper offering a sandbox is what the call's result names, not a thrown exception for the log (per TECH, hands).
+        // No helper offering a sandbox is what the call's result names, not a thrown exception for the log.
         catch (InvalidOperationException) { unavailable = Unavailable(_hands.Availability.Code); return null; }
         // A start that did not happen is named with what the helper said.
         catch (AgentHandsException e) { unavailable = "The sandbox's helper could not be started (" + e.Message + ")."; return null; }
@@ -272,7 +272,7 @@ internal sealed class AgentTurn : IDisposable
         return "The AI's hands are not available now (" + code + "); use call_api, search_api and read_guide.";
     }
 
-    /// <summary>Ends the hands when the person stopped waiting for them (per TECH, hands: "Decline"); false when there were none running.</summary>
+    /// <summary>Ends the hands when the person stopped waiting for them (hands: "Decline"); false when there were none running.</summary>
     public bool EndHands()
     {
         bool had = _handsTurn != null;
@@ -286,7 +286,7 @@ internal sealed class AgentTurn : IDisposable
     private AgentGitState ReadGit()
     {
         try { return GitNow?.Invoke(); }
-        catch (Exception) { return null; } // No state is preferred to an error (per TECH, hands)
+        catch (Exception) { return null; } // No state is preferred to an error
     }
 
     /// <summary>An id of the conversation's first 16 characters and 6 random hexadecimal digits.</summary>
@@ -312,11 +312,11 @@ internal sealed class AgentTurn : IDisposable
         public string Tool;
         public string Code;
         public string CallId;
-        /// <summary>The call's CallId in the model's message, for the answer's call_id (per TECH, agent loop).</summary>
+        /// <summary>The call's CallId in the model's message, for the answer's call_id.</summary>
         public string ModelCallId;
         public object StartArgs;        // The preview answered to start and record
         public string Error;            // Why the call cannot run, said to the model
-        public bool Changes;            // Whether the call changes anything (per TECH, Modes)
+        public bool Changes;            // Whether the call changes anything
         public string Command;          // shell
         public int TimeoutSeconds;      // shell
         public string Path;             // read_file, write_file; read_guide (the guide's own path)

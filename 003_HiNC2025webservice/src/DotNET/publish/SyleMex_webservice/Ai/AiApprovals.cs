@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace SyleMex_webservice.Ai;
 
 /// <summary>
-/// The wait cards of a turn (per TECH, approvals; per TECH, hands): each waits for one answer, Ready or Deny, from the
+/// The wait cards of a turn: each waits for one answer, Ready or Deny, from the
 /// connection that asked the turn.
 /// </summary>
 public sealed class AiApprovals

@@ -5,7 +5,7 @@ namespace SyleMex_webservice.Ai;
 
 /// <summary>
 /// The request of one turn: the conversation's messages, the page the person is on, so "this test" or "this project" has
-/// a reference, the display language, the mode and whether the AI may use the network this time (per TECH, hands).
+/// a reference, the display language, the mode and whether the AI may use the network this time.
 /// </summary>
 public sealed class AiAskRequest
 {
@@ -18,17 +18,17 @@ public sealed class AiAskRequest
     /// <summary>The display language, which is also the language the AI answers in.</summary>
     public string Lang { get; set; }
 
-    /// <summary>The mode the turn runs in (per TECH, Modes).</summary>
+    /// <summary>The mode the turn runs in.</summary>
     public string Mode { get; set; }
 
     /// <summary>
-    /// Whether the AI may use the network on the person's computer this turn (per MANUAL, Settings), null where a request had
+    /// Whether the AI may use the network on the person's computer this turn, null where a request had
     /// none.
     /// </summary>
     public bool? Network { get; set; }
 }
 
-/// <summary>One message in the chat (per TECH, endpoints): the person's own or the AI's own.</summary>
+/// <summary>One message in the chat: the person's own or the AI's own.</summary>
 public sealed class AiChatMessage
 {
     public const string UserRole = "user";

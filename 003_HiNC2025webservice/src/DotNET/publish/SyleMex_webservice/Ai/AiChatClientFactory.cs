@@ -81,7 +81,7 @@ public sealed class AiChatClientFactory
         return new AiProviderClient(client, http, recorder);
     }
 
-    /// <summary>Keeps the last status a connection answered, for the catch handler's refusal (per TECH, respond to refusals).</summary>
+    /// <summary>Keeps the last status a connection answered, for the catch handler's refusal.</summary>
     internal sealed class StatusRecorder(HttpMessageHandler inner, CancellationToken abort) : DelegatingHandler(inner)
     {
         private int _status;
