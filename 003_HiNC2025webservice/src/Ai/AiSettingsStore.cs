@@ -195,10 +195,10 @@ public sealed class AiSettingsStore
                     options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
                 }
 
-                using (var stream = new StreamWriter(
+                using (var writer = new StreamWriter(
                            new FileStream(temporary, options), new UTF8Encoding(false)))
                 {
-                    stream.Write(JsonSerializer.Serialize(stored, FileJson));
+                    writer.Write(JsonSerializer.Serialize(stored, FileJson));
                 }
 
                 File.Move(temporary, FilePath, true);

@@ -463,7 +463,7 @@ public class Program
         services.AddSingleton<ShutdownHubFilter>();
         services.AddSignalR(options => options.AddFilter<ShutdownHubFilter>())
             // An assistant message can exceed the default receive size.
-            .AddHubOptions<AiChatHub>(options => options.MaximumReceiveMessageSize = 12 * 1024 * 1024);
+            .AddHubOptions<AiChatHub>(options => options.MaximumReceiveMessageSize = AiChatHub.MaximumReceiveMessageSize);
 
         // The sign-in gate's settings.
         var authConfig = new AuthConfig();
@@ -510,10 +510,10 @@ public class Program
         }
 
         // The local user's preferences, read once from UserConfig.xml.
-        services.AddSingleton(_ =>
+        services.AddSingleton(sp =>
         {
             const string fileName = "UserConfig.xml";
-            var userLogger = _.GetRequiredService<ILogger<UserService>>();
+            var userLogger = sp.GetRequiredService<ILogger<UserService>>();
             var service = new UserService(userLogger) { UserConfigPath = fileName };
             var path = Path.GetFullPath(fileName);
             if (File.Exists(path))
@@ -553,12 +553,12 @@ public class Program
         // The process-wide scripting policy, read from its own settings section.
         var notCompletedPolicyKeys = new List<string>();
         var problemsWithPolicy = new List<string>();
-        var settedBuildPolicy = ReadScriptingPolicy(configuration, problemsWithPolicy, notCompletedPolicyKeys);
-        var scriptingPolicyApplied = ScriptingPolicy.TryConfigure(settedBuildPolicy);
-        services.AddSingleton(settedBuildPolicy);
+        var scriptingPolicy = ReadScriptingPolicy(configuration, problemsWithPolicy, notCompletedPolicyKeys);
+        var scriptingPolicyApplied = ScriptingPolicy.TryConfigure(scriptingPolicy);
+        services.AddSingleton(scriptingPolicy);
         // The computing core runs under the same scripting policy.
-        services.AddSingleton(_ => new LocalProjectService(
-            _.GetService<ILogger<LocalProjectService>>()) { ScriptingPolicy = settedBuildPolicy });
+        services.AddSingleton(sp => new LocalProjectService(
+            sp.GetService<ILogger<LocalProjectService>>()) { ScriptingPolicy = scriptingPolicy });
 
         services.AddSingleton(proxyConfig);
         services.AddSingleton<IProxyConfig>(proxyConfig);
@@ -657,7 +657,7 @@ public class Program
         // The process's scripting policy was already fixed: this instance's service runs its own.
         if (!scriptingPolicyApplied)
         {
-            logger.LogWarning("The process's scripting policy was fixed before this host read its settings ({ProcessPolicy}); this instance's service runs its own ({Policy}). Only what is built with no service to ask follows the process's.", ScriptingPolicy.Current, settedBuildPolicy);
+            logger.LogWarning("The process's scripting policy was fixed before this host read its settings ({ProcessPolicy}); this instance's service runs its own ({Policy}). Only what is built with no service to ask follows the process's.", ScriptingPolicy.Current, scriptingPolicy);
         }
 
         foreach (var problem in notCompletedSettings)
@@ -694,7 +694,7 @@ public class Program
             {
                 Console.Error.WriteLine($"The host's handling of the refused start failed: {refusal.Message}");
             }
-            Environment.Exit(78);   // EX_CONFIG: a configuration the start cannot resolve
+            Environment.Exit(PathRootsStartup.RefusedExitCode);   // EX_CONFIG: a configuration the start cannot resolve
         }
         // The projects home is created once the path policy is in force.
         projectsHomeChoice = AdminLayout.CreateProjectsHome(

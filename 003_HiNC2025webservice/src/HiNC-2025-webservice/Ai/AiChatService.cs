@@ -142,7 +142,6 @@ public sealed partial class AiChatService
 
         // One round per model reply; a reply that asked for steps runs them and
         // goes again with what they said.
-        const int MaxSteps = 30;
         var said = false; // some round showed visible text
         var paragraphPending = false; // the next visible text follows a round of steps
         var steps = 0;
@@ -226,9 +225,9 @@ public sealed partial class AiChatService
 
             foreach (var call in calls)
             {
-                if (++steps > MaxSteps) { yield return AiChatEvent.OfError(AiErrors.TooManySteps(MaxSteps)); yield break; }
-                var connectionLost = PermissionRefusal();
-                if (connectionLost != null) { yield return connectionLost; yield break; }
+                if (++steps > AgentTools.MaxToolCalls) { yield return AiChatEvent.OfError(AiErrors.TooManySteps(AgentTools.MaxToolCalls)); yield break; }
+                var permissionRefusal = PermissionRefusal();
+                if (permissionRefusal != null) { yield return permissionRefusal; yield break; }
                 var prepared = agent.Prepare(call, $"t{steps}");
                 yield return AiChatEvent.OfToolStart(prepared.CallId, prepared.Code, prepared.StartArgs);
 
@@ -266,8 +265,8 @@ public sealed partial class AiChatService
                 }
 
                 yield return AiChatEvent.OfToolEnd(prepared.CallId, prepared.Code, outcome.Ok,
-                    AgentTools.Cut(outcome.Text, 2000), outcomeWord);
-                results.Add(new FunctionResultContent(call.CallId, AgentTools.Cut(outcome.Text, 16000)));
+                    AgentTools.Cut(outcome.Text, AgentTools.MaxShownOutput), outcomeWord);
+                results.Add(new FunctionResultContent(call.CallId, AgentTools.Cut(outcome.Text, AgentTools.MaxModelOutput)));
             }
 
             messages.Add(new ChatMessage(ChatRole.Tool, results));

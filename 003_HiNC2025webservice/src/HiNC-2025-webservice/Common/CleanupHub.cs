@@ -40,8 +40,8 @@ namespace SyleMex_webservice.Common {
         private IndexService IndexService { get; }
         private ILogger<CleanupHub> Logger { get; }
 
-        public CleanupHub(IndexService dictionaryService, ILogger<CleanupHub> logger) {
-            IndexService = dictionaryService;
+        public CleanupHub(IndexService indexService, ILogger<CleanupHub> logger) {
+            IndexService = indexService;
             Logger = logger;
         }
 

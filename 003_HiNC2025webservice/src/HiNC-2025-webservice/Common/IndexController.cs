@@ -9,9 +9,9 @@ public class IndexController : ControllerBase
 {
     private IndexService IndexService { get; }
 
-    public IndexController(IndexService dictionaryService)
+    public IndexController(IndexService indexService)
     {
-        IndexService = dictionaryService;
+        IndexService = indexService;
     }
 
     [HttpGet("[action]")]

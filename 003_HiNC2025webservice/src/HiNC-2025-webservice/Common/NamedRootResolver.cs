@@ -121,11 +121,11 @@ public sealed class NamedRootResolver
     private ProjectRootMoved MovedUnlessFolderIs(string ifProjectDirectory, string projectPath)
     {
         string projectFolder = Path.GetDirectoryName(projectPath);
-        string openFolder = NormalizeFolder(ifProjectDirectory);
+        string statedFolder = NormalizeFolder(ifProjectDirectory);
         string currentFolder = ProjectFolderForClients(AdminDirectory, projectPath); // Admin-relative (/), or absolute off the admin subtree
-        bool moved = !string.Equals(openFolder, currentFolder, StringComparison.Ordinal)
+        bool moved = !string.Equals(statedFolder, currentFolder, StringComparison.Ordinal)
             && !(Path.IsPathFullyQualified(ifProjectDirectory)
-                 && string.Equals(openFolder, NormalizeFolder(projectFolder), StringComparison.Ordinal)); // full path is comparable against the full Project folder itself
+                 && string.Equals(statedFolder, NormalizeFolder(projectFolder), StringComparison.Ordinal)); // full path is comparable against the full Project folder itself
         if (!moved) return null;
 
         return new ProjectRootMoved(ApiError.ProjectDirectoryMoved(ScrubIfFullyQualified(ifProjectDirectory),

@@ -298,7 +298,7 @@ namespace SyleMex_webservice.Ai
                 KeySet = key.Length > 0,
                 // The last 4 characters once the key is 12 or longer — enough to tell two
                 // keys apart. A shorter key gets an empty hint, and no key gets none.
-                KeyHint = key.Length >= 12 ? key[^4..] : key.Length > 0 ? "" : null,
+                KeyHint = key.Length >= AiSettingsView.KeyHintFromLength ? key[^4..] : key.Length > 0 ? "" : null,
             };
         }
     }
