@@ -83,8 +83,8 @@ public static partial class MissionPathFieldRules
                 || template.Contains("[timestamp]", StringComparison.Ordinal))
                 continue;                                                   // name not knowable ahead
 
-            var sameFolder = FolderKey(template, context.BaseDirectory);
-            if (sameFolder != null && NcResultFolders.IsSameFolder(sameFolder, directory)) return true;
+            var recordFolder = FolderKey(template, context.BaseDirectory);
+            if (recordFolder != null && NcResultFolders.IsSameFolder(recordFolder, directory)) return true;
         }
         return false;
     }
@@ -189,7 +189,7 @@ public static partial class MissionPathFieldRules
         if (refused != null) return refused;
         return output
             ? (there ? MissionPathFieldStatus.Muted("existsOverwrite") : null)
-            : (there ? (MissionPathFieldStatus)null : MissionPathFieldStatus.Warn("fileMissing"));
+            : (there ? null : MissionPathFieldStatus.Warn("fileMissing"));
     }
 
     /// <summary>概要表示機能7: the PathPolicy refusal of reading or writing this path, without

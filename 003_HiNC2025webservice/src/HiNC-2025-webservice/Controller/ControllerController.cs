@@ -808,11 +808,11 @@ namespace SyleMex_webservice.Controller
                 var previousTransformerXml = Branch.Get(fixture.GeomAnchor, fixture.TableMount)
                     ?.Transformer?.MakeXmlSource(null, null, false)?.ToString();
 
-                var iso11308Pos = ncEnv.IsoCoordinateTable[index];
+                var isoCoordinateOffset = ncEnv.IsoCoordinateTable[index];
                 var messages = new List<IMessage>();
                 if (!MachiningEquipmentUtil.TryAlignWorkpieceProgramZeroToIso(
                         setupEquipment,
-                        iso11308Pos,
+                        isoCoordinateOffset,
                         out var assignedZeroPositionInMc,
                         new ActionProgress<IMessage>(messages.Add)))
                 {

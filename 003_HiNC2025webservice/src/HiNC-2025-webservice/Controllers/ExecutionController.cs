@@ -217,10 +217,10 @@ public class ExecutionController : ControllerBase
         }
 
         var first = notAllowed[ 0 ];
-        var policyDiagnostics = first.Diagnostics.First( ScriptCompileCheckService.IsPolicyDiagnostic );
+        var policyDiagnostic = first.Diagnostics.First( ScriptCompileCheckService.IsPolicyDiagnostic );
         Logger.LogWarning(
             "{Call} blocked: {Count} script command(s) are kept from running by Scripting:MissionScript = {Access} (first: [{Title}] {Message})",
-            call, notAllowed.Count, LocalProjectService.ScriptingPolicy.MissionScript, first.Title, policyDiagnostics.Message );
+            call, notAllowed.Count, LocalProjectService.ScriptingPolicy.MissionScript, first.Title, policyDiagnostic.Message );
         return Ok( new
         {
             Success = false,
@@ -912,22 +912,22 @@ public class ExecutionController : ControllerBase
             var transform = mill?.CdnTransformWorkpieceGeomToToolRunning;
             
             // The connection's step volume display, created and adopted when the engine holds none.
-            var executionDisplayee = engine.Displayee as SyleMex_webservice.Disp.StepSubstractionDisplayee;
-            if ( executionDisplayee == null )
+            var stepVolumeDisplayee = engine.Displayee as SyleMex_webservice.Disp.StepSubstractionDisplayee;
+            if ( stepVolumeDisplayee == null )
             {
-                executionDisplayee = new SyleMex_webservice.Disp.StepSubstractionDisplayee( "TR", "mm" );
-                engine.Displayee = executionDisplayee;
-                RenderingService.AdoptDisplayee( connectionId, executionDisplayee );
+                stepVolumeDisplayee = new SyleMex_webservice.Disp.StepSubstractionDisplayee( "TR", "mm" );
+                engine.Displayee = stepVolumeDisplayee;
+                RenderingService.AdoptDisplayee( connectionId, stepVolumeDisplayee );
             }
 
             var cutter = mill == null
                 ? null
                 : step!.MachiningTool?.Cutter as Hi.Milling.Cutters.MillingCutter;
-            executionDisplayee.CutterShapeMode = UserService.EnablePhysics
+            stepVolumeDisplayee.CutterShapeMode = UserService.EnablePhysics
                 ? Hi.Milling.Cutters.MillingCutterEditorDisplayee.ShapeModeEnum.FromTools
                 : Hi.Milling.Cutters.MillingCutterEditorDisplayee.ShapeModeEnum.Rough;
             var spindleDirection = mill?.SpindleDirection ?? Hi.Numerical.SpindleDirection.CW;
-            executionDisplayee.SetStep(
+            stepVolumeDisplayee.SetStep(
                 hasSubstraction ? substraction : null,
                 transform,
                 cutter,
@@ -936,10 +936,10 @@ public class ExecutionController : ControllerBase
             engine.ClearCache();
 
             // The view is framed once, on the first step that shows a volume.
-            if ( hasSubstraction && !executionDisplayee.HasBeenFramed )
+            if ( hasSubstraction && !stepVolumeDisplayee.HasBeenFramed )
             {
                 engine.SetViewToHomeView();
-                executionDisplayee.HasBeenFramed = true;
+                stepVolumeDisplayee.HasBeenFramed = true;
             }
             
             return Ok( new
@@ -975,10 +975,10 @@ public class ExecutionController : ControllerBase
                 return BadRequest( new { Success = false, Message = "Engine not found" } );
             }
 
-            var executionDisplayee = engine.Displayee as SyleMex_webservice.Disp.StepSubstractionDisplayee;
-            if ( executionDisplayee != null )
+            var stepVolumeDisplayee = engine.Displayee as SyleMex_webservice.Disp.StepSubstractionDisplayee;
+            if ( stepVolumeDisplayee != null )
             {
-                executionDisplayee.ShowContour = show;
+                stepVolumeDisplayee.ShowContour = show;
                 engine.ClearCache();
             }
 
@@ -1008,10 +1008,10 @@ public class ExecutionController : ControllerBase
                 return BadRequest( new { Success = false, Message = "Engine not found" } );
             }
 
-            var executionDisplayee = engine.Displayee as SyleMex_webservice.Disp.StepSubstractionDisplayee;
-            if ( executionDisplayee != null )
+            var stepVolumeDisplayee = engine.Displayee as SyleMex_webservice.Disp.StepSubstractionDisplayee;
+            if ( stepVolumeDisplayee != null )
             {
-                executionDisplayee.SetCutterSpindleAngle_deg( angleDeg );
+                stepVolumeDisplayee.SetCutterSpindleAngle_deg( angleDeg );
                 engine.ClearCache();
             }
 

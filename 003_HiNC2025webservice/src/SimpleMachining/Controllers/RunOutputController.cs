@@ -250,14 +250,14 @@ public RunOutputController(LocalProjectService localProjectService, ExecutionSta
 	private object ProjectReport(SetupAngleReport report, SetupAngleEstimate estimate, double maxScatter_deg, bool full, bool fromOnlineRun)
 	{
 		// The live tool's current setup angle, when the tool house holds a milling tool for this id.
-		double? stepBinary = LocalProjectService.MachiningToolHouse is { } toolHouse
+		double? liveSetupAngle_deg = LocalProjectService.MachiningToolHouse is { } toolHouse
 			&& toolHouse.TryGetValue(report.ToolId, out var liveMachiningTool)
 			&& liveMachiningTool is Hi.Milling.MillingTools.MillingTool liveMillingTool
 				? liveMillingTool.SetupAngle_deg : null;
 		return new
 		{
 			toolId = report.ToolId,
-			stepCurrentBinary = stepBinary,
+			stepCurrentBinary = liveSetupAngle_deg,
 			angle_deg = report.Angle_deg,
 			period_deg = report.Period_deg,
 			scaleFixed = report.ScaleFixed,

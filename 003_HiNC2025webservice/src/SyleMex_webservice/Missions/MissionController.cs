@@ -193,8 +193,8 @@ namespace SyleMex_webservice.Missions
                     return Ok(Refused($"'{key}' takes a file of {string.Join(", ", pathField.Extensions)}, not {Path.GetFileName(abs)}"));
                 // The resource file is copied into the project directory, keeping its folder,
                 // and the field is written relative to the project.
-                var target2 = Roots.ProjectDirectoryFor(pick.RootName, dir!);
-                if (string.IsNullOrEmpty(target2))
+                var projectDirectory = Roots.ProjectDirectoryFor(pick.RootName, dir!);
+                if (string.IsNullOrEmpty(projectDirectory))
                     return Ok(Refused("No project is open to copy the file into"));
                 var folderEnd = under.LastIndexOf('/');
                 string? copied;
@@ -202,7 +202,7 @@ namespace SyleMex_webservice.Missions
                 string copyNamed;
                 try
                 {
-                    copied = Common.ProjectFileCopy.CopyIntoProject(Roots, abs, rel, target2!, folderEnd < 0 ? "" : under[..folderEnd], out copyRefusal, out copyNamed);
+                    copied = Common.ProjectFileCopy.CopyIntoProject(Roots, abs, rel, projectDirectory!, folderEnd < 0 ? "" : under[..folderEnd], out copyRefusal, out copyNamed);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
@@ -213,7 +213,7 @@ namespace SyleMex_webservice.Missions
                         ? CodedRefusal(copyRefusal, copyNamed)
                         : Ok(Refused("Path escapes the chosen root"));
                 abs = copied;
-                target = context with { BaseDirectory = target2! };
+                target = context with { BaseDirectory = projectDirectory! };
             }
             else
             {

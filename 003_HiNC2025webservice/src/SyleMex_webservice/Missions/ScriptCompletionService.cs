@@ -367,7 +367,7 @@ namespace SyleMex_webservice.Missions {
 
                 var projectIdStepVariable = ProjectId.CreateNewId();
 
-                var projectInfo2 = ProjectInfo.Create(
+                var stepVariableProjectInfo = ProjectInfo.Create(
                     projectIdStepVariable,
                     VersionStamp.Create(),
                     "StepVariableProject",
@@ -378,10 +378,10 @@ namespace SyleMex_webservice.Missions {
                     metadataReferences: resolvedRefs,
                     isSubmission: true,
                     hostObjectType: null );
-                workspace.AddProject( projectInfo2 );
+                workspace.AddProject( stepVariableProjectInfo );
 
                 // Build both compilations once up front.
-                foreach ( var pid in new[] { projectInfo.Id, projectInfo2.Id } )
+                foreach ( var pid in new[] { projectInfo.Id, stepVariableProjectInfo.Id } )
                     workspace.CurrentSolution
                         .GetProject( pid )
                         .GetCompilationAsync().GetAwaiter().GetResult();
@@ -395,7 +395,7 @@ namespace SyleMex_webservice.Missions {
                         "C# CompletionService not registered; is Microsoft.CodeAnalysis.CSharp.Features referenced?" );
 
                 _projectId = projectInfo.Id;
-                _stepVariableProjectId = projectInfo2.Id;
+                _stepVariableProjectId = stepVariableProjectInfo.Id;
 
                 _scriptPrefix = BuildImportPrefix( opts.Imports ) +
                     "using MillingPhysicsBrief = Hi.MillingForces.MillingForceBrief;\n" +

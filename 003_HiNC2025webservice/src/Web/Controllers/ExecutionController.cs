@@ -49,8 +49,8 @@ internal readonly record struct StripSelection
         if ( service.MachiningSession?.IsRunningNcLines != true )
             return false;
 
-        int lastIndex = clStrip.StripPosesCount;
-        for ( int index = pos.Index + 1; index < lastIndex; index++ ) {
+        int stripPosCount = clStrip.StripPosesCount;
+        for ( int index = pos.Index + 1; index < stripPosCount; index++ ) {
             if ( clStrip.GetStripPos( index, false )?.MachiningStep is not null )
                 return false;
         }

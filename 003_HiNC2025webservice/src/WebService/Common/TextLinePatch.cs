@@ -255,7 +255,7 @@ internal static class TextLinePatch
         {
             var e = edits[i] ?? throw new LinePatchRequestException($"Edit {i} is missing");
             CheckLine(e.Line);
-            var text = Encode(e.Text, $"line {e.Line}", $"line {e.Line} would be longer than {MaxLineKiB} KiB");
+            var content = Encode(e.Text, $"line {e.Line}", $"line {e.Line} would be longer than {MaxLineKiB} KiB");
 
             var p = At(e.Line);
             if (p.Edit is not null)
@@ -263,7 +263,7 @@ internal static class TextLinePatch
                 throw new LinePatchRequestException($"line {e.Line} is edited twice");
             }
             p.Edit = e;
-            p.NewContent = text;
+            p.NewContent = content;
         }
 
         for (int i = 0; i < deletes.Count; i++)
@@ -454,14 +454,14 @@ internal static class TextLinePatch
                     }
 
                     int nl = chunk.AsSpan(c, avail - c).IndexOf((byte)'\n');
-                    int seg2 = nl < 0 ? avail - c : nl;
-                    if (seg2 > 0)
+                    int segLength = nl < 0 ? avail - c : nl;
+                    if (segLength > 0)
                     {
-                        rawLength += seg2;
-                        lastByte = chunk[c + seg2 - 1];
+                        rawLength += segLength;
+                        lastByte = chunk[c + segLength - 1];
                     }
-                    int copy = Math.Min(seg2, collector.Length - collected);
-                    if (copy < seg2 && plan[next].Edit is not null)
+                    int copy = Math.Min(segLength, collector.Length - collected);
+                    if (copy < segLength && plan[next].Edit is not null)
                     {
                         throw TooLong(line);
                     }
@@ -554,13 +554,13 @@ internal static class TextLinePatch
         {
             // Whatever of the line is there, up to the length limit, truncated at a character boundary.
             int keep = (int)Math.Min(contentLength, MaxLineBytes);
-            var text = kept[..keep];
+            var content = kept[..keep];
             if (keep < contentLength)
             {
-                text = text[..TextLineIndexService.Utf8CompleteLength(text)];
+                content = content[..TextLineIndexService.Utf8CompleteLength(content)];
             }
-            var converted = System.Text.Encoding.UTF8.GetString(text);
-            if (Differs(p.Delete?.OldText, converted) || Differs(p.InsertAfter?.OldText, converted))
+            var text = System.Text.Encoding.UTF8.GetString(content);
+            if (Differs(p.Delete?.OldText, text) || Differs(p.InsertAfter?.OldText, text))
             {
                 throw new LinePatchConflictException($"line {p.Line} changed on disk");
             }
@@ -675,8 +675,8 @@ internal static class TextLinePatch
         {
             return false;
         }
-        Span<byte> two = stackalloc byte[1];
-        return ReadFully(source, two, offset - 2) == 1 && two[0] == (byte)'\r';
+        Span<byte> prior = stackalloc byte[1];
+        return ReadFully(source, prior, offset - 2) == 1 && prior[0] == (byte)'\r';
     }
 
     private static LinePatchRequestException TooLong(long line) =>
@@ -834,11 +834,11 @@ internal static class TextLinePatch
                     }
                     else
                     {
-                        var from2 = p.Cr ? 0 : 1;
+                        var terminatorStart = p.Cr ? 0 : 1;
                         var to = p.Terminated ? 2 : 1;
-                        if (to > from2)
+                        if (to > terminatorStart)
                         {
-                            await output.WriteAsync(CrLf.AsMemory(from2, to - from2), ct).ConfigureAwait(false);
+                            await output.WriteAsync(CrLf.AsMemory(terminatorStart, to - terminatorStart), ct).ConfigureAwait(false);
                         }
                     }
                 }

@@ -98,7 +98,7 @@ public class UserConfig: IMakeXmlSource
 
     public XElement MakeXmlSource(string baseDirectory, string relFile, bool exhibitionOnly)
     {
-        var xScene = new XElement(nameof(UserConfig),
+        return new XElement(nameof(UserConfig),
             new XElement(nameof(ShowPhysicsOptions), ShowPhysicsOptions),
             new XElement(nameof(LanguageCode), LanguageCode),
             new XElement(nameof(EnableFullControl), EnableFullControl),
@@ -112,6 +112,5 @@ public class UserConfig: IMakeXmlSource
             new XElement(nameof(EquipmentSetupDisplayeeConfig), EquipmentSetupDisplayeeConfig?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)),
             ExecutionDivConfig?.MakeXmlSource(baseDirectory, relFile, exhibitionOnly)
             );
-        return xScene;
     }
 }

@@ -29,10 +29,10 @@ public class UserService : IDisposable
 
     }
 
-    public UserService(UserConfig appConfig, Microsoft.Extensions.Logging.ILogger? logger)
+    public UserService(UserConfig userConfig, Microsoft.Extensions.Logging.ILogger? logger)
     : this(logger)
     {
-        UserConfig = appConfig;
+        UserConfig = userConfig;
     }
 
 
@@ -76,16 +76,14 @@ public class UserService : IDisposable
                     return prop.GetValue(step);
                 })
             );
-            var r = new Dictionary<string, PresentAccess>(AdditionalStepPresentAccess.Concat(dict));
-            return r;
+            return new Dictionary<string, PresentAccess>(AdditionalStepPresentAccess.Concat(dict));
         }
     }
     public List<string> CandidateStepPresentKeyList
     {
         get
         {
-            var r = this.StepPresentAccessDictionary.Keys.ToList();
-            return r;
+            return this.StepPresentAccessDictionary.Keys.ToList();
         }
     }
 

@@ -526,8 +526,7 @@ public class StlFileController : ControllerBase
     /// </summary>
     private static bool IsDescendant(string root, string candidate)
     {
-        var folderSep = Path.DirectorySeparatorChar;
-        var rootFolder = Path.GetFullPath(root).TrimEnd(folderSep, Path.AltDirectorySeparatorChar);
+        var rootFolder = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var rootPrefix = rootFolder + Path.DirectorySeparatorChar;
         var full = Path.GetFullPath(candidate);
         return full.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)

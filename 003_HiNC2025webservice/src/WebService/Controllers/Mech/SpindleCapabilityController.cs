@@ -430,7 +430,7 @@ namespace SyleMex_webservice.Mech
                 return Ok(new { success = false, error = "No machining equipment" });
             if (request == null || string.IsNullOrWhiteSpace(request.RelFile))
                 return BadRequest(new { success = false, error = "relFile is required" });
-            if (!Roots.TryResolveRoot(request.RootName, ifProjectDirectory, out string root, out string rootError, out var moved1)) return moved1?.ToResult() ?? BadRequest(new { success = false, error = rootError });
+            if (!Roots.TryResolveRoot(request.RootName, ifProjectDirectory, out string root, out string rootError, out var moved)) return moved?.ToResult() ?? BadRequest(new { success = false, error = rootError });
             try
             {
                 string relPath = request.RelFile.Replace('\\', '/');

@@ -204,7 +204,7 @@ public class EquipmentTopologyController : ControllerBase
         catch (Exception e)
         {
             Logger.LogError(e, "Failed to set the error-term switch");
-            return StatusCode(500, e.Message);
+            return StatusCode(StatusCodes.Status500InternalServerError, e.Message);
         }
     }
 

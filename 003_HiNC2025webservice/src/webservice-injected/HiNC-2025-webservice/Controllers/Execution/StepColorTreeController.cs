@@ -143,7 +143,7 @@ public class StepColorTreeController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error listing color trees");
-            return StatusCode(500, new { ok = false, error = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { ok = false, error = ex.Message });
         }
     }
 
@@ -177,7 +177,7 @@ public class StepColorTreeController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error reading color tree {Key}", key);
-            return StatusCode(500, new { ok = false, error = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { ok = false, error = ex.Message });
         }
     }
 
@@ -245,7 +245,7 @@ public class StepColorTreeController : ControllerBase
                 if (Request.Headers.IfNoneMatch.Any(v => v?.Trim() == "*")
                     && trees.Exists(t => t.Key == key))
                 {
-                    return StatusCode(412, KeyRepeatedPayload(key, variable: false));
+                    return StatusCode(StatusCodes.Status412PreconditionFailed, KeyRepeatedPayload(key, variable: false));
                 }
 
                 // with more than one tree under the key, the write must name its occurrence
@@ -345,7 +345,7 @@ public class StepColorTreeController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error setting color tree {Key}", key);
-            return StatusCode(500, new { ok = false, error = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { ok = false, error = ex.Message });
         }
     }
 
@@ -433,7 +433,7 @@ public class StepColorTreeController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error removing color tree {Key}", key);
-            return StatusCode(500, new { ok = false, error = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { ok = false, error = ex.Message });
         }
     }
 
@@ -551,7 +551,7 @@ public class StepColorTreeController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error copying the built-in color tree {Key}", key);
-            return StatusCode(500, new { ok = false, error = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { ok = false, error = ex.Message });
         }
     }
 
@@ -612,7 +612,7 @@ public class StepColorTreeController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error checking a color tree");
-            return StatusCode(500, new { ok = false, error = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { ok = false, error = ex.Message });
         }
     }
 
@@ -772,7 +772,7 @@ public class StepColorTreeController : ControllerBase
             {
                 if (HttpContext.RequestAborted.IsCancellationRequested)
                 {
-                    return new StatusCodeResult(499); // client closed request
+                    return new StatusCodeResult(StatusCodes.Status499ClientClosedRequest); // client closed request
                 }
                 return Conflict(new
                 {
@@ -785,11 +785,11 @@ public class StepColorTreeController : ControllerBase
             var names = NodeNames(tree, compiled);
 
             object? step = null;
-            var stripPos_sIndex = stripPos?.MachiningStep;
+            var machiningStep = stripPos?.MachiningStep;
 
-            if (stripPos_sIndex != null)
+            if (machiningStep != null)
             {
-                var trace = _projectService.ReadStepColorTreeTrace(compiled, stripPos_sIndex);
+                var trace = _projectService.ReadStepColorTreeTrace(compiled, machiningStep);
 
                 step = new
                 {
@@ -849,7 +849,7 @@ public class StepColorTreeController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error previewing a color tree");
-            return StatusCode(500, new { ok = false, error = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { ok = false, error = ex.Message });
         }
         finally
         {
@@ -1187,7 +1187,7 @@ public class StepColorTreeController : ControllerBase
     /// <summary>
     /// The identifier when it is from 1 to 1048575, null otherwise.
     /// </summary>
-    private static int? InRange(int? id) => id is >= 1 and < 1048576 ? id : null;
+    private static int? InRange(int? id) => id is >= 1 and <= StepColorTree.MaxId ? id : null;
 
     /// <summary>
     /// The tree the body describes under the given key: its name, its next
@@ -1411,7 +1411,7 @@ public class StepColorTreeController : ControllerBase
                     {
                         ok = false,
                         error = "StepColorTreeIdOutOfRange",
-                        message = $"The id at {problem.Path} is outside 1 to {1048575}.",
+                        message = $"The id at {problem.Path} is outside 1 to {StepColorTree.MaxId}.",
                         args = new { path = problem.Path },
                     };
                 case "KeyMissing":
@@ -1527,7 +1527,7 @@ public class StepColorTreeController : ControllerBase
     {
         ok = false,
         error = "StepColorTreeIdOutOfRange",
-        message = "The id at " + path + " is outside 1 to " + 1048575 + ".",
+        message = "The id at " + path + " is outside 1 to " + StepColorTree.MaxId + ".",
         args = new { path, id },
     };
 
