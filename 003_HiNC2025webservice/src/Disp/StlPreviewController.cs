@@ -58,8 +58,8 @@ namespace SyleMex_webservice.Disp
             if (engine is null)
                 return NotFound("Display engine not found (rendering connection not established)");
 
-            if (!Roots.TryResolveRoot(request.RootName, ifProjectDirectory, out string projectDir, out string effname, out ProjectRootMoved? moved))
-                return moved?.ToResult() ?? BadRequest(FileRefusals.ForRoot(Roots, request.RootName, effname));
+            if (!Roots.TryResolveRoot(request.RootName, ifProjectDirectory, out string projectDir, out string error, out ProjectRootMoved? moved))
+                return moved?.ToResult() ?? BadRequest(FileRefusals.ForRoot(Roots, request.RootName, error));
 
             string relFile = request.RelFile.Replace('\\', '/');
 

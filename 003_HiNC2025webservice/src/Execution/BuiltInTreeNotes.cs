@@ -354,12 +354,12 @@ internal static class BuiltInTreeNotes
                 : facts.SpindleCapabilityFileName is not null
                     ? SourceFile
                     : SourceEmbedded;
-            string name = facts.SpindleCapabilityFileName is null ? null : ResourceDefaultMarker.StripFileName(facts.SpindleCapabilityFileName);
-            notes.Add(Note(CodeSpindleCapability, SpindleCapabilityMessage(source, facts.SpindleCapabilityName, name), new
+            string file = facts.SpindleCapabilityFileName is null ? null : ResourceDefaultMarker.StripFileName(facts.SpindleCapabilityFileName);
+            notes.Add(Note(CodeSpindleCapability, SpindleCapabilityMessage(source, facts.SpindleCapabilityName, file), new
             {
                 source,
                 name = facts.HasSpindleCapability ? facts.SpindleCapabilityName : null,
-                file = name,
+                file,
                 leafIds = loadNotEvaluated,
             }));
         }

@@ -211,11 +211,11 @@ namespace SyleMex_webservice.Execution
             Interlocked.Exchange(ref _lastRunId, runId);
 
             // The window since the previous run tallies only while no run does, so a run never opens with another's messages in its summary; take them unless a message landed meanwhile.
-            var lostLines = Interlocked.Exchange(ref _idle, new RunTally());
+            var idleTally = Interlocked.Exchange(ref _idle, new RunTally());
 
-            if (lostLines.Suppressed > 0)
+            if (idleTally.Suppressed > 0)
             {
-                Logger.LogInformation("{Suppressed} repeated engine message(s) outside a run were not logged", lostLines.Suppressed);
+                Logger.LogInformation("{Suppressed} repeated engine message(s) outside a run were not logged", idleTally.Suppressed);
             }
 
             Logger.LogInformation("Run {RunId} started: {Project}", created.RunId, created.Project);

@@ -29,7 +29,7 @@ public static partial class SessionSinkDtoMapper
     {
         var format = m.GetFormat();
         if (format is null) return (null, null);
-        var raw = (object[]?)m.GetArgs() ?? [];
+        var raw = m.GetArgs() ?? [];
         var args = new string[raw.Length];
         var template = FormatHole.Replace(format, match =>
         {
@@ -237,9 +237,9 @@ public static partial class SessionSinkDtoMapper
         IReadOnlyList<T> source, int last, int lowest, out string? firstDetail)
         where T : IMessage
     {
-        var oldest = source[last];
-        var first = oldest;
-        firstDetail = Detail(oldest);
+        var newest = source[last];
+        var first = newest;
+        firstDetail = Detail(newest);
         int start = last;
         while (start > lowest && SameHead(source[start - 1], first))
         {
@@ -249,7 +249,7 @@ public static partial class SessionSinkDtoMapper
             firstDetail = detail;
             start--;
         }
-        return new MessageRun<T>(start, last, last - start + 1, first, oldest);
+        return new MessageRun<T>(start, last, last - start + 1, first, newest);
     }
 
     /// <summary>

@@ -193,15 +193,15 @@ public class StepVariableController : ControllerBase {
                 else {
                     variables[index] = variable;
                 }
-                bool orphansPruned = renamed && !StepPresentCatalog.IsBuiltInKey(key)
+                bool movesKey = renamed && !StepPresentCatalog.IsBuiltInKey(key)
                     && !variables.Exists(v => v.Key == key) && !colorTreeKeys.Contains(key);
                 project.StepVariableList = variables;
-                if (orphansPruned) {
+                if (movesKey) {
                     ProjectKeyReferences.Rename(_projectService, project, key, newKey);
                 }
                 //  Inside the lock: a coalesced refresh then carries this edit's values, not the next edit's.
                 _projectService.RefreshStepVariables(messageCollector);
-                if (orphansPruned) {
+                if (movesKey) {
                     ProjectKeyReferences.AddDisplayedKey(_userService, _logger, key, newKey);
                 }
             }

@@ -937,18 +937,18 @@ namespace SyleMex_webservice.Mech
                 if (mt.Cutter is not MillingCutter mc)
                     return BadRequest(ApiError.ToolHasNoMillingCutter(id));
 
-                string uppbeamKey = null;
+                string upperBeamKey = null;
                 if (!string.IsNullOrEmpty(sessionKey))
                 {
-                    uppbeamKey = $"{sessionKey}-{id}-UpperBeam";
-                    if (mc.UpperBeamGeom != null) IndexService[uppbeamKey] = mc.UpperBeamGeom;
-                    else IndexService.TryRemove(uppbeamKey, out _);
+                    upperBeamKey = $"{sessionKey}-{id}-UpperBeam";
+                    if (mc.UpperBeamGeom != null) IndexService[upperBeamKey] = mc.UpperBeamGeom;
+                    else IndexService.TryRemove(upperBeamKey, out _);
                 }
 
                 var (warnings, warningsReadErr) = GetUpperBeamWarnings(id, mc);
                 return Ok(new
                 {
-                    upperBeamKey = uppbeamKey,
+                    upperBeamKey = upperBeamKey,
                     hasUpperBeam = mc.UpperBeamGeom != null,
                     upperBeamKind = mc.UpperBeamGeom == null ? null
                         : Hi.Common.KindNameUtil.KindName(mc.UpperBeamGeom),
@@ -1105,7 +1105,7 @@ namespace SyleMex_webservice.Mech
                 var mc = EnsureMillingCutter(mt);
                 var progress = Hi.Common.Messages.ActionProgress<object>.FromLogger(Logger);
                 var mat = Hi.Common.XmlUtils.XFactory.GenByFile<Hi.Physics.CutterMaterial>(
-                    Path.GetDirectoryName(absolute), Path.GetFileName(absolute), progress) as Hi.Physics.CutterMaterial;
+                    Path.GetDirectoryName(absolute), Path.GetFileName(absolute), progress);
                 if (mat == null) return StatusCode(500, "Failed to materialize CutterMaterial from file");
 
                 var stored = Common.ProjectFileRef.StoreForProject(mat, absolute, projectDir, Roots);
@@ -1286,7 +1286,7 @@ namespace SyleMex_webservice.Mech
             {
                 var progress = Hi.Common.Messages.ActionProgress<object>.FromLogger(Logger);
                 var mat = Hi.Common.XmlUtils.XFactory.GenByFile<Hi.Physics.CoatingMaterial>(
-                    Path.GetDirectoryName(absolute), Path.GetFileName(absolute), progress) as Hi.Physics.CoatingMaterial;
+                    Path.GetDirectoryName(absolute), Path.GetFileName(absolute), progress);
                 if (mat == null) return StatusCode(500, "Failed to materialize CoatingMaterial from file");
 
                 var layer = mc.CoatingLayerList![index];
@@ -1298,9 +1298,9 @@ namespace SyleMex_webservice.Mech
 
                 Logger.LogDebug("Loaded coating material for tool {Id} layer {Index}: {Name}", id, index, mat.Name);
                 // The thermal-constant checks name the layer's own member.
-                var progressPath = $"MillingCutter.CoatingLayerList[{index}].Material";
+                var memberPath = $"MillingCutter.CoatingLayerList[{index}].Material";
                 var thermalChecks = MaterialLoadMessages.OfThermalChecks(
-                    mat, progressPath, progressPath, Hi.Physics.MaterialThermalConstantCheck.DescribeContext($"tool [{id}]", request.RelFile), Logger);
+                    mat, memberPath, memberPath, Hi.Physics.MaterialThermalConstantCheck.DescribeContext($"tool [{id}]", request.RelFile), Logger);
                 return Ok(CutterDto(id, mc, thermalChecks));
             }
             catch (Exception ex)

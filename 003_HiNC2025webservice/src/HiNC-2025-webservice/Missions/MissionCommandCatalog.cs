@@ -71,7 +71,6 @@ public static class MissionCommandCatalog
         if (kind == null) return null;
         if (!ByKind.TryGetValue(kind.ToLowerInvariant(), out var entry)) return null;
 
-        var instance = Activator.CreateInstance(entry.Type);
-        return (ISessionCommand?)instance;
+        return (ISessionCommand?)Activator.CreateInstance(entry.Type);
     }
 }

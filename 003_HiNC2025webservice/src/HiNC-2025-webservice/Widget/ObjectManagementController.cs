@@ -435,8 +435,7 @@ namespace SyleMex_webservice.Widget
                     return BadRequest("Failed to create object from XML");
 
                 // Store the new object unless the project folder has moved meanwhile.
-                var movedApply = MovedFrom(ifProjectDirectory);
-                ActionResult Discharged = movedApply ?? await HeldToProjectGenerationAttribute.InstallAtStatedGenerationAsync(HttpContext,
+                ActionResult Discharged = MovedFrom(ifProjectDirectory) ?? await HeldToProjectGenerationAttribute.InstallAtStatedGenerationAsync(HttpContext,
                     () => IndexService[objectKey] = newObject);
                 if (Discharged is not null)
                     return Discharged;

@@ -112,19 +112,19 @@ namespace SyleMex_webservice.Disp
         /// </summary>
         private IEnumerable<Anchor> RoleAnchors()
         {
-            var mp = SetupEquipment?.MachiningChain;
+            var chain = SetupEquipment?.MachiningChain;
             var fixture = Fixture;
-            var ws = Workpiece;
+            var workpiece = Workpiece;
             Anchor?[] candidates =
             [
-                mp?.GetTableMount()?.GetAnchor(),
-                mp?.GetToolMount()?.GetAnchor(),
+                chain?.GetTableMount()?.GetAnchor(),
+                chain?.GetToolMount()?.GetAnchor(),
                 fixture?.TableMount,
                 fixture?.WorkpieceMount,
                 fixture?.GeomAnchor,
-                ws?.FixtureMount,
-                ws?.ProgramZeroAnchor,
-                ws?.GeomAnchor,
+                workpiece?.FixtureMount,
+                workpiece?.ProgramZeroAnchor,
+                workpiece?.GeomAnchor,
             ];
             return candidates.OfType<Anchor>().Distinct();
         }
@@ -210,10 +210,10 @@ namespace SyleMex_webservice.Disp
             if (Config.ShowTool)
             {
                 var tool = LocalProjectService?.MachiningTool;
-                if (tool is MillingTool st && EnablePhysics?.Invoke() == false)
+                if (tool is MillingTool millingTool && EnablePhysics?.Invoke() == false)
                 {
                     // 物理开关关闭: 渲染刀头与刀柄
-                    Asmb.Display(bind, matMap, st.Cutter, st.Holder);
+                    Asmb.Display(bind, matMap, millingTool.Cutter, millingTool.Holder);
                 }
                 else if ((tool as IGetAnchor)?.GetAnchor() is { } toolAnchor)
                 {
@@ -356,10 +356,10 @@ namespace SyleMex_webservice.Disp
             if (Config.ShowTool)
             {
                 var tool = LocalProjectService?.MachiningTool;
-                if (tool is MillingTool st && EnablePhysics?.Invoke() == false)
+                if (tool is MillingTool millingTool && EnablePhysics?.Invoke() == false)
                 {
-                    ExpandPartToBox3d(st.Cutter, matMap, ref dst);
-                    ExpandPartToBox3d(st.Holder, matMap, ref dst);
+                    ExpandPartToBox3d(millingTool.Cutter, matMap, ref dst);
+                    ExpandPartToBox3d(millingTool.Holder, matMap, ref dst);
                 }
                 else if ((tool as IGetAnchor)?.GetAnchor() is { } toolAnchor)
                 {

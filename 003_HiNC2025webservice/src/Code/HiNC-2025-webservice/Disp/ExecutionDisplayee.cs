@@ -55,12 +55,12 @@ public class ExecutionDisplayee : IDisplayee, IExpandToBox3d, IGetAnchor
         var lps = LocalProjectService;
         var env = machiningProject.NcEnv;
         var machiningEquipment = lps.MachiningEquipment;
-        var workpieceMark = machiningEquipment?.Workpiece;
+        var workpiece = machiningEquipment?.Workpiece;
 
         if (RenderingFlagBitArray[(int)RenderingFlag.ClStrip])
         {
             lps.ClStrip.IsKeepingDispAlive = true;
-            anchoredDisplayeeList.Add(new AnchoredDisplayee(workpieceMark?.ProgramZeroAnchor, lps.ClStrip));
+            anchoredDisplayeeList.Add(new AnchoredDisplayee(workpiece?.ProgramZeroAnchor, lps.ClStrip));
         }
 
         if (RenderingFlagBitArray[(int)RenderingFlag.Machine] && machiningEquipment is not null)
@@ -69,7 +69,7 @@ public class ExecutionDisplayee : IDisplayee, IExpandToBox3d, IGetAnchor
 
             List<Anchor> exclusiveAnchors =
             [
-                .. workpieceMark?.Asmb.DescendantAnchors() ?? [],
+                .. workpiece?.Asmb.DescendantAnchors() ?? [],
                 .. ((IGetAsmb)machiningEquipment.MachiningTool)?.GetAsmb().DescendantAnchors() ?? [],
                 .. machiningEquipment.Fixture?.Asmb.DescendantAnchors() ?? []
             ];
@@ -80,7 +80,7 @@ public class ExecutionDisplayee : IDisplayee, IExpandToBox3d, IGetAnchor
             );
         }
 
-        if (RenderingFlagBitArray[(int)RenderingFlag.Workpiece] && workpieceMark is not null)
+        if (RenderingFlagBitArray[(int)RenderingFlag.Workpiece] && workpiece is not null)
         {
             anchoredDisplayeeList.AddRange(lps.WorkpieceService.GetAnchoredDisplayeeList());
         }
@@ -110,9 +110,9 @@ public class ExecutionDisplayee : IDisplayee, IExpandToBox3d, IGetAnchor
             }
         }
 
-        if (RenderingFlagBitArray[(int)RenderingFlag.ReferenceWorkpiece] && workpieceMark is not null)
+        if (RenderingFlagBitArray[(int)RenderingFlag.ReferenceWorkpiece] && workpiece is not null)
         {
-            anchoredDisplayeeList.Add(workpieceMark.ProgramZeroAnchor);
+            anchoredDisplayeeList.Add(workpiece.ProgramZeroAnchor);
         }
 
         if (RenderingFlagBitArray[(int)RenderingFlag.IsoCoordinateEntry])
@@ -130,8 +130,7 @@ public class ExecutionDisplayee : IDisplayee, IExpandToBox3d, IGetAnchor
 
     internal static Anchor? GetRootAnchor(LocalProjectService localProjectService, System.Collections.BitArray renderingFlagBitArray)
     {
-        var lps = localProjectService;
-        var machiningEquipment = lps?.MachiningEquipment;
+        var machiningEquipment = localProjectService?.MachiningEquipment;
         Anchor? anchor = null;
         if (renderingFlagBitArray[(int)RenderingFlag.Machine])
         {

@@ -44,14 +44,14 @@ public class NcProgramController : ControllerBase
 	[HttpGet("files")]
 	public IActionResult GetFiles()
 	{
-		var nmResult = ProjectService.NcResultReview;
-		if (nmResult != null)
+		var review = ProjectService.NcResultReview;
+		if (review != null)
 			return Ok(new
 			{
 				success = true,
 				HasProject = ProjectService.MachiningProject != null,
-				HasData = nmResult.NcFiles.Count > 0,
-				Files = ReviewedFileTreeDto(nmResult)
+				HasData = review.NcFiles.Count > 0,
+				Files = ReviewedFileTreeDto(review)
 			});
 		return Ok(new
 		{
@@ -141,12 +141,12 @@ public class NcProgramController : ControllerBase
 	[HttpGet("line-marks")]
 	public IActionResult GetLineMarks([FromQuery] int fileIndex, [FromQuery] int lineBegin = 0, [FromQuery] int lineEnd = int.MaxValue)
 	{
-		var nmResult = ProjectService.NcResultReview;
-		if (nmResult != null)
+		var review = ProjectService.NcResultReview;
+		if (review != null)
 			return Ok(new
 			{
 				success = true,
-				Marks = ReviewedLineMarks(nmResult, fileIndex, lineBegin, lineEnd)
+				Marks = ReviewedLineMarks(review, fileIndex, lineBegin, lineEnd)
 			});
 		return Ok(new { success = true, Marks = Registry.GetLineMarks(fileIndex, lineBegin, lineEnd) });
 	}
@@ -155,9 +155,9 @@ public class NcProgramController : ControllerBase
 	[HttpGet("syntax-piece")]
 	public IActionResult GetSyntaxPiece([FromQuery] int? sentenceIndex = null, [FromQuery] int? fileIndex = null, [FromQuery] int? lineIndex = null)
 	{
-		var nmResult = ProjectService.NcResultReview;
-		if (nmResult != null)
-			return GetReviewedSyntaxPiece(nmResult, fileIndex, lineIndex);
+		var review = ProjectService.NcResultReview;
+		if (review != null)
+			return GetReviewedSyntaxPiece(review, fileIndex, lineIndex);
 		SyntaxPiece? piece = null;
 		if (sentenceIndex.HasValue)
 			piece = Registry.GetPieceBySentence(sentenceIndex.Value);
@@ -168,11 +168,11 @@ public class NcProgramController : ControllerBase
 
 		var (pieceJson, pieceParseError) = SerializePiece(piece);
 		var sentence = piece.Sentence;
-		var ifIndexedFileLine = sentence?.FirstIndexedFileLine;
+		var fileLine = sentence?.FirstIndexedFileLine;
 		var prev = Registry.GetPreviousPiece(piece);
 		string? prevJson = prev != null ? SerializePiece(prev).Json : null;
 		var stepRange = Registry.GetStepsOfPiece(piece) ?? Registry.GetStepsOfSentence(piece.SentenceIndex);
-		var pass = ifIndexedFileLine != null ? Registry.GetPass(ifIndexedFileLine.FileIndex) : (Index: -1, Count: 0);
+		var pass = fileLine != null ? Registry.GetPass(fileLine.FileIndex) : (Index: -1, Count: 0);
 		var call = Registry.GetCallSections(piece);
 		// Runner and controller brand of the play
 		var (playRunner, playBrand) = GetPlaySource();
@@ -183,10 +183,10 @@ public class NcProgramController : ControllerBase
 			HasData = true,
 			Sn = piece.SentenceIndex,
 			blockText = sentence?.BlockText,
-			filePath = ifIndexedFileLine?.FilePath,
-			fileIndex = ifIndexedFileLine?.FileIndex ?? -1,
-			lineIndex = ifIndexedFileLine?.LineIndex ?? -1,
-			fileLine = ifIndexedFileLine != null ? ifIndexedFileLine.LineIndex + 1 : 0,
+			filePath = fileLine?.FilePath,
+			fileIndex = fileLine?.FileIndex ?? -1,
+			lineIndex = fileLine?.LineIndex ?? -1,
+			fileLine = fileLine != null ? fileLine.LineIndex + 1 : 0,
 			passIndex = pass.Index,
 			totalPasses = pass.Count,
 			startStep = stepRange?.First ?? -1,
@@ -214,15 +214,15 @@ public class NcProgramController : ControllerBase
 		try
 		{
 			var state = ProjectService.MachiningSession?.NcRunnerSessionState;
-			var nmRunner = state?.InitializedByNcRunner;
+			var runner = state?.InitializedByNcRunner;
 			var dependencyList = state?.EffectiveNcDependencyList;
-			if (nmRunner != null && dependencyList != null)
+			if (runner != null && dependencyList != null)
 			{
-				var ncRunner = nmRunner == ProjectService.CsvRunner ? "csv"
-						: nmRunner == ProjectService.ClRunner ? "clsf"
-						: nmRunner == ProjectService.SoftNcRunner ? "nc" : null;
-				var brand = ncRunner is "csv" or "clsf" ? null : dependencyList.OfType<CncBrandDependency>().FirstOrDefault()?.Brand;
-				return (ncRunner, brand);
+				var runnerName = runner == ProjectService.CsvRunner ? "csv"
+						: runner == ProjectService.ClRunner ? "clsf"
+						: runner == ProjectService.SoftNcRunner ? "nc" : null;
+				var brand = runnerName is "csv" or "clsf" ? null : dependencyList.OfType<CncBrandDependency>().FirstOrDefault()?.Brand;
+				return (runnerName, brand);
 			}
 			return (null, ProjectService.SoftNcRunner?.GetEffectiveNcDependencyList()?.OfType<CncBrandDependency>().FirstOrDefault()?.Brand);
 		}
@@ -262,8 +262,8 @@ public class NcProgramController : ControllerBase
 	{
 		try
 		{
-			var nmXyz = resolve();
-			return nmXyz is { } xyz && double.IsFinite(xyz.X) && double.IsFinite(xyz.Y) && double.IsFinite(xyz.Z)
+			var resolved = resolve();
+			return resolved is { } xyz && double.IsFinite(xyz.X) && double.IsFinite(xyz.Y) && double.IsFinite(xyz.Z)
 					? (object)new { X = xyz.X, Y = xyz.Y, Z = xyz.Z }
 					: null;
 		}
@@ -337,27 +337,27 @@ public class NcProgramController : ControllerBase
 	[HttpGet("sentence-of-step")]
 	public IActionResult GetSentenceOfStep([FromQuery] int stepIndex)
 	{
-		var stripPose = ProjectService.ClStrip;
-		if (stripPose == null) return Ok(new { success = true, HasData = false });
+		var clStrip = ProjectService.ClStrip;
+		if (clStrip == null) return Ok(new { success = true, HasData = false });
 		MachiningStep? step;
 		int count;
-		using (stripPose.StripPosesClearLock.ReadLock())
+		using (clStrip.StripPosesClearLock.ReadLock())
 		{
-			count = stripPose.StripPoses.Count;
-			step = stepIndex >= 0 && stepIndex < count ? stripPose.StripPoses[stepIndex]?.MachiningStep : null;
+			count = clStrip.StripPoses.Count;
+			step = stepIndex >= 0 && stepIndex < count ? clStrip.StripPoses[stepIndex]?.MachiningStep : null;
 		}
-		var nmSentence = step?.SourceCommand?.GetSentence();
-		var nmsLine = nmSentence?.FirstIndexedFileLine;
-		if (step == null || nmsLine == null)
+		var sentence = step?.SourceCommand?.GetSentence();
+		var fileLine = sentence?.FirstIndexedFileLine;
+		if (step == null || fileLine == null)
 		{
 			// Report whether the play is still running or locked, so the caller can retry
-			var ifRunning = StepNotBuiltYet.IsRunning(ProjectService);
-			var ifLocked = StepNotBuiltYet.IsLocked(ProjectService);
+			var isRunning = StepNotBuiltYet.IsRunning(ProjectService);
+			var isLocked = StepNotBuiltYet.IsLocked(ProjectService);
 			if (step != null) // Step exists but has no source line
-				return Ok(new { success = true, HasData = false, stepIndex, sentenceIndex = step.SentenceIndex, strips = count, running = ifRunning, locked = ifLocked });
+				return Ok(new { success = true, HasData = false, stepIndex, sentenceIndex = step.SentenceIndex, strips = count, running = isRunning, locked = isLocked });
 			if (StepNotBuiltYet.IsNextIndex(ProjectService, stepIndex, count))
-				return Ok(new { success = true, HasData = false, notBuiltYet = true, stepIndex, strips = count, running = ifRunning, locked = ifLocked });
-			return Ok(new { success = true, HasData = false, stepIndex, strips = count, running = ifRunning, locked = ifLocked });
+				return Ok(new { success = true, HasData = false, notBuiltYet = true, stepIndex, strips = count, running = isRunning, locked = isLocked });
+			return Ok(new { success = true, HasData = false, stepIndex, strips = count, running = isRunning, locked = isLocked });
 		}
 		return Ok(new
 		{
@@ -365,11 +365,11 @@ public class NcProgramController : ControllerBase
 			HasData = true,
 			stepIndex = step.StepIndex,
 			sentenceIndex = step.SentenceIndex,
-			fileIndex = nmsLine.FileIndex,
-			lineIndex = nmsLine.LineIndex,
-			fileLine = nmsLine.LineIndex + 1,
-			filePath = nmsLine.FilePath,
-			blockText = nmSentence!.BlockText
+			fileIndex = fileLine.FileIndex,
+			lineIndex = fileLine.LineIndex,
+			fileLine = fileLine.LineIndex + 1,
+			filePath = fileLine.FilePath,
+			blockText = sentence!.BlockText
 		});
 	}
 	/// <summary>SentenceIndex → step range (Begin, End exclusive) of that sentence. HasData=false when there is none or a result is under review.</summary>
@@ -378,8 +378,8 @@ public class NcProgramController : ControllerBase
 	{
 		if (ProjectService.NcResultReview != null)
 			return Ok(new { success = true, HasData = false });
-		var nmRange = Registry.GetStepsOfSentence(sentenceIndex);
-		if (nmRange is { } range)
+		var steps = Registry.GetStepsOfSentence(sentenceIndex);
+		if (steps is { } range)
 			return Ok(new { success = true, HasData = true, beginStep = range.First, endStep = range.Last + 1 });
 		return Ok(new { success = true, HasData = false });
 	}
@@ -414,18 +414,18 @@ public class NcProgramController : ControllerBase
 	[HttpGet("conversion-dst-links")]
 	public IActionResult GetConversionDstLinks([FromQuery] int conversion, [FromQuery] int lineBegin = 0, [FromQuery] int lineEnd = int.MaxValue)
 	{
-		var nmConversion = SnapshotConversions(ProjectService.MachiningSession).ElementAtOrDefault(conversion);
-		if (nmConversion == null)
+		var ncConversion = SnapshotConversions(ProjectService.MachiningSession).ElementAtOrDefault(conversion);
+		if (ncConversion == null)
 			return Ok(new { success = true, HasData = false });
 		var marks = new List<object>();
-		foreach (var dst in nmConversion.DstPieces)
+		foreach (var dst in ncConversion.DstPieces)
 		{
 			var segment = dst.Sentence?.CharIndexSegment;
 			if (segment?.Begin == null) continue;
 			var lineFrom = segment.Begin.LineIndex;
 			var lineLen = Math.Max(1, (segment.End?.LineIndex ?? lineFrom) - lineFrom + 1);
 			if (lineFrom + lineLen <= lineBegin || lineFrom >= lineEnd) continue;
-			var srcPiece = nmConversion.Map.GetSrcPiece(dst.SentenceIndex);
+			var srcPiece = ncConversion.Map.GetSrcPiece(dst.SentenceIndex);
 			var srcBegin = srcPiece?.Sentence?.CharIndexSegment?.Begin;
 			marks.Add(new
 			{
@@ -444,14 +444,14 @@ public class NcProgramController : ControllerBase
 	[HttpGet("conversion-src-links")]
 	public IActionResult GetConversionSrcLinks([FromQuery] int conversion, [FromQuery] int fileIndex, [FromQuery] int lineBegin = 0, [FromQuery] int lineEnd = int.MaxValue)
 	{
-		var nmConversion = SnapshotConversions(ProjectService.MachiningSession).ElementAtOrDefault(conversion);
-		if (nmConversion == null)
+		var ncConversion = SnapshotConversions(ProjectService.MachiningSession).ElementAtOrDefault(conversion);
+		if (ncConversion == null)
 			return Ok(new { success = true, HasData = false });
 		// Result lines of all pieces with the same source line are gathered under that line
 		var byLine = new SortedDictionary<int, List<int>>();
-		foreach (var dst in nmConversion.DstPieces)
+		foreach (var dst in ncConversion.DstPieces)
 		{
-			var src = nmConversion.Map.GetSrcPiece(dst.SentenceIndex);
+			var src = ncConversion.Map.GetSrcPiece(dst.SentenceIndex);
 			var srcBegin = src?.Sentence?.CharIndexSegment?.Begin;
 			if (srcBegin == null || srcBegin.FileIndex != fileIndex || srcBegin.LineIndex < lineBegin || srcBegin.LineIndex >= lineEnd) continue;
 			var dstLine = dst.Sentence?.CharIndexSegment?.Begin;
@@ -485,10 +485,10 @@ public class NcProgramController : ControllerBase
 			pieceId = ids[0] - 1;
 			var previous = piece.Previous();
 			string? prevJson = previous != null ? SerializeReviewedPiece(previous).Json : null;
-			var nmsLine = record.Sentence.GetSentence()?.FirstIndexedFileLine;
+			var fileLine = record.Sentence.GetSentence()?.FirstIndexedFileLine;
 			var hasStepRange = review.TryGetStepRangeOfPiece(piece.PieceId, out var beginStep, out var endStep);
 			// Pass = position of the file index among the entries of the same source file
-			var pass = nmsLine != null ? ReviewedFileTree.Of(review).PassOf(nmsLine.FileIndex) : (fileIndex: -1, totalPasses: 0);
+			var pass = fileLine != null ? ReviewedFileTree.Of(review).PassOf(fileLine.FileIndex) : (passIndex: -1, totalPasses: 0);
 			var (playRunner, playBrand) = GetPlaySource();
 			var modulo = RotaryReadout.ModuloAxes(ProjectService);
 			return Ok(new
@@ -497,11 +497,11 @@ public class NcProgramController : ControllerBase
 				HasData = true,
 				Sn = record.SentenceIndex,
 				blockText = record.Sentence.BlockText,
-				filePath = nmsLine?.FilePath,
-				fileIndex = nmsLine?.FileIndex ?? -1,
-				lineIndex = nmsLine?.LineIndex ?? -1,
-				fileLine = nmsLine != null ? nmsLine.LineIndex + 1 : 0,
-				passIndex = pass.fileIndex,
+				filePath = fileLine?.FilePath,
+				fileIndex = fileLine?.FileIndex ?? -1,
+				lineIndex = fileLine?.LineIndex ?? -1,
+				fileLine = fileLine != null ? fileLine.LineIndex + 1 : 0,
+				passIndex = pass.passIndex,
 				totalPasses = pass.totalPasses,
 				startStep = hasStepRange ? beginStep : -1,
 				endStep = hasStepRange ? endStep : -1,
@@ -558,11 +558,11 @@ public class NcProgramController : ControllerBase
 		var marks = new List<ProgramLineMarkDto>();
 		try
 		{
-			var byLine = -1;
+			var lastLine = -1;
 			foreach (var address in review.FindPieceAddresses(fileIndex, lineBegin, lineEnd))
 			{
-				if (address.LineIndex == byLine) continue; // One mark per line
-				byLine = address.LineIndex;
+				if (address.LineIndex == lastLine) continue; // One mark per line
+				lastLine = address.LineIndex;
 				var hasStepRange = review.TryGetStepRangeOfPiece(address.PieceId, out var beginStep, out var endStep);
 				marks.Add(new ProgramLineMarkDto(address.LineIndex, address.SentenceIndex, hasStepRange ? beginStep : -1, hasStepRange ? endStep : -1));
 			}
@@ -615,7 +615,7 @@ public class NcProgramController : ControllerBase
 			}
 		}
 		/// <summary>Pass number (0 based) of the file index and the pass count of its path (-1, 0 when unknown)</summary>
-		public (int fileIndex, int totalPasses) PassOf(int fileIndex)
+		public (int passIndex, int totalPasses) PassOf(int fileIndex)
 			=> passOfFileIndex.TryGetValue(fileIndex, out var hit) ? (hit.Pass, Nodes[hit.Node].FileIndexes.Count) : (-1, 0);
 	}
 

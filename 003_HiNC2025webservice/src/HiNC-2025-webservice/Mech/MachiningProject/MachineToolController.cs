@@ -376,10 +376,10 @@ namespace SyleMex_webservice.Mech
                     relFile = Path.GetRelativePath(projectDir, fullSource).Replace('\\', '/');
                 }
                 else if (!string.IsNullOrEmpty(projectDir)
-                         && TryResolveRoot(RootNameResource, ifProjectDirectory: null, out var luggageDir, out _, out var luggageMoved)
-                         && IsDescendant(luggageDir!, fullSource))
+                         && TryResolveRoot(RootNameResource, ifProjectDirectory: null, out var resourceDir, out _, out _)
+                         && IsDescendant(resourceDir!, fullSource))
                 {
-                    relFile = Path.GetRelativePath(luggageDir!, fullSource).Replace('\\', '/');
+                    relFile = Path.GetRelativePath(resourceDir!, fullSource).Replace('\\', '/');
                     XmlUtil.MakeXmlSourceToFileRef(chain, projectDir!, relFile, false);
                 }
                 else

@@ -386,15 +386,15 @@ public class ToolHouseController : ControllerBase
             if (ToolHouse is null) return NotFound("No tool house available");
             if (!ToolHouse.TryGetValue(toolId, out var src)) return NotFound(ApiError.ToolNotFound(toolId));
 
-            var booked = ((IDuplicate)src).Duplicate() as IMachiningTool;
-            if (booked is null) return StatusCode(500, "Duplicate returned null");
+            var copy = ((IDuplicate)src).Duplicate() as IMachiningTool;
+            if (copy is null) return StatusCode(500, "Duplicate returned null");
 
             // Pick the smallest unoccupied key above both the source id and the existing max.
             int existingMax = ToolHouse.Keys.Any() ? ToolHouse.Keys.Max() : 0;
             int candidate = Math.Max(toolId + 1, existingMax + 1);
             while (ToolHouse.ContainsKey(candidate)) candidate++;
 
-            ToolHouse.Add(candidate, booked);
+            ToolHouse.Add(candidate, copy);
             LocalProjectService?.NotifyToolHouseChanged();
             Logger.LogInformation("Duplicated tool {Source} -> {New}", toolId, candidate);
             return Ok(new { ToolId = candidate });

@@ -1146,7 +1146,7 @@ namespace SyleMex_webservice.Execution
                     ? items.ConvertAll(item =>
                     {
                         var continuous = item.Getter;
-                        return item with { Getter = s => RotaryReadout.Displayed_deg(continuous(s), 3) };
+                        return item with { Getter = s => RotaryReadout.Displayed_deg(continuous(s), RotaryReadout.DefaultDigits) };
                     })
                     : items;
 

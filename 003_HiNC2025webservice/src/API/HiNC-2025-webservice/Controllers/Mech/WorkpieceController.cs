@@ -232,8 +232,7 @@ namespace SyleMex_webservice.Mech
 
         private List<ShellMessageDto> NotifyRawGeometryEdited(MessageCollector collector = null)
         {
-            bool followed;
-            return NotifyRawGeometryEdited(out followed, collector);
+            return NotifyRawGeometryEdited(out _, collector);
         }
 
         private List<ShellMessageDto> NotifyRawGeometryEdited(out bool followed, MessageCollector collector = null)
