@@ -66,28 +66,28 @@ namespace SyleMex_webservice.Disp
                 front = frontDrawing;
                 back = backDrawing;
                 contour = contourDrawing;
-            }
 
-            if (front is not null)
-            {
-                bind.PushColorByRgb(FrontRgb);
-                front.Display(bind);
-                bind.PopColor();
-            }
-            if (back is not null)
-            {
-                bind.PushColorByRgb(BackRgb);
-                back.Display(bind);
-                bind.PopColor();
-            }
-            // Contour is last, drawn on top of the surfaces.
-            if (showContour && contour is not null)
-            {
-                bind.PushLineWidth(ContourLineWidth);
-                bind.PushColorByRgb(ContourRgb);
-                contour.Display(bind);
-                bind.PopColor();
-                bind.PopLineWidth();
+                if (front is not null)
+                {
+                    bind.PushColorByRgb(FrontRgb);
+                    front.Display(bind);
+                    bind.PopColor();
+                }
+                if (back is not null)
+                {
+                    bind.PushColorByRgb(BackRgb);
+                    back.Display(bind);
+                    bind.PopColor();
+                }
+                // Contour is last, drawn on top of the surfaces.
+                if (showContour && contour is not null)
+                {
+                    bind.PushLineWidth(ContourLineWidth);
+                    bind.PushColorByRgb(ContourRgb);
+                    contour.Display(bind);
+                    bind.PopColor();
+                    bind.PopLineWidth();
+                }
             }
         }
 
